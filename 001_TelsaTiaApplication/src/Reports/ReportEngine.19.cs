@@ -1,0 +1,142 @@
+/*
+ * Totals stock movements per product into a report. One query fetches every movement up to the
+ * period end and flags those before the period start. A second query loads the matching products
+ * of the current tenant, optionally narrowed to a category. Movements are then grouped per product
+ * in memory: a signed running sum gives closing stock, the signed sum before the period gives
+ * opening stock, and movements inside the period are split into per-type columns. Products whose
+ * figures are all zero are left out, and rows are sorted by product name.
+ */
+using TelsaTia.Application.Abstractions;
+using TelsaTia.Contracts;
+using TelsaTia.Domain.Catalog;
+using TelsaTia.Domain.Common;
+using TelsaTia.Domain.Inventory;
+using Microsoft.EntityFrameworkCore;
+
+namespace TelsaTia.Application.Reports;
+
+public sealed partial class ReportEngine(ICloudDbContext db, ICurrentContext current)
+{
+    private async Task<Result> StockMovementAsync(ReportParams p, CancellationToken ct)
+    {
+        // Only the period end bounds the query, because movements before the start are still
+        // needed for the opening figure.
+        var (fromUtc, toUtc) = ReportKit.Utc(p.From, p.To);
+        var query = db.StockMovements.AsNoTracking()
+            .Where(m => m.OccurredAtUtc < toUtc);
+        // Without a branch filter, movements of all branches are summed together.
+        if (p.BranchId is { } branchId)
+            query = query.Where(m => m.BranchId == branchId);
+        // Before is evaluated in the query, so each loaded movement carries whether it predates
+        // the period.
+        var movements = await query
+            .Select(m => new
+            {
+                m.ProductId,
+                m.Type,
+                m.Quantity,
+                Before = m.OccurredAtUtc < fromUtc,
+            })
+            .ToListAsync(ct);
+        var productIds = movements.Select(m => m.ProductId).Distinct().ToList();
+        // Global query filters are bypassed, so the tenant condition here is what limits products
+        // to the current tenant.
+        var productQuery = db.Products.IgnoreQueryFilters().AsNoTracking()
+            .Where(x => x.TenantId == current.TenantId && productIds.Contains(x.Id));
+        // A category matches a product through either its category or its sub-category.
+        if (p.CategoryId is { } categoryId)
+            productQuery = productQuery.Where(x => x.CategoryId == categoryId ||
+                                                   x.SubCategoryId == categoryId);
+        var products = await productQuery.ToDictionaryAsync(x => x.Id, ct);
+        // Movements whose product was not loaded, because of the tenant or the category, are
+        // discarded here.
+        var rows = movements.Where(m => products.ContainsKey(m.ProductId))
+            .GroupBy(m => m.ProductId)
+            .Select(g =>
+            {
+                var running = decimal.Zero;
+                var beforePeriod = decimal.Zero;
+                var received = decimal.Zero;
+                var saleOut = decimal.Zero;
+                var customerReturn = decimal.Zero;
+                var supplierReturn = decimal.Zero;
+                var adjust = decimal.Zero;
+                foreach (var m in g)
+                {
+                    // This sign is used for opening and closing stock; any type not listed, such
+                    // as opening balances and inward adjustments, counts as +1.
+                    var sign = m.Type switch
+                    {
+                        MovementType.Sale => -1,
+                        MovementType.Receipt or MovementType.CustomerReturn => 1,
+                        MovementType.SupplierReturn or MovementType.Wastage
+                            or MovementType.AdjustmentOut => -1,
+                        _ => 1,
+                    };
+                    // Every movement feeds the running total, so it ends as closing stock. For
+                    // example, a receipt of 10 before the period and one of 5 inside it give
+                    // opening 10, received 5 and closing 15.
+                    running += sign * m.Quantity;
+                    // Movements before the period go into opening stock only and fill no other
+                    // column.
+                    if (m.Before)
+                    {
+                        beforePeriod += sign * m.Quantity;
+                        continue;
+                    }
+                    switch (m.Type)
+                    {
+                        // An opening balance inside the period changes closing stock but appears
+                        // in no column.
+                        case MovementType.OpeningBalance:
+                            break;
+                        case MovementType.Receipt:
+                            received += m.Quantity;
+                            break;
+                        case MovementType.Sale:
+                            saleOut += -m.Quantity;
+                            break;
+                        case MovementType.CustomerReturn:
+                            customerReturn += m.Quantity;
+                            break;
+                        case MovementType.SupplierReturn:
+                            supplierReturn += -m.Quantity;
+                            break;
+                        case MovementType.AdjustmentIn:
+                        case MovementType.AdjustmentOut:
+                        // Inward adjustments, outward adjustments and wastage share one column and
+                        // add the quantity as stored, without the sign from the switch above.
+                        case MovementType.Wastage:
+                            adjust += m.Quantity;
+                            break;
+                    }
+                }
+
+                var product = products[g.Key];
+                // The row holds SKU, name, then seven decimal figures ending with closing; the
+                // zero filter and the name sort below rely on these positions.
+                return new object[]
+                {
+                    product.Sku,
+                    product.Name,
+                    beforePeriod, received, saleOut, customerReturn,
+                    supplierReturn, adjust, running,
+                };
+            })
+            .Where(r => r.Skip(2).Any(v => (decimal)v != 0))
+            .OrderBy(r => (string)r[1])
+            .ToList();
+        // Column headers follow the same order as the row values.
+        return new([
+            C("SKU", ReportColumnKind.Text, false),
+            C("Product", ReportColumnKind.Text, false),
+            C("Opening", ReportColumnKind.Number, true),
+            C("Received", ReportColumnKind.Number, true),
+            C("Sold", ReportColumnKind.Number, true),
+            C("Customer returns", ReportColumnKind.Number, true),
+            C("Returned to supplier", ReportColumnKind.Number, true),
+            C("Adjusted / wastage", ReportColumnKind.Number, true),
+            C("Closing", ReportColumnKind.Number, true),
+        ], rows, []);
+    }
+}

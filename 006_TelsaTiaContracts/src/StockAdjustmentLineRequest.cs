@@ -1,0 +1,7 @@
+/*
+ * One stock adjustment line; expiry and batch id are nullable.
+ */
+namespace TelsaTia.Contracts;
+
+public sealed record StockAdjustmentLineRequest(Guid ProductId, decimal Quantity, decimal UnitCost,
+    string BatchNo, DateOnly? ExpiryDate, Guid? BatchId);
