@@ -3,7 +3,7 @@
  * its deposit product, and its trailing parameters default to zero, false or null, so callers may
  * omit them.
  */
-using TelsaTia.Domain.Products;
+using TelsaTia.Domain.Catalog;
 
 namespace TelsaTia.Contracts;
 

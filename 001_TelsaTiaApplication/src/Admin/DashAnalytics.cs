@@ -2,23 +2,8 @@ namespace TelsaTia.Application.Admin;
 
 /// <summary>
 /// All dashboard analytics for a date window, in ONE payload.
+/// The positional members (From, To, Days, CanMargin, the six Kpis, Trend, Heat, TopProducts,
+/// Categories, Payments, Branches, Cashiers, Clamped) are declared once, beside
+/// DashboardService.AnalyticsAsync which builds it.
 /// </summary>
-public sealed record DashAnalytics(
-    DateOnly From,
-    DateOnly To,
-    int      Days,
-    bool     CanSeeMargin,
-    Kpi      NetSales,
-    Kpi      Transactions,
-    Kpi      AverageBasket,
-    Kpi      UnitsSold,
-    Kpi      Returns,
-    Kpi      Margin,
-    IReadOnlyList<TrendPoint>           Trend,
-    decimal[,]                          HourHeat,
-    IReadOnlyList<NamedAmount>          TopProducts,
-    IReadOnlyList<NamedAmount>          TopCategories,
-    IReadOnlyList<NamedAmount>          Payments,
-    IReadOnlyList<BranchBar>            Branches,
-    IReadOnlyList<CashierBar>           Cashiers,
-    string?  Warning);
+public sealed partial record DashAnalytics;

@@ -282,7 +282,7 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
 /// Heat is indexed [weekday with Monday 0, local hour 0 to 23]; Clamped is null unless the range
 /// was cut to MaxDays.
 /// </summary>
-public sealed record DashAnalytics(
+public sealed partial record DashAnalytics(
     DateOnly From, DateOnly To, int Days, bool CanMargin,
     Kpi Revenue, Kpi Transactions, Kpi AvgBasket, Kpi Items, Kpi Losses, Kpi Margin,
     IReadOnlyList<TrendPoint> Trend, decimal[,] Heat,
@@ -294,6 +294,6 @@ public sealed record DashAnalytics(
 /// <summary>
 /// AsOfUtc is the clock reading that the online thresholds were measured against.
 /// </summary>
-public sealed record FleetStatus(
+public sealed partial record FleetStatus(
     DateTime AsOfUtc, IReadOnlyList<BranchPin> Branches,
     int TillsOnline, int TillsTotal, int Pending, int Rejected);

@@ -253,5 +253,5 @@ public sealed class ReportService
 /// One register entry per controlled line. SignedQty is the line quantity multiplied by the sale's
 /// Sign.
 /// </summary>
-public sealed record ControlledDrugRow(DateTime When, string DocumentNo, string Branch, string ProductName,
+public sealed partial record ControlledDrugRow(DateTime When, string DocumentNo, string Branch, string ProductName,
     string? BatchNo, decimal SignedQty, string? Prescription, string? Prescriber, string? Patient);

@@ -14,7 +14,7 @@ namespace TelsaTia.Application.Licensing;
 /// <summary>
 /// Returned by a successful sign-in; it carries the identity only, never the password hash.
 /// </summary>
-public sealed record PlatformSignIn(Guid Id, string Email, string FullName);
+public sealed partial record PlatformSignIn(Guid Id, string Email, string FullName);
 
 public sealed class PlatformAccountService
 {

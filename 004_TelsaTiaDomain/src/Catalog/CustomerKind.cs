@@ -1,0 +1,7 @@
+namespace TelsaTia.Domain.Catalog;
+
+public enum CustomerKind
+{
+    Retail,
+    Trade,
+}

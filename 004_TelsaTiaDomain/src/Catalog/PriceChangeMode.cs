@@ -1,0 +1,11 @@
+namespace TelsaTia.Domain.Catalog;
+
+public enum PriceChangeMode
+{
+    Set,
+    PercentUp,
+    PercentDown,
+    MarkupUp,
+    MarkupDown,
+    Margin,
+}

@@ -1,0 +1,10 @@
+namespace TelsaTia.Domain.Catalog;
+
+public enum PriceRounding
+{
+    None,
+    To50p,
+    ToRupee,
+    ToFive,
+    Minus001,
+}

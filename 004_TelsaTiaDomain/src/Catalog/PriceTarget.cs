@@ -1,0 +1,9 @@
+namespace TelsaTia.Domain.Catalog;
+
+public enum PriceTarget
+{
+    Selling,
+    Cost,
+    Branch,
+    Batch,
+}

@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Catalog;
+
+public enum PriceUpdateMode
+{
+    KeepExisting,
+    ArchiveOldPrice,
+    ManualOnly,
+}

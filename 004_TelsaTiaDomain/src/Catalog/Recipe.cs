@@ -1,0 +1,7 @@
+using TelsaTia.Domain.Common;
+
+namespace TelsaTia.Domain.Catalog;
+
+public class Recipe : TenantEntity
+{
+}

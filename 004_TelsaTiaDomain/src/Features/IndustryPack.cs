@@ -1,0 +1,9 @@
+namespace TelsaTia.Domain.Features;
+
+public enum IndustryPack
+{
+    Retail,
+    Restaurant,
+    Pharmacy,
+    Grocery,
+}

@@ -1,0 +1,7 @@
+namespace TelsaTia.Domain.Fiscal;
+
+public enum FiscalKind
+{
+    Fiscal,
+    Credit,
+}

@@ -1,0 +1,5 @@
+namespace TelsaTia.Domain.Inventory;
+
+public enum StockTakeKind
+{
+}

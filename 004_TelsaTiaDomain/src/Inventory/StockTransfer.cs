@@ -1,0 +1,7 @@
+using TelsaTia.Domain.Common;
+
+namespace TelsaTia.Domain.Inventory;
+
+public class StockTransfer : TenantEntity
+{
+}

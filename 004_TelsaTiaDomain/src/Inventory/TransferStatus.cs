@@ -1,0 +1,10 @@
+namespace TelsaTia.Domain.Inventory;
+
+public enum TransferStatus
+{
+    Draft,
+    InTransit,
+    Received,
+    Cancelled,
+    Posted = Received,
+}

@@ -1,0 +1,12 @@
+namespace TelsaTia.Domain.Licensing;
+
+public enum LicenseStatus
+{
+    Trial,
+    Active,
+    PastDue,
+    Suspended,
+    Cancelled,
+    Expired,
+    Lapsed,
+}

@@ -1,0 +1,11 @@
+namespace TelsaTia.Domain.Licensing;
+
+public enum LimitKind
+{
+    Branches,
+    Terminals,
+    Users,
+    Products,
+    SalesPerMonth,
+    Sku = Products,
+}

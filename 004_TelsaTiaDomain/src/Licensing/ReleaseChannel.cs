@@ -1,0 +1,7 @@
+namespace TelsaTia.Domain.Licensing;
+
+public enum ReleaseChannel
+{
+    Stable,
+    Beta,
+}

@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Notifications;
+
+public enum EmailStatus
+{
+    Queued,
+    Sent,
+    Failed,
+}

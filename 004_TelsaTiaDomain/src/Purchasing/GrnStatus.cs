@@ -1,0 +1,9 @@
+namespace TelsaTia.Domain.Purchasing;
+
+public enum GrnStatus
+{
+    Draft,
+    Received,
+    Completed = Received,
+    Voided,
+}

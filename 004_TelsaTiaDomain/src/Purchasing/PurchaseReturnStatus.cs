@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Purchasing;
+
+public enum PurchaseReturnStatus
+{
+    Draft,
+    Posted,
+    Cancelled,
+}

@@ -1,0 +1,7 @@
+namespace TelsaTia.Domain.Purchasing;
+
+public enum SupplierCreditType
+{
+    Payment,
+    PurchaseReturn,
+}

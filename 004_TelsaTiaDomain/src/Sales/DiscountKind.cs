@@ -1,0 +1,7 @@
+namespace TelsaTia.Domain.Sales;
+
+public enum DiscountKind
+{
+    Percent,
+    Amount,
+}

@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Sales;
+
+public enum DiscountScope
+{
+    Bill,
+    Category,
+    Product,
+}

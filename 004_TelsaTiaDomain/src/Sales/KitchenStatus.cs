@@ -1,0 +1,10 @@
+namespace TelsaTia.Domain.Sales;
+
+public enum KitchenStatus
+{
+    New,
+    Working,
+    Ready,
+    Served,
+    Cancelled,
+}

@@ -1,0 +1,9 @@
+namespace TelsaTia.Domain.Sales;
+
+public enum OrderType
+{
+    Sale,
+    DineIn,
+    TakeAway,
+    Delivery,
+}

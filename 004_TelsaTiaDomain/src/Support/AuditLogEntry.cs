@@ -1,0 +1,7 @@
+using TelsaTia.Domain.Common;
+
+namespace TelsaTia.Domain.Support;
+
+public class AuditLogEntry : TenantEntity
+{
+}

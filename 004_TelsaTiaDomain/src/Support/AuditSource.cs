@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Support;
+
+public enum AuditSource
+{
+    Cloud,
+    Store,
+    Client,
+}

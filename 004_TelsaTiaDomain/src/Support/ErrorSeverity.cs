@@ -1,0 +1,9 @@
+namespace TelsaTia.Domain.Support;
+
+public enum ErrorSeverity
+{
+    Warning,
+    Error,
+    Critical,
+    Caution = Warning,
+}

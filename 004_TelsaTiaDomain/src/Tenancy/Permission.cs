@@ -1,0 +1,5 @@
+namespace TelsaTia.Domain.Tenancy;
+
+public enum Permission
+{
+}

@@ -1,0 +1,10 @@
+namespace TelsaTia.Domain.Tenancy;
+
+public enum TerminalKind
+{
+    Pos,
+    Counter,
+    Desktop,
+    Browser,
+    Till = Pos,
+}

@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Tenancy;
+
+public enum UserRole
+{
+    Owner,
+    Manager,
+    Cashier,
+}
