@@ -10,18 +10,8 @@ using TelsaTia.Domain.Tenancy;
 namespace TelsaTia.Application.Sales;
 
 // --- restaurant ---
-
-public sealed record KitchenFireLine(string Description, decimal Quantity, string? Note);
-
-public sealed record KitchenFireRequest(string Station, string OrderLabel, Guid? TableId,
-    string? Note, IReadOnlyList<KitchenFireLine> Lines);
-
-public sealed record KitchenLineDto(string Description, decimal Quantity, string? Note);
-
-public sealed record KitchenTicketDto(Guid Id, string TicketNo, string Station, string OrderLabel,
-    string? StaffName, string? Note, TelsaTia.Domain.Sales.KitchenStatus Status,
-    DateTime CreatedUtc, DateTime? StartedUtc, DateTime? ReadyUtc,
-    IReadOnlyList<KitchenLineDto> Lines);
+// KitchenFireLine, KitchenFireRequest, KitchenLineDto and KitchenTicketDto are declared once, in
+// KitchenTickets.cs (Station and OrderLabel nullable on the request, as KitchenService expects).
 
 // --- loyalty ---
 

@@ -4,7 +4,8 @@
  * indexes and any property kept out of the model. The unique indexes are the database's own
  * guards: one package per code, one price per package and currency, one licence per tenant, one
  * setting per key, one platform user per email and one daily summary per branch per day. The Sale
- * class here only adds an index for time-ordered branch queries.
+ * class here only adds an index for time-ordered branch queries. The partial AppDbContext at the
+ * top declares the DbSets of these entities.
  */
 using TelsaTia.Domain.Licensing;
 using TelsaTia.Domain.Notifications;
@@ -15,6 +16,26 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace TelsaTia.Infrastructure.Persistence;
+
+// =====================================================================
+// The sets for licensing, platform, support, reporting and e-mail
+// =====================================================================
+public partial class AppDbContext
+{
+    public DbSet<Package> Packages { get; set; }
+    public DbSet<PackagePrice> PackagePrices { get; set; }
+    public DbSet<TenantLicense> TenantLicenses { get; set; }
+    public DbSet<InstallationInfo> InstallationInfos { get; set; }
+    public DbSet<IssuedLicense> IssuedLicenses { get; set; }
+    public DbSet<AppRelease> AppReleases { get; set; }
+    public DbSet<PlatformUser> PlatformUsers { get; set; }
+    public DbSet<PlatformSetting> PlatformSettings { get; set; }
+    public DbSet<ErrorLog> ErrorLogs { get; set; }
+    public DbSet<AuditLogEntry> AuditLogEntries { get; set; }
+    public DbSet<SalesDailySummary> SalesDailySummaries { get; set; }
+    public DbSet<EmailMessage> EmailMessages { get; set; }
+    public DbSet<EmailVerificationCode> EmailVerificationCodes { get; set; }
+}
 
 // =====================================================================
 // Configurations (co-located to avoid extra files)
