@@ -1,4 +1,3 @@
-using TelsaTia.Domain.Entities.Tenant;
 
 namespace TelsaTia.Application.Admin;
 

@@ -3,8 +3,6 @@
  * from its two stored figures.
  */
 using Microsoft.EntityFrameworkCore;
-using TelsaTia.Contracts.Common;
-using TelsaTia.Domain.Entities;
 namespace TelsaTia.Application.Admin;
 
 public sealed record Kpi(decimal Current, decimal Previous)

@@ -14,7 +14,6 @@ using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Admin;
 using TelsaTia.Application.Common;
 using TelsaTia.Domain.Catalog;
-using TelsaTia.Domain.Catalog.Enums;
 using TelsaTia.Domain.Common;
 using TelsaTia.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;

@@ -4,11 +4,8 @@
  */
 using Microsoft.EntityFrameworkCore;
 using TelsaTia.Domain.Catalog;
-using TelsaTia.Domain.Exceptions;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Application.Inventory;
-using TelsaTia.Application.Tax;
-using TelsaTia.Domain.Tax;
 using System.ComponentModel.DataAnnotations;
 
 namespace TelsaTia.Application.Catalog;

@@ -7,7 +7,6 @@
  */
 using System.Security.Cryptography;
 using Microsoft.EntityFrameworkCore;
-using TelsaTia.Contracts.Fiscal;
 using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Fiscal;
 using TelsaTia.Domain.Sales;

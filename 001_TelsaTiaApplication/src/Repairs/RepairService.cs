@@ -13,7 +13,6 @@ using TelsaTia.Application.Common;
 using TelsaTia.Application.Inventory;
 using TelsaTia.Application.Sales;
 using TelsaTia.Application.Support;
-using TelsaTia.Application.Tenancy;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Features;

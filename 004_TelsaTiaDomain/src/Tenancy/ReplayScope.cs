@@ -1,5 +1,0 @@
-namespace TelsaTia.Domain.Tenancy;
-
-public enum ReplayScope
-{
-}
