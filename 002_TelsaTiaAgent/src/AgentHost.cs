@@ -214,8 +214,8 @@ public static class AgentHost
         {
             if (store.Current.IsActivated)
             {
-                status.Pending = await db.OutboxMessages.CountAsync(o => o.Status == OutboxMessageStatus.Pending);
-                status.Rejected = await db.OutboxMessages.CountAsync(o => o.Status == OutboxMessageStatus.Rejected);
+                status.Pending = await db.OutboxMessages.CountAsync(o => o.Status == OutboxStatus.Pending);
+                status.Rejected = await db.OutboxMessages.CountAsync(o => o.Status == OutboxStatus.Rejected);
             }
             return Results.Ok(new
             {

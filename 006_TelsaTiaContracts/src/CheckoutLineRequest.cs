@@ -5,7 +5,7 @@
 namespace TelsaTia.Contracts;
 
 public sealed record CheckoutLineRequest(
-    Guid ProductId, decimal Quantity, decimal? UnitPrice, decimal Discount, Guid? BatchId,
+    Guid ProductId, decimal Quantity, decimal? UnitPrice, decimal Discount = 0, Guid? BatchId = null,
     Guid? ReturnOfLineId = null,   // set on return lines
     string? Description = null,
     string? SerialNo = null);      // a unit's number

@@ -18,7 +18,7 @@ public sealed record CheckoutRequest(
     string? Note,
     IReadOnlyList<CheckoutLineRequest> Lines,
     IReadOnlyList<CheckoutPaymentRequest> Payments,
-    Guid? HeldOrderId,
+    Guid? HeldOrderId = null,
     // The quotation this sale converts, if any.
     Guid? QuotationId = null,
     // The reason for a return.

@@ -45,7 +45,7 @@ public sealed record PriceOptionDto(
     string Label,
     decimal Price,
     decimal? Mrp,
-    Guid? BatchId,
-    string? BatchNo,
-    decimal? OnHand,
+    Guid? BatchId = null,
+    string? BatchNo = null,
+    decimal? OnHand = null,
     DateOnly? ExpiryDate = null);

@@ -9,4 +9,6 @@ public enum PushStatus
     Duplicate = 1,
     Rejected = 2,
     Retry = 3,
+    Accepted = Applied,
+    Failed = Retry,
 }

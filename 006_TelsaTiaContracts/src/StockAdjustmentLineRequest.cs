@@ -4,4 +4,4 @@
 namespace TelsaTia.Contracts;
 
 public sealed record StockAdjustmentLineRequest(Guid ProductId, decimal Quantity, decimal UnitCost,
-    string BatchNo, DateOnly? ExpiryDate, Guid? BatchId);
+    string? BatchNo = null, DateOnly? ExpiryDate = null, Guid? BatchId = null);

@@ -11,6 +11,7 @@ using TelsaTia.Application.Licensing;
 using TelsaTia.Application.Masters;
 using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Licensing;
+using TelsaTia.Domain.Sync;
 using TelsaTia.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;
 

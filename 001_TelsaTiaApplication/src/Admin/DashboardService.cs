@@ -259,7 +259,7 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
             var lastSeen = bt.Count == 0 ? null : bt.Max(t => t.LastSeenAtUtc);
             // Checked in order: no tills; any till seen in the last five minutes; the latest
             // contact within the hour; otherwise Offline, which also covers tills never seen.
-            var state = bt.Count == 0 ? BranchLiveState.NoTills
+            var state = bt.Count == 0 ? BranchLiveState.NoTill
                 : bt.Any(t => t.LastSeenAtUtc >= fresh) ? BranchLiveState.Online
                 : lastSeen is { } ls && ls >= stale ? BranchLiveState.Stale
                 : BranchLiveState.Offline;

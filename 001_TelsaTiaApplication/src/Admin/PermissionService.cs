@@ -42,10 +42,10 @@ public sealed class PermissionService
         if (_current is { } cached) return cached;
 
         var uid = ctx.UserId;
-        if (uid is null) return _current = Permission.None;
+        if (uid is null) return (_current = Permission.None).Value;
 
         var u = await db.Users.AsNoTracking().FirstOrDefaultAsync(x => x.Id == uid && x.IsActive, ct);
-        return _current = u?.EffectivePermissions ?? Permission.None;
+        return (_current = u?.EffectivePermissions ?? Permission.None).Value;
     }
 
     public async Task<bool> HasAsync(Permission p, CancellationToken ct = default)

@@ -115,10 +115,10 @@ public sealed class ReportService
             var mine = sales.Where(s => s.BranchId == b.Id).ToList();
             return new BranchDaySummary(
                 b.Id, b.Name,
-                Bills: mine.Count(s => s.Kind == SaleKind.Sale),
+                Sales: mine.Count(s => s.Kind == SaleKind.Sale),
                 Returns: mine.Count(s => s.Kind == SaleKind.SalesReturn),
                 NetSales: mine.Sum(s => s.Kind == SaleKind.SalesReturn ? -s.GrandTotal : s.GrandTotal),
-                TaxCollected: mine.Sum(s => s.Kind == SaleKind.SalesReturn ? -s.TaxTotal : s.TaxTotal));
+                Tax: mine.Sum(s => s.Kind == SaleKind.SalesReturn ? -s.TaxTotal : s.TaxTotal));
         })
         .OrderByDescending(b => b.NetSales)
         .ToList();
@@ -169,14 +169,14 @@ public sealed class ReportService
         return new DashboardModel(
             Day: day,
             NetSales: rows.Sum(r => r.NetSales),
-            Bills: sales.Count,
+            Transactions: sales.Count,
             Branches: rows,
-            Online: terminals.Count(t => t is not null && t >= onlineSince),
-            Terminals: terminals.Count,
-            LowStock: lowCount,
-            ExpiringSoon: expiring,
+            TerminalsOnline: terminals.Count(t => t is not null && t >= onlineSince),
+            TerminalsTotal: terminals.Count,
+            LowStockItems: lowCount,
+            ExpiringBatches: expiring,
             OpenShifts: openShifts,
-            SoonWindowDays: soonDays);
+            ExpiryWindowDays: soonDays);
     }
 
     public async Task<PagedResult<SaleRow>> SalesAsync(Guid? branchId, DateOnly from, DateOnly to, int page,

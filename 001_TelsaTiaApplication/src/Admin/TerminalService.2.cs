@@ -46,7 +46,7 @@ public sealed class TerminalService(
         var terminals = await db.Terminals.AsNoTracking()
             .OrderBy(t => t.Code).ToListAsync(ct);
 
-        // "?" is shown where a till's branch is not among the loaded branches. PendingApproval
+        // "?" is shown where a till's branch is not among the loaded branches. AwaitingActivation
         // holds only for an unactivated till whose expiry is still ahead; a null expiry compares
         // false, so browser tills never show as pending.
         return terminals.Select(t => new TerminalRow(
@@ -55,7 +55,7 @@ public sealed class TerminalService(
             t.Code, t.Name, t.Kind,
             t.ActivatedAtUtc, t.LastSeenAtUtc, t.LastPushAtUtc,
             t.MachineName, t.AppVersion, t.IsActive,
-            PendingApproval: t.ActivatedAtUtc is null && t.ActivationExpiresAtUtc > now))
+            AwaitingActivation: t.ActivatedAtUtc is null && t.ActivationExpiresAtUtc > now))
             .ToList();
     }
 

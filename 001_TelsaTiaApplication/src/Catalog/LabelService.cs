@@ -221,14 +221,14 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
         }
 
         Dictionary<Guid, DateTime> changed;
-        // With a cutoff, changes to either the Sheet or the Mrp target count. Without one, the
-        // query further down counts only Sheet changes.
+        // With a cutoff, changes to either the Selling or the Mrp target count. Without one, the
+        // query further down counts only Selling changes.
         if (q.PriceChangedSinceUtc is { } since)
         {
             // The newest change per product since the cutoff; only those products are listed.
             changed = (await db.PriceChanges.AsNoTracking()
                     .Where(c => c.ChangedAtUtc >= since
-                        && (c.Target == PriceChangeTarget.Sheet || c.Target == PriceChangeTarget.Mrp))
+                        && (c.Target == PriceTarget.Selling || c.Target == PriceTarget.Mrp))
                     .Select(c => new { c.ProductId, c.ChangedAtUtc })
                     .ToListAsync(ct))
                 .GroupBy(c => c.ProductId)
@@ -268,7 +268,7 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
             // The Count guard skips the query when the page is empty, and the filter keeps it to
             // the page's ids.
             changed = (await db.PriceChanges.AsNoTracking()
-                    .Where(c => pids2.Contains(c.ProductId) && c.Target == PriceChangeTarget.Sheet)
+                    .Where(c => pids2.Contains(c.ProductId) && c.Target == PriceTarget.Selling)
                     .Select(c => new { c.ProductId, c.ChangedAtUtc })
                     .ToListAsync(ct))
                 .GroupBy(c => c.ProductId)

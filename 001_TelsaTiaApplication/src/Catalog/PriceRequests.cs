@@ -76,9 +76,9 @@ public static class TaxBasis
     public static decimal ToShopBasis(
         decimal price, decimal taxRatePercent, PriceBasis entered, bool shopIncludesTax)
     {
-        // A None basis, a zero rate or a negative rate returns the input untouched, so the
+        // A ShopDefault basis, a zero rate or a negative rate returns the input untouched, so the
         // formulas below only ever see a positive rate.
-        if (entered == PriceBasis.None || taxRatePercent <= 0) return price;
+        if (entered == PriceBasis.ShopDefault || taxRatePercent <= 0) return price;
         var enteredIncludes = entered == PriceBasis.IncludingTax;
         // Matching bases need no conversion; only a gross entry into a net shop, or a net entry
         // into a gross shop, reaches the formulas.

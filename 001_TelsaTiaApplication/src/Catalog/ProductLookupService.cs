@@ -59,17 +59,17 @@ public sealed class ProductLookupService
         if (r.SubCategoryId is { } sub) q = q.Where(p => p.SubCategoryId == sub);
         else if (r.CategoryId is { } cat) q = q.Where(p => p.CategoryId == cat || p.SubCategoryId == cat);
 
-        // Stock-level filters (below-min / not-in-stock).
+        // Stock-level filters (low stock / in stock).
         var balances = _db.StockBalances.AsQueryable();
-        // Without a branch, the stock conditions consider balances from every branch, so BelowMin
+        // Without a branch, the stock conditions consider balances from every branch, so LowStock
         // compares on-hand summed across branches with the reorder level.
         if (branchId is { } b) balances = balances.Where(x => x.BranchId == b);
         switch (r.Filter)
         {
-            case ProductFilter.NotInStock:
+            case ProductFilter.InStock:
                 q = q.Where(p => !p.TrackStock || balances.Any(x => x.ProductId == p.Id && x.OnHand > 0));
                 break;
-            case ProductFilter.BelowMin:
+            case ProductFilter.LowStock:
                 // Only stock-tracked products with a positive reorder level qualify, and on-hand
                 // equal to the level counts as below it.
                 q = q.Where(p => p.TrackStock && p.ReorderLevel > 0 &&
@@ -79,7 +79,7 @@ public sealed class ProductLookupService
 
         // Frequently sold: rank the result set by sale-line counts over the last 30 days,
         // most sold first, before paging.
-        if (r.Filter == ProductFilter.Frequent)
+        if (r.Filter == ProductFilter.Top)
         {
             var since = _clock.UtcNow.AddDays(-30);
             // Only sales of kind Sale inside the 30-day window count; with a branch, only that

@@ -742,13 +742,13 @@ public sealed class FiscalService
 
         return new FiscalDashboard(
             FeatureOn: await FeatureOnAsync(ct), s.Enabled, s.Enabled ? s.SalesMode : FiscalMode.Off,
-            Configured: configured, BreakerOpen: czk.IsOpen(czg.UtcNow),
-            Captured: Count(FiscalStatus.Captured), Pending: pending.Count,
-            Accepted: Count(FiscalStatus.Accepted), Rejected: Count(FiscalStatus.Rejected),
-            Blocked: Count(FiscalStatus.Blocked), OldestPendingUtc: oldest,
-            PendingTotal: pendingTotal, OfflineMaxHours: s.OfflineMaxHours, OfflineMaxAmount: s.OfflineMaxAmount,
-            OfflineHoursUsed: hoursUsed, OfflineAmountUsed: amountUsed,
-            Provider: FiscalProviders.Normalize(s.Provider), ProviderName: providerInfo.Name, AwaitingValidation: Count(FiscalStatus.Awaiting));
+            GatewayConfigured: configured, BreakerOpen: czk.IsOpen(czg.UtcNow),
+            Shadow: Count(FiscalStatus.Captured), Pending: pending.Count,
+            Sent: Count(FiscalStatus.Accepted), NeedsAttention: Count(FiscalStatus.Rejected),
+            Dead: Count(FiscalStatus.Blocked), OldestPendingUtc: oldest,
+            PendingAmount: pendingTotal, OfflineMaxHours: s.OfflineMaxHours, OfflineMaxAmount: s.OfflineMaxAmount,
+            AgeUsedPercent: hoursUsed, AmountUsedPercent: amountUsed,
+            Provider: FiscalProviders.Normalize(s.Provider), ProviderName: providerInfo.Name, Submitted: Count(FiscalStatus.Awaiting));
     }
 
     /// <summary>Newest-first, but bounded: a busy register can accumulate thousands of rows and the page only needs a screenful at a time.</summary>

@@ -52,10 +52,10 @@ public sealed class FiscalProviders(IEnumerable<IFiscalProvider> all)
         Code: MraCode,
         Name: "Malawi - MRA EIS",
         Country: "Malawi",
-        Authority: "E-invoicing (tax authority)",
-        AllowedFlags: FeatureFlags.FiscalProvider_MR_MRA,
-        CanChangeAfterSetup: false,
-        Note: "Malawi Revenue Authority Electronic Invoicing System. The connection is not " +
+        FeatureName: "E-invoicing (tax authority)",
+        Flag: FeatureFlags.FiscalProvider_MR_MRA,
+        Beta: false,
+        Summary: "Malawi Revenue Authority Electronic Invoicing System. The connection is not " +
               "finished yet, so use Shadow mode.");
 
     /// <summary>Configuration Hub / per-site screens: every country, not just ones with a live gateway.</summary>

@@ -15,6 +15,7 @@ using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Domain.Licensing;
+using TelsaTia.Domain.Purchasing;
 using Microsoft.EntityFrameworkCore;
 
 namespace TelsaTia.Application.Imports;

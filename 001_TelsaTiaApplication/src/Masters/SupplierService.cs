@@ -10,6 +10,7 @@ using TelsaTia.Application.Catalog;
 using TelsaTia.Application.Common;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
+using TelsaTia.Domain.Purchasing;
 using Microsoft.EntityFrameworkCore;
 
 namespace TelsaTia.Application.Masters;

@@ -174,8 +174,8 @@ public sealed class GoodsReceiptService(
         foreach (var ln in r.Lines)
         {
             if (!products.TryGetValue(ln.ProductId, out var p)) throw new NotFoundException("Product");
-            Quantities.Check(p, ln.Quantity, ln.FreeQuantity > 0);       // free stock can be fractional
-            Quantities.Check(p, ln.FreeQuantity, allowFractional: true);
+            Quantities.Check(p, ln.Quantity, ln.FreeQuantity > 0);       // zero is allowed when free stock comes
+            Quantities.Check(p, ln.FreeQuantity, allowZero: true);
             if (p.TrackBatches && string.IsNullOrWhiteSpace(ln.BatchNo))
                 throw new AppException($"{p.Name} is batch-tracked: enter a batch number.");
 
@@ -311,7 +311,7 @@ public sealed class GoodsReceiptService(
                 grn.Lines.Where(l => l.Quantity + l.FreeQuantity > 0).Select(l =>
                     new StockAdjustmentLineRequest(l.ProductId, l.Quantity + l.FreeQuantity,
                         l.EffectiveUnitCost, l.BatchNo, l.ExpiryDate, l.BatchId)).ToList(),
-                SupplierId: supplier.Id, SourceId: grn.Id),
+                SupplierId: supplier.Id, SourceDocumentId: grn.Id),
             ct);
         // The receipt keeps the id of the adjustment that brought its stock in.
         grn.StockAdjustmentId = adj.Id;
@@ -384,7 +384,7 @@ public sealed class GoodsReceiptService(
                 grn.Lines.Where(l => l.Quantity + l.FreeQuantity > 0).Select(l =>
                     new StockAdjustmentLineRequest(l.ProductId, -(l.Quantity + l.FreeQuantity),
                         l.EffectiveUnitCost, null, null, l.BatchId)).ToList(),
-                SupplierId: grn.SupplierId, SourceId: grn.Id),
+                SupplierId: grn.SupplierId, SourceDocumentId: grn.Id),
             ct);
 
         // Status, note, order quantities and the stock reversal are saved together and committed

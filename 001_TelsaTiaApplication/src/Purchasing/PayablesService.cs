@@ -68,9 +68,9 @@ public sealed class PayablesService(
         /// set-off applies older credits first.
         /// </summary>
         public IEnumerable<(SupplierCreditType Type, Guid Id, string Doc, DateOnly Date, decimal Credit, decimal Unapplied)> Sources() =>
-            Returns.Select(r => (SupplierCreditType.PurchaseReturn, r.Id, r.DocumentNo, r.ReturnDate, r.Total,
+            Returns.Select(r => (SupplierCreditType.PurchaseReturn, r.Id, r.DocumentNo, Date: r.ReturnDate, r.Total,
                        r.Total - AppliedFrom(r.Id)))
-                   .Concat(Payments.Select(p => (SupplierCreditType.Payment, p.Id, p.DocumentNo, p.PaymentDate, p.Amount,
+                   .Concat(Payments.Select(p => (SupplierCreditType.Payment, p.Id, p.DocumentNo, Date: p.PaymentDate, p.Amount,
                        p.Amount - AppliedFrom(p.Id))))
                    .OrderBy(x => x.Date);
     }
@@ -84,12 +84,12 @@ public sealed class PayablesService(
         // Only posted returns with a positive total count as credit; drafts and zero-value returns
         // never reach the ledger.
         var returns = db.PurchaseReturns.AsNoTracking()
-            .Where(r => r.Status == Domain.Purchasing.TransferStatus.Posted && r.Total > decimal.Zero);
+            .Where(r => r.Status == Domain.Purchasing.PurchaseReturnStatus.Posted && r.Total > decimal.Zero);
         var payments = db.SupplierPayments.AsNoTracking().Where(p => !p.IsVoided);
         // Reversed allocations are filtered here, which is how reversing a set-off restores both
         // the receipt's outstanding and the credit's unapplied amount.
         var allocations = db.SupplierAllocations.AsNoTracking().Where(a => !a.IsReversed);
-        var grns = db.GoodsReceipts.AsNoTracking().Where(g => g.Status == Domain.Purchasing.TransferStatus.Posted && g.GrandTotal > decimal.Zero);
+        var grns = db.GoodsReceipts.AsNoTracking().Where(g => g.Status == Domain.Purchasing.GrnStatus.Received && g.GrandTotal > decimal.Zero);
         // With no supplier id every supplier's activity is loaded together; AgingAsync relies on
         // this and splits by supplier itself.
         if (supplierId.HasValue)
@@ -141,12 +141,12 @@ public sealed class PayablesService(
 
         // Statement — credits (GRNs) push the balance up, debits (returns and payments) bring it
         // down, in the order the money moved.
-        var lines = l.Grns.Select(g => (g.ReceivedDate, g.CreatedAtUtc, g.DocumentNo,
+        var lines = l.Grns.Select(g => (ReceivedDate: g.ReceivedDate, g.CreatedAtUtc, g.DocumentNo,
                 Desc: "GRN" + (string.IsNullOrEmpty(g.SupplierInvoiceNo) ? "" : $" · inv {g.SupplierInvoiceNo}"),
                 Debit: decimal.Zero, Credit: g.GrandTotal))
-            .Concat(l.Returns.Select(r => (r.ReturnDate, r.CreatedAtUtc, r.DocumentNo, Desc: "Purchase return (debit note)",
+            .Concat(l.Returns.Select(r => (ReceivedDate: r.ReturnDate, r.CreatedAtUtc, r.DocumentNo, Desc: "Purchase return (debit note)",
                 Debit: r.Total, Credit: decimal.Zero)))
-            .Concat(l.Payments.Select(p => (p.PaymentDate, p.CreatedAtUtc, p.DocumentNo,
+            .Concat(l.Payments.Select(p => (ReceivedDate: p.PaymentDate, p.CreatedAtUtc, p.DocumentNo,
                 Desc: $"Payment · {p.Method}" + (string.IsNullOrEmpty(p.Reference) ? "" : $" {p.Reference}"),
                 Debit: p.Amount, Credit: decimal.Zero)))
             .OrderBy(e => e.ReceivedDate).ThenBy(e => e.CreatedAtUtc).ToList();

@@ -182,10 +182,10 @@ public sealed class PurchaseOrderService
         {
             if (!products.TryGetValue(line.ProductId, out var product))
                 throw new NotFoundException("Product");
-            // The ordered quantity is checked with withFree set only when the line has free
-            // quantity. The free quantity itself is always checked with withFree true.
-            Quantities.Check(product, line.Quantity, withFree: line.FreeQuantity > 0);
-            Quantities.Check(product, line.FreeQuantity, withFree: true);
+            // The ordered quantity is checked with allowZero set only when the line has free
+            // quantity. The free quantity itself is always checked with allowZero true.
+            Quantities.Check(product, line.Quantity, allowZero: line.FreeQuantity > 0);
+            Quantities.Check(product, line.FreeQuantity, allowZero: true);
             // The discount must lie between 0 and the line's gross cost. With 10 units at 2.50,
             // anything up to 25 is accepted.
             if (line.UnitCost < 0 || line.Discount < 0 || line.Discount > line.Quantity * line.UnitCost)

@@ -134,7 +134,7 @@ public sealed class PurchaseReturnService
         foreach (var l in lines)
         {
             if (!products.TryGetValue(l.ProductId, out var p)) throw new NotFoundException("Product");
-            Quantities.Check(p, l.Quantity, allowFraction: false);
+            Quantities.Check(p, l.Quantity, allowZero: false);
 
             // The caller's unit cost wins, and otherwise the product's current cost price is used.
             var unitCost = l.UnitCost ?? p.CostPrice;

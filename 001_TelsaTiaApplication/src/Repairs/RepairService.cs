@@ -574,7 +574,7 @@ public sealed class RepairService
         try
         {
             result = await _checkout.CheckoutAsync(req, new CheckoutOptions(job.BranchId,
-                TerminalId: terminal, DefaultMethod: billing.Method, ReferencePrefix: billing.Reference ?? job.JobNo), ct);
+                TerminalId: terminal, SettleRemainderAs: billing.Method, RemainderReference: billing.Reference ?? job.JobNo), ct);
         }
         catch { _db.ClearTracking(); throw; }
         // The job is fetched again after checkout and given the invoice's document number in a

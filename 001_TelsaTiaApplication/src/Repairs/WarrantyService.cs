@@ -67,7 +67,7 @@ public sealed class WarrantyService(IAppDbContext db, IClock clock, PermissionSe
             // A refund takes precedence over any dates, and a warranty ending today still counts
             // as Active.
             var state = returned.Contains(r.Id) ? WarrantyState.Returned
-                      : r.WarrantyUntil is null ? WarrantyState.None
+                      : r.WarrantyUntil is null ? WarrantyState.NoWarranty
                       : r.WarrantyUntil >= today ? WarrantyState.Active
                       : WarrantyState.Expired;
             // For example, a warranty ending 10 March checked on 7 March gives 3. The value turns

@@ -4,6 +4,7 @@
  */
 using System.Runtime.CompilerServices;
 using TelsaTia.Application.Abstractions;
+using TelsaTia.Application.Common;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
@@ -12,17 +13,15 @@ namespace TelsaTia.Application.Reports;
 
 public sealed partial class ReportEngine
 {
-    private readonly TelsaTiaDbContext _db;
-    private readonly ICurrentContext _ctx;
-
-    public ReportEngine(TelsaTiaDbContext db, ICurrentContext ctx)
-    {
-        _db = db;
-        _ctx = ctx;
-    }
+    // The builders in the other parts name the primary constructor's services by these names.
+    private IAppDbContext _db => db;
+    private ICurrentContext _ctx => ctx;
+    private IClock _clock => clock;
+    private TenantSettingsProvider _tenants => settings;
+    private IAppDbContext bvy => db;
 
     /// <summary>Loads completed sales in [p.From,p.To) for this tenant/branch.</summary>
-    private async Task<SaleData> LoadSales(ReportParams p, CancellationToken ct, bool withPayments = true)
+    private async Task<SaleData> LoadSalesAsync(ReportParams p, CancellationToken ct, bool withPayments = true)
     {
         var (from, to) = ReportKit.Utc(p.From, p.To);
         IQueryable<Sale> q = _db.Sales.AsNoTracking().Include(s => s.Lines)

@@ -18,7 +18,7 @@ public sealed partial class ReportEngine
     ///
     /// <para>Customer, phone, tier (based on earned points), earned points, the
     /// point balance and what that balance is worth at the current point value.</para></summary>
-    async Task<Result> RunLoyaltyBalances(CancellationToken ct)
+    async Task<Result> LoyaltyBalances(CancellationToken ct)
     {
         // The rules first.
         var tenant   = await _tenants.GetAsync(ct);
@@ -28,7 +28,7 @@ public sealed partial class ReportEngine
 
         // Balance, earned, and the date of every customer's last movement - in
         // one query, so the report never holds a row per loyalty entry in memory.
-        var summed = await _regs.LoyaltyEntries.AsNoTracking()
+        var summed = await _db.LoyaltyEntries.AsNoTracking()
             .GroupBy(e => e.CustomerId)
             .Select(g => new
             {
@@ -36,7 +36,7 @@ public sealed partial class ReportEngine
                 Balance    = g.Sum(e => e.Points),        // signed
                 // only genuinely-earned points count for the tier - a redemption
                 // must not lift the guest's tier
-                Earned     = g.Where(x => x.Kind == LoyaltyEntryKind.Earned || x.Kind == LoyaltyEntryKind.Adjustment)
+                Earned     = g.Where(x => x.Kind == LoyaltyKind.Earned || x.Kind == LoyaltyKind.Adjusted)
                               .Sum(x => x.Points),
                 Last       = g.Max(e => e.CreatedAtUtc),
             })
@@ -47,7 +47,7 @@ public sealed partial class ReportEngine
         var ids = summed.Select(x => x.CustomerId).ToList();
         // Query filters are lifted so deleted customers are still found; the
         // tenant is bound explicitly in their place.
-        var all = await _regs.Customers.IgnoreQueryFilters().AsNoTracking()
+        var all = await _db.Customers.IgnoreQueryFilters().AsNoTracking()
             .Where(c => c.TenantId == _ctx.TenantId && ids.Contains(c.Id))
             .Select(c => new { c.Id, c.Name, c.Phone })
             .ToDictionaryAsync(c => c.Id, ct);
@@ -85,9 +85,9 @@ public sealed partial class ReportEngine
                 C("Customer",          ReportColumnKind.Text),
                 C("Phone",             ReportColumnKind.Text),
                 C("Tier",              ReportColumnKind.Text),
-                C("Earned to date",    ReportColumnKind.Number, isTotal: true),
-                C("Balance (points)",  ReportColumnKind.Number, isTotal: true),
-                C("Balance worth",     ReportColumnKind.Money,  isTotal: true),
+                C("Earned to date",    ReportColumnKind.Number, total: true),
+                C("Balance (points)",  ReportColumnKind.Number, total: true),
+                C("Balance worth",     ReportColumnKind.Money,  total: true),
                 C("Last movement",     ReportColumnKind.Date),
             ],
             rows,

@@ -17,7 +17,7 @@ namespace TelsaTia.Application.Reports;
 // kind. The window is re-stated via ReportKit.Utc.
 public sealed partial class ReportEngine
 {
-    public async Task<Result> LoyaltyPoints(ReportParams p, CancellationToken ct)
+    public async Task<Result> LoyaltyLedger(ReportParams p, CancellationToken ct)
     {
         var (fromUtc, toUtc) = ReportKit.Utc(p.From, p.To);
 
@@ -39,14 +39,14 @@ public sealed partial class ReportEngine
         {
             C("When", ReportColumnKind.DateTime), C("Customer", ReportColumnKind.Text),
             C("Kind", ReportColumnKind.Text), C("Bill", ReportColumnKind.Text),
-            C("Points", ReportColumnKind.Number, alignRight: true), C("Note", ReportColumnKind.Text),
+            C("Points", ReportColumnKind.Number), C("Note", ReportColumnKind.Text),
         };
         var rows = entries.Select(e => new object[]
         {
             e.CreatedAtUtc,
             names.TryGetValue(e.CustomerId, out var name) ? name : string.Empty,
-            ReportLabels.Loyalty[(int)e.Kind],
-            e.SaleBillNo ?? string.Empty,
+            e.Kind switch { LoyaltyKind.Earned => "Earned", LoyaltyKind.Used => "Spent", LoyaltyKind.Returned => "Taken back on return", _ => "Adjusted by hand" },
+            e.SaleDocumentNo ?? string.Empty,
             e.Points,
             e.Note ?? string.Empty,
         }).ToList();

@@ -5,7 +5,6 @@
  * array. Two KPIs count the rows and the distinct runs.
  */
 using TelsaTia.Application.Abstractions;
-using TelsaTia.Application.Company;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Common;
@@ -20,7 +19,7 @@ public sealed partial class ReportEngine
     // "Supplier X raised prices on 2026-05-01. What did everything cost before that date?"
     // PriceChangeRun + PriceChange are the WRITING run's permanent, branch-scoped evidence.
     // ==========================================================
-    public async Task<Result> ReportPriceChanges(ReportParams p, CancellationToken ct = default)
+    public async Task<Result> PriceChanges(ReportParams p, CancellationToken ct = default)
     {
         var (f, t) = ReportKit.Utc(p.From, p.To);
 
@@ -46,10 +45,10 @@ public sealed partial class ReportEngine
         // the old value is zero; otherwise 4.00 to 5.00 gives 25.0.
         var rows = changes.Where(c => products.ContainsKey(c.ProductId)).Select(c => new object[]
         {
-            ReportKit.Local(c.ChangedAtUtc), c.RunId, c.Sku, c.Description,
-            FieldLabel(c.Field), c.BranchId is null ? "Shared" : branches.GetValueOrDefault(c.BranchId.Value) ?? "Branch",
-            c.OldValue, c.NewValue, c.Delta,
-            c.OldValue == 0 ? (decimal?)null : Math.Round((c.NewValue - c.OldValue) / c.OldValue * 100, 1),
+            ReportKit.Local(c.ChangedAtUtc), c.RunId, products[c.ProductId].Sku, products[c.ProductId].Name,
+            c.Target.ToString(), c.BranchId is null ? "Shared" : branches.GetValueOrDefault(c.BranchId.Value) ?? "Branch",
+            c.OldPrice, c.NewPrice, c.Difference,
+            c.OldPrice == 0 ? (decimal?)null : Math.Round((c.NewPrice - c.OldPrice) / c.OldPrice * 100, 1),
             c.ChangedById is null ? "Import" : users.GetValueOrDefault(c.ChangedById.Value) ?? "User",
         }).ToList();
 
@@ -61,7 +60,7 @@ public sealed partial class ReportEngine
                 C("When", ReportColumnKind.DateTime), C("Run", ReportColumnKind.Text), C("SKU", ReportColumnKind.Text),
                 C("Product", ReportColumnKind.Text), C("What", ReportColumnKind.Text), C("Branch", ReportColumnKind.Text),
                 C("Old", ReportColumnKind.Money), C("New", ReportColumnKind.Money), C("Change", ReportColumnKind.Money, total: true),
-                C("Change %", ReportColumnKind.Pct), C("By", ReportColumnKind.Text),
+                C("Change %", ReportColumnKind.Percent), C("By", ReportColumnKind.Text),
             },
             rows,
             new[] { new ReportKpi("Price changes", rows.Count.ToString("N0")), new ReportKpi("Runs", changes.Select(c => c.RunId).Distinct().Count().ToString()) });

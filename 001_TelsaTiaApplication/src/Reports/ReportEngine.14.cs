@@ -12,12 +12,13 @@ using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Repairs;
 using TelsaTia.Domain.Sales;
+using TelsaTia.Domain.Tenancy;
 
 namespace TelsaTia.Application.Reports;
 
 public sealed partial class ReportEngine
 {
-    private async Task<Result> RepairJobsAsync(ReportParams p, CancellationToken ct)
+    private async Task<Result> RepairRegister(ReportParams p, CancellationToken ct)
     {
         // Jobs are kept when received on or after the start and strictly before the end, so a job
         // received exactly at the end falls outside.
@@ -32,8 +33,8 @@ public sealed partial class ReportEngine
         // Global query filters are bypassed, so the explicit TenantId check is what keeps the
         // lookup to this tenant. A technician id that is not found gives a null cell.
         var users = await _db.Users.IgnoreQueryFilters().AsNoTracking()
-            .Where(u => u.TenantId == _current.TenantId)
-            .ToDictionaryAsync(u => u.Id, u => u.DisplayName, ct);
+            .Where(u => u.TenantId == _ctx.TenantId)
+            .ToDictionaryAsync(u => u.Id, u => u.FullName, ct);
 
         var now = _clock.UtcNow;
         var rows = new List<object[]>();
@@ -104,7 +105,7 @@ public sealed partial class ReportEngine
         // Category names are limited to the tenant by the explicit TenantId check, because query
         // filters are ignored.
         var cats = await _db.Categories.IgnoreQueryFilters().AsNoTracking()
-            .Where(c => c.TenantId == _current.TenantId)
+            .Where(c => c.TenantId == _ctx.TenantId)
             .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
 
         var lines = data.Sales.SelectMany(s => s.Lines.Select(l => (Sale: s, Line: l))).ToList();
@@ -144,5 +145,19 @@ public sealed partial class ReportEngine
             rows,
             [new ReportKpi("Net sales (ex tax)", total.ToString("N2"))],
             null);
+    }
+
+    /// <summary>A line's value net of tax, signed by its sale.</summary>
+    private static decimal NetExTax(Sale s, SaleLine l, Tenant t) => Values(s, l, t.PricesIncludeTax).Net;
+
+    /// <summary>A line's quantity, signed by its sale.</summary>
+    private static decimal NetQty(Sale s, SaleLine l) => s.Sign * l.Quantity;
+
+    /// <summary>The category and sub-category names of a line's product.</summary>
+    private static (string, string?) CategoryPair(SaleLine l, SaleData d, Dictionary<Guid, string> cats)
+    {
+        var pr = d.Products.GetValueOrDefault(l.ProductId);
+        return (pr?.CategoryId is { } c ? cats.GetValueOrDefault(c) ?? "(uncategorised)" : "(uncategorised)",
+                pr?.SubCategoryId is { } sc ? cats.GetValueOrDefault(sc) : null);
     }
 }

@@ -7,7 +7,6 @@
  */
 using System;
 using TelsaTia.Application.Abstractions;
-using TelsaTia.Application.Reporting;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Sales;
@@ -28,7 +27,7 @@ public sealed partial class ReportEngine
         // IgnoreQueryFilters drops the global filters, so the explicit TenantId comparison is what
         // limits the categories to the current tenant.
         var cats = await _db.Categories.AsNoTracking().IgnoreQueryFilters()
-            .Where(c => c.TenantId == _context.TenantId).ToDictionaryAsync(c => c.Id, c => c.Name, ct);
+            .Where(c => c.TenantId == _ctx.TenantId).ToDictionaryAsync(c => c.Id, c => c.Name, ct);
         var raw = d.Sales.SelectMany(s => s.Lines.Select(l => (s, l)))
             .Where(x => x.l.ProductId != null)
             .GroupBy(x => x.l.ProductId!.Value)

@@ -12,14 +12,14 @@ namespace TelsaTia.Application.Reports;
 public sealed partial class ReportEngine
 {
     /// <summary>Every serial-bearing line — the customer behind an IMEI — with its warranty date and sale/return amount.</summary>
-    public async Task<Result> SerialExcelAsync(ReportParams p, CancellationToken ct)
+    public async Task<Result> SerialSales(ReportParams p, CancellationToken ct)
     {
         var (fromUtc, toUtc) = ReportKit.Utc(p.From, p.To);
         // The window is half-open, so a sale stamped exactly at fromUtc is included but one at
         // toUtc is not.
         var q = from l in _db.SaleLines.AsNoTracking()
                 join s in _db.Sales.AsNoTracking() on l.SaleId equals s.Id
-                where l.SerialNo != null && s.Status == DocumentStatus.Posted
+                where l.SerialNo != null && s.Status == SaleStatus.Posted
                       && s.OccurredAtUtc >= fromUtc && s.OccurredAtUtc < toUtc
                 select new { s.OccurredAtUtc, s.DocumentNo, s.CustomerName, s.Kind, s.BranchId,
                              l.Description, l.SerialNo, l.WarrantyUntil, l.LineTotal };
@@ -40,7 +40,7 @@ public sealed partial class ReportEngine
         // neither.
         return new Result(
             new[] { C("Time", ReportColumnKind.Date), C("Document"), C("Item"), C("IMEI / serial"),
-                    C("Customer"), C("Warranty to"), C("Amount", ReportColumnKind.Money, sum: true) },
+                    C("Customer"), C("Warranty to"), C("Amount", ReportColumnKind.Money, total: true) },
             rs,
             new[]
             {

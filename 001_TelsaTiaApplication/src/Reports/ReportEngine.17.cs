@@ -8,13 +8,12 @@ using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Common;
 using TelsaTia.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
-using static TelsaTia.Application.Reports.ReportCatalog;
 
 namespace TelsaTia.Application.Reports;
 
 public sealed partial class ReportEngine
 {
-    public async Task<Result> RunAsync(string code, ReportParams p, bool showCost, CancellationToken ct)
+    public async Task<Result> SlowMoving(ReportParams p, bool showCost, CancellationToken ct)
     {
         var (products, onHand, cats) = await StockBaseAsync(p, ct);
         var since = clock.UtcNow.AddDays(-Math.Clamp(p.Days, 1, 3650));
@@ -27,6 +26,21 @@ public sealed partial class ReportEngine
             .Select(g => new { ProductId = g.Key, Last = g.Max(x => x.s.OccurredAtUtc) })
             .ToDictionaryAsync(x => x.ProductId, x => x.Last, ct);
 
+        // One row per product, its cells in the order of the columns below.
+        object[] RowFor(Product pr)
+        {
+            var qty = onHand.GetValueOrDefault(pr.Id);
+            DateTime? last = lastSold.TryGetValue(pr.Id, out var l) ? l : null;
+            var row = new List<object?>
+            {
+                pr.Sku, pr.Name, pr.CategoryId is { } c ? cats.GetValueOrDefault(c) : null, qty,
+                last is { } d ? ReportKit.D(ReportKit.LocalDay(d)) : null,
+                last is { } d2 ? (decimal)(clock.UtcNow - d2).Days : null,
+            };
+            if (showCost) row.Add(Math.Round(qty * pr.CostPrice, 2));
+            return row.ToArray()!;
+        }
+
         // Index 3 is the "On hand" column, so the largest quantities come first.
         var rows = products.Where(p => true).Select(pr => RowFor(pr)).OrderByDescending(r => (decimal)r[3]).ToList();
 
@@ -37,7 +51,7 @@ public sealed partial class ReportEngine
             C("Last sold", ReportColumnKind.Date, false), C("Days since", ReportColumnKind.Number, false),
         };
         // Stock value is appended last, and only for callers allowed to see cost.
-        if (showCost) cols.Add(C("Stock value", ReportColumnKind.Currency, true));
+        if (showCost) cols.Add(C("Stock value", ReportColumnKind.Money, true));
         // The Items KPI counts the rows, one per product.
         return new Result(cols, rows, [new ReportKpi("Items", rows.Count.ToString())], null);
     }

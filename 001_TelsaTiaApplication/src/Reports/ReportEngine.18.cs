@@ -11,7 +11,7 @@ namespace TelsaTia.Application.Reports;
 
 public sealed partial class ReportEngine
 {
-    private async Task<(List<Product> ProductRows, Dictionary<Guid, decimal> StockByProduct, Dictionary<Guid, string> CategoryNameById)> LoadProductStockAndCategoriesAsync(
+    private async Task<(List<Product> ProductRows, Dictionary<Guid, decimal> StockByProduct, Dictionary<Guid, string> CategoryNameById)> StockBaseAsync(
         ReportParams p, CancellationToken ct)
     {
         var productsQ = _db.Products.AsNoTracking().Where(x => x.TrackStock && x.Kind == ProductKind.Standard);

@@ -15,9 +15,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace TelsaTia.Application.Reports;
 
-public sealed partial class ReportEngine(ICloudDbContext db, ICurrentContext current)
+public sealed partial class ReportEngine
 {
-    private async Task<Result> StockMovementAsync(ReportParams p, CancellationToken ct)
+    private async Task<Result> StockMovement(ReportParams p, CancellationToken ct)
     {
         // Only the period end bounds the query, because movements before the start are still
         // needed for the opening figure.
@@ -42,7 +42,7 @@ public sealed partial class ReportEngine(ICloudDbContext db, ICurrentContext cur
         // Global query filters are bypassed, so the tenant condition here is what limits products
         // to the current tenant.
         var productQuery = db.Products.IgnoreQueryFilters().AsNoTracking()
-            .Where(x => x.TenantId == current.TenantId && productIds.Contains(x.Id));
+            .Where(x => x.TenantId == ctx.TenantId && productIds.Contains(x.Id));
         // A category matches a product through either its category or its sub-category.
         if (p.CategoryId is { } categoryId)
             productQuery = productQuery.Where(x => x.CategoryId == categoryId ||

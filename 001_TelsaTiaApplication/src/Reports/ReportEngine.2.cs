@@ -9,7 +9,6 @@
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Common;
 using TelsaTia.Contracts;
-using TelsaTia.Domain.Payments;
 using TelsaTia.Domain.Sales;
 using Microsoft.EntityFrameworkCore;
 
@@ -203,9 +202,9 @@ public sealed partial class ReportEngine
                 {
                     // Each check passes the cashier's rate, the team rate and a per-metric number;
                     // 2, 3 and 5 match the percentages in the caption below.
-                    if (bwg(discountRate, teamDiscount, 2m)) flags.Add("High discounts");
-                    if (bwg(returnRate, teamReturns, 3m)) flags.Add("High returns");
-                    if (bwg(editRate, teamEdits, 5m)) flags.Add("Many price edits");
+                    if (Outlier(discountRate, teamDiscount, 2m)) flags.Add("High discounts");
+                    if (Outlier(returnRate, teamReturns, 3m)) flags.Add("High returns");
+                    if (Outlier(editRate, teamEdits, 5m)) flags.Add("Many price edits");
                 }
 
                 // Net sales is sales minus returns and can go negative. The sort below reads
@@ -246,7 +245,7 @@ public sealed partial class ReportEngine
     {
         // The tenant's setting on whether prices include tax is passed to Values for every line,
         // which supplies that line's net and cost.
-        var tenant = await bwb.GetAsync(ct);
+        var tenant = await settings.GetAsync(ct);
         var sales = await LoadSalesAsync(p, ct, false);
 
         // Days are keyed by ReportKit.LocalDay of each sale's UTC time and listed in date order;

@@ -25,7 +25,7 @@ public sealed partial class ReportEngine
     // from units sold in a window, how long does the current stock last, and
     // what reorder would cover a fortnight. Read-only; touches no ledger.
     // ----------------------------------------------------------------------
-    private async Task<Result> AtRiskStockAsync(ReportParams p, bool showCost, CancellationToken ct)
+    private async Task<Result> StockOutForecast(ReportParams p, bool showCost, CancellationToken ct)
     {
         var (products, onHand, catName) = await StockBaseAsync(p, ct);
         // Keeps the window between 7 and 365 days, so Days = 3 becomes 7 and Days = 400 becomes
@@ -34,8 +34,8 @@ public sealed partial class ReportEngine
         var since = _clock.UtcNow.AddDays(-period);
 
         // Quantity sold (adds minus refund returns) per product over the window.
-        var soldQ = _ctx.SaleLines.AsNoTracking()
-            .Join(_ctx.Sales.AsNoTracking(),
+        var soldQ = _db.SaleLines.AsNoTracking()
+            .Join(_db.Sales.AsNoTracking(),
                 l => l.SaleId, s => s.Id, (l, s) => new { l, s })
             .Where(x => x.s.OccurredAtUtc >= since && x.s.Status == SaleStatus.Posted)
             .Select(x => new
@@ -52,7 +52,7 @@ public sealed partial class ReportEngine
         // Looks up supplier names only for default suppliers of the products in the report.
         var sids = products.Where(x => x.DefaultSupplierId.HasValue)
             .Select(x => x.DefaultSupplierId!.Value).Distinct().ToList();
-        var supName = await _ctx.Suppliers.AsNoTracking()
+        var supName = await _db.Suppliers.AsNoTracking()
             .Where(s => sids.Contains(s.Id)).ToDictionaryAsync(s => s.Id, s => s.Name, ct);
 
         var projected = new List<(decimal Risk, string Name, object[] Row)>();
@@ -96,16 +96,16 @@ public sealed partial class ReportEngine
         {
             C("SKU", R.Text), C("Product", R.Text), C("Category", R.Text), C("Supplier", R.Text),
             C("On hand", R.Number), C("Sold in window", R.Number), C("Avg per day", R.Number),
-            C("Days of cover", R.Number), C("Suggested order", R.Number, totals: true),
+            C("Days of cover", R.Number), C("Suggested order", R.Number, total: true),
         };
-        if (showCost) cols.Add(C("Order value (cost)", R.Money, totals: true));
+        if (showCost) cols.Add(C("Order value (cost)", R.Money, total: true));
         cols.Add(C("Status", R.Text));
         // Status is always the last column, whether or not the cost column is present.
         var statusIndex = cols.Count - 1;
         IReadOnlyList<ReportKpi> kpis =
         [
-            new("Out of stock but selling", rows.Count(r => Eq(r[statusIndex], "Out of stock")).ToString()),
-            new("Run out within a week", rows.Count(r => Eq(r[statusIndex], "Critical")).ToString()),
+            new("Out of stock but selling", rows.Count(r => Equals(r[statusIndex], "Out of stock")).ToString()),
+            new("Run out within a week", rows.Count(r => Equals(r[statusIndex], "Critical")).ToString()),
         ];
         return new Result(cols, rows, kpis,
             $"Based on the last {period} days of sales. Suggested order = enough to cover the next {14m:0} days at that rate. Products with no sales in the window are in Slow-moving stock instead.");

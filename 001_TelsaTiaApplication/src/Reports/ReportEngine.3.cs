@@ -1,7 +1,7 @@
 /*
  * Builds back-office report results for VAT per rate, till cash-up per shift, customer and
  * supplier aging, and excise duty on alcohol. Each report loads its data from LoadSalesAsync, the
- * shift and terminal sets on bvy, or the AgingAsync calls on bwd and bwe. It shapes that data into
+ * shift and terminal sets on bvy, or the AgingAsync calls on receivables and payables. It shapes that data into
  * object-array rows whose order matches its column list from C. It then returns a Result holding
  * those columns, the rows, summary label/value pairs and, for some reports, a footnote.
  */
@@ -132,7 +132,7 @@ public sealed partial class ReportEngine
     /// </summary>
     private async Task<Result> ReceivablesAging(CancellationToken ct)
     {
-        var lines = await bwd.AgingAsync(ct);
+        var lines = await receivables.AgingAsync(ct);
         var rows = lines.Select(r => (object?[]) [r.Code, r.Name,
             r.Current, r.D1To30, r.D31To60, r.D61To90, r.Over90, r.UnappliedCredit, r.Balance]).ToList();
         return new(
@@ -151,7 +151,7 @@ public sealed partial class ReportEngine
     /// </summary>
     private async Task<Result> PayablesAging(CancellationToken ct)
     {
-        var lines = await bwe.AgingAsync(ct);
+        var lines = await payables.AgingAsync(ct);
         var rows = lines.Select(r => (object?[]) [r.Code, r.Name,
             r.Current, r.D1To30, r.D31To60, r.D61To90, r.Over90, r.UnappliedCredit, r.Balance]).ToList();
         return new(
@@ -230,11 +230,11 @@ public sealed partial class ReportEngine
             [
                 C("SKU", ReportColumnKind.Text, false),
                 C("Product", ReportColumnKind.Text, false),
-                C("Strength %", ReportColumnKind.Quantity, false),
-                C("Size ml", ReportColumnKind.Quantity, false),
-                C("Units", ReportColumnKind.Quantity),
-                C("Litres", ReportColumnKind.Quantity),
-                C("Pure alcohol (L)", ReportColumnKind.Quantity),
+                C("Strength %", ReportColumnKind.Number, false),
+                C("Size ml", ReportColumnKind.Number, false),
+                C("Units", ReportColumnKind.Number),
+                C("Litres", ReportColumnKind.Number),
+                C("Pure alcohol (L)", ReportColumnKind.Number),
                 C("Excise duty", ReportColumnKind.Money),
                 C("Net sales", ReportColumnKind.Money),
                 C("Duty % of sales", ReportColumnKind.Percent, false),

@@ -11,10 +11,7 @@ using TelsaTia.Application.Abstractions;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Common;
-using TelsaTia.Domain.Mobile;
-using TelsaTia.Domain.Payroll;
 using TelsaTia.Domain.Purchasing;
-using TelsaTia.Domain.Returns;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Domain.Tenancy;
 using ComC = TelsaTia.Contracts.ReportColumnKind;
@@ -85,7 +82,7 @@ public sealed partial class ReportEngine
     private async Task<List<GoodsReceipt>> GrnsAsync(ReportParams p, CancellationToken ct, bool lines = false)
     {
         // Both ends of the date window are inclusive here, unlike the cash report.
-        var q = bvy.GoodsReceipts.AsNoTracking().Where(g => g.Status == EntityStatus.Confirmed
+        var q = bvy.GoodsReceipts.AsNoTracking().Where(g => g.Status == GrnStatus.Received
             && g.ReceivedDate >= p.From && g.ReceivedDate <= p.To);
         // Lines are loaded only on request; neither report in this class asks for them.
         if (lines) q = q.Include(g => g.Lines);
@@ -107,7 +104,7 @@ public sealed partial class ReportEngine
         var grns = await GrnsAsync(p, ct);
         // Returns are taken by return date in the same inclusive window, filtered by branch but
         // not by supplier.
-        var rq = bvy.PurchaseReturns.AsNoTracking().Where(r => r.Status == EntityStatus.Confirmed && r.ReturnDate >= p.From && r.ReturnDate <= p.To);
+        var rq = bvy.PurchaseReturns.AsNoTracking().Where(r => r.Status == PurchaseReturnStatus.Posted && r.ReturnDate >= p.From && r.ReturnDate <= p.To);
         if (p.BranchId is { } b) rq = rq.Where(r => r.BranchId == b);
         var rets = await rq.ToListAsync(ct);
 

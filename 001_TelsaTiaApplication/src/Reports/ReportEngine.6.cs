@@ -96,7 +96,7 @@ public sealed partial class ReportEngine
     {
         // Lines are requested because rows are built from GRN lines rather than from the notes
         // themselves.
-        var grns = await GrnsAsync(p, ct, withLines: true);
+        var grns = await GrnsAsync(p, ct, lines: true);
         // Supplier names are resolved in one batch, as in PoStatus, and unknown ids show as "?".
         var names = await SupplierNamesAsync(grns.Select(g => g.SupplierId), ct);
 
@@ -128,7 +128,7 @@ public sealed partial class ReportEngine
 
     /// <summary>
     /// Each entry gives, in order, the key, title, group, description, required permission and the
-    /// inputs the report accepts, combined as flags; Finance:true is set on only some entries. Each
+    /// inputs the report accepts, combined as flags; NeedsCost:true is set on only some entries. Each
     /// entry carries its own group string, whatever the section comment above it says. So
     /// cash-expenses has group Finance though listed among stock reports, and the excise and
     /// deposit entries have group Liquor under an Industry comment. The po-status entry declares
@@ -151,15 +151,15 @@ public sealed partial class ReportEngine
         new("cashier-watch","Cashier risk watch","Sales","Discounts, returns, price edits and manager overrides per cashier, compared with the team average - outliers are flagged.", ProductPermissions.ReportRead, ReportInputs.DateRange | ReportInputs.Branch),
 
         // ---- Finance ----
-        new("gross-profit","Gross profit by day","Finance","Net sales, cost of sales, gross profit and margin.", ProductPermissions.ReportFinance, ReportInputs.DateRange | ReportInputs.Branch, Finance:true),
-        new("item-profit","Profit by item","Finance","Which products make the money.", ProductPermissions.ReportFinance, ReportInputs.DateRange | ReportInputs.Branch | ReportInputs.Category, Finance:true),
+        new("gross-profit","Gross profit by day","Finance","Net sales, cost of sales, gross profit and margin.", ProductPermissions.ReportFinance, ReportInputs.DateRange | ReportInputs.Branch, NeedsCost:true),
+        new("item-profit","Profit by item","Finance","Which products make the money.", ProductPermissions.ReportFinance, ReportInputs.DateRange | ReportInputs.Branch | ReportInputs.Category, NeedsCost:true),
         new("tax","Tax (VAT) summary","Finance","Taxable value and tax per rate, sales less returns.", ProductPermissions.ReportFinance, ReportInputs.DateRange | ReportInputs.Branch),
         new("cash-up","Shift cash-up & variances","Finance","Every shift: float, expected cash, counted cash, variance.", ProductPermissions.ReportFinance, ReportInputs.DateRange | ReportInputs.Branch),
         new("receivables-aging","Customer receivables aging","Finance","What customers owe, by age.", ProductPermissions.ReportFinance, ReportInputs.None),
         new("payables-aging","Supplier payables aging","Finance","What we owe suppliers, by age.", ProductPermissions.ReportFinance, ReportInputs.None),
 
         // ---- Stock ----
-        new("stock-valuation","Stock valuation","Stock","On hand at cost and at selling price per product.", ProductPermissions.ReportStock, ReportInputs.Branch | ReportInputs.Category, Finance:true),
+        new("stock-valuation","Stock valuation","Stock","On hand at cost and at selling price per product.", ProductPermissions.ReportStock, ReportInputs.Branch | ReportInputs.Category, NeedsCost:true),
         new("reorder","Reorder / low stock","Stock","Items at or below reorder level with a suggested order quantity.", ProductPermissions.ReportStock, ReportInputs.Branch | ReportInputs.Category | ReportInputs.Supplier),
         new("stock-movement","Stock movement summary","Stock","Opening, received, sold, returned, adjusted and closing stock.", ProductPermissions.ReportStock, ReportInputs.DateRange | ReportInputs.Branch | ReportInputs.Category),
         new("slow-moving","Slow-moving & dead stock","Stock","Stock with no sales in the last N days.", ProductPermissions.ReportStock, ReportInputs.Branch | ReportInputs.Days),
@@ -248,5 +248,5 @@ public sealed partial class ReportEngine
     /// </summary>
     private sealed record Pass(IReadOnlyList<(Guid Product, MovementType Type, decimal Quantity, bool Before)> inRange);
 
-    private partial record struct Result(IReadOnlyList<ReportColumn> Cols, List<object[]> Rows, IReadOnlyList<ReportKpi> Kpis, string? Note = null);
+    public partial record struct Result(IReadOnlyList<ReportColumn> Columns, List<object[]> Rows, IReadOnlyList<ReportKpi>? Kpis = null, string? Caption = null);
 }

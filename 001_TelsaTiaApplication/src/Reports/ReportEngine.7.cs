@@ -1,11 +1,5 @@
 using TelsaTia.Contracts;
-using TelsaTia.Domain.Audit;
 using TelsaTia.Domain.Catalog;
-using TelsaTia.Domain.Customers;
-using TelsaTia.Domain.Pos;
-using TelsaTia.Domain.Returns;
-using TelsaTia.Domain.Stores;
-using TelsaTia.Domain.Weighing;
 using Microsoft.EntityFrameworkCore;
 
 namespace TelsaTia.Application.Reports;
@@ -16,7 +10,7 @@ namespace TelsaTia.Application.Reports;
 public sealed partial class ReportEngine
 {
     /// <summary>Build the results of a filter evaluation.</summary>
-    private partial record struct Result;
+    public partial record struct Result;
 
     /// <summary>Per-cashier aggregation.</summary>
     private sealed record CashierStat(

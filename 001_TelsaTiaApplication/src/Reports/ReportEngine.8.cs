@@ -20,7 +20,7 @@ public sealed partial class ReportEngine
     /// Net out = charged-not-refunded. Empties on hand come from the stock
     /// balances of the deposit items.
     /// </summary>
-    public async Task<Result> DepositOwedAsync(ReportParams p, CancellationToken ct)
+    public async Task<Result> BottleDeposits(ReportParams p, CancellationToken ct)
     {
         // Rows follow this name order.
         List<TelsaTia.Domain.Catalog.Product> deps = await db.Products.AsNoTracking()

@@ -15,7 +15,7 @@ namespace TelsaTia.Application.Reports;
 public sealed partial class ReportEngine
 {
     /// <summary>Stock that has gone past its use-by date, or will within the chosen number of days.</summary>
-    public async Task<Result> ExpiredAsync(ReportParams p, CancellationToken ct)
+    public async Task<Result> Expiry(ReportParams p, CancellationToken ct)
     {
         // Days is clamped to 1..3650, so 0 or a negative value still gives a one-day window (today
         // plus 1).
@@ -33,9 +33,9 @@ public sealed partial class ReportEngine
         {
             // The batch lookup cannot miss, since the stock query used these ids. With no batch
             // cost, a product cost of 2.50 and 4 on hand give a value of 10.00.
-            var b = batches[x.BatchId]; var p2 = products.GetValueOrDefault(b.ProductId); var cost = (b.CostPrice ?? p2?.CostPrice) ?? 0;
+            var b = batches[x.BatchId]; var p2 = products.GetValueOrDefault(b.ProductId); var cost = b.CostPrice != 0 ? b.CostPrice : p2?.CostPrice ?? 0;
             // A batch expiring today counts as Expiring; only earlier dates are Expired.
-            return new object[] { p2?.Sku ?? "", p2?.Name ?? "—", b.BatchNumber ?? b.Id.ToString()[..8], b.ExpiryDate!.Value.ToString("yyyy-MM-dd"), b.ExpiryDate!.Value < today ? "Expired" : "Expiring", branches.GetValueOrDefault(x.BranchId, ""), x.OnHand, Math.Round(x.OnHand * cost, 2) };
+            return new object[] { p2?.Sku ?? "", p2?.Name ?? "—", b.BatchNo ?? b.Id.ToString()[..8], b.ExpiryDate!.Value.ToString("yyyy-MM-dd"), b.ExpiryDate!.Value < today ? "Expired" : "Expiring", branches.GetValueOrDefault(x.BranchId, ""), x.OnHand, Math.Round(x.OnHand * cost, 2) };
         }).OrderBy(r => (string)r[3]).ToList();
         return new Result(new[] { C("SKU"), C("Product"), C("Batch"), C("Expiry", ReportColumnKind.Date), C("Left"), C("Branch"), C("On hand", ReportColumnKind.Number, true), C("Value at cost", ReportColumnKind.Money, true) },
             rows, new[] { new ReportKpi("Batches", rows.Count.ToString()) }, null);

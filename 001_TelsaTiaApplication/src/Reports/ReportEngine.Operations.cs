@@ -19,7 +19,7 @@ public sealed partial class ReportEngine
     /// Repairs that are open right now: everything here is work the shop has taken and
     /// not finished. Oldest first: the longest in the shop.
     /// </summary>
-    private async Task<Result> OpenRepairsAsync(ReportParams p, CancellationToken ct)
+    private async Task<Result> RepairOpen(ReportParams p, CancellationToken ct)
     {
         // Parts are eager-loaded without tracking, since the report only reads.
         var open = db.RepairJobs.AsNoTracking().Include(j => j.Parts)
@@ -57,7 +57,7 @@ public sealed partial class ReportEngine
 
         // The overdue total repeats the row rule against the same today.
         return new Result(
-            [C("Job"), C("Received", ReportColumnKind.Time, false), C("Days in shop", ReportColumnKind.Count, false),
+            [C("Job"), C("Received", ReportColumnKind.DateTime, false), C("Days in shop", ReportColumnKind.Number, false),
              C("Customer"), C("Phone"), C("Device"), C("Status"), C("Technician"), C("Promised"), C("Flag"),
              C("Quote so far", ReportColumnKind.Money, true), C("Advance held", ReportColumnKind.Money, true)],
             rows,

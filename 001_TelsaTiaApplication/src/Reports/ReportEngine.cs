@@ -2,8 +2,9 @@
  * Builds report sheets from a static Catalog. AvailableAsync filters that catalog by the caller's
  * permission flags. RunAsync finds a report by key, enforces its permissions, puts the dates in
  * order, calls the matching builder, and wraps the builder's columns, rows, key figures and note
- * with filter lines, header lines, totals and footer. The sales builders share LoadSalesAsync,
- * which loads bills and lines for the range and then applies the line-level filters in memory.
+ * with filter lines, header lines, totals and footer. The sales builders here share
+ * LoadSaleLinesAsync, which loads bills and lines for the range and then applies the line-level
+ * filters in memory.
  * Each builder returns a Result whose row arrays must line up with its column list position by
  * position.
  */
@@ -14,7 +15,6 @@ using TelsaTia.Application.Purchasing;
 using TelsaTia.Application.Sales;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
-using TelsaTia.Domain.Operations;
 using TelsaTia.Domain.Purchasing;
 using TelsaTia.Domain.Reporting;
 using TelsaTia.Domain.Sales;
@@ -130,20 +130,19 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
 
     // ──────────────────────────────────────────────────────────────────── shared
 
-    private record SaleData(List<Sale> Sales, List<(Sale Sale, SaleLine Line)> Lines, List<Category> Categories);
+    private record SaleLineData(List<Sale> Sales, List<(Sale Sale, SaleLine Line)> Lines, List<Category> Categories);
 
     /// <summary>Pulls every sale in range at tenant scope, with its lines and the category list.</summary>
-    private async Task<SaleData> LoadSalesAsync(ReportParams p, CancellationToken ct, bool withPayments = false)
+    private async Task<SaleLineData> LoadSaleLinesAsync(ReportParams p, CancellationToken ct, bool withPayments = false)
     {
         // The time window is half-open, FromUtc <= OccurredAtUtc < ToUtc, and both completed and
         // voided sales are loaded. Global query filters are switched off, so every restriction on
         // these reads comes from this Where clause.
+        var (fromUtc, toUtc) = ReportKit.Utc(p.From, p.To);
         var sales = await db.Sales.IgnoreQueryFilters().AsNoTracking()
-            .Where(s => s.OccurredAtUtc >= p.FromUtc && s.OccurredAtUtc < p.ToUtc
+            .Where(s => s.OccurredAtUtc >= fromUtc && s.OccurredAtUtc < toUtc
                 && (s.Status == SaleStatus.Completed || s.Status == SaleStatus.Voided)
-                && (p.BranchId == null || s.BranchId == p.BranchId)
-                && (p.CashierId == null || s.CashierUserId == p.CashierId || s.CashierName == p.CashierName)
-                && (p.Pricing == PricingFilter.Any || s.Pricing == p.Pricing))
+                && (p.BranchId == null || s.BranchId == p.BranchId))
             .ToListAsync(ct);
         // Lines are fetched in a second query by sale id. byId below can therefore resolve every
         // line's SaleId.
@@ -151,16 +150,19 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
         var lines = await db.SaleLines.IgnoreQueryFilters().AsNoTracking()
             .Where(l => ids.Contains(l.SaleId)).ToListAsync(ct);
         var byId = sales.ToDictionary(s => s.Id);
-        // Customer, product, category and supplier filters narrow only Lines. Sales keeps every
-        // bill matched above, even when all of a bill's lines were filtered out.
+        // The category filter reads each line's product, so products are loaded only when a
+        // category is chosen.
+        var pids = lines.Select(l => l.ProductId).Distinct().ToList();
+        Dictionary<Guid, Product> products = p.CategoryId is null ? [] : await db.Products.IgnoreQueryFilters().AsNoTracking()
+            .Where(x => pids.Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
+        // Category and supplier filters narrow only Lines. Sales keeps every bill matched above,
+        // even when all of a bill's lines were filtered out.
         var rows = lines.Select(l => (Sale: byId[l.SaleId], Line: l))
-            .Where(t => p.CustomerId == null || t.Sale.CustomerId == p.CustomerId)
-            .Where(t => p.ProductId == null || t.Line.ProductId == p.ProductId)
-            .Where(t => ReportKit.InCategory(t.Line, p.CategoryId))
+            .Where(t => InCategory(products.GetValueOrDefault(t.Line.ProductId)!, p.CategoryId))
             .Where(t => p.SupplierId == null || t.Line.SupplierId == p.SupplierId)
             .ToList();
         var categories = await db.Categories.IgnoreQueryFilters().AsNoTracking().ToListAsync(ct);
-        return new SaleData(sales, rows, categories);
+        return new SaleLineData(sales, rows, categories);
     }
 
     /// <summary>
@@ -199,7 +201,7 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
         // The inclusive day count is the DayNumber difference plus one. A range of 31 days is
         // built from live sales, and 32 days or more switches to the per-day summaries.
         if (p.To.DayNumber - p.From.DayNumber + 1 > 31) return await DailySalesFromSummary(p, ct);
-        var data = await LoadSalesAsync(p, ct);
+        var data = await LoadSaleLinesAsync(p, ct);
         // Days are grouped by ReportKit.LocalDay and sorted ascending. Each row's values appear in
         // the order of DailySalesColumns, which the summary version shares.
         var rows = data.Sales.GroupBy(s => ReportKit.LocalDay(s.OccurredAtUtc)).OrderBy(g => g.Key)
@@ -260,10 +262,10 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
 
     private async Task<Result> SalesByItem(ReportParams p, bool showCost, CancellationToken ct, bool profitOnly = false)
     {
-        var data = await LoadSalesAsync(p, ct);
+        var data = await LoadSaleLinesAsync(p, ct);
         // Rows group on the SKU and name snapshots stored on the line, so a SKU sold under two
         // names produces two rows.
-        var rows = data.Lines.GroupBy(t => (t.Line.SkuSnapshot, t.Line.NameSnapshot))
+        var rows = data.Lines.GroupBy(t => (t.Line.SkuSnapshot, t.Line.Description))
             .Select(g =>
             {
                 var v = g.Select(t => Values(t.Sale, t.Line, false)).ToList();
@@ -277,7 +279,7 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
                 // to lowest.
                 return new object?[]
                 {
-                    g.Key.SkuSnapshot, g.Key.NameSnapshot, profitOnly ? null : qty, net,
+                    g.Key.SkuSnapshot, g.Key.Description, profitOnly ? null : qty, net,
                     showCost ? cost : null, !showCost ? disc : (net == 0 ? null : Math.Round((net - cost) / net, 4))
                 };
             }).OrderByDescending(r => r[3] as decimal? ?? 0).ToList();
@@ -295,7 +297,7 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
 
     private async Task<Result> SalesByCategory(ReportParams p, CancellationToken ct)
     {
-        var data = await LoadSalesAsync(p, ct);
+        var data = await LoadSaleLinesAsync(p, ct);
         var byId = data.Categories.ToDictionary(c => c.Id);
         // Root climbs ParentId links while the parent is in the loaded list. For example, in
         // Drinks > Soft drinks > Cola, Cola resolves to Drinks. An id that is not in the list
@@ -313,10 +315,10 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
             .Select(g =>
             {
                 // Each group's second value is the sub-category of its first line only. The last
-                // value divides the signed LineTotal minus CostWhenSold times Quantity by net and
+                // value divides the signed LineTotal minus UnitCost times Quantity by net and
                 // rounds to four places: for example, 200 over 500 gives 0.4.
                 var net = g.Sum(t => t.Sale.Sign * t.Line.LineTotal);
-                return new object?[] { g.Key, g.Select(t => t.Line.CategoryId is { } id ? Sub(id) : null).FirstOrDefault(), g.Sum(t => t.Sale.Sign * t.Line.Quantity), net, net == 0 ? null : Math.Round(g.Sum(t => t.Sale.Sign * (t.Line.LineTotal - t.Line.CostWhenSold * t.Line.Quantity)) / net, 4) };
+                return new object?[] { g.Key, g.Select(t => t.Line.CategoryId is { } id ? Sub(id) : null).FirstOrDefault(), g.Sum(t => t.Sale.Sign * t.Line.Quantity), net, net == 0 ? null : Math.Round(g.Sum(t => t.Sale.Sign * (t.Line.LineTotal - t.Line.UnitCost * t.Line.Quantity)) / net, 4) };
             }).OrderByDescending(r => r[3] as decimal? ?? 0).ToList();
         return new Result([C("Category"), C("Sub-category"), C("Qty", ReportColumnKind.Number, true), C("Net sales", ReportColumnKind.Money, true), C("Approx. profit", ReportColumnKind.Money, true)], rows, null, null);
     }

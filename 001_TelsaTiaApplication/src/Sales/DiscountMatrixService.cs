@@ -352,6 +352,40 @@ public sealed class DiscountMatrixService(
     // Applying rules to a sale
     // ------------------------------------------------------------------------
 
+    /// <summary>
+    /// Puts the automatic promotions on a sale's lines through <see cref="DiscountEngine"/>: each
+    /// line's rule discount is added to its own discount, and the rule is named on the line.
+    /// </summary>
+    public async Task ApplyAsync(Sale sale, Tenant tenant, CancellationToken ct = default)
+    {
+        var rules = await ActiveRulesAsync(ct);
+        if (rules.Count == 0 || sale.Lines.Count == 0) return;
+
+        var ids = sale.Lines.Select(l => l.ProductId).Distinct().ToList();
+        var cats = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id))
+            .ToDictionaryAsync(p => p.Id, p => (p.CategoryId, p.SubCategoryId), ct);
+        var perProduct = sale.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
+        // The price a rule sees is the line's price after the cashier's own discount.
+        var lines = sale.Lines.Select((l, i) =>
+        {
+            var c = cats.GetValueOrDefault(l.ProductId);
+            return new DiscountLine(i, l.ProductId, c.CategoryId, c.SubCategoryId, l.Quantity,
+                perProduct[l.ProductId], (Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount) / l.Quantity,
+                l.UnitCost, l.TaxRate, true);
+        }).ToList();
+        var context = new DiscountContext(sale.BranchId, sale.CustomerId is not null,
+            await CustomerKindAsync(sale.CustomerId, ct), LocalNow, tenant.PricesIncludeTax,
+            sale.Lines.Sum(l => Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount));
+
+        foreach (var o in DiscountEngine.Apply(rules, context, lines).Where(o => o.Amount > 0))
+        {
+            var line = sale.Lines[o.Index];
+            line.DiscountAmount += o.Amount;
+            line.DiscountRuleId = o.RuleId;
+            line.DiscountRuleName = o.RuleName;
+        }
+    }
+
     private DateTime LocalNow => clock.UtcNow + ReportService.LocalOffset;
 
     /// <summary>

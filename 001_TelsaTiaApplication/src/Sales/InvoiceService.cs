@@ -72,24 +72,23 @@ public sealed class InvoiceService(
             payments.Add(new CheckoutPaymentRequest(r.AdvanceMethod, r.AdvancePaid, r.Reference));
 
         // A missing ClientId is replaced by a new version-7 Guid, and a supplied one passes
-        // through unchanged. Name, phone and CNIC are null, so the customer comes only from
+        // through unchanged. The prescription fields are null, and the customer comes only from
         // CustomerId.
         var request = new CheckoutRequest(
-            r.ClientId ?? Guid.CreateVersion7(), SaleKind.Sale, OriginalSaleId: null,
+            r.ClientId ?? Guid.CreateVersion7(), SaleKind.Sale, ReturnOfSaleId: null,
             OrderType: TelsaTia.Domain.Sales.OrderType.Sale, TableId: null, CustomerId: r.CustomerId,
-            CustomerName: null, CustomerPhone: null, CustomerCnic: null, Note: r.Note,
+            PrescriptionNo: null, PrescriberName: null, PatientName: null, Note: r.Note,
             Lines: r.Lines.Select(l => new CheckoutLineRequest(
-                l.ProductId, l.Quantity, l.UnitPrice, l.Discount, l.BatchId, LineNote: null,
+                l.ProductId, l.Quantity, l.UnitPrice, l.Discount, l.BatchId,
                 SerialNo: l.SerialNo)).ToList(),
-            Payments: payments, CardReference: null,
+            Payments: payments, HeldOrderId: null,
             QuotationId: r.QuotationId,    // book the invoice off the quotation's stock
             BillDiscountPercent: r.BillDiscountPercent, BillDiscountAmount: r.BillDiscountAmount);
 
         // The back-office session id stands in as the terminal for this checkout.
         return await checkout.CheckoutAsync(request, new CheckoutOptions(
             BranchId: r.BranchId, TerminalId: session,
-            FbrInvoice: false,             // nothing here touches the tax authority
-            Method: r.Method, Reference: r.Reference, UseCustomerCredit: r.UseCustomerCredit), ct);
+            SettleRemainderAs: r.Method, RemainderReference: r.Reference, ApplyCustomerCredit: r.UseCustomerCredit), ct);
     }
 
     // ============================================================================================
@@ -214,7 +213,7 @@ public sealed class InvoiceService(
         var request = new CheckoutRequest(
             r.ClientId ?? Guid.CreateVersion7(), SaleKind.Return, original.Id,
             OrderType: TelsaTia.Domain.Sales.OrderType.Sale, TableId: null, CustomerId: original.CustomerId,
-            CustomerName: null, CustomerPhone: null, CustomerCnic: null, Note: null,
+            PrescriptionNo: null, PrescriberName: null, PatientName: null, Note: null,
             // No prices here — the server computes each line's refund from the original sale.
             Lines: lines.Select(l =>
             {
@@ -222,21 +221,21 @@ public sealed class InvoiceService(
                 // the whole request with a 400 before checkout runs.
                 var src = original.Lines.FirstOrDefault(x => x.Id == l.LineId)
                           ?? throw new AppException("Unknown invoice line.", 400);
-                // OriginalLineId ties the returned quantity to the sold line, and a null UnitPrice
+                // ReturnOfLineId ties the returned quantity to the sold line, and a null UnitPrice
                 // with zero discount leaves the refund amount to checkout.
                 return new CheckoutLineRequest(
                     src.ProductId, l.Quantity, UnitPrice: null, Discount: 0m, src.BatchId,
-                    OriginalLineId: src.Id);
+                    ReturnOfLineId: src.Id);
             }).ToList(),
             Payments: Array.Empty<CheckoutPaymentRequest>(), // payments ride on the method below
-            CardReference: null, QuotationId: null,
+            HeldOrderId: null, QuotationId: null,
             r.Reason,
             BillDiscountPercent: null, BillDiscountAmount: null);
 
-        // The refund method travels as Method with no Reference.
+        // The refund method travels as SettleRemainderAs with no reference.
         return await checkout.CheckoutAsync(request, new CheckoutOptions(
-            BranchId: branchId, TerminalId: session, FbrInvoice: false,
-            Method: r.RefundMethod), ct);
+            BranchId: branchId, TerminalId: session,
+            SettleRemainderAs: r.RefundMethod), ct);
     }
 
     // --- plumbing ---------------------------------------------------------------------------------

@@ -14,6 +14,7 @@ using TelsaTia.Application.Support;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Common;
+using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;
@@ -50,7 +51,7 @@ public sealed class LoyaltyService
 
     /// <summary>May the programme run at all? The plan must include the loyalty feature.</summary>
     public async Task<bool> IsOnAsync(CancellationToken ct = default)
-        => (await settings.FeaturesAsync(ct) & FeatureKey.LoyaltyProgram) == FeatureKey.LoyaltyProgram;
+        => (await settings.FeaturesAsync(ct) & FeatureFlags.Loyalty) == FeatureFlags.Loyalty;
 
     /// <summary>
     /// Rules are rebuilt from the tenant's stored Loyalty* settings on each call, so a saved rule

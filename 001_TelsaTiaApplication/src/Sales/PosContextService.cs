@@ -47,8 +47,8 @@ public sealed class PosContextService(
             ctx.UserId ?? Guid.Empty, ctx.UserName ?? "",
             tenant.Pack, enabledFeatures, tenant.CurrencyCode, tenant.PricesIncludeTax,
             await shifts.GetOpenAsync(ct),
-            PreferHardwareBridge: host.IsCloud == false,
-            HardwareBridgeUrl: host.IsCloud ? host.HardwareBridgeUrl : "",
+            IsAgent: host.IsCloud == false,
+            HardwareBaseUrl: host.IsCloud ? host.HardwareBridgeUrl : "",
             await perms.NamesAsync(ct));
     }
 }

@@ -243,7 +243,7 @@ public sealed class QuotationService
                 .ToList(),
             r.Method, r.AdvancePaid, r.AdvanceMethod, r.UseCustomerCredit, r.Reference,
             Note: "From quotation " + q.DocumentNo,
-            QuotationId: q.Id, IdempotencyKey: idempotencyKey), ct);
+            QuotationId: q.Id, ClientId: idempotencyKey), ct);
 
         // The invoice service's checkout result is returned to the caller unchanged.
         return result;

@@ -64,14 +64,14 @@ public sealed class ReceiptBuilder(IAppDbContext db)
                 l.BillDiscount);
         }).ToList();
 
-        // Title and IsReturn both come from the sale kind. HasCashLeg is true if any payment is
+        // Title and IsReturn both come from the sale kind. OpenDrawer is true if any payment is
         // cash.
         return new ReceiptDto(
             Title: sale.Kind == SaleKind.Return ? "RETURN / REFUND" : "TAX INVOICE",
-            StoreHeader: header,
+            HeaderLines: header,
             DocumentNo: sale.DocumentNo,
             OccurredAtUtc: sale.OccurredAtUtc,
-            Cashier: cashier,
+            CashierName: cashier,
             CustomerName: sale.CustomerName,
             Lines: lines,
             SubTotal: sale.SubTotal,
@@ -83,10 +83,9 @@ public sealed class ReceiptBuilder(IAppDbContext db)
             Footer: tenant.ReceiptFooter,
             CurrencyCode: tenant.CurrencyCode,
             IsReturn: sale.Kind == SaleKind.Return,
-            HasCashLeg: sale.Payments.Any(p => p.Method == PaymentMethod.Cash),
-            BillDiscountAmount: sale.BillDiscountTotal,
+            OpenDrawer: sale.Payments.Any(p => p.Method == PaymentMethod.Cash),
+            BillDiscount: sale.BillDiscountTotal,
             BillDiscountPercent: sale.BillDiscountPercent,
-            ReverseChargeApplied: false,
             AuthorizedByName: sale.AuthorizedByName);
     }
 }

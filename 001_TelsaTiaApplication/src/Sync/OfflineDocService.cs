@@ -115,7 +115,7 @@ public sealed class OfflineDocService(IAppDbContext db, ICurrentContext ctx, ICl
             await transfers.SendAsync(id, ct);
             return (await transfers.GetAsync(id, ct)).DocumentNo;
         }
-        await perms.RequireAsync(StockTransfer, ct);
+        await perms.RequireAsync(TransferStock, ct);
         if (!await settings.HasAsync(FeatureFlags.Transfers, ct)) throw new AppException("Branch transfers are switched off for this business.", 400);
         var (branch, code, tid) = await TillAsync(ct);
         // A till may only send from the branch it sits in, and never to that same branch.
@@ -196,7 +196,7 @@ public sealed class OfflineDocService(IAppDbContext db, ICurrentContext ctx, ICl
     }
 
     /// <summary>
-    /// Transfers another branch has sent to this till's branch (status <see cref="StockTransferStatus.InTransit"/>), oldest first, so the
+    /// Transfers another branch has sent to this till's branch (status <see cref="TransferStatus.InTransit"/>), oldest first, so the
     /// till can see what is on the way and receive it.
     /// </summary>
     public async Task<IReadOnlyList<StockTransfer>> IncomingAsync(CancellationToken ct = default)
@@ -205,7 +205,7 @@ public sealed class OfflineDocService(IAppDbContext db, ICurrentContext ctx, ICl
         // to the current branch are returned.
         var rows = await db.StockTransfers.AsNoTracking()
             .Include(t => t.Lines.OrderBy(l => l.LineNo))
-            .Where(t => t.ToBranchId == ctx.BranchId && t.Status == StockTransferStatus.InTransit)
+            .Where(t => t.ToBranchId == ctx.BranchId && t.Status == TransferStatus.InTransit)
             .OrderBy(t => t.CreatedAtUtc).ToListAsync(ct);
         return rows;
     }

@@ -41,8 +41,10 @@ public sealed class SyncMonitorService(IAppDbContext db, ICurrentContext ctx, IC
         var terminals = await db.Terminals.AsNoTracking().OrderBy(t => t.Code).ToListAsync(ct);
         var tills = terminals
             .Select(t => new TillSyncRow(t.Id, t.Code, t.Name,
-                branches.GetValueOrDefault(t.BranchId, "?"), t.LastSeenUtc, t.SyncFrom, t.SyncCursor,
-                t.SyncUntil, (DateTime?)null, t.LastError, t.IsActive, 0, 0, t.LastSeenUtc is not null))
+                branches.GetValueOrDefault(t.BranchId, "?"), t.Kind, t.ActivatedAtUtc is not null,
+                t.LastSeenAtUtc >= online, t.LastSeenAtUtc, t.LastPushAtUtc, (DateTime?)null,
+                t.PendingMessages, t.RejectedMessages, t.SyncCursor, version, t.AppVersion, t.MachineName,
+                t.LastSyncError, t.LastSyncErrorAtUtc, t.IsActive))
             .ToList();
         var failuresQuery = db.SyncFailures.AsNoTracking().AsQueryable();
         if (!includeResolved) failuresQuery = failuresQuery.Where(f => !f.IsResolved);

@@ -44,10 +44,9 @@ namespace TelsaTia.Application.Sync
             if (limit < 1 || limit > MaxBatch)
                 throw new ArgumentOutOfRangeException(nameof(limit), $"limit must be 1..{MaxBatch}");
 
-            var tenantId = ctx.TenantId
-                ?? throw new AppException("Tenant context required.", 403);
+            var tenantId = ctx.TenantId != Guid.Empty ? ctx.TenantId
+                : throw new AppException("Tenant context required.", 403);
             var tenant = await db.Tenants.IgnoreQueryFilters().AsNoTracking()
-              .Include(t => t.FeatureFlags)
               .FirstOrDefaultAsync(t => t.Id == tenantId && t.IsActive == true, ct)
               ?? throw new AppException("Tenant inactive or not found", 401);
 
@@ -94,28 +93,27 @@ namespace TelsaTia.Application.Sync
             await Append(db.Categories, "categories");
             await Append(db.Products, "products");
             await Append(db.BranchPrices, "branchPrices");
-            await Append(db.TaxRates, "taxRates");
-            await Append(db.GuestSettings, "guestSettings");
-            await Append(db.FeatureFlags, "featureFlags");
-            await Append(db.LicenseRevocations, "licenseRevocations");
-            await Append(db.PaymentMethods, "paymentMethods");
+            await Append(db.Taxes, "taxes");
             await Append(db.ProductBarcodes, "productBarcodes");
-            await Append(db.CompanySettings, "companySettings");
-            await Append(db.UnitsOfMeasure, "unitsOfMeasure");
+            await Append(db.Units, "units");
             await Append(db.Customers, "customers");
             await Append(db.StockBalances, "stockBalances");
             await Append(db.StockTransfers, "stockTransfers");
-            await Append(db.Invoices, "invoices");
 
             var ordered = all.OrderBy(c => c.Version).Take(limit).ToList();
 
             // hasMore: a per-type query filled its page, or rows were cut by the merged take.
+            var lic = await license.SnapshotAsync(ct);
             return new PullResponse(
-                cursor,
-                clock.UtcNow,
+                ordered.Count > 0 ? ordered[^1].Version : cursor,
                 anyFull || all.Count > ordered.Count,
-                tenant.FeatureFlags!,
-                ordered);
+                new TenantSettingsDto(tenant.Id, tenant.Name, tenant.Pack,
+                    await license.EffectiveFeaturesAsync(tenant.Features, ct), tenant.CurrencyCode,
+                    tenant.PricesIncludeTax, tenant.ReceiptFooter, tenant.ReportTitle, tenant.ReportHeaderLines,
+                    tenant.ReportFooter, lic.PackageName, (int)lic.Status, lic.EndsAtUtc, lic.GraceDays,
+                    tenant.ExciseLicenceNo, tenant.DryDays, tenant.UtcOffsetMinutes),
+                ordered,
+                clock.UtcNow);
         }
 
         /// <summary>
@@ -129,7 +127,7 @@ namespace TelsaTia.Application.Sync
             return await db.StockTransfers
                 .AsNoTracking()
                 .Include(t => t.Lines.OrderBy(l => l.LineNo))
-                .Where(t => t.ToBranchId == branchId && t.Status == StockTransferStatus.InTransit)
+                .Where(t => t.ToBranchId == branchId && t.Status == TransferStatus.InTransit)
                 .OrderBy(t => t.CreatedAtUtc)
                 .Take(200)
                 .ToListAsync(ct);

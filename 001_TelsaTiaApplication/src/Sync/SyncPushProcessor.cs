@@ -9,6 +9,7 @@ using TelsaTia.Domain.Common;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Domain.Support;
+using TelsaTia.Domain.Sync;
 using TelsaTia.Domain.Tenancy;
 using Microsoft.EntityFrameworkCore;
 

@@ -2,6 +2,9 @@ using TelsaTia.Domain.Common;
 
 namespace TelsaTia.Domain.Catalog;
 
-public class LabelTemplate : TenantEntity
+/// <summary>A saved shelf-label design, stored as JSON under a name.</summary>
+public class LabelTemplate : SyncEntity
 {
+    public string Name { get; set; } = "";
+    public string Json { get; set; } = "";
 }

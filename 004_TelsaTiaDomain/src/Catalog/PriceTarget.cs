@@ -6,4 +6,5 @@ public enum PriceTarget
     Cost,
     Branch,
     Batch,
+    Mrp,
 }

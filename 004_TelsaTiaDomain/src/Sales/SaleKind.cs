@@ -9,4 +9,5 @@ public enum SaleKind
     SaleReturn = Return,
     SalesReturn = Return,
     Refund = Return,
+    Original = Sale,
 }

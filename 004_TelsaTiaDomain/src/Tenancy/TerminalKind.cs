@@ -7,4 +7,5 @@ public enum TerminalKind
     Desktop,
     Browser,
     Till = Pos,
+    Server = Desktop,
 }

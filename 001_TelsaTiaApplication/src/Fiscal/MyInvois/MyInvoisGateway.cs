@@ -200,7 +200,7 @@ public sealed class MyInvoisGateway : IFiscalGateway
                     var id0 = accepted[0].TryGetProperty("uuid", out var u) ? u.GetString() : null;
                     if (!string.IsNullOrEmpty(id0))
                         return new GatewayResult(GatewayOutcome.Accepted, null,
-                            id0, null, externalId: id0, remoteBatchId: sub, submissionWentToProvider: true);
+                            id0, null, ExternalId: id0, SubmissionId: sub, AwaitingValidation: true);
                 }
                 // A success status with neither list usable, such as an accepted entry without a
                 // uuid, leaves the outcome Uncertain rather than guessing.
@@ -260,7 +260,7 @@ public sealed class MyInvoisGateway : IFiscalGateway
                     // Without a longId the result is still Accepted, but with no validation link.
                     var longId = root.TryGetProperty("longId", out var lid) ? lid.GetString() : null;
                     return new GatewayResult(GatewayOutcome.Accepted, null,
-                        uuid, string.IsNullOrEmpty(longId) ? null : ValidationUrl(portalBase, uuid, longId), externalId: uuid);
+                        uuid, string.IsNullOrEmpty(longId) ? null : ValidationUrl(portalBase, uuid, longId), ExternalId: uuid);
                 case "Invalid":
                     // The reasons come only from validationResults, through StepErrors.
                     return new GatewayResult(GatewayOutcome.Rejected, "LHDN checked the invoice and found: " + StepErrors(root), null, null, null);
@@ -341,9 +341,9 @@ public sealed class MyInvoisGateway : IFiscalGateway
                             return status switch
                             {
                                 "Valid" => (new GatewayResult(GatewayOutcome.Accepted, null,
-                                    uuid, string.IsNullOrEmpty(longId) ? null : ValidationUrl(portalBase, uuid, longId), externalId: uuid, remoteBatchId: sub), false),
-                                "Submitted" => (new GatewayResult(GatewayOutcome.Accepted, null, uuid, null, externalId: uuid, remoteBatchId: sub, submissionWentToProvider: true), false),
-                                _ => (new GatewayResult(GatewayOutcome.Rejected, $"LHDN holds this invoice as {status}. Open it in MyInvois to see why.", null, null, uuid, remoteBatchId: sub), false),
+                                    uuid, string.IsNullOrEmpty(longId) ? null : ValidationUrl(portalBase, uuid, longId), ExternalId: uuid, SubmissionId: sub), false),
+                                "Submitted" => (new GatewayResult(GatewayOutcome.Accepted, null, uuid, null, ExternalId: uuid, SubmissionId: sub, AwaitingValidation: true), false),
+                                _ => (new GatewayResult(GatewayOutcome.Rejected, $"LHDN holds this invoice as {status}. Open it in MyInvois to see why.", null, null, uuid, SubmissionId: sub), false),
                             };
                         }
                     }

@@ -1,0 +1,8 @@
+namespace TelsaTia.Domain.Sync;
+
+public enum OutboxStatus
+{
+    Pending,
+    Sent,
+    Rejected,
+}
