@@ -130,7 +130,8 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
 
     // ──────────────────────────────────────────────────────────────────── shared
 
-    private record SaleLineData(List<Sale> Sales, List<(Sale Sale, SaleLine Line)> Lines, List<Category> Categories);
+    private record SaleLineData(List<Sale> Sales, List<(Sale Sale, SaleLine Line)> Lines, List<Category> Categories,
+        Dictionary<Guid, Product> Products);
 
     /// <summary>Pulls every sale in range at tenant scope, with its lines and the category list.</summary>
     private async Task<SaleLineData> LoadSaleLinesAsync(ReportParams p, CancellationToken ct, bool withPayments = false)
@@ -150,19 +151,18 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
         var lines = await db.SaleLines.IgnoreQueryFilters().AsNoTracking()
             .Where(l => ids.Contains(l.SaleId)).ToListAsync(ct);
         var byId = sales.ToDictionary(s => s.Id);
-        // The category filter reads each line's product, so products are loaded only when a
-        // category is chosen.
+        // The category and supplier filters and the SKU read each line's product.
         var pids = lines.Select(l => l.ProductId).Distinct().ToList();
-        Dictionary<Guid, Product> products = p.CategoryId is null ? [] : await db.Products.IgnoreQueryFilters().AsNoTracking()
+        Dictionary<Guid, Product> products = await db.Products.IgnoreQueryFilters().AsNoTracking()
             .Where(x => pids.Contains(x.Id)).ToDictionaryAsync(x => x.Id, ct);
         // Category and supplier filters narrow only Lines. Sales keeps every bill matched above,
         // even when all of a bill's lines were filtered out.
         var rows = lines.Select(l => (Sale: byId[l.SaleId], Line: l))
             .Where(t => InCategory(products.GetValueOrDefault(t.Line.ProductId)!, p.CategoryId))
-            .Where(t => p.SupplierId == null || t.Line.SupplierId == p.SupplierId)
+            .Where(t => p.SupplierId == null || products.GetValueOrDefault(t.Line.ProductId)?.DefaultSupplierId == p.SupplierId)
             .ToList();
         var categories = await db.Categories.IgnoreQueryFilters().AsNoTracking().ToListAsync(ct);
-        return new SaleLineData(sales, rows, categories);
+        return new SaleLineData(sales, rows, categories, products);
     }
 
     /// <summary>
@@ -263,9 +263,9 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
     private async Task<Result> SalesByItem(ReportParams p, bool showCost, CancellationToken ct, bool profitOnly = false)
     {
         var data = await LoadSaleLinesAsync(p, ct);
-        // Rows group on the SKU and name snapshots stored on the line, so a SKU sold under two
-        // names produces two rows.
-        var rows = data.Lines.GroupBy(t => (t.Line.SkuSnapshot, t.Line.Description))
+        // Rows group on the product's SKU and the name snapshot stored on the line, so a SKU sold
+        // under two names produces two rows.
+        var rows = data.Lines.GroupBy(t => (SkuSnapshot: data.Products.GetValueOrDefault(t.Line.ProductId)?.Sku, t.Line.Description))
             .Select(g =>
             {
                 var v = g.Select(t => Values(t.Sale, t.Line, false)).ToList();
@@ -311,14 +311,14 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
         // Sub returns the category's own name when it has a known parent, and null for a top-level
         // category.
         string? Sub(Guid id) => byId.GetValueOrDefault(id) is { ParentId: not null } c && byId.ContainsKey(c.ParentId.Value) ? c.Name : null;
-        var rows = data.Lines.GroupBy(t => t.Line.CategoryId is { } id ? Root(id) : "(uncategorised)")
+        var rows = data.Lines.GroupBy(t => data.Products.GetValueOrDefault(t.Line.ProductId)?.CategoryId is { } id ? Root(id) : "(uncategorised)")
             .Select(g =>
             {
                 // Each group's second value is the sub-category of its first line only. The last
                 // value divides the signed LineTotal minus UnitCost times Quantity by net and
                 // rounds to four places: for example, 200 over 500 gives 0.4.
                 var net = g.Sum(t => t.Sale.Sign * t.Line.LineTotal);
-                return new object?[] { g.Key, g.Select(t => t.Line.CategoryId is { } id ? Sub(id) : null).FirstOrDefault(), g.Sum(t => t.Sale.Sign * t.Line.Quantity), net, net == 0 ? null : Math.Round(g.Sum(t => t.Sale.Sign * (t.Line.LineTotal - t.Line.UnitCost * t.Line.Quantity)) / net, 4) };
+                return new object?[] { g.Key, g.Select(t => data.Products.GetValueOrDefault(t.Line.ProductId)?.CategoryId is { } id ? Sub(id) : null).FirstOrDefault(), g.Sum(t => t.Sale.Sign * t.Line.Quantity), net, net == 0 ? null : Math.Round(g.Sum(t => t.Sale.Sign * (t.Line.LineTotal - t.Line.UnitCost * t.Line.Quantity)) / net, 4) };
             }).OrderByDescending(r => r[3] as decimal? ?? 0).ToList();
         return new Result([C("Category"), C("Sub-category"), C("Qty", ReportColumnKind.Number, true), C("Net sales", ReportColumnKind.Money, true), C("Approx. profit", ReportColumnKind.Money, true)], rows, null, null);
     }

@@ -20,4 +20,6 @@ public class AppUser : SyncEntity
 
     /// <summary>What the user may do now: the custom set, or the defaults of the role.</summary>
     public Permission EffectivePermissions => CustomPermissions ? Permissions : PermissionCatalog.ForRole(Role);
+    /// <summary>Whether every bit of <paramref name="p"/> is among the effective permissions.</summary>
+    public bool Can(Permission p) => (EffectivePermissions & p) == p;
 }
