@@ -2,6 +2,12 @@ using TelsaTia.Domain.Common;
 
 namespace TelsaTia.Domain.Sales;
 
-public class BankAccount : TenantEntity
+/// <summary>A bank account that cash is deposited into.</summary>
+public class BankAccount : SyncEntity
 {
+    public string Name { get; set; } = "";
+    public string? BankName { get; set; }
+    public string? AccountNo { get; set; }
+    public string? BranchName { get; set; }
+    public bool IsActive { get; set; } = true;
 }

@@ -2,6 +2,10 @@ using TelsaTia.Domain.Common;
 
 namespace TelsaTia.Domain.Sales;
 
-public class ExpenseCategory : TenantEntity
+/// <summary>What cash paid out of a drawer was spent on.</summary>
+public class ExpenseCategory : SyncEntity
 {
+    public string Name { get; set; } = "";
+    public int SortOrder { get; set; }
+    public bool IsActive { get; set; } = true;
 }
