@@ -21,7 +21,7 @@ public static class DependencyInjection
         services.TryAddSingleton<FiscalBreaker>();
         services.TryAddSingleton(new LicenseKeyOptions());
         services.TryAddScoped<IFiscalGateway, UnconfiguredFiscalGateway>();
-        services.TryAddEnumerable(ServiceDescriptor.Singleton<IFiscalProvider>(_ => new MyInvoisProvider()));
+        services.AddSingleton<IFiscalProvider>(_ => new MyInvoisProvider());
 
         // Every other concrete class with a public constructor, except records (data), exceptions,
         // options, edit models and the classes that implement an interface of their own.
