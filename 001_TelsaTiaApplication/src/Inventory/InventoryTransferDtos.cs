@@ -7,7 +7,7 @@ using TelsaTia.Domain.Inventory;
 
 namespace TelsaTia.Application.Inventory;
 
-public sealed record TransferLineInput(Guid ProductId, decimal Quantity, Guid? BatchId);
+public sealed record TransferLineInput(Guid ProductId, decimal Quantity, Guid? BatchId = null);
 
 /// <summary>
 /// Id is nullable, so a request may come with or without one.

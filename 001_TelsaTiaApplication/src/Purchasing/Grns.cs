@@ -31,8 +31,8 @@ internal static class Quantities
 /// PurchaseOrderLineId is optional and defaults to null.
 /// </summary>
 public sealed record GrnLineInput(Guid ProductId, decimal Quantity, decimal FreeQuantity,
-    decimal UnitCost, decimal Discount, string? BatchNo, DateOnly? ExpiryDate,
-    decimal? SellingPrice, decimal? Mrp, Guid? PurchaseOrderLineId = null);
+    decimal UnitCost, decimal Discount, string? BatchNo = null, DateOnly? ExpiryDate = null,
+    decimal? SellingPrice = null, decimal? Mrp = null, Guid? PurchaseOrderLineId = null);
 
 public sealed record GrnRequest(Guid BranchId, Guid SupplierId, Guid? PurchaseOrderId,
     string? SupplierInvoiceNo, DateOnly? SupplierInvoiceDate, DateOnly ReceivedDate, string? Note,

@@ -386,6 +386,28 @@ public sealed class DiscountMatrixService(
         }
     }
 
+    /// <summary>The automatic discounts a basket would get now, per line, without saving anything.</summary>
+    public async Task<IReadOnlyList<DiscountPreviewLineResult>> PreviewAsync(DiscountPreviewRequest req, CancellationToken ct = default)
+    {
+        var rules = await ActiveRulesAsync(ct);
+        var tenant = await settings.GetAsync(ct);
+        var ids = req.Lines.Select(l => l.ProductId).Distinct().ToList();
+        var products = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var perProduct = req.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
+        var lines = req.Lines.Select((l, i) =>
+        {
+            var p = products.GetValueOrDefault(l.ProductId);
+            return new DiscountLine(i, l.ProductId, p?.CategoryId, p?.SubCategoryId, l.Quantity, perProduct[l.ProductId],
+                l.Quantity > 0 ? (Money.Round(l.Quantity * l.UnitPrice) - l.Discount) / l.Quantity : 0,
+                p?.CostPrice ?? 0, p?.TaxRate ?? 0, p is not null);
+        }).ToList();
+        var context = new DiscountContext(ctx.BranchId ?? Guid.Empty, req.CustomerId is not null,
+            await CustomerKindAsync(req.CustomerId, ct), LocalNow, tenant.PricesIncludeTax,
+            req.Lines.Sum(l => Money.Round(l.Quantity * l.UnitPrice) - l.Discount));
+        return DiscountEngine.Apply(rules, context, lines)
+            .Select(o => new DiscountPreviewLineResult(o.Index, o.Amount, o.RuleName)).ToList();
+    }
+
     private DateTime LocalNow => clock.UtcNow + ReportService.LocalOffset;
 
     /// <summary>

@@ -130,7 +130,7 @@ public sealed class PosApiController(ICurrentContext ctx) : ControllerBase
 
     /// <summary>Active tickets for the kitchen board, optionally just one station's.</summary>
     [HttpGet("kitchen/tickets")]
-    public async Task<ApiResponse<IReadOnlyList<KitchenTicketDto>>> KitchenTickets(string? station,
+    public async Task<ApiResponse<IReadOnlyList<Application.Sales.KitchenTicketDto>>> KitchenTickets(string? station,
         [FromServices] KitchenService svc, CancellationToken ct) =>
         Wrap(await svc.ActiveAsync(station, ct));
 
@@ -254,9 +254,9 @@ public sealed class PosApiController(ICurrentContext ctx) : ControllerBase
         [FromServices] CashService svc, CancellationToken ct)
     {
         // The till's request is copied field by field into the general CashMovementRequest, and
-        // postNow: true makes CreateAsync post it in the same call.
+        // atTill: true ties it to this till and its open shift.
         var m = await svc.CreateAsync(new CashMovementRequest(req.Type, req.Amount, req.CategoryId,
-            req.Reference, req.PaidTo, req.Note), postNow: true, ct);
+            req.Reference, req.PaidTo, req.Note), atTill: true, ct);
         // Only the document number, amount, type and drawer effect go back, with Type sent as the
         // enum member's name.
         return Wrap(new PosCashResultDto(m.DocumentNo, m.Amount, m.Type.ToString(), m.DrawerEffect));

@@ -17,6 +17,7 @@ using TelsaTia.Application.Purchasing;
 using TelsaTia.Application.Sales;
 using TelsaTia.Application.Sync;
 using TelsaTia.Contracts;
+using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Common;
 using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Inventory;
@@ -271,10 +272,10 @@ public sealed class DocsModel : PageModel
         var req = new CheckoutRequest(FormToken, SaleKind.Invoice, null, OrderType.DineIn, null,
             CustomerId, null, null, null, string.IsNullOrWhiteSpace(Note ?? "") ? null : F(Note ?? ""),
             lines.Select(l => new CheckoutLineRequest(l.ProductId, l.Qty, l.Cost, 0)).ToList(), payments,
-            null, null, null, BillPct is > 0 ? BillPct : null, null, null, AttachEInvoice: false);
-        var r = await checkout.CheckoutAsync(req, new(ctx.BranchId, ctx.TerminalId, DocFirst: true,
-            Tender: PayMethod,
-            Reference: string.IsNullOrWhiteSpace(Reference ?? "") ? null : F(Reference ?? "")), ct);
+            null, null, null, BillPct is > 0 ? BillPct : null, null, null);
+        var r = await checkout.CheckoutAsync(req, new(ctx.BranchId, ctx.TerminalId,
+            SettleRemainderAs: PayMethod,
+            RemainderReference: string.IsNullOrWhiteSpace(Reference ?? "") ? null : F(Reference ?? "")), ct);
         return $"Invoice {r.DocumentNo} created, total {r.GrandTotal:N2}.";
     }, ct);
 }
