@@ -6,6 +6,7 @@
  * ProtectedToken. AgentCurrentContext takes tenant, branch and terminal from Current, and the user
  * from the current request's claims.
  */
+using TelsaTia.Agent.Hardware;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TelsaTia.Contracts;

@@ -1,0 +1,101 @@
+/*
+ * The till's side of the pull: ChangeApplier writes the cloud's change feed into the local
+ * database and keeps the cursor in SyncStates; IncomingTransferApplier stores the transfers sent
+ * to this branch so they can be received here; StockSnapshotApplier overwrites the branch's
+ * on-hand figures with the cloud's.
+ */
+using System.Globalization;
+using System.Text.Json;
+using TelsaTia.Application.Abstractions;
+using TelsaTia.Contracts;
+using TelsaTia.Domain.Common;
+using TelsaTia.Domain.Inventory;
+using TelsaTia.Domain.Sync;
+using Microsoft.EntityFrameworkCore;
+
+namespace TelsaTia.Application.Sync;
+
+public sealed class ChangeApplier(IAppDbContext db)
+{
+    private const string CursorKey = "sync.pull.cursor";
+
+    /// <summary>The last Version applied; 0 before the first pull.</summary>
+    public async Task<long> GetCursorAsync(CancellationToken ct = default) =>
+        long.TryParse((await db.SyncStates.IgnoreQueryFilters().AsNoTracking()
+            .FirstOrDefaultAsync(s => s.Key == CursorKey, ct))?.Value, CultureInfo.InvariantCulture, out var c) ? c : 0;
+
+    /// <summary>Upserts each change by id (a delete arrives as IsDeleted) and moves the cursor on.</summary>
+    public async Task ApplyAsync(PullResponse? resp, CancellationToken ct = default)
+    {
+        if (resp is null) return;
+        foreach (var c in resp.Changes)
+        {
+            var apply = c.Type switch
+            {
+                "branches" => Upsert(db.Branches, c, ct),
+                "users" => Upsert(db.Users, c, ct),
+                "terminals" => Upsert(db.Terminals, c, ct),
+                "categories" => Upsert(db.Categories, c, ct),
+                "products" => Upsert(db.Products, c, ct),
+                "branchPrices" => Upsert(db.BranchPrices, c, ct),
+                "taxes" => Upsert(db.Taxes, c, ct),
+                "productBarcodes" => Upsert(db.ProductBarcodes, c, ct),
+                "units" => Upsert(db.Units, c, ct),
+                "customers" => Upsert(db.Customers, c, ct),
+                "stockBalances" => Upsert(db.StockBalances, c, ct),
+                "stockTransfers" => Upsert(db.StockTransfers, c, ct),
+                _ => Task.CompletedTask, // a type this till does not keep
+            };
+            await apply;
+        }
+        var state = await db.SyncStates.IgnoreQueryFilters().FirstOrDefaultAsync(s => s.Key == CursorKey, ct);
+        if (state is null) db.SyncStates.Add(state = new SyncState { TenantId = resp.Tenant.TenantId, Key = CursorKey });
+        state.Value = resp.NextCursor.ToString(CultureInfo.InvariantCulture);
+        await db.SaveChangesAsync(ct);
+    }
+
+    private async Task Upsert<T>(DbSet<T> set, ChangeRecord c, CancellationToken ct) where T : SyncEntity
+    {
+        var incoming = c.Data.Deserialize<T>(JsonDefaults.Options)!;
+        var existing = await set.IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == c.Id, ct);
+        if (existing is null) set.Add(incoming);
+        else db.CopyValues(existing, incoming);
+    }
+}
+
+public sealed class IncomingTransferApplier(IAppDbContext db)
+{
+    /// <summary>Adds each transfer (with its lines) not yet here, and refreshes the ones that are.</summary>
+    public async Task ApplyAsync(IReadOnlyList<StockTransfer>? transfers, CancellationToken ct = default)
+    {
+        foreach (var t in transfers ?? [])
+        {
+            var existing = await db.StockTransfers.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Id == t.Id, ct);
+            if (existing is null) db.StockTransfers.Add(t);
+            else db.CopyValues(existing, t);
+        }
+        await db.SaveChangesAsync(ct);
+    }
+}
+
+public sealed class StockSnapshotApplier(IAppDbContext db, ICurrentContext ctx)
+{
+    /// <summary>Sets the branch's on-hand per product and batch to the cloud's figures.</summary>
+    public async Task ApplyAsync(StockSnapshotResponse? snap, CancellationToken ct = default)
+    {
+        if (snap is null) return;
+        var mine = await db.StockBalances.Where(b => b.BranchId == snap.BranchId).ToListAsync(ct);
+        foreach (var row in snap.Rows)
+        {
+            var b = mine.FirstOrDefault(x => x.ProductId == row.ProductId && x.BatchId == row.BatchId);
+            if (b is null)
+                db.StockBalances.Add(b = new StockBalance
+                {
+                    TenantId = ctx.TenantId, BranchId = snap.BranchId, ProductId = row.ProductId, BatchId = row.BatchId,
+                });
+            b.OnHand = row.OnHand;
+            b.UpdatedAtUtc = snap.AsOfUtc;
+        }
+        await db.SaveChangesAsync(ct);
+    }
+}
