@@ -81,6 +81,8 @@ public sealed class StockAdjustmentService(
                     Math.Abs(l.Quantity),
                 AdjustmentReason.Damage or AdjustmentReason.Theft or AdjustmentReason.Loss
                  or AdjustmentReason.Breakage or AdjustmentReason.Expired
+                 or AdjustmentReason.WriteOff or AdjustmentReason.Wastage or AdjustmentReason.TransferOut
+                 or AdjustmentReason.ReturnToSupplier or AdjustmentReason.RepairConsumption
                     => -Math.Abs(l.Quantity),
                 _ => l.Quantity, // CycleCount carries its own sign
             };
