@@ -42,7 +42,9 @@ public sealed partial class ReportEngine
         }
 
         // Index 3 is the "On hand" column, so the largest quantities come first.
-        var rows = products.Where(p => true).Select(pr => RowFor(pr)).OrderByDescending(r => (decimal)r[3]).ToList();
+        // Stock on hand with no sale since the start of the window.
+        var rows = products.Where(pr => onHand.GetValueOrDefault(pr.Id) > 0 && !(lastSold.TryGetValue(pr.Id, out var l) && l >= since))
+            .Select(pr => RowFor(pr)).OrderByDescending(r => (decimal)r[3]).ToList();
 
         var cols = new List<ReportColumn>
         {
