@@ -141,7 +141,7 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
         // these reads comes from this Where clause.
         var (fromUtc, toUtc) = ReportKit.Utc(p.From, p.To);
         var sales = await db.Sales.IgnoreQueryFilters().AsNoTracking()
-            .Where(s => s.OccurredAtUtc >= fromUtc && s.OccurredAtUtc < toUtc
+            .Where(s => s.TenantId == ctx.TenantId && s.OccurredAtUtc >= fromUtc && s.OccurredAtUtc < toUtc
                 && (s.Status == SaleStatus.Completed || s.Status == SaleStatus.Voided)
                 && (p.BranchId == null || s.BranchId == p.BranchId))
             .ToListAsync(ct);
