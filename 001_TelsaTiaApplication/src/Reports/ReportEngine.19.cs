@@ -63,25 +63,17 @@ public sealed partial class ReportEngine
                 var adjust = decimal.Zero;
                 foreach (var m in g)
                 {
-                    // This sign is used for opening and closing stock; any type not listed, such
-                    // as opening balances and inward adjustments, counts as +1.
-                    var sign = m.Type switch
-                    {
-                        MovementType.Sale => -1,
-                        MovementType.Receipt or MovementType.CustomerReturn => 1,
-                        MovementType.SupplierReturn or MovementType.Wastage
-                            or MovementType.AdjustmentOut => -1,
-                        _ => 1,
-                    };
+                    // Ledger quantities carry their own sign (a sale is negative, a receipt
+                    // positive), so they add up as they are.
                     // Every movement feeds the running total, so it ends as closing stock. For
                     // example, a receipt of 10 before the period and one of 5 inside it give
                     // opening 10, received 5 and closing 15.
-                    running += sign * m.Quantity;
+                    running += m.Quantity;
                     // Movements before the period go into opening stock only and fill no other
                     // column.
                     if (m.Before)
                     {
-                        beforePeriod += sign * m.Quantity;
+                        beforePeriod += m.Quantity;
                         continue;
                     }
                     switch (m.Type)
@@ -105,7 +97,7 @@ public sealed partial class ReportEngine
                         case MovementType.AdjustmentIn:
                         case MovementType.AdjustmentOut:
                         // Inward adjustments, outward adjustments and wastage share one column and
-                        // add the quantity as stored, without the sign from the switch above.
+                        // add the quantity as stored.
                         case MovementType.Wastage:
                             adjust += m.Quantity;
                             break;
