@@ -361,23 +361,9 @@ public sealed class DiscountMatrixService(
         var rules = await ActiveRulesAsync(ct);
         if (rules.Count == 0 || sale.Lines.Count == 0) return;
 
-        var ids = sale.Lines.Select(l => l.ProductId).Distinct().ToList();
-        var cats = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id))
-            .ToDictionaryAsync(p => p.Id, p => (p.CategoryId, p.SubCategoryId), ct);
-        var perProduct = sale.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
-        // The price a rule sees is the line's price after the cashier's own discount.
-        var lines = sale.Lines.Select((l, i) =>
-        {
-            var c = cats.GetValueOrDefault(l.ProductId);
-            return new DiscountLine(i, l.ProductId, c.CategoryId, c.SubCategoryId, l.Quantity,
-                perProduct[l.ProductId], (Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount) / l.Quantity,
-                l.UnitCost, l.TaxRate, true);
-        }).ToList();
-        var context = new DiscountContext(sale.BranchId, sale.CustomerId is not null,
-            await CustomerKindAsync(sale.CustomerId, ct), LocalNow, tenant.PricesIncludeTax,
-            sale.Lines.Sum(l => Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount));
-
-        foreach (var o in DiscountEngine.Apply(rules, context, lines).Where(o => o.Amount > 0))
+        var outcomes = await EvaluateAsync(rules, sale.BranchId, sale.CustomerId, tenant.PricesIncludeTax,
+            sale.Lines.Select(l => new BasketLine(l.ProductId, l.Quantity, l.UnitPrice, l.DiscountAmount, l.UnitCost, l.TaxRate)).ToList(), ct);
+        foreach (var o in outcomes.Where(o => o.Amount > 0))
         {
             var line = sale.Lines[o.Index];
             line.DiscountAmount += o.Amount;
@@ -389,23 +375,38 @@ public sealed class DiscountMatrixService(
     /// <summary>The automatic discounts a basket would get now, per line, without saving anything.</summary>
     public async Task<IReadOnlyList<DiscountPreviewLineResult>> PreviewAsync(DiscountPreviewRequest req, CancellationToken ct = default)
     {
-        var rules = await ActiveRulesAsync(ct);
         var tenant = await settings.GetAsync(ct);
-        var ids = req.Lines.Select(l => l.ProductId).Distinct().ToList();
+        var outcomes = await EvaluateAsync(await ActiveRulesAsync(ct), ctx.BranchId ?? Guid.Empty, req.CustomerId,
+            tenant.PricesIncludeTax,
+            req.Lines.Select(l => new BasketLine(l.ProductId, l.Quantity, l.UnitPrice, l.Discount, null, null)).ToList(), ct);
+        return outcomes.Select(o => new DiscountPreviewLineResult(o.Index, o.Amount, o.RuleName)).ToList();
+    }
+
+    /// <summary>A basket line as the rules see it; a null cost or tax rate is taken from the product.</summary>
+    private sealed record BasketLine(Guid ProductId, decimal Quantity, decimal UnitPrice, decimal Discount,
+        decimal? UnitCost, decimal? TaxRate);
+
+    /// <summary>
+    /// Runs <see cref="DiscountEngine"/> over a basket. The price a rule sees is the line's price
+    /// after the cashier's own discount; a line without its own cost is eligible only when its
+    /// product is found.
+    /// </summary>
+    private async Task<IReadOnlyList<DiscountOutcome>> EvaluateAsync(List<DiscountRule> rules, Guid branchId,
+        Guid? customerId, bool pricesIncludeTax, IReadOnlyList<BasketLine> basket, CancellationToken ct)
+    {
+        var ids = basket.Select(l => l.ProductId).Distinct().ToList();
         var products = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
-        var perProduct = req.Lines.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
-        var lines = req.Lines.Select((l, i) =>
+        var perProduct = basket.GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
+        var lines = basket.Select((l, i) =>
         {
             var p = products.GetValueOrDefault(l.ProductId);
             return new DiscountLine(i, l.ProductId, p?.CategoryId, p?.SubCategoryId, l.Quantity, perProduct[l.ProductId],
                 l.Quantity > 0 ? (Money.Round(l.Quantity * l.UnitPrice) - l.Discount) / l.Quantity : 0,
-                p?.CostPrice ?? 0, p?.TaxRate ?? 0, p is not null);
+                l.UnitCost ?? p?.CostPrice ?? 0, l.TaxRate ?? p?.TaxRate ?? 0, l.UnitCost is not null || p is not null);
         }).ToList();
-        var context = new DiscountContext(ctx.BranchId ?? Guid.Empty, req.CustomerId is not null,
-            await CustomerKindAsync(req.CustomerId, ct), LocalNow, tenant.PricesIncludeTax,
-            req.Lines.Sum(l => Money.Round(l.Quantity * l.UnitPrice) - l.Discount));
-        return DiscountEngine.Apply(rules, context, lines)
-            .Select(o => new DiscountPreviewLineResult(o.Index, o.Amount, o.RuleName)).ToList();
+        var context = new DiscountContext(branchId, customerId is not null, await CustomerKindAsync(customerId, ct),
+            LocalNow, pricesIncludeTax, basket.Sum(l => Money.Round(l.Quantity * l.UnitPrice) - l.Discount));
+        return DiscountEngine.Apply(rules, context, lines);
     }
 
     private DateTime LocalNow => clock.UtcNow + ReportService.LocalOffset;
