@@ -11,7 +11,7 @@ using System.Windows;
 
 namespace TelsaTia.Desktop;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     /// <summary>
     /// Kept in a field so the mutex stays alive for the whole session until OnExit disposes it.
