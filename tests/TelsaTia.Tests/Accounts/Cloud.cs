@@ -1,0 +1,73 @@
+using Microsoft.Extensions.DependencyInjection;
+using TelsaTia.Application;
+using TelsaTia.Application.Abstractions;
+using TelsaTia.Application.Admin;
+using TelsaTia.Application.Licensing;
+using TelsaTia.Application.Notifications;
+using TelsaTia.Domain.Features;
+using TelsaTia.Infrastructure;
+using TelsaTia.Infrastructure.Persistence;
+
+namespace TelsaTia.Tests.Accounts;
+
+/// <summary>The request's identity; a test signs someone in by setting it.</summary>
+public sealed class TestContext : ICurrentContext
+{
+    public Guid TenantId { get; set; }
+    public Guid? UserId { get; set; }
+    public string UserName => "test";
+    public Guid? BranchId { get; set; }
+    public Guid? TerminalId { get; set; }
+}
+
+/// <summary>A clock the test can move, to reach an end date or turn a clock back.</summary>
+public sealed class TestClock : IClock
+{
+    public DateTime UtcNow { get; set; } = DateTime.UtcNow;
+    public DateOnly Today => DateOnly.FromDateTime(UtcNow);
+}
+
+/// <summary>The cloud's services as its host builds them, on a fresh PostgreSQL database that is dropped at the end.</summary>
+public sealed class Cloud : IAsyncDisposable
+{
+    static readonly string Server = Environment.GetEnvironmentVariable("TELSATIA_TEST_PG")
+        ?? "Host=127.0.0.1;Username=postgres;Password=postgres";
+    readonly string name = "telsatia_" + Guid.NewGuid().ToString("N");
+    public TestContext Context { get; } = new();
+    public TestClock Clock { get; } = new();
+    ServiceProvider sp = null!;
+
+    public static async Task<Cloud> StartAsync()
+    {
+        var cloud = new Cloud();
+        var services = new ServiceCollection().AddLogging()
+            .AddScoped<ICurrentContext>(_ => cloud.Context).AddSingleton<IClock>(cloud.Clock)
+            .AddApplication()
+            .AddInfrastructure(DatabaseProvider.PostgreSql, $"{Server};Database={cloud.name}",
+                new PosHostOptions { Role = HostRole.Cloud }, new EmailOptions());
+        cloud.sp = services.BuildServiceProvider();
+        var report = await TelsaTia.Infrastructure.DependencyInjection.InitialiseDatabaseAsync(cloud.sp);
+        Assert.True(report.Ok, report.Failure);
+        await cloud.Get<PackageService>().EnsureDefaultsAsync();   // the plans on sale, as a cloud start seeds them
+        return cloud;
+    }
+
+    /// <summary>A service from a new scope, as each request gets one.</summary>
+    public T Get<T>() where T : notnull => sp.CreateScope().ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>Signs up a business on the default plan and signs its owner in.</summary>
+    public async Task<SignedInUser> RegisterAsync(string email = "ana@corner.test")
+    {
+        var owner = await Get<AccountService>().RegisterAsync(
+            new RegisterTenantRequest("Corner Shop", IndustryPack.Retail, "Ana", email, "secret-pass", "Main"));
+        Context.TenantId = owner.TenantId;
+        Context.UserId = owner.UserId;
+        return owner;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Get<AppDbContext>().Database.EnsureDeletedAsync();
+        await sp.DisposeAsync();
+    }
+}
