@@ -1,0 +1,71 @@
+using Microsoft.EntityFrameworkCore;
+using TelsaTia.Application.Abstractions;
+using TelsaTia.Application.Admin;
+using TelsaTia.Application.Catalog;
+using TelsaTia.Application.Inventory;
+using TelsaTia.Contracts;
+using TelsaTia.Domain.Features;
+using TelsaTia.Domain.Inventory;
+using TelsaTia.Infrastructure.Persistence;
+using TelsaTia.Tests.Accounts;
+
+namespace TelsaTia.Tests.Inventory;
+
+public class StockTests
+{
+    static async Task<(Cloud cloud, Guid main, Guid tea)> ShopWithTeaAsync()
+    {
+        var cloud = await Cloud.StartAsync();
+        // The Growth trial: stock moves between up to three branches.
+        var owner = await cloud.Get<AccountService>().RegisterAsync(new RegisterTenantRequest(
+            "Corner Shop", IndustryPack.Retail, "Ana", "ana@corner.test", "secret-pass", "Main", "GROWTH"));
+        (cloud.Context.TenantId, cloud.Context.UserId) = (owner.TenantId, owner.UserId);
+        var main = (await cloud.Get<AppDbContext>().Branches.SingleAsync()).Id;
+        cloud.Context.BranchId = main;
+        var tea = await cloud.Get<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = "TEA", Name = "Green tea", CostPrice = 2, SellingPrice = 3.5m });
+        await cloud.Get<StockAdjustmentService>().CreateAsync(new StockAdjustmentRequest(main, AdjustmentReason.OpeningStock, null, null,
+            [new StockAdjustmentLineRequest(tea, 10, 2)]));
+        return (cloud, main, tea);
+    }
+
+    static Task<decimal> OnHandAsync(Cloud cloud, Guid branch, Guid product) =>
+        cloud.Get<AppDbContext>().StockBalances.Where(b => b.BranchId == branch && b.ProductId == product).SumAsync(b => b.OnHand);
+
+    [Fact]
+    public async Task Adjustments_gain_and_lose_by_their_reason_and_a_count_posts_the_variance()
+    {
+        var (cloud, main, tea) = await ShopWithTeaAsync();
+        await using var _ = cloud;
+        var adjust = cloud.Get<StockAdjustmentService>();
+
+        await adjust.CreateAsync(new StockAdjustmentRequest(main, AdjustmentReason.Damage, null, null, [new StockAdjustmentLineRequest(tea, 3, 0)]));
+        Assert.Equal(7, await OnHandAsync(cloud, main, tea));
+        await Assert.ThrowsAsync<AppException>(() => adjust.CreateAsync(new StockAdjustmentRequest(main, AdjustmentReason.Found, null, null, [])));
+
+        var take = await cloud.Get<StockTakeService>().PostAsync(new StockTakeRequest(main, default, "shelf count", [new StockTakeLineRequest(tea, null, 5)]));
+        Assert.Equal(-2, Assert.Single(take.Lines).Variance);
+        Assert.Equal(5, await OnHandAsync(cloud, main, tea));
+        Assert.Equal(5, await cloud.Get<AppDbContext>().StockMovements.Where(m => m.ProductId == tea).SumAsync(m => m.Quantity));
+    }
+
+    [Fact]
+    public async Task A_transfer_moves_stock_out_when_sent_and_in_when_received_and_a_short_receipt_needs_a_reason()
+    {
+        var (cloud, main, tea) = await ShopWithTeaAsync();
+        await using var _ = cloud;
+        await cloud.Get<BranchService>().CreateAsync("TWO", "Second", null, null);
+        var two = (await cloud.Get<AppDbContext>().Branches.SingleAsync(b => b.Code == "TWO")).Id;
+        var transfers = cloud.Get<StockTransferService>();
+
+        var id = await transfers.SaveDraftAsync(new TransferRequest(null, main, two, cloud.Clock.Today, null, [new TransferLineInput(tea, 4)]));
+        await transfers.SendAsync(id);
+        Assert.Equal(6, await OnHandAsync(cloud, main, tea));
+
+        var line = (await cloud.Get<AppDbContext>().StockTransfers.Include(t => t.Lines).SingleAsync()).Lines.Single();
+        var shortReceipt = new ReceiveTransferRequest(id, cloud.Clock.Today, null, [new ReceiveLineInput(line.Id, 3, null)]);
+        await Assert.ThrowsAsync<AppException>(() => transfers.ReceiveAsync(shortReceipt));
+        await transfers.ReceiveAsync(shortReceipt with { DiscrepancyNote = "one broken" });
+        Assert.Equal(3, await OnHandAsync(cloud, two, tea));
+        Assert.Equal(TransferStatus.Received, (await cloud.Get<AppDbContext>().StockTransfers.SingleAsync()).Status);
+    }
+}
