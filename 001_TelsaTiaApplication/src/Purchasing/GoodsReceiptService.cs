@@ -164,6 +164,7 @@ public sealed class GoodsReceiptService(
             BillDiscount = r.BillDiscountPercent is > 0 ? 0 : r.BillDiscountAmount ?? 0,
             TaxAmount = r.TaxAmount,
             OtherCharges = r.OtherCharges,
+            Status = GrnStatus.Completed,
             CreatedById = ctx.UserId,
             CreatedAtUtc = clock.UtcNow
         };

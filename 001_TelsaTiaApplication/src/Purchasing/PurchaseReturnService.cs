@@ -127,7 +127,7 @@ public sealed class PurchaseReturnService
         {
             TenantId = _ctx.TenantId, BranchId = branch.Id, SupplierId = supplier.Id,
             GoodsReceiptId = grn?.Id, ReturnDate = r.ReturnDate, Reason = r.Reason.Trim(),
-            CreatedById = _ctx.UserId, CreatedAtUtc = _clock.UtcNow,
+            Status = PurchaseReturnStatus.Posted, CreatedById = _ctx.UserId, CreatedAtUtc = _clock.UtcNow,
         };
 
         var n = 0;

@@ -13,7 +13,8 @@ namespace TelsaTia.Tests.Inventory;
 
 public class StockTests
 {
-    static async Task<(Cloud cloud, Guid main, Guid tea)> ShopWithTeaAsync()
+    /// <summary>A shop on the Growth trial with one product, Green tea, and ten of it in stock at Main.</summary>
+    internal static async Task<(Cloud cloud, Guid main, Guid tea)> ShopWithTeaAsync()
     {
         var cloud = await Cloud.StartAsync();
         // The Growth trial: stock moves between up to three branches.
@@ -28,7 +29,7 @@ public class StockTests
         return (cloud, main, tea);
     }
 
-    static Task<decimal> OnHandAsync(Cloud cloud, Guid branch, Guid product) =>
+    internal static Task<decimal> OnHandAsync(Cloud cloud, Guid branch, Guid product) =>
         cloud.Get<AppDbContext>().StockBalances.Where(b => b.BranchId == branch && b.ProductId == product).SumAsync(b => b.OnHand);
 
     [Fact]
