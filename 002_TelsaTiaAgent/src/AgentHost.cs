@@ -69,6 +69,9 @@ public static class AgentHost
                 AppVersion = typeof(AgentHost).Assembly.GetName().Version?.ToString() ?? "1.0.1"
             },
             (EmailOptions?)null);
+        // ErrorReporter needs CriticalAlertService, which needs these; with no owner address the till sends nothing.
+        builder.Services.AddSingleton(new EmailOptions());
+        builder.Services.AddScoped<EmailQueue>();
 
         builder.Services.AddSingleton<TokenVault>();
         builder.Services.AddSingleton<SyncStatus>();
