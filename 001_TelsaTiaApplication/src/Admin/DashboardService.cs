@@ -241,9 +241,9 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         var stale = now.AddMinutes(-60);  // past the hour a till reads as offline
 
         var branches = await db.Branches.AsNoTracking().Where(b => b.IsActive).OrderBy(b => b.Code).ToListAsync(ct);
-        // Only active, activated POS terminals count toward a branch's tills, online counts and
-        // message totals.
-        var tills = await db.Terminals.AsNoTracking().Where(t => t.IsActive && t.ActivatedAtUtc != null && t.Kind == TerminalKind.Pos).ToListAsync(ct);
+        // Only active, activated tills other than browser tills count toward a branch's tills,
+        // online counts and message totals.
+        var tills = await db.Terminals.AsNoTracking().Where(t => t.IsActive && t.ActivatedAtUtc != null && t.Kind != TerminalKind.Browser).ToListAsync(ct);
         // Keyed by branch, so at most one location row per branch is expected.
         var locs = await db.BranchLocations.AsNoTracking().ToDictionaryAsync(l => l.BranchId, ct);
         // Today is the local day of now, so the window runs from local midnight to the next local
