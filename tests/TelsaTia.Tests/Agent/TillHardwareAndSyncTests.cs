@@ -1,5 +1,9 @@
 using TelsaTia.Agent;
 using TelsaTia.Agent.Sync;
+using TelsaTia.Application.Common;
+using TelsaTia.Domain.Sync;
+using TelsaTia.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace TelsaTia.Tests.Agent;
@@ -40,5 +44,21 @@ public class TillHardwareAndSyncTests
         Assert.NotNull(status.LastError);
         Assert.False(status.Online);
         Assert.Null(status.LastSuccessUtc);
+    }
+
+    [Fact]
+    public async Task Housekeeping_on_the_till_trims_messages_sent_more_than_thirty_days_ago_only()
+    {
+        await using var till = await TestTill.StartAsync();
+        using var scope = till.App.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        OutboxMessage Sent(int daysAgo) => new() { Type = "sale.completed", Status = OutboxStatus.Sent, SentAtUtc = DateTime.UtcNow.AddDays(-daysAgo), CreatedAtUtc = DateTime.UtcNow.AddDays(-daysAgo) };
+        db.OutboxMessages.AddRange(Sent(40), Sent(2), new OutboxMessage { Type = "sale.completed", CreatedAtUtc = DateTime.UtcNow.AddDays(-50) });
+        await db.SaveChangesAsync();
+
+        var result = await scope.ServiceProvider.GetRequiredService<MaintenanceService>().RunAsync();
+
+        Assert.Equal(1, result.SentMessagesRemoved);
+        Assert.Equal(2, await db.OutboxMessages.IgnoreQueryFilters().CountAsync());
     }
 }
