@@ -291,10 +291,12 @@ public sealed class CheckoutService(
         // exception rolls back the number, posting, outbox message and held-order removal
         // together.
         await using var transaction = await db.BeginTransactionAsync(ct);
-        // Branch code B1 and terminal code T2 give "B1-T2" for a sale and "RB1-T2" for a return.
-        var prefix = (sale.Kind == SaleKind.Return ? "R" : "") + branch.Code + "-" + terminal.Code;
+        // Branch code B1 and terminal code T2 give "B1-T2" for a sale, "RB1-T2" for a return,
+        // "INV-B1-T2" for an invoice and "CN-B1-T2" for a credit note.
+        var prefix = (sale.Kind switch { SaleKind.Return => "R", SaleKind.Invoice => "INV-", SaleKind.CreditNote => "CN-", _ => "" })
+            + branch.Code + "-" + terminal.Code;
         // The series key is the terminal id (32 hex digits, no hyphens) plus the kind, so each
-        // till numbers its sales and returns separately.
+        // till numbers each kind separately.
         sale.DocumentNo = await docs.NextAsync($"{terminalId:N}:{sale.Kind}", prefix, ct);
         await posting.PostAsync(sale, products, ct);
         outbox.Enqueue("sale.completed", sale.Id, sale);
