@@ -90,7 +90,7 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         var qSales = db.Sales.AsNoTracking()
             .Where(s => s.Status == SaleStatus.Completed && s.OccurredAtUtc >= prevFromUtc && s.OccurredAtUtc < curToUtc);
         if (branchId is { } b) qSales = qSales.Where(s => s.BranchId == b);
-        var salesAll = await qSales.Select(s => new { s.Id, s.BranchId, s.Kind, s.GrandTotal, s.OccurredAtUtc, s.CashierId }).ToListAsync(ct);
+        var salesAll = await qSales.Select(s => new { s.Id, s.BranchId, s.Kind, s.GrandTotal, s.OccurredAtUtc, s.CashierId, s.ChangeDue }).ToListAsync(ct);
 
         // the lines of the same sales, each carrying its sale's id
         var qLines = db.SaleLines.AsNoTracking()
@@ -189,10 +189,12 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
                 && (branchId == null || x.s.BranchId == branchId))
             .Select(x => new { x.s.Kind, x.p.Method, x.p.Amount })
             .ToListAsync(ct);
-        // Methods are grouped by their enum name; the quantity slot is unused and set to 0.
+        // Methods are grouped by their enum name; cash is net of the change given back, and the
+        // quantity slot is unused and set to 0.
         var payments = tender
             .GroupBy(p => p.Method.ToString())
-            .Select(g => new NamedAmount(g.Key, g.Sum(p => (decimal)Sign(p.Kind) * p.Amount), 0))
+            .Select(g => new NamedAmount(g.Key, g.Sum(p => (decimal)Sign(p.Kind) * p.Amount)
+                - (g.Key == nameof(PaymentMethod.Cash) ? sales.Sum(s => s.ChangeDue) : 0), 0))
             .Where(x => x.Amount != 0)
             .OrderByDescending(x => x.Amount).ToList();
 
@@ -241,9 +243,9 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         var stale = now.AddMinutes(-60);  // past the hour a till reads as offline
 
         var branches = await db.Branches.AsNoTracking().Where(b => b.IsActive).OrderBy(b => b.Code).ToListAsync(ct);
-        // Only active, activated POS terminals count toward a branch's tills, online counts and
-        // message totals.
-        var tills = await db.Terminals.AsNoTracking().Where(t => t.IsActive && t.ActivatedAtUtc != null && t.Kind == TerminalKind.Pos).ToListAsync(ct);
+        // Only active, activated tills other than browser tills count toward a branch's tills,
+        // online counts and message totals.
+        var tills = await db.Terminals.AsNoTracking().Where(t => t.IsActive && t.ActivatedAtUtc != null && t.Kind != TerminalKind.Browser).ToListAsync(ct);
         // Keyed by branch, so at most one location row per branch is expected.
         var locs = await db.BranchLocations.AsNoTracking().ToDictionaryAsync(l => l.BranchId, ct);
         // Today is the local day of now, so the window runs from local midnight to the next local

@@ -128,7 +128,7 @@ public sealed class ReportService
         // Terminals that have never been seen have a null LastSeenAtUtc. They count toward
         // Terminals but never toward Online.
         var terminals = await _db.Terminals.AsNoTracking()
-            .Where(t => t.IsActive && t.Kind == TerminalKind.Counter)
+            .Where(t => t.IsActive && t.Kind != TerminalKind.Browser)
             .Select(t => t.LastSeenAtUtc)
             .ToListAsync(ct);
 

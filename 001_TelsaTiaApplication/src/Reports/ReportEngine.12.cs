@@ -43,7 +43,7 @@ public sealed partial class ReportEngine
         };
         var rows = entries.Select(e => new object[]
         {
-            e.CreatedAtUtc,
+            ReportKit.Dt(e.CreatedAtUtc),
             names.TryGetValue(e.CustomerId, out var name) ? name : string.Empty,
             e.Kind switch { LoyaltyKind.Earned => "Earned", LoyaltyKind.Used => "Spent", LoyaltyKind.Returned => "Taken back on return", _ => "Adjusted by hand" },
             e.SaleDocumentNo ?? string.Empty,

@@ -96,8 +96,10 @@ public sealed partial class ReportEngine
                             break;
                         case MovementType.AdjustmentIn:
                         case MovementType.AdjustmentOut:
-                        // Inward adjustments, outward adjustments and wastage share one column and
-                        // add the quantity as stored.
+                        case MovementType.TransferIn:
+                        case MovementType.TransferOut:
+                        // Inward and outward adjustments, transfers (posted as adjustments) and
+                        // wastage share one column and add the quantity as stored.
                         case MovementType.Wastage:
                             adjust += m.Quantity;
                             break;

@@ -60,17 +60,17 @@ public sealed partial class ReportEngine
         {
             var onHandQty = onHand.GetValueOrDefault(v.Id);
             var soldQty = sold.GetValueOrDefault(v.Id);
-            // Skipping zero or negative net sales also keeps perDay above zero, so the division
+            // Skipping zero or negative net sales also keeps soldQty above zero, so the division
             // below cannot be by zero.
             if (soldQty <= 0) continue;             // not selling: slow-moving report's job
             var perDay = soldQty / period;
             // With 20 on hand and 60 sold over 30 days, perDay is 2 and cover is 10, which counts
             // as at risk.
-            var cover = onHandQty <= 0 ? 0m : onHandQty / perDay;
+            var cover = onHandQty <= 0 ? 0m : onHandQty * period / soldQty;
             if (cover > 14m) continue;              // comfortable: not at risk
             // Negative stock counts as zero. In the example above, 2 × 14 − 20 gives a suggested
             // order of 8.
-            var target = Math.Max(0m, perDay * 14m - Math.Max(onHandQty, 0m));
+            var target = Math.Max(0m, soldQty * 14m / period - Math.Max(onHandQty, 0m));
             // Products sold in whole units round up, so 7.2 becomes 8.
             target = v.AllowDecimalQty ? Math.Round(target, 2) : Math.Ceiling(target);
             var status = onHandQty <= 0 ? "Out of stock"

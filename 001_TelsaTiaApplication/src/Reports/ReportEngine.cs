@@ -65,7 +65,7 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
         {
             "daily-sales" => await DailySales(p, ct),
             "sales-by-item" => await SalesByItem(p, seeCost, ct),
-            "sales-by-category" => await SalesByCategory(p, ct),
+            "sales-by-category" => await SalesByCategoryAsync(p, ct),
             "sales-by-cashier" => await SalesByCashier(p, ct),
             "sales-by-till" => await SalesByTill(p, ct),
             "sales-by-hour" => await SalesByHour(p, ct),
@@ -136,13 +136,13 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
     /// <summary>Pulls every sale in range at tenant scope, with its lines and the category list.</summary>
     private async Task<SaleLineData> LoadSaleLinesAsync(ReportParams p, CancellationToken ct, bool withPayments = false)
     {
-        // The time window is half-open, FromUtc <= OccurredAtUtc < ToUtc, and both completed and
-        // voided sales are loaded. Global query filters are switched off, so every restriction on
+        // The time window is half-open, FromUtc <= OccurredAtUtc < ToUtc, and only completed
+        // sales are loaded. Global query filters are switched off, so every restriction on
         // these reads comes from this Where clause.
         var (fromUtc, toUtc) = ReportKit.Utc(p.From, p.To);
         var sales = await db.Sales.IgnoreQueryFilters().AsNoTracking()
             .Where(s => s.TenantId == ctx.TenantId && s.OccurredAtUtc >= fromUtc && s.OccurredAtUtc < toUtc
-                && (s.Status == SaleStatus.Completed || s.Status == SaleStatus.Voided)
+                && s.Status == SaleStatus.Completed
                 && (p.BranchId == null || s.BranchId == p.BranchId))
             .ToListAsync(ct);
         // Lines are fetched in a second query by sale id. byId below can therefore resolve every
@@ -273,14 +273,14 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
                 // Values, so returned lines reduce the totals.
                 var net = v.Sum(t => t.Net); var cost = v.Sum(t => t.Cost); var qty = g.Sum(t => t.Sale.Sign * t.Line.Quantity);
                 var disc = g.Sum(t => t.Sale.Sign * t.Line.DiscountAmount);
-                // The last value is the ratio (net - cost) / net, rounded to four places. For
-                // example, net 200 and cost 150 give 0.25. It is null when net is zero, which
-                // avoids dividing by zero. Rows are then sorted by net, at index 3, from highest
-                // to lowest.
+                // With cost the last two values are cost and profit (net 200, cost 150: 50);
+                // without, discount and the returned share of the quantity sold. Rows are then
+                // sorted by net, at index 3, from highest to lowest.
                 return new object?[]
                 {
                     g.Key.SkuSnapshot, g.Key.Description, profitOnly ? null : qty, net,
-                    showCost ? cost : null, !showCost ? disc : (net == 0 ? null : Math.Round((net - cost) / net, 4))
+                    showCost ? cost : disc, showCost ? net - cost
+                        : ReportKit.Pct(g.Where(t => t.Sale.Kind == SaleKind.Return).Sum(t => t.Line.Quantity), g.Where(t => t.Sale.Kind == SaleKind.Sale).Sum(t => t.Line.Quantity))
                 };
             }).OrderByDescending(r => r[3] as decimal? ?? 0).ToList();
         // The column list is built in the same positions as the row array above. Changing one
