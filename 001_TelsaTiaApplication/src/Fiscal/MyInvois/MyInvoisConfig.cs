@@ -14,6 +14,8 @@ public sealed class MyInvoisConfig
 {
     /// <summary>MyInvois Client ID (console.myinvois.hasil.gov.my)</summary>
     public string? ClientId { get; set; }
+    /// <summary>API address to use instead of the authority's own (e.g. a stand-in on loopback); blank uses Dev/Production</summary>
+    public string? ApiUrl { get; set; }
     /// <summary>true if this business sends through the integrating provider's own client (intermediary mode)</summary>
     public bool Intermediary { get; set; }
 

@@ -38,10 +38,11 @@ public sealed class MyInvoisGateway : IFiscalGateway
 
     /// <summary>
     /// Any Environment value other than Production, with case ignored and including null, selects
-    /// the preprod hosts for both the API and the portal.
+    /// the preprod hosts for both the API and the portal; a configured ApiUrl replaces the API host.
     /// </summary>
     private bool Prod => string.Equals(_cfg.Environment, "Production", StringComparison.OrdinalIgnoreCase);
-    public string ApiBase => Prod ? "https://api.myinvois.hasil.gov.my" : "https://preprod-api.myinvois.hasil.gov.my";
+    public string ApiBase => !string.IsNullOrWhiteSpace(_c.ApiUrl) ? _c.ApiUrl.TrimEnd('/')
+        : Prod ? "https://api.myinvois.hasil.gov.my" : "https://preprod-api.myinvois.hasil.gov.my";
     public string PortalBase => Prod ? "https://myinvois.hasil.gov.my" : "https://preprod.myinvois.hasil.gov.my";
 
     /// <summary>static, so the token is shared across instances. Keyed by environment, client and,
