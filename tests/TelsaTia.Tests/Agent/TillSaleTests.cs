@@ -1,0 +1,43 @@
+using TelsaTia.Contracts;
+using TelsaTia.Domain.Sales;
+using TelsaTia.Domain.Sync;
+using TelsaTia.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace TelsaTia.Tests.Agent;
+
+public class TillSaleTests
+{
+    static CheckoutRequest Sale(Guid product, decimal qty, params CheckoutPaymentRequest[] pay) =>
+        new(Guid.CreateVersion7(), SaleKind.Sale, null, OrderType.Sale, null, null, null, null, null, null,
+            [new CheckoutLineRequest(product, qty, null)], pay);
+
+    [Fact]
+    public async Task A_synced_cashier_signs_in_opens_a_shift_scans_and_sells_for_cash_and_closes_with_the_expected_cash()
+    {
+        await using var shop = await SyncedTill.StartAsync();
+        Assert.Equal("/Pos", (await shop.Till.LoginAsync(shop.Cashier, "1111")).Headers.Location?.OriginalString);
+
+        var (_, noShift) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", Sale(shop.Tea, 1, new CheckoutPaymentRequest(PaymentMethod.Cash, 5, null)));
+        Assert.Equal("Open a shift before selling.", noShift);
+        await shop.ApiAsync<ShiftDto>(HttpMethod.Post, "/api/pos/shift/open", new OpenShiftRequest(20));
+        var (scanned, _) = await shop.ApiAsync<ProductLookupDto>(HttpMethod.Get, "/api/pos/products/scan/4001");
+        Assert.Equal(shop.Tea, scanned!.Id);
+
+        var (_, empty) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", Sale(shop.Tea, 1) with { Lines = [] });
+        Assert.Equal("The cart is empty.", empty);
+        var (sale, _) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", Sale(shop.Tea, 2, new CheckoutPaymentRequest(PaymentMethod.Cash, 10, null)));
+        Assert.Equal((7.00m, 3.00m), (sale!.GrandTotal, sale.ChangeDue));
+        Assert.False(string.IsNullOrEmpty(sale.DocumentNo));
+
+        using (var scope = shop.Till.App.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            Assert.Equal(8, await db.StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
+            Assert.True(await db.OutboxMessages.AnyAsync(m => m.Type == "sale.completed" && m.AggregateId == sale.SaleId && m.Status == OutboxStatus.Pending));
+        }
+        var (closed, _) = await shop.ApiAsync<ShiftDto>(HttpMethod.Post, "/api/pos/shift/close", new CloseShiftRequest(27));
+        Assert.Equal(ShiftStatus.Closed, closed!.Status);
+    }
+}
