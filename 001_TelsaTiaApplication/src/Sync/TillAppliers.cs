@@ -48,6 +48,14 @@ public sealed class ChangeApplier(IAppDbContext db)
             };
             await apply;
         }
+        // The shop's own row, which the till's services read for currency, tax basis and features.
+        var ts = resp.Tenant;
+        var tenant = await db.Tenants.FirstOrDefaultAsync(t => t.Id == ts.TenantId, ct);
+        if (tenant is null) db.Tenants.Add(tenant = new Domain.Tenancy.Tenant { Id = ts.TenantId });
+        (tenant.Name, tenant.Pack, tenant.Features, tenant.CurrencyCode, tenant.PricesIncludeTax, tenant.ReceiptFooter)
+            = (ts.Name, ts.Pack, ts.Features, ts.CurrencyCode, ts.PricesIncludeTax, ts.ReceiptFooter);
+        (tenant.ReportTitle, tenant.ReportHeaderLines, tenant.ReportFooter, tenant.ExciseLicenceNo, tenant.DryDays, tenant.UtcOffsetMinutes)
+            = (ts.ReportTitle, ts.ReportHeaderLines, ts.ReportFooter, ts.ExciseLicenceNo, ts.DryDays, ts.UtcOffsetMinutes);
         var state = await db.SyncStates.IgnoreQueryFilters().FirstOrDefaultAsync(s => s.Key == CursorKey, ct);
         if (state is null) db.SyncStates.Add(state = new SyncState { TenantId = resp.Tenant.TenantId, Key = CursorKey });
         state.Value = resp.NextCursor.ToString(CultureInfo.InvariantCulture);
