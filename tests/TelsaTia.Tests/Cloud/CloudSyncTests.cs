@@ -1,0 +1,97 @@
+using System.Net;
+using TelsaTia.Agent;
+using TelsaTia.Agent.Sync;
+using TelsaTia.Application.Abstractions;
+using TelsaTia.Application.Sales;
+using TelsaTia.Contracts;
+using TelsaTia.Stubs.Cloud;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace TelsaTia.Tests.CloudSync;
+
+/// <summary>
+/// The till's own CloudClient and SyncEngine against the cloud stand-in on a loopback port, on a
+/// fresh PostgreSQL database (TELSATIA_TEST_PG) with one shop set up by the stand-in's setup.
+/// </summary>
+public sealed class CloudSyncTests : IAsyncLifetime
+{
+    private WebApplication cloud = null!, till = null!;
+    private string url = "", code = "";
+
+    public async Task InitializeAsync()
+    {
+        var pg = Environment.GetEnvironmentVariable("TELSATIA_TEST_PG") ?? "Host=127.0.0.1;Username=postgres;Password=postgres";
+        cloud = CloudStandIn.Build([$"--ConnectionStrings:Cloud={pg};Database=telsatia_cloud_{Guid.NewGuid():N}", "--urls=http://127.0.0.1:0"]);
+        await CloudStandIn.InitialiseAsync(cloud);
+        code = await CloudStandIn.SetupAsync(cloud, "owner@corner.test");
+        await cloud.StartAsync();
+        url = cloud.Urls.First();
+        // Built and initialised but not started, so no background sync runs beside the test's.
+        till = AgentHost.Build([], Path.Combine(Path.GetTempPath(), "telsatia-till-" + Guid.NewGuid().ToString("N")));
+        await till.InitialiseAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        using (var scope = cloud.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<TelsaTia.Infrastructure.Persistence.AppDbContext>().Database.EnsureDeletedAsync();
+        await cloud.StopAsync();
+        await cloud.DisposeAsync();
+        await till.DisposeAsync();
+    }
+
+    /// <summary>Activates the till with the code and stores its identity, as the Setup page does.</summary>
+    private async Task ActivateAsync()
+    {
+        var resp = await till.Services.GetRequiredService<CloudClient>().ActivateAsync(url, code, default);
+        var vault = till.Services.GetRequiredService<TokenVault>();
+        till.Services.GetRequiredService<AgentConfigStore>().Update(c =>
+        {
+            c.CloudUrl = url; c.TenantId = resp!.TenantId; c.BranchId = resp.BranchId;
+            c.TerminalId = resp.TerminalId; c.TerminalCode = resp.TerminalCode; c.ProtectedToken = vault.Protect(resp.DeviceToken);
+        });
+    }
+
+    [Fact]
+    public async Task The_printed_code_activates_the_till_and_the_first_sync_brings_the_cashier_and_the_catalog()
+    {
+        await ActivateAsync();
+        using var scope = till.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: true, default);
+
+        var status = till.Services.GetRequiredService<SyncStatus>();
+        Assert.True(status.Online && !status.Locked, status.LastError);
+        var db = scope.ServiceProvider.GetRequiredService<IAppDbContext>();
+        Assert.True(await db.Users.AnyAsync(u => u.FullName == "Cashier" && u.PinHash != null));
+        Assert.True(await db.Products.AnyAsync(p => p.Name == "Green tea"));
+    }
+
+    [Fact]
+    public async Task A_wrong_code_is_refused_with_the_clouds_message()
+    {
+        var ex = await Assert.ThrowsAsync<CloudException>(() =>
+            till.Services.GetRequiredService<CloudClient>().ActivateAsync(url, "AAAAA-BBBBB", default));
+        Assert.Equal(HttpStatusCode.Unauthorized, ex.Status);
+        Assert.Equal("Activation code is invalid or has expired.", ex.Message);
+    }
+
+    [Fact]
+    public async Task A_customer_added_at_the_till_is_pushed_and_comes_back_with_the_clouds_version()
+    {
+        await ActivateAsync();
+        using var scope = till.Services.CreateScope();
+        var added = await scope.ServiceProvider.GetRequiredService<CustomerService>()
+            .QuickAddAsync(new QuickCustomerRequest("Mary Lee", "0771234567", ""), default);
+        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: false, default);
+
+        using var cloudScope = cloud.Services.CreateScope();
+        var stored = await cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().Customers
+            .IgnoreQueryFilters().SingleAsync(c => c.Id == added.Id);
+        Assert.Equal("Mary Lee", stored.Name);
+        var local = await scope.ServiceProvider.GetRequiredService<IAppDbContext>().Customers.AsNoTracking().SingleAsync(c => c.Id == added.Id);
+        Assert.Equal(stored.Version, local.Version);
+        Assert.Equal(0, till.Services.GetRequiredService<SyncStatus>().Pending);
+    }
+}
