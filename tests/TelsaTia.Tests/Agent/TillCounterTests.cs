@@ -1,0 +1,91 @@
+using System.Net;
+using System.Net.Http.Json;
+using TelsaTia.Application.Admin;
+using TelsaTia.Application.Sales;
+using TelsaTia.Contracts;
+using TelsaTia.Domain.Sales;
+using TelsaTia.Infrastructure.Persistence;
+using TelsaTia.PosUi.Controllers;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace TelsaTia.Tests.Agent;
+
+public class TillCounterTests
+{
+    static CheckoutRequest Sell(Guid product, decimal qty, decimal cash) =>
+        new(Guid.CreateVersion7(), SaleKind.Sale, null, OrderType.Sale, null, null, null, null, null, null,
+            [new CheckoutLineRequest(product, qty, null)], [new CheckoutPaymentRequest(PaymentMethod.Cash, cash, null)]);
+
+    static async Task<SyncedTill> OpenShopAsync()
+    {
+        var shop = await SyncedTill.StartAsync();
+        await shop.Till.LoginAsync(shop.Cashier, "1111");
+        await shop.ApiAsync<ShiftDto>(HttpMethod.Post, "/api/pos/shift/open", new OpenShiftRequest(20));
+        return shop;
+    }
+
+    [Fact]
+    public async Task A_sale_is_found_by_its_number_and_returned_and_a_manager_pin_is_checked()
+    {
+        await using var shop = await OpenShopAsync();
+        var (sale, _) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", Sell(shop.Tea, 2, 7));
+
+        var (managers, _) = await shop.ApiAsync<IReadOnlyList<ApproverDto>>(HttpMethod.Get, "/api/pos/override/managers");
+        Assert.Contains(managers!, m => m.UserId == shop.Manager);
+        var (_, refused) = await shop.ApiAsync<ApproverDto>(HttpMethod.Post, "/api/pos/override/verify", new PosApiController.OverrideCheck(shop.Manager, "0000"));
+        Assert.StartsWith("Wrong PIN", refused);
+        var (approver, _) = await shop.ApiAsync<ApproverDto>(HttpMethod.Post, "/api/pos/override/verify", new PosApiController.OverrideCheck(shop.Manager, "2222"));
+        Assert.Equal(shop.Manager, approver!.UserId);
+
+        var (returnable, _) = await shop.ApiAsync<ReturnableSaleDto>(HttpMethod.Get, "/api/pos/returns/" + sale!.DocumentNo);
+        var line = Assert.Single(returnable!.Lines);
+        Assert.Equal(2, line.ReturnableQty);
+        var (refund, message) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout",
+            new CheckoutRequest(Guid.CreateVersion7(), SaleKind.Return, sale.SaleId, OrderType.Sale, null, null, null, null, null, null,
+                [new CheckoutLineRequest(shop.Tea, 1, line.UnitPrice, ReturnOfLineId: line.LineId)], [new CheckoutPaymentRequest(PaymentMethod.Cash, 3.50m, null)],
+                ReturnReason: "spilt", OverridePin: "2222"));
+        Assert.True(refund is not null, message);
+        using var scope = shop.Till.App.Services.CreateScope();
+        Assert.Equal(9, await scope.ServiceProvider.GetRequiredService<AppDbContext>().StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
+    }
+
+    [Fact]
+    public async Task The_counter_tools_answer_from_the_till()
+    {
+        await using var shop = await OpenShopAsync();
+
+        var (context, _) = await shop.ApiAsync<PosContextDto>(HttpMethod.Get, "/api/pos/context");
+        Assert.NotNull(context);
+        var (held, _) = await shop.ApiAsync<HeldOrderDto>(HttpMethod.Post, "/api/pos/held", new SaveHeldOrderRequest(null, "Table by the door", null, "[]"));
+        Assert.Single((await shop.ApiAsync<IReadOnlyList<HeldOrderDto>>(HttpMethod.Get, "/api/pos/held")).Data!);
+        await shop.ApiAsync<bool>(HttpMethod.Delete, "/api/pos/held/" + held!.Id);
+        Assert.Empty((await shop.ApiAsync<IReadOnlyList<HeldOrderDto>>(HttpMethod.Get, "/api/pos/held")).Data!);
+
+        await shop.ApiAsync<CustomerDto>(HttpMethod.Post, "/api/pos/customers", new QuickCustomerRequest("Dina", "0771234567", "dina@mail.test"));
+        Assert.Single((await shop.ApiAsync<IReadOnlyList<CustomerDto>>(HttpMethod.Get, "/api/pos/customers?q=Dina")).Data!);
+
+        var (cashIn, _) = await shop.ApiAsync<PosCashResultDto>(HttpMethod.Post, "/api/pos/cash", new PosCashRequest(CashMovementType.CashIn, 50, null, null, null, "float"));
+        Assert.Equal(50, cashIn!.DrawerEffect);
+        var (_, noCategory) = await shop.ApiAsync<PosCashResultDto>(HttpMethod.Post, "/api/pos/cash", new PosCashRequest(CashMovementType.Expense, 5, null, null, null, null));
+        Assert.Equal("Choose an expense category.", noCategory);
+
+        // A retail shop on the Starter trial has no kitchen display, and the till says so.
+        var (_, noKitchen) = await shop.ApiAsync<IReadOnlyList<string>>(HttpMethod.Post, "/api/pos/kitchen/fire",
+            new[] { new KitchenFireRequest("Bar", "Table 1", null, null, [new KitchenFireLine("Green tea", 2, null)]) });
+        Assert.Equal("The kitchen display is switched off for this business.", noKitchen);
+
+        await shop.ApiAsync<string>(HttpMethod.Post, "/api/pos/client-error", new PosClientErrorRequest("x is undefined", "at pos.js:1", "/Pos"));
+        var (reports, _) = await shop.ApiAsync<IReadOnlyList<ReportInfoDto>>(HttpMethod.Get, "/api/pos/reports");
+        foreach (var r in reports!)
+        {
+            // The last Z report needs a closed shift; this till's first shift is still open.
+            var (table, why) = await shop.ApiAsync<ReportTable>(HttpMethod.Get, "/api/pos/reports/" + r.Key);
+            Assert.True(table is not null || why == "No shift has been closed on this till yet.", r.Key + ": " + why);
+        }
+        var x = (await shop.ApiAsync<ReportTable>(HttpMethod.Get, "/api/pos/reports/" + reports[0].Key)).Data!;
+        Assert.Equal(HttpStatusCode.OK, (await shop.Till.Http.PostAsJsonAsync("/hw/report", x, JsonDefaults.Options)).StatusCode);
+        using var scope = shop.Till.App.Services.CreateScope();
+        Assert.True(await scope.ServiceProvider.GetRequiredService<AppDbContext>().ErrorLogs.AnyAsync());
+    }
+}
