@@ -223,8 +223,9 @@ public partial class AppDbContext : DbContext, IAppDbContext
     // IAppDbContext
     // ======================================================================================
 
+    // Inside an open transaction the handle joins it: the outer commit (or rollback) decides.
     public async Task<IAppTransaction> BeginTransactionAsync(CancellationToken ct = default)
-        => new AppTransaction(await Database.BeginTransactionAsync(ct));
+        => new AppTransaction(Database.CurrentTransaction is null ? await Database.BeginTransactionAsync(ct) : null);
 
     public void CopyValues(object target, object source)
     {
@@ -427,9 +428,9 @@ public partial class AppDbContext : DbContext, IAppDbContext
         => Set<T>().IgnoreQueryFilters().Where(e => e.TenantId == tenantId).MaxAsync(e => (long?)e.Version, ct);
 
     /// <summary>The EF Core transaction behind an <see cref="IAppTransaction"/>.</summary>
-    private sealed class AppTransaction(IDbContextTransaction inner) : IAppTransaction
+    private sealed class AppTransaction(IDbContextTransaction? inner) : IAppTransaction
     {
-        public Task CommitAsync(CancellationToken ct = default) => inner.CommitAsync(ct);
-        public ValueTask DisposeAsync() => inner.DisposeAsync();
+        public Task CommitAsync(CancellationToken ct = default) => inner?.CommitAsync(ct) ?? Task.CompletedTask;
+        public ValueTask DisposeAsync() => inner?.DisposeAsync() ?? ValueTask.CompletedTask;
     }
 }

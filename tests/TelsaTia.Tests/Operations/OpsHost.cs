@@ -34,7 +34,8 @@ public sealed class OpsHost : IAsyncDisposable
     public string ConnectionString { get; private set; } = "";
     private string? _pgDb;
 
-    public static async Task<OpsHost> StartAsync(HostRole role, bool postgres = false, EmailOptions? email = null)
+    /// <param name="twin">Another host whose tenant, branch and owner this one shares (a till and its cloud).</param>
+    public static async Task<OpsHost> StartAsync(HostRole role, bool postgres = false, EmailOptions? email = null, OpsHost? twin = null)
     {
         var h = new OpsHost();
         if (postgres)
@@ -52,10 +53,10 @@ public sealed class OpsHost : IAsyncDisposable
         var report = await TelsaTia.Infrastructure.DependencyInjection.InitialiseDatabaseAsync(h.Services);
         Assert.True(report.Ok, report.Failure);
 
-        var tenant = new Tenant { Name = "Ops shop", Features = FeatureFlags.All, CurrencyCode = "MYR", CreatedAtUtc = h.Clock.UtcNow };
+        var tenant = new Tenant { Id = twin?.Ctx.TenantId ?? Guid.NewGuid(), Name = "Ops shop", Features = FeatureFlags.All, CurrencyCode = "MYR", CreatedAtUtc = h.Clock.UtcNow };
         h.Ctx.TenantId = tenant.Id;
-        h.Branch = new Branch { TenantId = tenant.Id, Code = "MAIN", Name = "Main" };
-        var owner = new AppUser { TenantId = tenant.Id, Email = "owner@ops.test", FullName = "Owner", Role = UserRole.Owner };
+        h.Branch = new Branch { Id = twin?.Branch.Id ?? Guid.NewGuid(), TenantId = tenant.Id, Code = "MAIN", Name = "Main" };
+        var owner = new AppUser { Id = twin?.Ctx.UserId ?? Guid.NewGuid(), TenantId = tenant.Id, Email = "owner@ops.test", FullName = "Owner", Role = UserRole.Owner };
         h.Ctx.UserId = owner.Id;
         await h.RunAsync<Application.Abstractions.IAppDbContext>(async db =>
         {
