@@ -50,9 +50,9 @@ public sealed class ProductLookupService
             // This stays an unexecuted query, so the barcode match is composed into the product
             // query below instead of running on its own.
             var byBarcode = _db.ProductBarcodes.Where(b => b.Code == term).Select(b => b.ProductId);
-            // A row matches on an exact barcode, an exact SKU, the term anywhere in the name, or a
-            // SKU that starts with the term.
-            q = q.Where(p => byBarcode.Contains(p.Id) || p.Sku == term || EF.Functions.Like(p.Name, $"%{term}%") || EF.Functions.Like(p.Sku, $"{term}%"));
+            // A row matches on an exact barcode, an exact SKU, the term anywhere in the name (in any
+            // case, as SQLite and PostgreSQL alike), or a SKU that starts with the term.
+            q = q.Where(p => byBarcode.Contains(p.Id) || p.Sku == term || EF.Functions.Like(p.Name.ToLower(), $"%{term.ToLower()}%") || EF.Functions.Like(p.Sku, $"{term}%"));
         }
         // A sub-category filter takes precedence over a category; a category id also matches
         // products whose sub-category equals it.
