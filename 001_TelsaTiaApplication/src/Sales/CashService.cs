@@ -128,10 +128,10 @@ public sealed class CashService(IAppDbContext db, ICurrentContext ctx, IClock cl
         Guid? terminalId = null, shiftId = null;
         if (ctx.UserId is { } uid)
         {
-            // This looks for a till in the given branch that is assigned to the signed-in
-            // operator, and it takes the first one it finds.
+            // This looks for the signed-in operator's own till in the given branch: the browser
+            // till the back office sells on, the one a repair hand-over bills through.
             terminalId = await db.Terminals.AsNoTracking()
-                .Where(t => t.Kind == TerminalKind.Till && t.UserId == uid && t.BranchId == branchId)
+                .Where(t => t.Kind == TerminalKind.Browser && t.UserId == uid && t.BranchId == branchId)
                 .Select(t => (Guid?)t.Id).FirstOrDefaultAsync(ct);
             if (terminalId is { } tid)
                 shiftId = await db.Shifts.AsNoTracking()

@@ -7,6 +7,7 @@ using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Tests.Inventory;
+using TelsaTia.Tests.Sales;
 
 namespace TelsaTia.Tests.Customers;
 
@@ -44,8 +45,7 @@ public class CustomerTests
         var loyalty = cloud.Get<LoyaltyService>();
         await loyalty.SaveRulesAsync(earnEvery: 1, pointValue: 1, minRedeem: 0, maxPercent: 100, silverAt: 5, goldAt: 0);
         var dina = await cloud.Get<CustomerService>().QuickAddAsync(new QuickCustomerRequest("Dina", "0772222222", ""));
-        cloud.Context.TerminalId = (await cloud.Get<TerminalService>().EnsureBrowserTerminalAsync(cloud.Context.UserId!.Value, main)).Id;
-        await cloud.Get<ShiftService>().OpenAsync(0);
+        await BackOfficeTill.OpenAsync(cloud, main);
         await cloud.Get<InvoiceService>().CreateAsync(new InvoiceRequest(main, dina.Id, [new InvoiceLineInput(tea, 2, null, 0)], PaymentMethod.Cash));
 
         var till = await loyalty.ForTillAsync(dina.Id);
