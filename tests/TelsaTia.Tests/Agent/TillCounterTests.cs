@@ -88,4 +88,33 @@ public class TillCounterTests
         using var scope = shop.Till.App.Services.CreateScope();
         Assert.True(await scope.ServiceProvider.GetRequiredService<AppDbContext>().ErrorLogs.AnyAsync());
     }
+
+    [Fact]
+    public async Task Card_and_cash_split_a_bill_a_customer_buys_on_credit_and_a_manager_records_wastage()
+    {
+        await using var shop = await OpenShopAsync();
+        var (preview, _) = await shop.ApiAsync<IReadOnlyList<DiscountPreviewLineResult>>(HttpMethod.Post, "/api/pos/discounts/preview",
+            new DiscountPreviewRequest(null, [new DiscountPreviewLine(shop.Tea, 2, 3.5m, 0)]));
+        Assert.All(preview!, l => Assert.Equal(0, l.Discount));   // no discount rules in this shop
+
+        var split = Sell(shop.Tea, 2, 0) with { Payments = [new(PaymentMethod.Card, 5, "visa"), new(PaymentMethod.Cash, 2, null)] };
+        var (sale, why) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", split);
+        Assert.True(sale is not null, why);
+        Assert.Equal(2, sale.Receipt.Payments.Count);
+
+        var (dina, _) = await shop.ApiAsync<CustomerDto>(HttpMethod.Post, "/api/pos/customers", new QuickCustomerRequest("Dina", "0771234567", "dina@mail.test"));
+        var onCredit = Sell(shop.Tea, 1, 0) with { CustomerId = dina!.Id, Payments = [new(PaymentMethod.Credit, 3.5m, null)] };
+        var (_, creditWhy) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", onCredit);
+        Assert.NotNull(creditWhy);   // a walk-in customer has no credit limit
+        Assert.NotNull((await shop.ApiAsync<CustomerCreditDto>(HttpMethod.Get, $"/api/pos/customers/{dina.Id}/credit")).Data);
+
+        var waste = new StockAdjustmentRequest(Guid.Empty, TelsaTia.Domain.Inventory.AdjustmentReason.Wastage, null, "dropped", [new StockAdjustmentLineRequest(shop.Tea, 1, 0)]);
+        Assert.NotNull((await shop.ApiAsync<string>(HttpMethod.Post, "/api/pos/wastage", waste)).Message);
+        await shop.Till.Http.GetAsync("/logout");
+        await shop.Till.LoginAsync(shop.Manager, "2222");
+        var (doc, wasteWhy) = await shop.ApiAsync<string>(HttpMethod.Post, "/api/pos/wastage", waste);
+        Assert.True(doc is not null, wasteWhy);
+        using var scope = shop.Till.App.Services.CreateScope();
+        Assert.Equal(7, await scope.ServiceProvider.GetRequiredService<AppDbContext>().StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
+    }
 }
