@@ -121,7 +121,7 @@ public static class CloudStandIn
 
     /// <summary>
     /// Signs up a business (owner <paramref name="email"/>, password "owner-pass") on the default
-    /// plan's trial, adds a cashier (cashier.EMAIL, PIN 1234) at its main branch, one product to sell
+    /// plan's trial, adds a cashier (cashier.EMAIL, PIN 1234) at its main branch, two products to sell
     /// and one desktop till; returns the till's one-time activation code.
     /// </summary>
     public static async Task<string> SetupAsync(WebApplication app, string email)
@@ -134,7 +134,8 @@ public static class CloudStandIn
         ctx.TenantId = owner.TenantId; ctx.UserId = owner.UserId; ctx.UserName = owner.FullName;
         var branch = await sp.GetRequiredService<IAppDbContext>().Branches.SingleAsync();
         await sp.GetRequiredService<UserService>().CreateAsync("Cashier", "cashier." + email, UserRole.Cashier, branch.Id, null, "1234");
-        await sp.GetRequiredService<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = "TEA", Name = "Green tea", SellingPrice = 3.50m });
+        foreach (var (sku, name, price) in new[] { ("TEA", "Green tea", 3.50m), ("BUN", "Sweet bun", 4.25m) })
+            await sp.GetRequiredService<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = sku, Name = name, SellingPrice = price });
         return (await sp.GetRequiredService<TerminalService>().CreateDesktopAsync(branch.Id, "Till 1")).ActivationCode;
     }
 }
