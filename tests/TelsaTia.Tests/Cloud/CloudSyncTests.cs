@@ -94,4 +94,22 @@ public sealed class CloudSyncTests : IAsyncLifetime
         Assert.Equal(stored.Version, local.Version);
         Assert.Equal(0, till.Services.GetRequiredService<SyncStatus>().Pending);
     }
+
+    [Fact]
+    public async Task The_Setup_page_shows_a_refused_code_activates_with_the_printed_one_and_the_worker_pushes_on_its_interval()
+    {
+        await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 5);
+        var refused = await started.PostFormAsync("/Setup", ("CloudUrl", url), ("Code", "AAAAA-BBBBB"));
+        Assert.Contains("Activation code is invalid or has expired.", await refused.Content.ReadAsStringAsync());
+        Assert.Equal("/Login", (await started.PostFormAsync("/Setup", ("CloudUrl", url), ("Code", code))).Headers.Location?.OriginalString);
+        Assert.Contains("Cashier", await started.Http.GetStringAsync("/Login"));
+
+        Guid added;
+        using (var scope = started.App.Services.CreateScope())
+            added = (await scope.ServiceProvider.GetRequiredService<CustomerService>().QuickAddAsync(new QuickCustomerRequest("Mary Lee", "0771234567", ""), default)).Id;
+        using var cloudScope = cloud.Services.CreateScope();
+        var customers = cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().Customers.IgnoreQueryFilters();
+        for (var i = 0; i < 200 && !await customers.AnyAsync(c => c.Id == added); i++) await Task.Delay(100);
+        Assert.True(await customers.AnyAsync(c => c.Id == added));
+    }
 }
