@@ -135,7 +135,7 @@ public sealed class DayCloseService(IAppDbContext db, ICurrentContext ctx, ICloc
         var stillToBank = Money.Round(cashTaken - shortfall - heldBack);
 
         // --- Sales net of returns ---------------------------------------------------------
-        var invoices = days.Where(x => x.Kind == SaleKind.Invoice).ToList();
+        var invoices = days.Where(x => x.Kind is SaleKind.Sale or SaleKind.Invoice).ToList();
         var returns = days.Where(x => x.Kind == SaleKind.Return).ToList();
         var soldTotal = invoices.Sum(x => x.GrandTotal);
         var returnedTotal = returns.Sum(x => x.GrandTotal);
