@@ -6,6 +6,7 @@ using TelsaTia.Application.Catalog;
 using TelsaTia.Application.Inventory;
 using TelsaTia.Application.Sync;
 using TelsaTia.Contracts;
+using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Domain.Tenancy;
 using TelsaTia.Infrastructure.Persistence;
@@ -28,10 +29,11 @@ public sealed class SyncedTill : IAsyncDisposable
     public Guid Manager { get; init; }
     public Guid Tea { get; init; }
 
-    public static async Task<SyncedTill> StartAsync()
+    public static async Task<SyncedTill> StartAsync(IndustryPack pack = IndustryPack.Retail)
     {
         var cloud = await Cloud.StartAsync();
-        await cloud.RegisterAsync();
+        var owner = await cloud.Get<AccountService>().RegisterAsync(new RegisterTenantRequest("Corner Shop", pack, "Ana", "ana@corner.test", "secret-pass", "Main"));
+        (cloud.Context.TenantId, cloud.Context.UserId) = (owner.TenantId, owner.UserId);
         var branch = await cloud.Get<AppDbContext>().Branches.SingleAsync();
         cloud.Context.BranchId = branch.Id;
         var users = cloud.Get<UserService>();

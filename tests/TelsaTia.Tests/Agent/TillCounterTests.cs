@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using TelsaTia.Application.Admin;
 using TelsaTia.Application.Sales;
 using TelsaTia.Contracts;
+using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Infrastructure.Persistence;
 using TelsaTia.PosUi.Controllers;
@@ -17,9 +18,9 @@ public class TillCounterTests
         new(Guid.CreateVersion7(), SaleKind.Sale, null, OrderType.Sale, null, null, null, null, null, null,
             [new CheckoutLineRequest(product, qty, null)], [new CheckoutPaymentRequest(PaymentMethod.Cash, cash, null)]);
 
-    static async Task<SyncedTill> OpenShopAsync()
+    static async Task<SyncedTill> OpenShopAsync(IndustryPack pack = IndustryPack.Retail)
     {
-        var shop = await SyncedTill.StartAsync();
+        var shop = await SyncedTill.StartAsync(pack);
         await shop.Till.LoginAsync(shop.Cashier, "1111");
         await shop.ApiAsync<ShiftDto>(HttpMethod.Post, "/api/pos/shift/open", new OpenShiftRequest(20));
         return shop;
@@ -116,5 +117,32 @@ public class TillCounterTests
         Assert.True(doc is not null, wasteWhy);
         using var scope = shop.Till.App.Services.CreateScope();
         Assert.Equal(7, await scope.ServiceProvider.GetRequiredService<AppDbContext>().StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
+    }
+
+    [Fact]
+    public async Task A_restaurant_fires_a_kitchen_ticket_sees_it_on_its_station_marks_it_ready_and_prints_it()
+    {
+        await using var shop = await OpenShopAsync(IndustryPack.Restaurant);
+        var (fired, why) = await shop.ApiAsync<IReadOnlyList<string>>(HttpMethod.Post, "/api/pos/kitchen/fire",
+            new[] { new KitchenFireRequest("Bar", "Table 1", null, null, [new KitchenFireLine("Green tea", 2, null)]) });
+        Assert.True(fired is { Count: 1 }, why);
+        var (tickets, _) = await shop.ApiAsync<IReadOnlyList<TelsaTia.Application.Sales.KitchenTicketDto>>(HttpMethod.Get, "/api/pos/kitchen/tickets?station=Bar");
+        var ticket = Assert.Single(tickets!);
+        var (_, backwards) = await shop.ApiAsync<bool>(HttpMethod.Post, $"/api/pos/kitchen/{ticket.Id}/status", new PosApiController.KitchenStatusChange(KitchenStatus.Ready));
+        Assert.Null(backwards);
+        Assert.Contains("Bar", (await shop.ApiAsync<IReadOnlyList<string>>(HttpMethod.Get, "/api/pos/kitchen/stations")).Data!);
+        var printer = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        printer.Start();
+        shop.Till.App.Services.GetRequiredService<TelsaTia.Agent.AgentConfigStore>().Update(c => c.KitchenPrinter =
+            new() { Mode = TelsaTia.Agent.Hardware.PrinterMode.Network, Host = "127.0.0.1", Port = ((IPEndPoint)printer.LocalEndpoint).Port });
+        var job = Task.Run(async () =>
+        {
+            using var client = await printer.AcceptTcpClientAsync();
+            return await new StreamReader(client.GetStream(), System.Text.Encoding.ASCII).ReadToEndAsync();
+        });
+        var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", "Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
+        Assert.Equal(HttpStatusCode.OK, (await shop.Till.Http.PostAsJsonAsync("/hw/kot", kot, JsonDefaults.Options)).StatusCode);
+        Assert.Contains("Green tea", await job.WaitAsync(TimeSpan.FromSeconds(10)));
+        printer.Stop();
     }
 }
