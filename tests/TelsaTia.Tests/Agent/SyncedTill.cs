@@ -19,7 +19,8 @@ namespace TelsaTia.Tests.Agent;
 /// <summary>
 /// A till activated for a shop made on the cloud's services, with the cloud's first pull applied
 /// the way its first sync applies it: a cashier (PIN 1111), a manager (PIN 2222) and Green tea
-/// (3.50, barcode 4001, ten in stock).
+/// (3.50, barcode 4001, ten in stock), and a
+/// customer, Dina Stores, allowed 100 on credit.
 /// </summary>
 public sealed class SyncedTill : IAsyncDisposable
 {
@@ -28,6 +29,8 @@ public sealed class SyncedTill : IAsyncDisposable
     public Guid Cashier { get; init; }
     public Guid Manager { get; init; }
     public Guid Tea { get; init; }
+    /// <summary>A customer with a credit limit of 100.</summary>
+    public Guid Account { get; init; }
 
     public static async Task<SyncedTill> StartAsync(IndustryPack pack = IndustryPack.Retail)
     {
@@ -41,6 +44,7 @@ public sealed class SyncedTill : IAsyncDisposable
         await users.CreateAsync("Max Manager", "max@corner.test", UserRole.Manager, branch.Id, null, "2222");
         var tea = await cloud.Get<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = "TEA", Name = "Green tea", CostPrice = 2, SellingPrice = 3.5m, Barcodes = "4001" });
         await cloud.Get<StockAdjustmentService>().CreateAsync(new StockAdjustmentRequest(branch.Id, AdjustmentReason.OpeningStock, null, null, [new StockAdjustmentLineRequest(tea, 10, 2)]));
+        var account = await cloud.Get<TelsaTia.Application.Masters.CustomerAdminService>().SaveAsync(new() { Name = "Dina Stores", Phone = "0771234567", CreditLimit = 100 });
         var code = await cloud.Get<TerminalService>().CreateDesktopAsync(branch.Id, "Front");
         var till = (await cloud.Get<TerminalService>().ActivateAsync(new ActivateTerminalRequest(code.ActivationCode, "test", "1"))).Terminal;
         cloud.Context.TerminalId = till.Id;
@@ -52,7 +56,7 @@ public sealed class SyncedTill : IAsyncDisposable
         using (var scope = tillHost.App.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<ChangeApplier>().ApplyAsync(pull);
         var ids = await cloud.Get<AppDbContext>().Users.ToDictionaryAsync(u => u.Role, u => u.Id);
-        return new SyncedTill { Cloud = cloud, Till = tillHost, Cashier = ids[UserRole.Cashier], Manager = ids[UserRole.Manager], Tea = tea };
+        return new SyncedTill { Cloud = cloud, Till = tillHost, Cashier = ids[UserRole.Cashier], Manager = ids[UserRole.Manager], Tea = tea, Account = account };
     }
 
     /// <summary>Calls the till's API and unwraps its envelope; a refusal comes back as its message.</summary>

@@ -91,7 +91,7 @@ public class TillCounterTests
     }
 
     [Fact]
-    public async Task Card_and_cash_split_a_bill_a_customer_buys_on_credit_and_a_manager_records_wastage()
+    public async Task Card_and_cash_split_a_bill_a_manager_sells_on_account_within_the_credit_limit_and_records_wastage()
     {
         await using var shop = await OpenShopAsync();
         var (preview, _) = await shop.ApiAsync<IReadOnlyList<DiscountPreviewLineResult>>(HttpMethod.Post, "/api/pos/discounts/preview",
@@ -106,8 +106,7 @@ public class TillCounterTests
         var (dina, _) = await shop.ApiAsync<CustomerDto>(HttpMethod.Post, "/api/pos/customers", new QuickCustomerRequest("Dina", "0771234567", "dina@mail.test"));
         var onCredit = Sell(shop.Tea, 1, 0) with { CustomerId = dina!.Id, Payments = [new(PaymentMethod.Credit, 3.5m, null)] };
         var (_, creditWhy) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", onCredit);
-        Assert.NotNull(creditWhy);   // a walk-in customer has no credit limit
-        Assert.NotNull((await shop.ApiAsync<CustomerCreditDto>(HttpMethod.Get, $"/api/pos/customers/{dina.Id}/credit")).Data);
+        Assert.Equal("You do not have permission: Sell On Credit. Ask a manager.", creditWhy);
 
         var waste = new StockAdjustmentRequest(Guid.Empty, TelsaTia.Domain.Inventory.AdjustmentReason.Wastage, null, "dropped", [new StockAdjustmentLineRequest(shop.Tea, 1, 0)]);
         Assert.NotNull((await shop.ApiAsync<string>(HttpMethod.Post, "/api/pos/wastage", waste)).Message);
@@ -115,8 +114,13 @@ public class TillCounterTests
         await shop.Till.LoginAsync(shop.Manager, "2222");
         var (doc, wasteWhy) = await shop.ApiAsync<string>(HttpMethod.Post, "/api/pos/wastage", waste);
         Assert.True(doc is not null, wasteWhy);
+        var onAccount = Sell(shop.Tea, 1, 0) with { CustomerId = shop.Account, Payments = [new(PaymentMethod.Credit, 3.5m, null)] };
+        var (account, accountWhy) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", onAccount);
+        Assert.True(account is not null, accountWhy);
+        var (credit, _) = await shop.ApiAsync<CustomerCreditDto>(HttpMethod.Get, $"/api/pos/customers/{shop.Account}/credit");
+        Assert.False(credit!.Known);   // the till leaves the account balance to the cloud
         using var scope = shop.Till.App.Services.CreateScope();
-        Assert.Equal(7, await scope.ServiceProvider.GetRequiredService<AppDbContext>().StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
+        Assert.Equal(6, await scope.ServiceProvider.GetRequiredService<AppDbContext>().StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
     }
 
     [Fact]
