@@ -65,6 +65,10 @@ public class TillCounterTests
 
         await shop.ApiAsync<CustomerDto>(HttpMethod.Post, "/api/pos/customers", new QuickCustomerRequest("Dina", "0771234567", "dina@mail.test"));
         Assert.Single((await shop.ApiAsync<IReadOnlyList<CustomerDto>>(HttpMethod.Get, "/api/pos/customers?q=Dina")).Data!);
+        var (loyalty, loyaltyWhy) = await shop.ApiAsync<LoyaltyDto>(HttpMethod.Get, $"/api/pos/customers/{shop.Account}/loyalty");
+        Assert.True(loyalty is not null, loyaltyWhy);
+        var (prices, pricesWhy) = await shop.ApiAsync<Dictionary<Guid, decimal>>(HttpMethod.Get, $"/api/pos/customers/{shop.Account}/prices?productIds={shop.Tea}");
+        Assert.True(prices is not null, pricesWhy);
 
         var (cashIn, _) = await shop.ApiAsync<PosCashResultDto>(HttpMethod.Post, "/api/pos/cash", new PosCashRequest(CashMovementType.CashIn, 50, null, null, null, "float"));
         Assert.Equal(50, cashIn!.DrawerEffect);
