@@ -10,23 +10,6 @@ using TelsaTia.Infrastructure.Persistence;
 
 namespace TelsaTia.Tests.Accounts;
 
-/// <summary>The request's identity; a test signs someone in by setting it.</summary>
-public sealed class TestContext : ICurrentContext
-{
-    public Guid TenantId { get; set; }
-    public Guid? UserId { get; set; }
-    public string UserName => "test";
-    public Guid? BranchId { get; set; }
-    public Guid? TerminalId { get; set; }
-}
-
-/// <summary>A clock the test can move, to reach an end date or turn a clock back.</summary>
-public sealed class TestClock : IClock
-{
-    public DateTime UtcNow { get; set; } = DateTime.UtcNow;
-    public DateOnly Today => DateOnly.FromDateTime(UtcNow);
-}
-
 /// <summary>The cloud's services as its host builds them, on a fresh PostgreSQL database that is dropped at the end.</summary>
 public sealed class Cloud : IAsyncDisposable
 {

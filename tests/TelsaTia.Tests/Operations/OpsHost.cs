@@ -9,26 +9,11 @@ using Npgsql;
 
 namespace TelsaTia.Tests.Operations;
 
-public sealed class TestClock : IClock
-{
-    public DateTime UtcNow { get; set; } = DateTime.UtcNow;
-    public DateOnly Today => DateOnly.FromDateTime(UtcNow);
-}
-
-public sealed class TestContext : ICurrentContext
-{
-    public Guid TenantId { get; set; }
-    public Guid? UserId { get; set; }
-    public string UserName => "tester";
-    public Guid? BranchId { get; set; }
-    public Guid? TerminalId { get; set; }
-}
-
 /// <summary>The services as a host builds them, on a fresh SQLite file or PostgreSQL database, with one tenant, branch and owner.</summary>
 public sealed class OpsHost : IAsyncDisposable
 {
     public TestClock Clock { get; } = new();
-    public TestContext Ctx { get; } = new();
+    public TestContext Ctx { get; } = new() { UserName = "tester" };
     public ServiceProvider Services { get; private set; } = null!;
     public Branch Branch { get; private set; } = null!;
     public string ConnectionString { get; private set; } = "";

@@ -14,23 +14,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace TelsaTia.Tests.Reports;
 
-/// <summary>The signed-in owner at till A of branch A.</summary>
-public sealed class TestContext : ICurrentContext
-{
-    public Guid TenantId { get; set; }
-    public Guid? UserId { get; set; }
-    public string UserName => "Owner";
-    public Guid? BranchId { get; set; }
-    public Guid? TerminalId { get; set; }
-}
-
-/// <summary>Noon on 10 March 2026 at the site's +05:30.</summary>
-public sealed class FixedClock : IClock
-{
-    public DateTime UtcNow => ReportData.At(ReportData.Day2, 12);
-    public DateOnly Today => ReportData.Day2;
-}
-
 /// <summary>
 /// One shop on a till database (SQLite) and a cloud database (PostgreSQL), both holding the same
 /// data: sales, a return, purchases, stock moves, cash, repairs and loyalty across two days and
@@ -42,7 +25,7 @@ public sealed class ReportData : IAsyncLifetime
     public static DateTime At(DateOnly d, int hour) =>
         DateTime.SpecifyKind(d.ToDateTime(new TimeOnly(hour, 0)) - ReportKit.LocalOffset, DateTimeKind.Utc);
 
-    public readonly TestContext Ctx = new() { TenantId = Guid.NewGuid() };
+    public readonly TestContext Ctx = new() { TenantId = Guid.NewGuid(), UserName = "Owner" };
     public readonly Guid Owner = Guid.NewGuid(), BranchA = Guid.NewGuid(), BranchB = Guid.NewGuid(), TillA = Guid.NewGuid(), TillB = Guid.NewGuid(),
         Cashier = Guid.NewGuid(), Clerk = Guid.NewGuid(), Drinks = Guid.NewGuid(), Soft = Guid.NewGuid(), Supplier = Guid.NewGuid(), Customer = Guid.NewGuid(),
         Cola = Guid.NewGuid(), Whisky = Guid.NewGuid(), Phone = Guid.NewGuid(), Deposit = Guid.NewGuid(), OldStock = Guid.NewGuid(),
@@ -72,7 +55,8 @@ public sealed class ReportData : IAsyncLifetime
 
     private async Task<ServiceProvider> StartAsync(DatabaseProvider provider, string conn, HostRole role)
     {
-        var sp = new ServiceCollection().AddLogging().AddSingleton<ICurrentContext>(Ctx).AddSingleton<IClock>(new FixedClock())
+        // The clock stands at noon on 10 March 2026 at the site's +05:30.
+        var sp = new ServiceCollection().AddLogging().AddSingleton<ICurrentContext>(Ctx).AddSingleton<IClock>(new TestClock { UtcNow = At(Day2, 12) })
             .AddApplication().AddInfrastructure(provider, conn, new PosHostOptions { Role = role }).BuildServiceProvider();
         var init = await TelsaTia.Infrastructure.DependencyInjection.InitialiseDatabaseAsync(sp);
         Assert.True(init.Ok, init.Failure);
