@@ -139,18 +139,11 @@ public class TillCounterTests
         var (_, backwards) = await shop.ApiAsync<bool>(HttpMethod.Post, $"/api/pos/kitchen/{ticket.Id}/status", new PosApiController.KitchenStatusChange(KitchenStatus.Ready));
         Assert.Null(backwards);
         Assert.Contains("Bar", (await shop.ApiAsync<IReadOnlyList<string>>(HttpMethod.Get, "/api/pos/kitchen/stations")).Data!);
-        var printer = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        printer.Start();
+        using var printer = new TestPrinter();
         shop.Till.App.Services.GetRequiredService<TelsaTia.Agent.AgentConfigStore>().Update(c => c.KitchenPrinter =
-            new() { Mode = TelsaTia.Agent.Hardware.PrinterMode.Network, Host = "127.0.0.1", Port = ((IPEndPoint)printer.LocalEndpoint).Port });
-        var job = Task.Run(async () =>
-        {
-            using var client = await printer.AcceptTcpClientAsync();
-            return await new StreamReader(client.GetStream(), System.Text.Encoding.ASCII).ReadToEndAsync();
-        });
+            new() { Mode = TelsaTia.Agent.Hardware.PrinterMode.Network, Host = "127.0.0.1", Port = printer.Port });
         var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", "Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
         Assert.Equal(HttpStatusCode.OK, (await shop.Till.Http.PostAsJsonAsync("/hw/kot", kot, JsonDefaults.Options)).StatusCode);
-        Assert.Contains("Green tea", await job.WaitAsync(TimeSpan.FromSeconds(10)));
-        printer.Stop();
+        Assert.Contains("Green tea", await printer.Job.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

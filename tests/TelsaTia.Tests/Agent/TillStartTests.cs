@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Text;
 using TelsaTia.Agent.Hardware;
 using TelsaTia.Contracts;
 
@@ -24,20 +22,11 @@ public class TillStartTests
     [Fact]
     public async Task A_receipt_posted_to_hw_receipt_reaches_the_network_printer()
     {
-        var printer = new TcpListener(IPAddress.Loopback, 0);
-        printer.Start();
-        var port = ((IPEndPoint)printer.LocalEndpoint).Port;
+        using var printer = new TestPrinter();
         await using var till = await TestTill.StartAsync(c =>
         {
             c.TerminalId = Guid.NewGuid(); c.ProtectedToken = "activated";
-            c.ReceiptPrinter = new() { Mode = PrinterMode.Network, Host = "127.0.0.1", Port = port };
-        });
-        var job = Task.Run(async () =>
-        {
-            using var client = await printer.AcceptTcpClientAsync();
-            using var buffer = new MemoryStream();
-            await client.GetStream().CopyToAsync(buffer);
-            return Encoding.ASCII.GetString(buffer.ToArray());
+            c.ReceiptPrinter = new() { Mode = PrinterMode.Network, Host = "127.0.0.1", Port = printer.Port };
         });
 
         var receipt = new ReceiptDto("Tax invoice", ["Corner Shop"], "INV-0007", DateTime.UtcNow, "Ana", null,
@@ -46,11 +35,10 @@ public class TillStartTests
         var res = await till.Http.PostAsJsonAsync("/hw/receipt", receipt, JsonDefaults.Options);
 
         Assert.Equal(HttpStatusCode.OK, res.StatusCode);
-        var bytes = await job.WaitAsync(TimeSpan.FromSeconds(10));
+        var bytes = await printer.Job.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Contains("INV-0007", bytes);
         Assert.Contains("Green tea", bytes);
         Assert.Contains("7.00", bytes);
         Assert.Contains("Thank you", bytes);
-        printer.Stop();
     }
 }
