@@ -38,11 +38,12 @@ public sealed class Cloud : IAsyncDisposable
     /// <summary>A service from a new scope, as each request gets one.</summary>
     public T Get<T>() where T : notnull => sp.CreateScope().ServiceProvider.GetRequiredService<T>();
 
-    /// <summary>Signs up a business on the default plan and signs its owner in.</summary>
-    public async Task<SignedInUser> RegisterAsync(string email = "ana@corner.test")
+    /// <summary>Signs up a business on the trial of the given plan (the default plan when none) and signs its owner in.</summary>
+    public async Task<SignedInUser> RegisterAsync(string email = "ana@corner.test", IndustryPack pack = IndustryPack.Retail,
+        string? package = null, string company = "Corner Shop")
     {
         var owner = await Get<AccountService>().RegisterAsync(
-            new RegisterTenantRequest("Corner Shop", IndustryPack.Retail, "Ana", email, "secret-pass", "Main"));
+            new RegisterTenantRequest(company, pack, "Ana", email, "secret-pass", "Main", package));
         Context.TenantId = owner.TenantId;
         Context.UserId = owner.UserId;
         return owner;

@@ -35,8 +35,7 @@ public sealed class SyncedTill : IAsyncDisposable
     public static async Task<SyncedTill> StartAsync(IndustryPack pack = IndustryPack.Retail)
     {
         var cloud = await Cloud.StartAsync();
-        var owner = await cloud.Get<AccountService>().RegisterAsync(new RegisterTenantRequest("Corner Shop", pack, "Ana", "ana@corner.test", "secret-pass", "Main"));
-        (cloud.Context.TenantId, cloud.Context.UserId) = (owner.TenantId, owner.UserId);
+        await cloud.RegisterAsync(pack: pack);
         var branch = await cloud.Get<AppDbContext>().Branches.SingleAsync();
         cloud.Context.BranchId = branch.Id;
         var users = cloud.Get<UserService>();

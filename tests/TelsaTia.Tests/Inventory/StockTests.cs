@@ -4,7 +4,6 @@ using TelsaTia.Application.Admin;
 using TelsaTia.Application.Catalog;
 using TelsaTia.Application.Inventory;
 using TelsaTia.Contracts;
-using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Infrastructure.Persistence;
 using TelsaTia.Tests.Accounts;
@@ -18,9 +17,7 @@ public class StockTests
     {
         var cloud = await Cloud.StartAsync();
         // The Growth trial: stock moves between up to three branches.
-        var owner = await cloud.Get<AccountService>().RegisterAsync(new RegisterTenantRequest(
-            "Corner Shop", IndustryPack.Retail, "Ana", "ana@corner.test", "secret-pass", "Main", "GROWTH"));
-        (cloud.Context.TenantId, cloud.Context.UserId) = (owner.TenantId, owner.UserId);
+        await cloud.RegisterAsync(package: "GROWTH");
         var main = (await cloud.Get<AppDbContext>().Branches.SingleAsync()).Id;
         cloud.Context.BranchId = main;
         var tea = await cloud.Get<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = "TEA", Name = "Green tea", CostPrice = 2, SellingPrice = 3.5m });

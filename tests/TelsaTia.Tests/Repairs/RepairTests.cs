@@ -53,9 +53,7 @@ public class RepairTests
     public async Task A_phone_sold_with_its_IMEI_is_found_under_warranty_by_a_manager()
     {
         await using var cloud = await Cloud.StartAsync();
-        var owner = await cloud.Get<AccountService>().RegisterAsync(new RegisterTenantRequest(
-            "Corner Phones", IndustryPack.Retail, "Ana", "ana@corner.test", "secret-pass", "Main", "PRO"));
-        (cloud.Context.TenantId, cloud.Context.UserId) = (owner.TenantId, owner.UserId);
+        await cloud.RegisterAsync(package: "PRO", company: "Corner Phones");
         var main = (await cloud.Get<AppDbContext>().Branches.SingleAsync()).Id;
         cloud.Context.BranchId = main;
         await cloud.Get<SettingsService>().SaveAsync("Corner Phones", IndustryPack.Retail,
