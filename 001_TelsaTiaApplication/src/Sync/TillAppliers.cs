@@ -62,10 +62,13 @@ public sealed class ChangeApplier(IAppDbContext db)
         await db.SaveChangesAsync(ct);
     }
 
-    private async Task Upsert<T>(DbSet<T> set, ChangeRecord c, CancellationToken ct) where T : SyncEntity
+    private Task Upsert<T>(DbSet<T> set, ChangeRecord c, CancellationToken ct) where T : SyncEntity
+        => AddOrCopyAsync(db, set, c.Data.Deserialize<T>(JsonDefaults.Options)!, ct);
+
+    /// <summary>Adds a row not yet here, or copies the incoming values onto the one that is.</summary>
+    internal static async Task AddOrCopyAsync<T>(IAppDbContext db, DbSet<T> set, T incoming, CancellationToken ct) where T : SyncEntity
     {
-        var incoming = c.Data.Deserialize<T>(JsonDefaults.Options)!;
-        var existing = await set.IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == c.Id, ct);
+        var existing = await set.IgnoreQueryFilters().FirstOrDefaultAsync(e => e.Id == incoming.Id, ct);
         if (existing is null) set.Add(incoming);
         else db.CopyValues(existing, incoming);
     }
@@ -77,11 +80,7 @@ public sealed class IncomingTransferApplier(IAppDbContext db)
     public async Task ApplyAsync(IReadOnlyList<StockTransfer>? transfers, CancellationToken ct = default)
     {
         foreach (var t in transfers ?? [])
-        {
-            var existing = await db.StockTransfers.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.Id == t.Id, ct);
-            if (existing is null) db.StockTransfers.Add(t);
-            else db.CopyValues(existing, t);
-        }
+            await ChangeApplier.AddOrCopyAsync(db, db.StockTransfers, t, ct);
         await db.SaveChangesAsync(ct);
     }
 }
