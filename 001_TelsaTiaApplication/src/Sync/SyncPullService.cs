@@ -99,6 +99,13 @@ namespace TelsaTia.Application.Sync
             await Append(db.Customers, "customers");
             await Append(db.StockBalances, "stockBalances");
             await Append(db.StockTransfers, "stockTransfers");
+            await Append(db.Suppliers, "suppliers");
+            await Append(db.ProductPrices, "productPrices");
+            await Append(db.ExpenseCategories, "expenseCategories");
+            await Append(db.ScaleBarcodeProfiles, "scaleBarcodeProfiles");
+            await Append(db.DiscountRules, "discountRules");
+            await Append(db.CustomerGroups, "customerGroups");
+            await Append(db.GroupPrices, "groupPrices");
 
             var ordered = all.OrderBy(c => c.Version).Take(limit).ToList();
 

@@ -44,6 +44,13 @@ public sealed class ChangeApplier(IAppDbContext db)
                 "customers" => Upsert(db.Customers, c, ct),
                 "stockBalances" => Upsert(db.StockBalances, c, ct),
                 "stockTransfers" => Upsert(db.StockTransfers, c, ct),
+                "suppliers" => Upsert(db.Suppliers, c, ct),
+                "productPrices" => Upsert(db.ProductPrices, c, ct),
+                "expenseCategories" => Upsert(db.ExpenseCategories, c, ct),
+                "scaleBarcodeProfiles" => Upsert(db.ScaleBarcodeProfiles, c, ct),
+                "discountRules" => Upsert(db.DiscountRules, c, ct),
+                "customerGroups" => Upsert(db.CustomerGroups, c, ct),
+                "groupPrices" => Upsert(db.GroupPrices, c, ct),
                 _ => Task.CompletedTask, // a type this till does not keep
             };
             await apply;

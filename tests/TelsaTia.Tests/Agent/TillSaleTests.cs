@@ -1,4 +1,9 @@
+using TelsaTia.Application.Catalog;
+using TelsaTia.Application.Masters;
+using TelsaTia.Application.Sync;
 using TelsaTia.Contracts;
+using TelsaTia.Domain.Catalog;
+using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Domain.Sync;
 using TelsaTia.Infrastructure.Persistence;
@@ -39,5 +44,23 @@ public class TillSaleTests
         }
         var (closed, _) = await shop.ApiAsync<ShiftDto>(HttpMethod.Post, "/api/pos/shift/close", new CloseShiftRequest(27));
         Assert.Equal(ShiftStatus.Closed, closed!.Status);
+    }
+
+    [Fact]
+    public async Task A_scale_layout_made_in_the_cloud_reaches_the_till_on_the_next_pull_and_its_sticker_scans_as_a_weight()
+    {
+        await using var shop = await SyncedTill.StartAsync(IndustryPack.Grocery);
+        await shop.Cloud.Get<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = "12345", Name = "Cheddar", SellingPrice = 20 });
+        await shop.Cloud.Get<ScaleBarcodeProfileService>().SaveAsync(new ScaleBarcodeProfileEdit
+            { Name = "Deli", Prefix = "2", PluStart = 1, PluLength = 5, ValueStart = 7, ValueLength = 5, ValueKind = ScaleBarcodeValueKind.Weight, ValueDecimals = 3 });
+        using (var scope = shop.Till.App.Services.CreateScope())
+        {
+            var changes = scope.ServiceProvider.GetRequiredService<ChangeApplier>();
+            await changes.ApplyAsync(await shop.Cloud.Get<SyncPullService>().PullAsync(await changes.GetCursorAsync(), SyncPullService.MaxBatch));
+        }
+        await shop.Till.LoginAsync(shop.Cashier, "1111");
+
+        var (scanned, _) = await shop.ApiAsync<ProductLookupDto>(HttpMethod.Get, "/api/pos/products/scan/2123450012500");
+        Assert.Equal(("Cheddar", 1.25m), (scanned!.Name, scanned.ScannedQuantity));
     }
 }

@@ -4,6 +4,7 @@ using TelsaTia.Agent.Sync;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Sales;
 using TelsaTia.Contracts;
+using TelsaTia.Domain.Inventory;
 using TelsaTia.Stubs.Cloud;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
@@ -43,8 +44,9 @@ public sealed class CloudSyncTests : IAsyncLifetime
     }
 
     /// <summary>Activates the till with the code and stores its identity, as the Setup page does.</summary>
-    private async Task ActivateAsync()
+    private async Task ActivateAsync(WebApplication? app = null)
     {
+        var till = app ?? this.till;
         var resp = await till.Services.GetRequiredService<CloudClient>().ActivateAsync(url, code, default);
         var vault = till.Services.GetRequiredService<TokenVault>();
         till.Services.GetRequiredService<AgentConfigStore>().Update(c =>
@@ -111,5 +113,29 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var customers = cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().Customers.IgnoreQueryFilters();
         for (var i = 0; i < 200 && !await customers.AnyAsync(c => c.Id == added); i++) await Task.Delay(100);
         Assert.True(await customers.AnyAsync(c => c.Id == added));
+    }
+
+    [Fact]
+    public async Task The_workers_first_round_after_activation_brings_the_clouds_stock_over_the_tills_own_figure()
+    {
+        using (var cloudScope = cloud.Services.CreateScope())
+        {
+            var db = cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>();
+            var tea = await db.Products.IgnoreQueryFilters().SingleAsync(p => p.Name == "Green tea");
+            var branch = await db.Branches.IgnoreQueryFilters().SingleAsync();
+            db.StockBalances.Add(new StockBalance { TenantId = tea.TenantId, BranchId = branch.Id, ProductId = tea.Id, OnHand = 10 });
+            await db.SaveChangesAsync();
+        }
+        // A long interval: the worker has looked once, found the till not activated, and waits.
+        await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
+        await ActivateAsync(started.App);
+        using var scope = started.App.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: false, default);
+        var balances = scope.ServiceProvider.GetRequiredService<IAppDbContext>().StockBalances;
+        Assert.Equal(1, await balances.ExecuteUpdateAsync(b => b.SetProperty(x => x.OnHand, 3)));
+
+        started.App.Services.GetRequiredService<SyncStatus>().TriggerNow();
+        for (var i = 0; i < 100 && await balances.AnyAsync(b => b.OnHand == 3); i++) await Task.Delay(100);
+        Assert.Equal(10, await balances.AsNoTracking().Select(b => b.OnHand).SingleAsync());
     }
 }
