@@ -58,8 +58,17 @@ public class TillCounterTests
 
         var (context, _) = await shop.ApiAsync<PosContextDto>(HttpMethod.Get, "/api/pos/context");
         Assert.NotNull(context);
-        var (held, _) = await shop.ApiAsync<HeldOrderDto>(HttpMethod.Post, "/api/pos/held", new SaveHeldOrderRequest(null, "Table by the door", null, "[]"));
+        var dining = new TelsaTia.Domain.Tenancy.DiningTable { Name = "T1", Area = "Door", Seats = 2 };
+        using (var tableScope = shop.Till.App.Services.CreateScope())
+        {
+            var db = tableScope.ServiceProvider.GetRequiredService<AppDbContext>();
+            (dining.TenantId, dining.BranchId) = await db.Branches.Select(b => ValueTuple.Create(b.TenantId, b.Id)).SingleAsync();
+            db.DiningTables.Add(dining);
+            await db.SaveChangesAsync();
+        }
+        var (held, _) = await shop.ApiAsync<HeldOrderDto>(HttpMethod.Post, "/api/pos/held", new SaveHeldOrderRequest(null, "Table by the door", dining.Id, "[]"));
         Assert.Single((await shop.ApiAsync<IReadOnlyList<HeldOrderDto>>(HttpMethod.Get, "/api/pos/held")).Data!);
+        Assert.True(Assert.Single((await shop.ApiAsync<IReadOnlyList<TableDto>>(HttpMethod.Get, "/api/pos/tables")).Data!).Occupied);
         await shop.ApiAsync<bool>(HttpMethod.Delete, "/api/pos/held/" + held!.Id);
         Assert.Empty((await shop.ApiAsync<IReadOnlyList<HeldOrderDto>>(HttpMethod.Get, "/api/pos/held")).Data!);
 
