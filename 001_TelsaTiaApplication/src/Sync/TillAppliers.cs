@@ -87,7 +87,12 @@ public sealed class IncomingTransferApplier(IAppDbContext db)
     public async Task ApplyAsync(IReadOnlyList<StockTransfer>? transfers, CancellationToken ct = default)
     {
         foreach (var t in transfers ?? [])
+        {
             await ChangeApplier.AddOrCopyAsync(db, db.StockTransfers, t, ct);
+            // The change feed brings transfers without their lines, so a transfer already here may lack them.
+            foreach (var l in t.Lines)
+                if (!await db.StockTransferLines.AnyAsync(x => x.Id == l.Id, ct)) db.StockTransferLines.Add(l);
+        }
         await db.SaveChangesAsync(ct);
     }
 }

@@ -32,10 +32,10 @@ public sealed class SyncedTill : IAsyncDisposable
     /// <summary>A customer with a credit limit of 100.</summary>
     public Guid Account { get; init; }
 
-    public static async Task<SyncedTill> StartAsync(IndustryPack pack = IndustryPack.Retail)
+    public static async Task<SyncedTill> StartAsync(IndustryPack pack = IndustryPack.Retail, string? package = null)
     {
         var cloud = await Cloud.StartAsync();
-        await cloud.RegisterAsync(pack: pack);
+        await cloud.RegisterAsync(pack: pack, package: package);
         var branch = await cloud.Get<AppDbContext>().Branches.SingleAsync();
         cloud.Context.BranchId = branch.Id;
         var users = cloud.Get<UserService>();

@@ -1,4 +1,9 @@
+using TelsaTia.Application.Admin;
+using TelsaTia.Application.Inventory;
+using TelsaTia.Application.Masters;
+using TelsaTia.Application.Sync;
 using TelsaTia.Contracts;
+using TelsaTia.Domain.Inventory;
 using TelsaTia.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,5 +31,40 @@ public class TillDocsTests
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         Assert.Equal(1, await db.Quotations.CountAsync());
         Assert.Equal(9, await db.StockBalances.Where(b => b.ProductId == shop.Tea).SumAsync(b => b.OnHand));
+    }
+
+    [Fact]
+    public async Task Goods_from_a_synced_supplier_a_transfer_out_and_one_arriving_short_each_move_the_tills_stock()
+    {
+        await using var shop = await SyncedTill.StartAsync(package: "GROWTH");
+        var cloud = shop.Cloud;
+        var supplier = await cloud.Get<SupplierService>().SaveAsync(new SupplierEdit { Name = "Leaf Traders" });
+        await cloud.Get<BranchService>().CreateAsync("B2", "Harbour", null, null);
+        var main = cloud.Context.BranchId!.Value;
+        var harbour = (await cloud.Get<AppDbContext>().Branches.SingleAsync(b => b.Code == "B2")).Id;
+        await cloud.Get<StockAdjustmentService>().CreateAsync(new StockAdjustmentRequest(harbour, AdjustmentReason.OpeningStock, null, null, [new StockAdjustmentLineRequest(shop.Tea, 5, 2)]));
+        var transfers = cloud.Get<StockTransferService>();
+        var sent = await transfers.SaveDraftAsync(new TransferRequest(null, harbour, main, DateOnly.FromDateTime(DateTime.UtcNow), null, [new TransferLineInput(shop.Tea, 3)]));
+        await transfers.SendAsync(sent);
+        using (var scope = shop.Till.App.Services.CreateScope())
+        {
+            var changes = scope.ServiceProvider.GetRequiredService<ChangeApplier>();
+            await changes.ApplyAsync(await cloud.Get<SyncPullService>().PullAsync(await changes.GetCursorAsync(), SyncPullService.MaxBatch));
+            await scope.ServiceProvider.GetRequiredService<IncomingTransferApplier>().ApplyAsync(await cloud.Get<SyncPullService>().IncomingTransfersAsync());
+        }
+        await shop.Till.LoginAsync(shop.Manager, "2222");
+
+        await shop.Till.PostFormAsync("/Pos/Docs?handler=Grn", ("FormToken", Guid.NewGuid().ToString()), ("SupplierId", supplier.ToString()), ("Lines", "TEA, 6, 2"));
+        await shop.Till.PostFormAsync("/Pos/Docs?handler=Transfer", ("FormToken", Guid.NewGuid().ToString()), ("ToBranchId", harbour.ToString()), ("Lines", "TEA, 1"));
+        var form = await shop.Till.Http.GetStringAsync("/Pos/Docs?tab=receive");
+        var line = System.Text.RegularExpressions.Regex.Match(form, "name=\"qty\\[([^\\]]+)\\]\"").Groups[1].Value;
+        var received = await shop.Till.PostFormAsync("/Pos/Docs?handler=Receive&tab=receive", ("FormToken", Guid.NewGuid().ToString()), ("transferId", sent.ToString()),
+            ($"qty[{line}]", "2"), ($"reason[{line}]", "one broken"));
+        Assert.Contains("Transfer received", await shop.Till.Http.GetStringAsync(received.Headers.Location!.OriginalString));
+
+        using var check = shop.Till.App.Services.CreateScope();
+        var db = check.ServiceProvider.GetRequiredService<AppDbContext>();
+        Assert.Equal(10 + 6 - 1 + 2, await db.StockBalances.Where(b => b.ProductId == shop.Tea && b.BranchId == main).SumAsync(b => b.OnHand));
+        Assert.Equal(3, await db.OutboxMessages.CountAsync(m => m.Type.StartsWith("doc.")));
     }
 }

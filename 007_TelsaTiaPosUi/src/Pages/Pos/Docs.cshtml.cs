@@ -230,7 +230,7 @@ public sealed class DocsModel : PageModel
     public Task<IActionResult> OnPostReceiveAsync(Guid transferId, Dictionary<Guid, decimal> qty,
         Dictionary<Guid, string> reason, CancellationToken ct) => RunAsync("receive", async () =>
     {
-        // Only product keys posted in qty become lines. A key missing from reason gets a null
+        // Only transfer line keys posted in qty become lines. A key missing from reason gets a null
         // reason.
         await docs.ReceiveTransferAsync(new(transferId, Today, Note,
             qty.Select(kv => new ReceiveLineInput(kv.Key, kv.Value, reason.GetValueOrDefault(kv.Key))).ToList()), ct);
