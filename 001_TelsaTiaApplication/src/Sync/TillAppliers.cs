@@ -90,8 +90,8 @@ public sealed class IncomingTransferApplier(IAppDbContext db)
         {
             await ChangeApplier.AddOrCopyAsync(db, db.StockTransfers, t, ct);
             // The change feed brings transfers without their lines, so a transfer already here may lack them.
-            foreach (var l in t.Lines)
-                if (!await db.StockTransferLines.AnyAsync(x => x.Id == l.Id, ct)) db.StockTransferLines.Add(l);
+            var stored = await db.StockTransferLines.Where(x => x.StockTransferId == t.Id).Select(x => x.Id).ToListAsync(ct);
+            db.StockTransferLines.AddRange(t.Lines.Where(l => !stored.Contains(l.Id)));
         }
         await db.SaveChangesAsync(ct);
     }

@@ -1,3 +1,4 @@
+using TelsaTia.Stubs.Cloud;
 using Microsoft.Extensions.DependencyInjection;
 using TelsaTia.Application;
 using TelsaTia.Application.Abstractions;
@@ -16,7 +17,7 @@ public sealed class Cloud : IAsyncDisposable
     static readonly string Server = Environment.GetEnvironmentVariable("TELSATIA_TEST_PG")
         ?? "Host=127.0.0.1;Username=postgres;Password=postgres";
     readonly string name = "telsatia_" + Guid.NewGuid().ToString("N");
-    public TestContext Context { get; } = new();
+    public CloudContext Context { get; } = new();
     public TestClock Clock { get; } = new();
     ServiceProvider sp = null!;
 

@@ -47,15 +47,24 @@ public sealed class SyncedTill : IAsyncDisposable
         var code = await cloud.Get<TerminalService>().CreateDesktopAsync(branch.Id, "Front");
         var till = (await cloud.Get<TerminalService>().ActivateAsync(new ActivateTerminalRequest(code.ActivationCode, "test", "1"))).Terminal;
         cloud.Context.TerminalId = till.Id;
-        var pull = await cloud.Get<SyncPullService>().PullAsync(0, SyncPullService.MaxBatch);
 
         var tillHost = await TestTill.StartAsync(c => (c.TenantId, c.TenantName, c.BranchId, c.BranchCode, c.BranchName, c.TerminalId, c.TerminalCode)
             = (branch.TenantId, "Corner Shop", branch.Id, branch.Code, branch.Name, till.Id, till.Code));
         tillHost.App.Services.GetRequiredService<AgentConfigStore>().Update(c => c.ProtectedToken = "sealed");
-        using (var scope = tillHost.App.Services.CreateScope())
-            await scope.ServiceProvider.GetRequiredService<ChangeApplier>().ApplyAsync(pull);
         var ids = await cloud.Get<AppDbContext>().Users.ToDictionaryAsync(u => u.Role, u => u.Id);
-        return new SyncedTill { Cloud = cloud, Till = tillHost, Cashier = ids[UserRole.Cashier], Manager = ids[UserRole.Manager], Tea = tea, Account = account };
+        var shop = new SyncedTill { Cloud = cloud, Till = tillHost, Cashier = ids[UserRole.Cashier], Manager = ids[UserRole.Manager], Tea = tea, Account = account };
+        await shop.PullAsync();
+        return shop;
+    }
+
+    /// <summary>Brings the cloud's changes since the till's cursor, and the transfers on their way to it, as a sync round does.</summary>
+    public async Task PullAsync()
+    {
+        using var scope = Till.App.Services.CreateScope();
+        var changes = scope.ServiceProvider.GetRequiredService<ChangeApplier>();
+        var pull = Cloud.Get<SyncPullService>();
+        await changes.ApplyAsync(await pull.PullAsync(await changes.GetCursorAsync(), SyncPullService.MaxBatch));
+        await scope.ServiceProvider.GetRequiredService<IncomingTransferApplier>().ApplyAsync(await pull.IncomingTransfersAsync());
     }
 
     /// <summary>Calls the till's API and unwraps its envelope; a refusal comes back as its message.</summary>

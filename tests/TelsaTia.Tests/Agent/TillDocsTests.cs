@@ -1,7 +1,6 @@
 using TelsaTia.Application.Admin;
 using TelsaTia.Application.Inventory;
 using TelsaTia.Application.Masters;
-using TelsaTia.Application.Sync;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Infrastructure.Persistence;
@@ -46,12 +45,7 @@ public class TillDocsTests
         var transfers = cloud.Get<StockTransferService>();
         var sent = await transfers.SaveDraftAsync(new TransferRequest(null, harbour, main, DateOnly.FromDateTime(DateTime.UtcNow), null, [new TransferLineInput(shop.Tea, 3)]));
         await transfers.SendAsync(sent);
-        using (var scope = shop.Till.App.Services.CreateScope())
-        {
-            var changes = scope.ServiceProvider.GetRequiredService<ChangeApplier>();
-            await changes.ApplyAsync(await cloud.Get<SyncPullService>().PullAsync(await changes.GetCursorAsync(), SyncPullService.MaxBatch));
-            await scope.ServiceProvider.GetRequiredService<IncomingTransferApplier>().ApplyAsync(await cloud.Get<SyncPullService>().IncomingTransfersAsync());
-        }
+        await shop.PullAsync();
         await shop.Till.LoginAsync(shop.Manager, "2222");
 
         await shop.Till.PostFormAsync("/Pos/Docs?handler=Grn", ("FormToken", Guid.NewGuid().ToString()), ("SupplierId", supplier.ToString()), ("Lines", "TEA, 6, 2"));

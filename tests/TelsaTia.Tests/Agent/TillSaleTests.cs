@@ -1,6 +1,5 @@
 using TelsaTia.Application.Catalog;
 using TelsaTia.Application.Masters;
-using TelsaTia.Application.Sync;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Features;
@@ -53,11 +52,7 @@ public class TillSaleTests
         await shop.Cloud.Get<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = "12345", Name = "Cheddar", SellingPrice = 20 });
         await shop.Cloud.Get<ScaleBarcodeProfileService>().SaveAsync(new ScaleBarcodeProfileEdit
             { Name = "Deli", Prefix = "2", PluStart = 1, PluLength = 5, ValueStart = 7, ValueLength = 5, ValueKind = ScaleBarcodeValueKind.Weight, ValueDecimals = 3 });
-        using (var scope = shop.Till.App.Services.CreateScope())
-        {
-            var changes = scope.ServiceProvider.GetRequiredService<ChangeApplier>();
-            await changes.ApplyAsync(await shop.Cloud.Get<SyncPullService>().PullAsync(await changes.GetCursorAsync(), SyncPullService.MaxBatch));
-        }
+        await shop.PullAsync();
         await shop.Till.LoginAsync(shop.Cashier, "1111");
 
         var (scanned, _) = await shop.ApiAsync<ProductLookupDto>(HttpMethod.Get, "/api/pos/products/scan/2123450012500");

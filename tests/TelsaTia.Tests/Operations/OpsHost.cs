@@ -1,3 +1,4 @@
+using TelsaTia.Stubs.Cloud;
 using TelsaTia.Application;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Notifications;
@@ -13,7 +14,7 @@ namespace TelsaTia.Tests.Operations;
 public sealed class OpsHost : IAsyncDisposable
 {
     public TestClock Clock { get; } = new();
-    public TestContext Ctx { get; } = new() { UserName = "tester" };
+    public CloudContext Ctx { get; } = new() { UserName = "tester" };
     public ServiceProvider Services { get; private set; } = null!;
     public Branch Branch { get; private set; } = null!;
     public string ConnectionString { get; private set; } = "";

@@ -1,3 +1,4 @@
+using TelsaTia.Stubs.Cloud;
 using TelsaTia.Application;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Reports;
@@ -25,7 +26,7 @@ public sealed class ReportData : IAsyncLifetime
     public static DateTime At(DateOnly d, int hour) =>
         DateTime.SpecifyKind(d.ToDateTime(new TimeOnly(hour, 0)) - ReportKit.LocalOffset, DateTimeKind.Utc);
 
-    public readonly TestContext Ctx = new() { TenantId = Guid.NewGuid(), UserName = "Owner" };
+    public readonly CloudContext Ctx = new() { TenantId = Guid.NewGuid(), UserName = "Owner" };
     public readonly Guid Owner = Guid.NewGuid(), BranchA = Guid.NewGuid(), BranchB = Guid.NewGuid(), TillA = Guid.NewGuid(), TillB = Guid.NewGuid(),
         Cashier = Guid.NewGuid(), Clerk = Guid.NewGuid(), Drinks = Guid.NewGuid(), Soft = Guid.NewGuid(), Supplier = Guid.NewGuid(), Customer = Guid.NewGuid(),
         Cola = Guid.NewGuid(), Whisky = Guid.NewGuid(), Phone = Guid.NewGuid(), Deposit = Guid.NewGuid(), OldStock = Guid.NewGuid(),
