@@ -104,6 +104,7 @@ public interface IAppDbContext
     DbSet<TelsaTia.Domain.Licensing.TenantLicense> TenantLicenses { get; }
     DbSet<TelsaTia.Domain.Licensing.InstallationInfo> InstallationInfos { get; }
     DbSet<TelsaTia.Domain.Licensing.IssuedLicense> IssuedLicenses { get; }
+    DbSet<TelsaTia.Domain.Licensing.LicenseRevocation> LicenseRevocations { get; }
     DbSet<TelsaTia.Domain.Tenancy.LoginLock> LoginLocks { get; }
     DbSet<TelsaTia.Domain.Licensing.AppRelease> AppReleases { get; }
     DbSet<TelsaTia.Domain.Licensing.PlatformUser> PlatformUsers { get; }

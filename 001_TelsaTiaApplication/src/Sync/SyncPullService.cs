@@ -94,6 +94,7 @@ namespace TelsaTia.Application.Sync
             await Append(db.Products, "products");
             await Append(db.BranchPrices, "branchPrices");
             await Append(db.Taxes, "taxes");
+            await Append(db.LicenseRevocations, "licenseRevocations");
             await Append(db.ProductBarcodes, "productBarcodes");
             await Append(db.Units, "units");
             await Append(db.Customers, "customers");

@@ -10,6 +10,7 @@ using TelsaTia.Application.Abstractions;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Common;
 using TelsaTia.Domain.Inventory;
+using TelsaTia.Domain.Licensing;
 using TelsaTia.Domain.Sync;
 using Microsoft.EntityFrameworkCore;
 
@@ -63,6 +64,11 @@ public sealed class ChangeApplier(IAppDbContext db)
             = (ts.Name, ts.Pack, ts.Features, ts.CurrencyCode, ts.PricesIncludeTax, ts.ReceiptFooter);
         (tenant.ReportTitle, tenant.ReportHeaderLines, tenant.ReportFooter, tenant.ExciseLicenceNo, tenant.DryDays, tenant.UtcOffsetMinutes)
             = (ts.ReportTitle, ts.ReportHeaderLines, ts.ReportFooter, ts.ExciseLicenceNo, ts.DryDays, ts.UtcOffsetMinutes);
+        // The licence state the till's LicenseService gates on; the features are already the plan's, and no caps are counted here.
+        var lic = await db.TenantLicenses.IgnoreQueryFilters().FirstOrDefaultAsync(l => l.TenantId == ts.TenantId, ct);
+        if (lic is null) db.TenantLicenses.Add(lic = new TenantLicense { TenantId = ts.TenantId, StartsAtUtc = resp.ServerTimeUtc });
+        (lic.PackageName, lic.Status, lic.EndsAtUtc, lic.GraceDays, lic.Features, lic.UpdatedAtUtc)
+            = (ts.PackageName ?? "", (LicenseStatus)ts.LicenseStatus, ts.LicenseEndsAtUtc, ts.LicenseGraceDays, ts.Features, resp.ServerTimeUtc);
         var state = await db.SyncStates.IgnoreQueryFilters().FirstOrDefaultAsync(s => s.Key == CursorKey, ct);
         if (state is null) db.SyncStates.Add(state = new SyncState { TenantId = resp.Tenant.TenantId, Key = CursorKey });
         state.Value = resp.NextCursor.ToString(CultureInfo.InvariantCulture);

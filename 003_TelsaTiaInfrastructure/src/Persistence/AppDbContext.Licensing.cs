@@ -27,6 +27,7 @@ public partial class AppDbContext
     public DbSet<TenantLicense> TenantLicenses { get; set; }
     public DbSet<InstallationInfo> InstallationInfos { get; set; }
     public DbSet<IssuedLicense> IssuedLicenses { get; set; }
+    public DbSet<LicenseRevocation> LicenseRevocations { get; set; }
     public DbSet<AppRelease> AppReleases { get; set; }
     public DbSet<PlatformUser> PlatformUsers { get; set; }
     public DbSet<PlatformSetting> PlatformSettings { get; set; }

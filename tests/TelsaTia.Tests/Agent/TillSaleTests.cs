@@ -1,8 +1,10 @@
 using TelsaTia.Application.Catalog;
+using TelsaTia.Application.Licensing;
 using TelsaTia.Application.Masters;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Features;
+using TelsaTia.Domain.Licensing;
 using TelsaTia.Domain.Sales;
 using TelsaTia.Domain.Sync;
 using TelsaTia.Infrastructure.Persistence;
@@ -57,5 +59,24 @@ public class TillSaleTests
 
         var (scanned, _) = await shop.ApiAsync<ProductLookupDto>(HttpMethod.Get, "/api/pos/products/scan/2123450012500");
         Assert.Equal(("Cheddar", 1.25m), (scanned!.Name, scanned.ScannedQuantity));
+    }
+
+    [Fact]
+    public async Task A_shop_suspended_in_the_cloud_stops_selling_at_the_till_after_a_sync_and_sells_again_once_reactivated()
+    {
+        await using var shop = await SyncedTill.StartAsync();
+        await shop.Till.LoginAsync(shop.Cashier, "1111");
+        await shop.ApiAsync<ShiftDto>(HttpMethod.Post, "/api/pos/shift/open", new OpenShiftRequest(20));
+        var licences = shop.Cloud.Get<LicenseIssuer>();
+
+        await licences.SetStatusAsync(shop.Cloud.Context.TenantId, LicenseStatus.Suspended, "Unpaid");
+        await shop.PullAsync();
+        var (_, refused) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", Sale(shop.Tea, 1, new CheckoutPaymentRequest(PaymentMethod.Cash, 5, null)));
+        Assert.Equal("This account is suspended. Please contact support to start selling again.", refused);
+
+        await licences.SetStatusAsync(shop.Cloud.Context.TenantId, LicenseStatus.Active, null);
+        await shop.PullAsync();
+        var (sale, _) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", Sale(shop.Tea, 1, new CheckoutPaymentRequest(PaymentMethod.Cash, 5, null)));
+        Assert.Equal(3.50m, sale!.GrandTotal);
     }
 }
