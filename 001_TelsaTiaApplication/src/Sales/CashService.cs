@@ -102,9 +102,9 @@ public sealed class CashService(IAppDbContext db, ICurrentContext ctx, IClock cl
         // that carries it out of here.
         // Document numbers run per terminal for a till movement and per branch otherwise.
         var scope = atTill && ctx.TerminalId is { } tidScope ? $"{tidScope:N}:CSH" : $"{branch.Id:N}:CSH";
-        // The number comes from a per-terminal or per-branch sequence with the branch code as its
-        // prefix, so numbers from two tills in the same branch run separately.
-        movement.DocumentNo = await docs.NextAsync(scope, "CSH-" + branch.Code, ct);
+        // The number comes from a per-terminal or per-branch sequence; a terminal's carries its code
+        // after the branch's, so its numbers never meet the branch's or another till's.
+        movement.DocumentNo = await docs.NextAsync(scope, await PrefixAsync(branch.Code, movement.TerminalId, ct), ct);
         db.CashMovements.Add(movement);
         outbox.Enqueue("cash.movement", movement.Id, movement);
         // The save happens before the commit, inside the transaction, so a failure here leaves
@@ -155,12 +155,18 @@ public sealed class CashService(IAppDbContext db, ICurrentContext ctx, IClock cl
         };
         // Same scope as a manual pick-up when the operator has a till, the branch's own base sequence otherwise.
         var cashScope = terminalId is { } tid2 ? $"{tid2:N}:CSH" : $"{branchId:N}:CSH";
-        movement.DocumentNo = await docs.NextAsync(cashScope, "CSH-" + branch.Code, ct);
+        movement.DocumentNo = await docs.NextAsync(cashScope, await PrefixAsync(branch.Code, terminalId, ct), ct);
         // Nothing is saved or committed here, so the row and its number are only stored when the
         // caller's own SaveChanges runs.
         db.CashMovements.Add(movement);
         outbox.Enqueue("cash.movement", movement.Id, movement);
     }
+
+    /// <summary>"CSH-{branch}" for the branch's sequence, "CSH-{branch}-{terminal}" for a terminal's.</summary>
+    private async Task<string> PrefixAsync(string branchCode, Guid? terminalId, CancellationToken ct) =>
+        "CSH-" + branchCode + (terminalId is { } tid
+            ? "-" + (await db.Terminals.AsNoTracking().Where(t => t.Id == tid).Select(t => t.Code).FirstOrDefaultAsync(ct) ?? "T")
+            : "");
 
     /// <summary>Void a line that was keyed by mistake. It stays in the diary, struck out but unchanged otherwise.</summary>
     public async Task VoidAsync(Guid id, CancellationToken ct = default)

@@ -33,7 +33,10 @@ public class RepairTests
         var repairs = cloud.Get<RepairService>();
         var intake = new RepairIntake { BranchId = main, CustomerName = "Dina", Phone = "0772222222", DeviceBrand = "Acme", DeviceModel = "X1",
             Imei = "35-1234-5678", Fault = "cracked screen", EstimateAmount = 90, AdvanceAmount = 30 };
+        var office = await cloud.Get<CashService>().CreateAsync(new CashMovementRequest(CashMovementType.CashIn, 5, null, null, null, null), atTill: false);
         var job = await repairs.CreateAsync(intake);
+        var advance = await cloud.Get<AppDbContext>().CashMovements.SingleAsync(m => m.Type == CashMovementType.InFloatTopUp);
+        Assert.Equal(("CSH-MAIN-000001", "CSH-MAIN-W01-000001"), (office.DocumentNo, advance.DocumentNo));
         await Assert.ThrowsAsync<AppException>(() => repairs.CreateAsync(intake));   // the same device is already in
         await repairs.AddPartAsync(job, "SCREEN", 1, null);
         await repairs.SetLabourAsync(job, 40);

@@ -79,7 +79,7 @@ public class SalesDocumentTests
         await Assert.ThrowsAsync<AppException>(() => cash.CreateAsync(new CashMovementRequest(CashMovementType.CashIn, 0, null, null, null, null), atTill: true));
         var expense = await cash.CreateAsync(new CashMovementRequest(CashMovementType.Expense, 4, taxi, null, "Taxi", null), atTill: true);
         var change = await cash.CreateAsync(new CashMovementRequest(CashMovementType.CashIn, 10, null, null, null, "coins"), atTill: true);
-        Assert.Equal(("CSH-MAIN-000001", "CSH-MAIN-000002"), (expense.DocumentNo, change.DocumentNo));
+        Assert.Equal(("CSH-MAIN-W01-000001", "CSH-MAIN-W01-000002"), (expense.DocumentNo, change.DocumentNo));
 
         var report = await cloud.Get<TillReportService>().RunAsync("cash-drawer");
         Assert.Equal((2, "6.00"), (report.Rows.Count, report.Kpis.Single().Value));
