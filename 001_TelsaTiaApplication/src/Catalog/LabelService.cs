@@ -199,7 +199,7 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
             // The trimmed search text is wrapped in % so it matches anywhere in the name, the SKU
             // or any of the product's barcodes.
             var like = $"%{q.Search.Trim()}%";
-            products = products.Where(p => EF.Functions.Like(p.Name, like) || EF.Functions.Like(p.Sku, like)
+            products = products.Where(p => EF.Functions.Like(p.Name.ToLower(), like.ToLower()) || EF.Functions.Like(p.Sku, like)
                 || db.ProductBarcodes.Any(b => b.ProductId == p.Id && EF.Functions.Like(b.Code, like)));
         }
         // Stays null when not printing by receipt, which makes every row default to one copy.

@@ -602,7 +602,7 @@ public sealed class PriceUpdateService(
             var term = s.Search.Trim();
             // Search keeps products whose name contains the trimmed term, through SQL LIKE, or
             // whose SKU equals it exactly.
-            q = q.Where(p => EF.Functions.Like(p.Name, $"%{term}%") || p.Sku == term);
+            q = q.Where(p => EF.Functions.Like(p.Name.ToLower(), $"%{term.ToLower()}%") || p.Sku == term);
         }
         // Bounded: a price change across 5,000 lines is already more than a human is reviewing.
         return await q.OrderBy(p => p.Name).Take(5000).ToListAsync(ct);

@@ -53,7 +53,7 @@ public sealed class ProductAdminService
             // product query.
             var byBarcode = db.ProductBarcodes.Where(b => b.Code == search).Select(b => b.ProductId);
             // Name matches anywhere, SKU by prefix, barcode exactly.
-            q = q.Where(p => EF.Functions.Like(p.Name, $"%{search}%") || EF.Functions.Like(p.Sku, $"{search}%")
+            q = q.Where(p => EF.Functions.Like(p.Name.ToLower(), $"%{search.ToLower()}%") || EF.Functions.Like(p.Sku, $"{search}%")
                           || byBarcode.Contains(p.Id));
         }
         // One id matches products filed under it either as main category or as sub category.

@@ -58,7 +58,7 @@ public sealed class StockQueries
             // The name matches the term anywhere, but the SKU matches only as a prefix: term "ab"
             // matches SKU "AB12" but not "XAB".
             query = query.Where(x =>
-                EF.Functions.Like(x.p.Name, "%" + term + "%") ||
+                EF.Functions.Like(x.p.Name.ToLower(), "%" + term.ToLower() + "%") ||
                 EF.Functions.Like(x.p.Sku, term + "%"));
         }
 
@@ -121,7 +121,7 @@ public sealed class StockQueries
         if (!string.IsNullOrWhiteSpace(search))
         {
             var term = search.Trim();
-            productsQuery = productsQuery.Where(p => EF.Functions.Like(p.Name, "%" + term + "%") || EF.Functions.Like(p.Sku, term + "%"));
+            productsQuery = productsQuery.Where(p => EF.Functions.Like(p.Name.ToLower(), "%" + term.ToLower() + "%") || EF.Functions.Like(p.Sku, term + "%"));
         }
         var products = await productsQuery.ToDictionaryAsync(p => p.Id, ct);
 

@@ -63,7 +63,7 @@ public sealed class StockTakeService
         {
             // The name matches anywhere, but the SKU only as a prefix: a search for "AB" finds SKU
             // "AB12" but not "XAB1".
-            q = q.Where(p => EF.Functions.Like(p.Name, $"%{search}%") || EF.Functions.Like(p.Sku, $"{search}%"));
+            q = q.Where(p => EF.Functions.Like(p.Name.ToLower(), $"%{search.ToLower()}%") || EF.Functions.Like(p.Sku, $"{search}%"));
         }
         List<Product> products = await q.ToListAsync(ct);
         List<Guid> productIds = products.Select(p => p.Id).ToList();

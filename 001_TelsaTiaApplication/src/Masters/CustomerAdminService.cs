@@ -39,7 +39,7 @@ public sealed class CustomerAdminService
         // Name matches anywhere, code only as a prefix, phone anywhere; null codes and phones are
         // excluded rather than compared.
         if (!string.IsNullOrWhiteSpace(q))
-            query = query.Where(c => EF.Functions.Like(c.Name, $"%{q}%")
+            query = query.Where(c => EF.Functions.Like(c.Name.ToLower(), $"%{q.ToLower()}%")
                 || (c.Code != null && EF.Functions.Like(c.Code, $"{q}%"))
                 || (c.Phone != null && c.Phone.Contains(q)));
 

@@ -34,7 +34,7 @@ public sealed class SupplierService
             : _db.Suppliers.AsQueryable();
         // Name matches anywhere, code only as a prefix, and phone anywhere when it is present.
         if (!string.IsNullOrWhiteSpace(q))
-            query = query.Where(s => EF.Functions.Like(s.Name, $"%{q}%")
+            query = query.Where(s => EF.Functions.Like(s.Name.ToLower(), $"%{q.ToLower()}%")
                 || EF.Functions.Like(s.Code, $"{q}%") || (s.Phone != null && s.Phone.Contains(q)));
 
         // The total is counted on the filtered query before paging, so it covers all matches; for

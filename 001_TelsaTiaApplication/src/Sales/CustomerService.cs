@@ -32,7 +32,7 @@ public sealed class CustomerService
         // With a null, empty or whitespace query no text filter is added, so the result is simply
         // the first 30 active customers by name.
         if (!string.IsNullOrWhiteSpace(q))
-            query = query.Where(c => EF.Functions.Like(c.Name, $"%{q}%")
+            query = query.Where(c => EF.Functions.Like(c.Name.ToLower(), $"%{q.ToLower()}%")
                                   || (c.Phone != null && c.Phone.Contains(q)));
         return await query.OrderBy(c => c.Name).Take(30)
             .Select(c => new CustomerDto(c.Id, c.Name, c.Phone, c.Email, c.Kind, c.CreditLimit))

@@ -59,7 +59,7 @@ public sealed class QuotationService
             // The search text matches anywhere in the document number or the customer name.
             var like = $"%{q}%";
             query = query.Where(x => EF.Functions.Like(x.DocumentNo, like)
-                                  || (x.CustomerName != null && EF.Functions.Like(x.CustomerName, like)));
+                                  || (x.CustomerName != null && EF.Functions.Like(x.CustomerName.ToLower(), like.ToLower())));
         }
         // The count is taken before paging, so the total covers every match and not just this
         // page.

@@ -30,7 +30,7 @@ public class CatalogTests
         await Assert.ThrowsAsync<AppException>(() => products.SaveAsync(new ProductEditModel { Sku = "COF", Name = "Coffee again" }));
         await cloud.Get<TaxService>().SaveAsync(new TaxEdit { Id = tax, Code = "VAT10", Name = "VAT 12", Rate = 12 });
 
-        var coffee = Assert.Single((await products.ListAsync("Coffee", null, false, 1)).Items);
+        var coffee = Assert.Single((await products.ListAsync("coffee", null, false, 1)).Items);
         Assert.Equal(("Drinks", "Hot", "cup", 100m, 12m), (coffee.Category, coffee.SubCategory, coffee.Unit, coffee.SellingPrice, coffee.TaxRate));
     }
 

@@ -28,6 +28,7 @@ public class CustomerTests
         var shop = await customers.SaveAsync(new CustomerEdit { Name = "Kade Stores", Phone = "0771111111", GroupId = trade });
         await Assert.ThrowsAsync<AppException>(() => customers.SaveAsync(new CustomerEdit { Name = "Other", Phone = "0771111111" }));
         Assert.Equal("C0001", (await customers.GetAsync(shop))!.Code);
+        Assert.Equal(shop, Assert.Single((await customers.ListAsync("kade", false, 1)).Items).Id);
         Assert.Equal(shop, (await cloud.Get<CustomerService>().QuickAddAsync(new QuickCustomerRequest("Kade", "0771111111", ""))).Id);
 
         var tenant = await cloud.Get<SettingsService>().GetAsync();

@@ -16,6 +16,7 @@ public class PurchasingTests
         var (cloud, main, tea) = await StockTests.ShopWithTeaAsync();
         await using var _ = cloud;
         var supplier = await cloud.Get<SupplierService>().SaveAsync(new SupplierEdit { Name = "Leaf Traders", PaymentTermsDays = 30 });
+        Assert.Equal(supplier, Assert.Single((await cloud.Get<SupplierService>().ListAsync("leaf", false, 1)).Items).Id);
         var today = cloud.Clock.Today;
 
         var grn = await cloud.Get<GoodsReceiptService>().CreateAsync(new GrnRequest(main, supplier, null, "LT-1", today, today, null,
