@@ -1,12 +1,10 @@
 /*
  * Writes a backup of the context's own database into a given folder and returns the file's path
  * and size. The EF Core provider name picks the route. SQLite is copied with VACUUM INTO and then
- * reopened read-only and checked. PostgreSQL is dumped by pg_dump (custom format) into a "bak"
- * file. SQL Server runs its native BACKUP DATABASE, and the file's
+ * reopened read-only and checked. SQL Server runs its native BACKUP DATABASE, and the file's
  * existence is confirmed afterwards. Any other provider is refused. File names come from
  * BackupFiles.FileName, with a "db" or "bak" extension.
  */
-using System.Diagnostics;
 using TelsaTia.Application.Backup;
 using TelsaTia.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
@@ -43,22 +41,6 @@ public sealed class DatabaseBackup(AppDbContext db) : IDatabaseBackup
             return new BackupFileResult(path, new FileInfo(path).Length);
         }
 
-        if (provider.Contains("Npgsql", StringComparison.OrdinalIgnoreCase))
-        {
-            // pg_dump (the PostgreSQL client tools) reads the same server, database and login as the context.
-            path = Path.Combine(folder, BackupFiles.FileName(prefix, nowUtc, "bak"));
-            var cs = new Npgsql.NpgsqlConnectionStringBuilder(db.Database.GetConnectionString());
-            var psi = new ProcessStartInfo("pg_dump") { RedirectStandardError = true };
-            foreach (var a in new[] { "-h", cs.Host!, "-p", cs.Port.ToString(), "-U", cs.Username!, "-d", cs.Database!, "-Fc", "-f", path })
-                psi.ArgumentList.Add(a);
-            psi.Environment["PGPASSWORD"] = cs.Password;
-            using var dump = Process.Start(psi)!;
-            var err = await dump.StandardError.ReadToEndAsync(ct);
-            await dump.WaitForExitAsync(ct);
-            if (dump.ExitCode != 0) throw new InvalidOperationException("pg_dump failed: " + err.Trim());
-            return new BackupFileResult(path, new FileInfo(path).Length);
-        }
-
         if (provider.Contains("SqlServer", StringComparison.OrdinalIgnoreCase))
         {
             // The name comes from the open connection's current database, so the backup covers
@@ -88,7 +70,7 @@ public sealed class DatabaseBackup(AppDbContext db) : IDatabaseBackup
             return new BackupFileResult(path, new FileInfo(path).Length);
         }
 
-        throw new NotSupportedException("Built-in backup supports SQLite (tills), PostgreSQL and SQL Server.");
+        throw new NotSupportedException("Built-in backup supports SQLite (tills) and SQL Server. For PostgreSQL schedule pg_dump (see OPERATIONS.md).");
     }
 
     /// <summary>Open the fresh copy read-only and ask SQLite to check it. Throws if the file is damaged or unreadable.</summary>

@@ -44,7 +44,7 @@ public class PlatformLicenceTests
 
         var kiosk = await packages.DefaultForSignUpAsync();
         Assert.Equal("KIOSK", kiosk!.Code);
-        await cloud.Get<TelsaTia.Application.Licensing.PriceBook>().GenerateMissingAsync(["USD"]);
+        await cloud.Get<PriceBook>().GenerateMissingAsync(["USD"]);
         Assert.Single(cloud.Get<TelsaTia.Infrastructure.Persistence.AppDbContext>().PackagePrices,
             p => p.PackageId == kiosk.Id && p.CurrencyCode == "USD");
 

@@ -1,5 +1,6 @@
 using System.Net;
 using TelsaTia.Agent;
+using TelsaTia.Agent.Pages;
 using TelsaTia.Agent.Sync;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Sales;
@@ -43,17 +44,13 @@ public sealed class CloudSyncTests : IAsyncLifetime
         await till.DisposeAsync();
     }
 
-    /// <summary>Activates the till with the code and stores its identity, as the Setup page does.</summary>
+    /// <summary>Activates the till with the code through the Setup page, which also runs the first sync.</summary>
     private async Task ActivateAsync(WebApplication? app = null)
     {
-        var till = app ?? this.till;
-        var resp = await till.Services.GetRequiredService<CloudClient>().ActivateAsync(url, code, default);
-        var vault = till.Services.GetRequiredService<TokenVault>();
-        till.Services.GetRequiredService<AgentConfigStore>().Update(c =>
-        {
-            c.CloudUrl = url; c.TenantId = resp!.TenantId; c.BranchId = resp.BranchId;
-            c.TerminalId = resp.TerminalId; c.TerminalCode = resp.TerminalCode; c.ProtectedToken = vault.Protect(resp.DeviceToken);
-        });
+        using var scope = (app ?? till).Services.CreateScope();
+        var setup = ActivatorUtilities.CreateInstance<SetupModel>(scope.ServiceProvider);
+        (setup.CloudUrl, setup.Code) = (url, code);
+        await setup.OnPostAsync(default);
     }
 
     [Fact]
@@ -61,8 +58,6 @@ public sealed class CloudSyncTests : IAsyncLifetime
     {
         await ActivateAsync();
         using var scope = till.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: true, default);
-
         var status = till.Services.GetRequiredService<SyncStatus>();
         Assert.True(status.Online && !status.Locked, status.LastError);
         var db = scope.ServiceProvider.GetRequiredService<IAppDbContext>();
@@ -130,7 +125,6 @@ public sealed class CloudSyncTests : IAsyncLifetime
         await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
         await ActivateAsync(started.App);
         using var scope = started.App.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: false, default);
         var balances = scope.ServiceProvider.GetRequiredService<IAppDbContext>().StockBalances;
         Assert.Equal(1, await balances.ExecuteUpdateAsync(b => b.SetProperty(x => x.OnHand, 3)));
 

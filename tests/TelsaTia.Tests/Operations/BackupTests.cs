@@ -6,12 +6,10 @@ namespace TelsaTia.Tests.Operations;
 
 public class BackupTests
 {
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Platform_backups_keep_the_set_number_and_a_failed_run_raises_an_alert(bool postgres)
+    [Fact]
+    public async Task Platform_backups_keep_the_set_number_and_a_failed_run_raises_an_alert()
     {
-        await using var h = await OpsHost.StartAsync(HostRole.Cloud, postgres);
+        await using var h = await OpsHost.StartAsync(HostRole.Cloud);
         var folder = Path.Combine(Path.GetTempPath(), "telsatia-backup-" + Guid.NewGuid().ToString("N"));
         await h.RunAsync<PlatformBackupService>(b => b.SaveAsync(true, "02:00", folder, null, 2));
         for (var i = 0; i < 3; i++)
@@ -30,5 +28,17 @@ public class BackupTests
         Assert.Equal([false, true, true, true], s.History.Select(x => x.Ok));
         Assert.True(await h.RunAsync<IAppDbContext, bool>(db => db.EmailMessages.AnyAsync(m => m.Category == "alert")));
         File.Delete(folder);
+    }
+
+    [Fact]
+    public async Task On_PostgreSQL_the_platform_backup_refuses_and_points_to_pg_dump()
+    {
+        await using var h = await OpsHost.StartAsync(HostRole.Cloud, true);
+        var folder = Path.Combine(Path.GetTempPath(), "telsatia-backup-" + Guid.NewGuid().ToString("N"));
+        await h.RunAsync<PlatformBackupService>(b => b.SaveAsync(true, "02:00", folder, null, 2));
+        var run = await h.RunAsync<PlatformBackupService, BackupRunInfo>(b => b.RunNowAsync());
+        Directory.Delete(folder);
+        Assert.Equal((false, "Backup failed: Built-in backup supports SQLite (tills) and SQL Server. For PostgreSQL schedule pg_dump (see OPERATIONS.md)."),
+            (run.Ok, run.Message));
     }
 }

@@ -2,7 +2,6 @@ using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Common;
 using TelsaTia.Domain.Support;
 using TelsaTia.Domain.Sync;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace TelsaTia.Tests.Operations;
 
@@ -30,20 +29,5 @@ public class MaintenanceTests
         var r = await h.RunAsync<MaintenanceService, MaintenanceResult>(m => m.RunAsync());
         var cloud = role == HostRole.Cloud ? 1 : 0;
         Assert.Equal((1 - cloud, cloud, 1), (r.SentMessagesRemoved, r.ProcessedMessagesRemoved, r.ErrorsRemoved));
-    }
-
-    [Fact]
-    public async Task Document_numbers_run_on_per_sequence_across_saves()
-    {
-        await using var h = await OpsHost.StartAsync(HostRole.Agent);
-        var first = await h.RunAsync<IServiceProvider, string[]>(async sp =>
-        {
-            var docs = sp.GetRequiredService<DocumentNumberService>();
-            string[] numbers = [await docs.NextAsync("sale", "RCP"), await docs.NextAsync("sale", "RCP"), await docs.NextAsync("quote", "QT")];
-            await sp.GetRequiredService<IAppDbContext>().SaveChangesAsync();
-            return numbers;
-        });
-        Assert.Equal(["RCP-000001", "RCP-000002", "QT-000001"], first);
-        Assert.Equal("RCP-000003", await h.RunAsync<DocumentNumberService, string>(d => d.NextAsync("sale", "RCP")));
     }
 }

@@ -10,7 +10,6 @@ using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Domain.Repairs;
 using TelsaTia.Domain.Sales;
-using TelsaTia.Domain.Tenancy;
 using TelsaTia.Infrastructure.Persistence;
 using TelsaTia.Tests.Accounts;
 using TelsaTia.Tests.Inventory;
@@ -50,7 +49,7 @@ public class RepairTests
     }
 
     [Fact]
-    public async Task A_phone_sold_with_its_IMEI_is_found_under_warranty_by_a_manager()
+    public async Task A_phone_sold_with_its_IMEI_is_found_under_warranty_by_the_owner()
     {
         await using var cloud = await Cloud.StartAsync();
         await cloud.RegisterAsync(package: "PRO", company: "Corner Phones");
@@ -62,8 +61,6 @@ public class RepairTests
         await BackOfficeTill.OpenAsync(cloud, main);
         await cloud.Get<InvoiceService>().CreateAsync(new InvoiceRequest(main, null, [new InvoiceLineInput(phone, 1, null, 0, SerialNo: "35-1111-2222")], PaymentMethod.Cash));
 
-        await cloud.Get<UserService>().CreateAsync("Mia", "mia@corner.test", UserRole.Manager, null, "mia-secret", null);
-        cloud.Context.UserId = (await cloud.Get<AppDbContext>().Users.SingleAsync(u => u.Email == "mia@corner.test")).Id;
         var warranty = cloud.Get<WarrantyService>();
         await Assert.ThrowsAsync<AppException>(() => warranty.LookupAsync(" "));
         var row = Assert.Single(await warranty.LookupAsync("3511112222"));

@@ -1,7 +1,0 @@
-using TelsaTia.Domain.Common;
-
-namespace TelsaTia.Domain.Licensing;
-
-public class PriceBook : TenantEntity
-{
-}
