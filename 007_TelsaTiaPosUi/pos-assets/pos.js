@@ -1,13 +1,14 @@
 // The till's sale screen: plain calls to api/pos and the hardware endpoints, answers shown in #out.
 const $ = id => document.getElementById(id);
 let ctx, cart = [], customer = null, heldId = null, approval = null, receipt = null, report = null, returnable = null;
+let retry = null;   // a checkout the till refused for want of a right, sent again once a manager approves
 
 async function api(method, url, body) {
   const r = await fetch(url, { method, headers: body === undefined ? {} : { 'Content-Type': 'application/json' },
     body: body === undefined ? undefined : JSON.stringify(body) });
   if (r.status === 401) location.href = '/Login';
   const j = await r.json().catch(() => null);
-  if (!r.ok || !j || !j.success) throw new Error((j && (j.message || j.title)) || r.status + ' ' + r.statusText);
+  if (!r.ok || !j || !j.success) throw Object.assign(new Error((j && (j.message || j.title)) || r.status + ' ' + r.statusText), { status: r.status });
   return j.data;
 }
 
@@ -42,17 +43,23 @@ function add(p) {
   if (!p) throw new Error('No product with that code.');
   const line = cart.find(l => l.productId === p.id);
   if (line) line.qty += p.scannedQuantity || 1;
-  else cart.push({ productId: p.id, name: p.name, qty: p.scannedQuantity || 1, price: p.price, cost: p.costPrice, station: p.kitchenStation });
+  else cart.push({ productId: p.id, name: p.name, qty: p.scannedQuantity || 1, price: p.price, list: p.price, discount: 0, cost: p.costPrice, station: p.kitchenStation });
   draw();
 }
-const total = () => cart.reduce((s, l) => s + l.qty * l.price, 0);
+const lineTotal = l => l.qty * l.price - (l.discount || 0);
+const total = () => cart.reduce((s, l) => s + lineTotal(l), 0) - (Number($('billDiscount').value) || 0);
+const number = (value, set) => {
+  const i = document.createElement('input');
+  i.type = 'number'; i.step = 'any'; i.value = value;
+  i.onchange = () => { set(Number(i.value)); draw(); };
+  return i;
+};
 
 function draw() {
   $('cart').replaceChildren(...cart.map(l => {
-    const tr = document.createElement('tr'), qty = document.createElement('input');
-    qty.type = 'number'; qty.step = 'any'; qty.value = l.qty;
-    qty.onchange = () => { l.qty = Number(qty.value); draw(); };
-    tr.append(...[l.name, qty, money(l.qty * l.price), button('Remove', () => { cart.splice(cart.indexOf(l), 1); draw(); })]
+    const tr = document.createElement('tr');
+    tr.append(...[l.name, number(l.qty, v => l.qty = v), number(l.price, v => l.price = v), number(l.discount || 0, v => l.discount = v),
+      money(lineTotal(l)), button('Remove', () => { cart.splice(cart.indexOf(l), 1); draw(); })]
       .map(x => { const td = document.createElement('td'); td.append(x); return td; }));
     return tr;
   }));
@@ -61,7 +68,9 @@ function draw() {
   localStorage.setItem('pos-cart', JSON.stringify({ lines: cart, total: total() }));
 }
 
-function reset() { cart = []; customer = null; heldId = null; approval = null; draw(); }
+$('billDiscount').onchange = draw;
+
+function reset() { cart = []; customer = null; heldId = null; approval = null; retry = null; $('billDiscount').value = ''; draw(); }
 
 // ---- session and catalog -------------------------------------------------
 async function load() {
@@ -86,19 +95,28 @@ on('shiftOpen', async () => { const s = await api('POST', '/api/pos/shift/open',
 on('shiftClose', async () => { const s = await api('POST', '/api/pos/shift/close', { declaredCash: Number($('declared').value) }); shiftText(s); show(s); });
 
 // ---- checkout and receipt ------------------------------------------------
-const checkoutLines = () => cart.map(l => ({ productId: l.productId, quantity: l.qty, unitPrice: null, discount: 0 }));
+// A price typed over the list price goes as the line's price; an untouched line lets the till price it.
+const checkoutLines = () => cart.map(l => ({ productId: l.productId, quantity: l.qty, unitPrice: l.price === l.list ? null : l.price, discount: l.discount || 0 }));
 
-on('pay', async () => {
-  const r = await api('POST', '/api/pos/checkout', {
+// Sends a checkout with the manager's approval, if any; refused for want of a right, `again` runs once a manager approves.
+async function checkout(body, again) {
+  retry = null;
+  try { return await api('POST', '/api/pos/checkout', { ...body, overrideUserId: approval && approval.userId, overridePin: approval && approval.pin }); }
+  catch (e) { if (e.status === 403) retry = again; throw e; }
+}
+
+async function pay() {
+  const r = await checkout({
     clientSaleId: crypto.randomUUID(), kind: 0, orderType: 0, tableId: $('table').value || null,
     customerId: customer && customer.id, heldOrderId: heldId, lines: checkoutLines(),
-    payments: [{ method: Number($('method').value), amount: Number($('tendered').value) || total(), reference: null }],
-    overrideUserId: approval && approval.userId, overridePin: approval && approval.pin });
+    billDiscountAmount: Number($('billDiscount').value) || null,
+    payments: [{ method: Number($('method').value), amount: Number($('tendered').value) || total(), reference: null }] }, pay);
   showReceipt(r);
   reset();
   $('tendered').value = '';
   await hw('/hw/receipt', receipt);
-});
+}
+on('pay', pay);
 
 function showReceipt(r) {
   receipt = r.receipt;
@@ -112,7 +130,7 @@ on('print', () => hw('/hw/receipt', receipt));
 on('clear', reset);
 on('preview', async () => show(await api('POST', '/api/pos/discounts/preview', {
   customerId: customer && customer.id,
-  lines: cart.map(l => ({ productId: l.productId, quantity: l.qty, unitPrice: l.price, discount: 0 })) })));
+  lines: cart.map(l => ({ productId: l.productId, quantity: l.qty, unitPrice: l.price, discount: l.discount || 0 })) })));
 
 // ---- held orders and tables ----------------------------------------------
 on('hold', async () => {
@@ -151,21 +169,28 @@ on('retFind', async () => {
     return item(l.description + ' (' + l.returnableQty + ' returnable at ' + money(l.unitPrice - l.unitDiscount) + ')', l.input);
   }));
 });
-on('retDo', async () => {
+async function giveRefund() {
   const lines = returnable.lines.filter(l => Number(l.input.value) > 0);
-  const r = await api('POST', '/api/pos/checkout', {
+  const r = await checkout({
     clientSaleId: crypto.randomUUID(), kind: 1, returnOfSaleId: returnable.saleId, orderType: 0, customerId: returnable.customerId,
-    returnReason: $('retReason').value, overrideUserId: approval && approval.userId, overridePin: approval && approval.pin,
+    returnReason: $('retReason').value,
     lines: lines.map(l => ({ productId: l.productId, quantity: Number(l.input.value), unitPrice: null, returnOfLineId: l.lineId })),
-    payments: [{ method: 0, amount: Number($('refund').value), reference: null }] });
+    payments: [{ method: 0, amount: Number($('refund').value), reference: null }] }, giveRefund);
   showReceipt(r);
   $('retLines').replaceChildren();
-});
+}
+on('retDo', giveRefund);
 
 // ---- kitchen -------------------------------------------------------------
-on('fire', async () => show(await api('POST', '/api/pos/kitchen/fire', [{
-  station: $('station').value || null, orderLabel: $('holdLabel').value || null, tableId: $('table').value || null, note: null,
-  lines: cart.map(l => ({ description: l.name, quantity: l.qty, note: null })) }])));
+on('fire', async () => {
+  const ticket = { station: $('station').value || null, orderLabel: $('holdLabel').value || null, tableId: $('table').value || null, note: null,
+    lines: cart.map(l => ({ description: l.name, quantity: l.qty, note: null })) };
+  const numbers = await api('POST', '/api/pos/kitchen/fire', [ticket]);
+  show(numbers);
+  // Each fired ticket prints on the kitchen printer, its number before the order's label.
+  for (const no of numbers) await hw('/hw/kot', { station: ticket.station || 'Kitchen', orderLabel: ('#' + no + ' ' + (ticket.orderLabel || '')).trim(),
+    staffName: ctx.cashierName, atUtc: new Date().toISOString(), lines: ticket.lines });
+});
 on('stations', async () => show(await api('GET', '/api/pos/kitchen/stations')));
 const statuses = ['New', 'Working', 'Ready', 'Served', 'Cancelled'];
 on('tickets', async () => {
@@ -184,6 +209,7 @@ on('verify', async () => {
   approval = { userId: a.userId, pin: $('pin').value };
   $('pin').value = '';
   show(a);
+  if (retry) await retry();
 });
 
 // ---- cash, wastage, reports ----------------------------------------------

@@ -137,7 +137,7 @@ public class TillCounterTests
     }
 
     [Fact]
-    public async Task A_restaurant_fires_a_kitchen_ticket_sees_it_on_its_station_marks_it_ready_and_prints_it()
+    public async Task A_restaurant_fires_a_kitchen_ticket_sees_it_on_its_station_marks_it_ready_and_prints_it_and_a_manager_approves_the_bills_prices()
     {
         await using var shop = await OpenShopAsync(IndustryPack.Restaurant);
         var (fired, why) = await shop.ApiAsync<IReadOnlyList<string>>(HttpMethod.Post, "/api/pos/kitchen/fire",
@@ -151,8 +151,23 @@ public class TillCounterTests
         using var printer = new TestPrinter();
         shop.Till.App.Services.GetRequiredService<TelsaTia.Agent.AgentConfigStore>().Update(c => c.KitchenPrinter =
             new() { Mode = TelsaTia.Agent.Hardware.PrinterMode.Network, Host = "127.0.0.1", Port = printer.Port });
-        var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", "Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
+        // The screen prints each fired ticket with its number before the order's label.
+        var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", $"#{fired[0]} Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
         Assert.Equal(HttpStatusCode.OK, (await shop.Till.Http.PostAsJsonAsync("/hw/kot", kot, JsonDefaults.Options)).StatusCode);
-        Assert.Contains("Green tea", await printer.Job.WaitAsync(TimeSpan.FromSeconds(10)));
+        var job = await printer.Job.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains("Green tea", job);
+        Assert.Contains($"#{ticket.TicketNo} Table 1", job);
+
+        // The bill as the screen sends it: a price typed over the list price, a line discount and a
+        // bill discount. The cashier may not override a price nor discount the bill, so the till
+        // refuses; the manager's approval sends the same checkout again.
+        var bill = Sell(shop.Tea, 2, 5.70m) with { Lines = [new CheckoutLineRequest(shop.Tea, 2, 3.20m, 0.20m)], BillDiscountAmount = 0.50m };
+        var (_, refused) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", bill);
+        Assert.StartsWith("You do not have permission: Override Price.", refused);
+        var (paid, paidWhy) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", bill with { OverrideUserId = shop.Manager, OverridePin = "2222" });
+        Assert.True(paid is not null, paidWhy);
+        Assert.Equal(5.70m, paid.Receipt.GrandTotal);
+        using var scope = shop.Till.App.Services.CreateScope();
+        Assert.Equal("Max Manager", (await scope.ServiceProvider.GetRequiredService<AppDbContext>().Sales.SingleAsync(s => s.Id == paid.SaleId)).AuthorizedByName);
     }
 }

@@ -13,7 +13,14 @@ public class PosAssetsTests
         var style = await till.Http.GetAsync("/pos-assets/pos.css");
 
         Assert.Equal("text/javascript", script.Content.Headers.ContentType?.MediaType);
-        Assert.Contains("/api/pos/checkout", await script.Content.ReadAsStringAsync());
+        var js = await script.Content.ReadAsStringAsync();
+        Assert.Contains("/api/pos/checkout", js);
+        // Line prices and discounts and the bill discount go with the checkout, which a manager's approval sends again,
+        // and fired kitchen tickets print.
+        Assert.Contains("unitPrice: l.price === l.list ? null : l.price, discount: l.discount || 0", js);
+        Assert.Contains("billDiscountAmount: Number($('billDiscount').value) || null", js);
+        Assert.Contains("if (retry) await retry();", js);
+        Assert.Contains("hw('/hw/kot'", js);
         Assert.Equal("text/css", style.Content.Headers.ContentType?.MediaType);
     }
 }
