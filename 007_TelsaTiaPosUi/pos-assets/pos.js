@@ -47,7 +47,7 @@ function add(p) {
   draw();
 }
 const lineTotal = l => l.qty * l.price - (l.discount || 0);
-const total = () => cart.reduce((s, l) => s + lineTotal(l), 0) - (Number($('billDiscount').value) || 0);
+const total = () => cart.reduce((s, l) => s + lineTotal(l), 0) * (1 - (Number($('billDiscount').value) || 0) / 100);
 const number = (value, set) => {
   const i = document.createElement('input');
   i.type = 'number'; i.step = 'any'; i.value = value;
@@ -109,7 +109,7 @@ async function pay() {
   const r = await checkout({
     clientSaleId: crypto.randomUUID(), kind: 0, orderType: 0, tableId: $('table').value || null,
     customerId: customer && customer.id, heldOrderId: heldId, lines: checkoutLines(),
-    billDiscountAmount: Number($('billDiscount').value) || null,
+    billDiscountPercent: Number($('billDiscount').value) || null,
     payments: [{ method: Number($('method').value), amount: Number($('tendered').value) || total(), reference: null }] }, pay);
   showReceipt(r);
   reset();
@@ -187,8 +187,8 @@ on('fire', async () => {
     lines: cart.map(l => ({ description: l.name, quantity: l.qty, note: null })) };
   const numbers = await api('POST', '/api/pos/kitchen/fire', [ticket]);
   show(numbers);
-  // Each fired ticket prints on the kitchen printer, its number before the order's label.
-  for (const no of numbers) await hw('/hw/kot', { station: ticket.station || 'Kitchen', orderLabel: ('#' + no + ' ' + (ticket.orderLabel || '')).trim(),
+  // Each fired ticket prints on the kitchen printer (its print carries no ticket number).
+  for (const _ of numbers) await hw('/hw/kot', { station: ticket.station || 'Kitchen', orderLabel: ticket.orderLabel || '',
     staffName: ctx.cashierName, atUtc: new Date().toISOString(), lines: ticket.lines });
 });
 on('stations', async () => show(await api('GET', '/api/pos/kitchen/stations')));

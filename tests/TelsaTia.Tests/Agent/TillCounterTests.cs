@@ -151,22 +151,19 @@ public class TillCounterTests
         using var printer = new TestPrinter();
         shop.Till.App.Services.GetRequiredService<TelsaTia.Agent.AgentConfigStore>().Update(c => c.KitchenPrinter =
             new() { Mode = TelsaTia.Agent.Hardware.PrinterMode.Network, Host = "127.0.0.1", Port = printer.Port });
-        // The screen prints each fired ticket with its number before the order's label.
-        var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", $"#{fired[0]} Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
+        var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", "Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
         Assert.Equal(HttpStatusCode.OK, (await shop.Till.Http.PostAsJsonAsync("/hw/kot", kot, JsonDefaults.Options)).StatusCode);
-        var job = await printer.Job.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Contains("Green tea", job);
-        Assert.Contains($"#{ticket.TicketNo} Table 1", job);
+        Assert.Contains("Green tea", await printer.Job.WaitAsync(TimeSpan.FromSeconds(10)));
 
         // The bill as the screen sends it: a price typed over the list price, a line discount and a
         // bill discount. The cashier may not override a price nor discount the bill, so the till
         // refuses; the manager's approval sends the same checkout again.
-        var bill = Sell(shop.Tea, 2, 5.70m) with { Lines = [new CheckoutLineRequest(shop.Tea, 2, 3.20m, 0.20m)], BillDiscountAmount = 0.50m };
+        var bill = Sell(shop.Tea, 2, 5.58m) with { Lines = [new CheckoutLineRequest(shop.Tea, 2, 3.20m, 0.20m)], BillDiscountPercent = 10 };
         var (_, refused) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", bill);
         Assert.StartsWith("You do not have permission: Override Price.", refused);
         var (paid, paidWhy) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", bill with { OverrideUserId = shop.Manager, OverridePin = "2222" });
         Assert.True(paid is not null, paidWhy);
-        Assert.Equal(5.70m, paid.Receipt.GrandTotal);
+        Assert.Equal(5.58m, paid.Receipt.GrandTotal);
         using var scope = shop.Till.App.Services.CreateScope();
         Assert.Equal("Max Manager", (await scope.ServiceProvider.GetRequiredService<AppDbContext>().Sales.SingleAsync(s => s.Id == paid.SaleId)).AuthorizedByName);
     }

@@ -18,7 +18,7 @@ public class PosAssetsTests
         // Line prices and discounts and the bill discount go with the checkout, which a manager's approval sends again,
         // and fired kitchen tickets print.
         Assert.Contains("unitPrice: l.price === l.list ? null : l.price, discount: l.discount || 0", js);
-        Assert.Contains("billDiscountAmount: Number($('billDiscount').value) || null", js);
+        Assert.Contains("billDiscountPercent: Number($('billDiscount').value) || null", js);
         Assert.Contains("if (retry) await retry();", js);
         Assert.Contains("hw('/hw/kot'", js);
         Assert.Equal("text/css", style.Content.Headers.ContentType?.MediaType);
