@@ -137,7 +137,7 @@ public class TillCounterTests
     }
 
     [Fact]
-    public async Task A_restaurant_fires_a_kitchen_ticket_sees_it_on_its_station_marks_it_ready_and_prints_it()
+    public async Task A_restaurant_fires_a_kitchen_ticket_sees_it_on_its_station_marks_it_ready_and_prints_it_and_a_manager_approves_the_bills_prices()
     {
         await using var shop = await OpenShopAsync(IndustryPack.Restaurant);
         var (fired, why) = await shop.ApiAsync<IReadOnlyList<string>>(HttpMethod.Post, "/api/pos/kitchen/fire",
@@ -154,5 +154,17 @@ public class TillCounterTests
         var kot = new TelsaTia.Contracts.KitchenTicketDto("Bar", "Table 1", "Cara", DateTime.UtcNow, [new TelsaTia.Contracts.KitchenTicketLine("Green tea", 2, null)]);
         Assert.Equal(HttpStatusCode.OK, (await shop.Till.Http.PostAsJsonAsync("/hw/kot", kot, JsonDefaults.Options)).StatusCode);
         Assert.Contains("Green tea", await printer.Job.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        // The bill as the screen sends it: a price typed over the list price, a line discount and a
+        // bill discount. The cashier may not override a price nor discount the bill, so the till
+        // refuses; the manager's approval sends the same checkout again.
+        var bill = Sell(shop.Tea, 2, 5.58m) with { Lines = [new CheckoutLineRequest(shop.Tea, 2, 3.20m, 0.20m)], BillDiscountPercent = 10 };
+        var (_, refused) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", bill);
+        Assert.StartsWith("You do not have permission: Override Price.", refused);
+        var (paid, paidWhy) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout", bill with { OverrideUserId = shop.Manager, OverridePin = "2222" });
+        Assert.True(paid is not null, paidWhy);
+        Assert.Equal(5.58m, paid.Receipt.GrandTotal);
+        using var scope = shop.Till.App.Services.CreateScope();
+        Assert.Equal("Max Manager", (await scope.ServiceProvider.GetRequiredService<AppDbContext>().Sales.SingleAsync(s => s.Id == paid.SaleId)).AuthorizedByName);
     }
 }
