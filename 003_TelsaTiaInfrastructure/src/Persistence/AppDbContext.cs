@@ -10,6 +10,7 @@ using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Domain.Catalog;
 using TelsaTia.Domain.Common;
@@ -170,7 +171,16 @@ public partial class AppDbContext : DbContext, IAppDbContext
         // Money and quantities: four decimal places unless a configuration says otherwise
         // (most money columns say 18,2). Without a default SQL Server would truncate silently.
         configurationBuilder.Properties<decimal>().HavePrecision(18, 4);
+        // SQLite keeps no kind with a time; every time written is UTC, so it reads back as UTC
+        // (a till's rows go on to the cloud's PostgreSQL, which takes UTC times only).
+        if (Database.ProviderName?.Contains("Sqlite") == true)
+        {
+            configurationBuilder.Properties<DateTime>().HaveConversion<UtcOnRead>();
+            configurationBuilder.Properties<DateTime?>().HaveConversion<UtcOnRead>();
+        }
     }
+
+    private sealed class UtcOnRead() : ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

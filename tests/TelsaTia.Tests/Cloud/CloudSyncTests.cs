@@ -111,6 +111,22 @@ public sealed class CloudSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_quotation_saved_at_the_till_reaches_the_cloud_on_the_next_sync()
+    {
+        await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
+        await ActivateAsync(started.App);
+        using var scope = started.App.Services.CreateScope();
+        var cashier = await scope.ServiceProvider.GetRequiredService<IAppDbContext>().Users.SingleAsync(u => u.FullName == "Cashier");
+        await started.LoginAsync(cashier.Id, "1234");
+        await started.PostFormAsync("/Pos/Docs?handler=Quote", ("FormToken", Guid.NewGuid().ToString()), ("Lines", "TEA, 3"), ("ValidDays", "14"));
+        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: false, default);
+
+        using var cloudScope = cloud.Services.CreateScope();
+        var quote = await cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().Quotations.IgnoreQueryFilters().Include(q => q.Lines).SingleAsync();
+        Assert.Equal(3, quote.Lines.Single().Quantity);
+    }
+
+    [Fact]
     public async Task The_workers_first_round_after_activation_brings_the_clouds_stock_over_the_tills_own_figure()
     {
         using (var cloudScope = cloud.Services.CreateScope())
