@@ -121,7 +121,7 @@ public static class CloudStandIn
 
     /// <summary>
     /// Signs up a business (owner <paramref name="email"/>, password "owner-pass") on the default
-    /// plan's trial, adds a cashier (cashier.EMAIL, PIN 1234) at its main branch, two products to sell
+    /// plan's trial, gives the owner the till PIN 4321, adds a cashier (cashier.EMAIL, PIN 1234) at its main branch, two products to sell
     /// and one desktop till; returns the till's one-time activation code.
     /// </summary>
     public static async Task<string> SetupAsync(WebApplication app, string email)
@@ -133,6 +133,7 @@ public static class CloudStandIn
         var ctx = sp.GetRequiredService<CloudContext>();
         ctx.TenantId = owner.TenantId; ctx.UserId = owner.UserId; ctx.UserName = owner.FullName;
         var branch = await sp.GetRequiredService<IAppDbContext>().Branches.SingleAsync();
+        await sp.GetRequiredService<UserService>().SetPinAsync(owner.UserId, "4321");
         await sp.GetRequiredService<UserService>().CreateAsync("Cashier", "cashier." + email, UserRole.Cashier, branch.Id, null, "1234");
         foreach (var (sku, name, price) in new[] { ("TEA", "Green tea", 3.50m), ("BUN", "Sweet bun", 4.25m) })
             await sp.GetRequiredService<ProductAdminService>().SaveAsync(new ProductEditModel { Sku = sku, Name = name, SellingPrice = price });

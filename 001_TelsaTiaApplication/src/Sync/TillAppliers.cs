@@ -43,7 +43,7 @@ public sealed class ChangeApplier(IAppDbContext db)
                 "productBarcodes" => Upsert(db.ProductBarcodes, c, ct),
                 "units" => Upsert(db.Units, c, ct),
                 "customers" => Upsert(db.Customers, c, ct),
-                "stockBalances" => Upsert(db.StockBalances, c, ct),
+                "stockBalances" => UpsertStock(c, ct),
                 "stockTransfers" => Upsert(db.StockTransfers, c, ct),
                 "suppliers" => Upsert(db.Suppliers, c, ct),
                 "productPrices" => Upsert(db.ProductPrices, c, ct),
@@ -77,6 +77,15 @@ public sealed class ChangeApplier(IAppDbContext db)
 
     private Task Upsert<T>(DbSet<T> set, ChangeRecord c, CancellationToken ct) where T : SyncEntity
         => AddOrCopyAsync(db, set, c.Data.Deserialize<T>(JsonDefaults.Options)!, ct);
+
+    /// <summary>A stock row lands on the till's row for its branch, product and batch, the key StockLedger keeps, whatever its id.</summary>
+    private async Task UpsertStock(ChangeRecord c, CancellationToken ct)
+    {
+        var b = c.Data.Deserialize<StockBalance>(JsonDefaults.Options)!;
+        b.Id = await db.StockBalances.IgnoreQueryFilters().Where(x => x.BranchId == b.BranchId && x.ProductId == b.ProductId && x.BatchId == b.BatchId)
+            .Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct) ?? b.Id;
+        await AddOrCopyAsync(db, db.StockBalances, b, ct);
+    }
 
     /// <summary>Adds a row not yet here, or copies the incoming values onto the one that is.</summary>
     internal static async Task AddOrCopyAsync<T>(IAppDbContext db, DbSet<T> set, T incoming, CancellationToken ct) where T : SyncEntity

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using TelsaTia.Agent;
 using TelsaTia.Agent.Pages;
 using TelsaTia.Agent.Sync;
@@ -6,7 +7,10 @@ using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Sales;
 using TelsaTia.Contracts;
 using TelsaTia.Domain.Inventory;
+using TelsaTia.Domain.Sales;
+using TelsaTia.Domain.Tenancy;
 using TelsaTia.Stubs.Cloud;
+using TelsaTia.Tests.Agent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -95,35 +99,65 @@ public sealed class CloudSyncTests : IAsyncLifetime
     [Fact]
     public async Task The_Setup_page_shows_a_refused_code_activates_with_the_printed_one_and_the_worker_pushes_on_its_interval()
     {
-        await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 5);
+        await using var started = await TestTill.StartAsync(c => c.SyncIntervalSeconds = 5);
         var refused = await started.PostFormAsync("/Setup", ("CloudUrl", url), ("Code", "AAAAA-BBBBB"));
         Assert.Contains("Activation code is invalid or has expired.", await refused.Content.ReadAsStringAsync());
         Assert.Equal("/Login", (await started.PostFormAsync("/Setup", ("CloudUrl", url), ("Code", code))).Headers.Location?.OriginalString);
         Assert.Contains("Cashier", await started.Http.GetStringAsync("/Login"));
 
-        Guid added;
+        Guid added, owner;
         using (var scope = started.App.Services.CreateScope())
+        {
+            owner = (await scope.ServiceProvider.GetRequiredService<IAppDbContext>().Users.SingleAsync(u => u.Role == UserRole.Owner)).Id;
             added = (await scope.ServiceProvider.GetRequiredService<CustomerService>().QuickAddAsync(new QuickCustomerRequest("Mary Lee", "0771234567", ""), default)).Id;
+        }
+        await started.LoginAsync(owner, "4321");
+        Assert.Equal(HttpStatusCode.OK, (await started.Http.GetAsync("/Settings")).StatusCode);
         using var cloudScope = cloud.Services.CreateScope();
         var customers = cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().Customers.IgnoreQueryFilters();
         for (var i = 0; i < 200 && !await customers.AnyAsync(c => c.Id == added); i++) await Task.Delay(100);
         Assert.True(await customers.AnyAsync(c => c.Id == added));
     }
 
-    [Fact]
-    public async Task A_quotation_saved_at_the_till_reaches_the_cloud_on_the_next_sync()
+    /// <summary>A started till (its worker waiting), activated, with the stand-in's cashier signed in.</summary>
+    private async Task<TestTill> SignedInTillAsync()
     {
-        await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
+        var started = await TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
         await ActivateAsync(started.App);
         using var scope = started.App.Services.CreateScope();
         var cashier = await scope.ServiceProvider.GetRequiredService<IAppDbContext>().Users.SingleAsync(u => u.FullName == "Cashier");
         await started.LoginAsync(cashier.Id, "1234");
+        return started;
+    }
+
+    [Fact]
+    public async Task A_quotation_saved_at_the_till_reaches_the_cloud_on_the_next_sync()
+    {
+        await using var started = await SignedInTillAsync();
+        using var scope = started.App.Services.CreateScope();
         await started.PostFormAsync("/Pos/Docs?handler=Quote", ("FormToken", Guid.NewGuid().ToString()), ("Lines", "TEA, 3"), ("ValidDays", "14"));
         await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: false, default);
 
         using var cloudScope = cloud.Services.CreateScope();
         var quote = await cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().Quotations.IgnoreQueryFilters().Include(q => q.Lines).SingleAsync();
         Assert.Equal(3, quote.Lines.Single().Quantity);
+    }
+
+    [Fact]
+    public async Task After_a_sale_is_pushed_and_the_next_pull_the_till_holds_one_stock_figure_the_clouds()
+    {
+        await using var started = await SignedInTillAsync();
+        using var scope = started.App.Services.CreateScope();
+        var tea = await scope.ServiceProvider.GetRequiredService<IAppDbContext>().Products.SingleAsync(p => p.Sku == "TEA");
+        await started.Http.PostAsJsonAsync("/api/pos/shift/open", new OpenShiftRequest(0), JsonDefaults.Options);
+        await started.Http.PostAsJsonAsync("/api/pos/checkout", new CheckoutRequest(Guid.CreateVersion7(), SaleKind.Sale, null, OrderType.Sale,
+            null, null, null, null, null, null, [new CheckoutLineRequest(tea.Id, 2, null)], [new CheckoutPaymentRequest(PaymentMethod.Cash, 7, null)]), JsonDefaults.Options);
+        await scope.ServiceProvider.GetRequiredService<SyncEngine>().RunOnceAsync(includeStock: false, default);
+
+        using var cloudScope = cloud.Services.CreateScope();
+        var clouds = await cloudScope.ServiceProvider.GetRequiredService<IAppDbContext>().StockBalances.IgnoreQueryFilters().SingleAsync(b => b.ProductId == tea.Id);
+        var scan = await started.Http.GetFromJsonAsync<ApiResponse<ProductLookupDto>>("/api/pos/products/scan/TEA", JsonDefaults.Options);
+        Assert.Equal((-2m, -2m), (clouds.OnHand, scan!.Data!.OnHand));
     }
 
     [Fact]
@@ -138,7 +172,7 @@ public sealed class CloudSyncTests : IAsyncLifetime
             await db.SaveChangesAsync();
         }
         // A long interval: the worker has looked once, found the till not activated, and waits.
-        await using var started = await TelsaTia.Tests.Agent.TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
+        await using var started = await TestTill.StartAsync(c => c.SyncIntervalSeconds = 600);
         await ActivateAsync(started.App);
         using var scope = started.App.Services.CreateScope();
         var balances = scope.ServiceProvider.GetRequiredService<IAppDbContext>().StockBalances;
