@@ -121,8 +121,9 @@ public static class CloudStandIn
 
     /// <summary>
     /// Signs up a business (owner <paramref name="email"/>, password "owner-pass") on the default
-    /// plan's trial, gives the owner the till PIN 4321, adds a cashier (cashier.EMAIL, PIN 1234) at its main branch, two products to sell
-    /// and one desktop till; returns the till's one-time activation code.
+    /// plan's trial, gives the owner the till PIN 4321, adds a cashier (cashier.EMAIL, PIN 1234) at
+    /// its main branch, two products to sell and one desktop till; returns the till's one-time
+    /// activation code.
     /// </summary>
     public static async Task<string> SetupAsync(WebApplication app, string email)
     {
