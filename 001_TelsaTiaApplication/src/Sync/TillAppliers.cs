@@ -82,9 +82,11 @@ public sealed class ChangeApplier(IAppDbContext db)
     private async Task UpsertStock(ChangeRecord c, CancellationToken ct)
     {
         var b = c.Data.Deserialize<StockBalance>(JsonDefaults.Options)!;
-        b.Id = await db.StockBalances.IgnoreQueryFilters().Where(x => x.BranchId == b.BranchId && x.ProductId == b.ProductId && x.BatchId == b.BatchId)
-            .Select(x => (Guid?)x.Id).FirstOrDefaultAsync(ct) ?? b.Id;
-        await AddOrCopyAsync(db, db.StockBalances, b, ct);
+        var mine = await db.StockBalances.IgnoreQueryFilters()
+            .FirstOrDefaultAsync(x => x.BranchId == b.BranchId && x.ProductId == b.ProductId && x.BatchId == b.BatchId, ct);
+        if (mine is null) { db.StockBalances.Add(b); return; }
+        b.Id = mine.Id;
+        db.CopyValues(mine, b);
     }
 
     /// <summary>Adds a row not yet here, or copies the incoming values onto the one that is.</summary>
