@@ -82,8 +82,9 @@ public sealed class AccountService
         package ??= await packages.DefaultForSignUpAsync(ct)
             ?? throw new AppException("No plans are on sale at the moment. Please contact us.");
 
-        // The tenant and its sync counter, starting at zero, are committed in their own save
-        // before the dependent rows are added.
+        // The tenant and its sync counter, starting at zero, are written in their own save
+        // before the dependent rows are added, and commit only together with them.
+        await using var tx = await db.BeginTransactionAsync(ct);
         db.Tenants.Add(tenant);
         db.TenantSyncCounters.Add(new TenantSyncCounter { TenantId = tenant.Id, Value = 0 });
         await db.SaveChangesAsync(ct);
@@ -107,6 +108,7 @@ public sealed class AccountService
                 Name = name, SortOrder = order += 10 });
 
         await db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
         // The owner is given no branch, so the returned BranchId is null.
         return new SignedInUser(owner.Id, tenant.Id, owner.FullName, owner.Email, owner.Role, null);
     }
