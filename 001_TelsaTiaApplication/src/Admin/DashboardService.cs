@@ -110,9 +110,9 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         var kindOf = salesAll.ToDictionary(s => s.Id, s => s.Kind);   // line rows fold under their sale's sign
 
         var linesCur = linesAll.Where(l => curIds.Contains(l.Id)).ToList();
-        // Anything not in the current window is a previous-window line; kindOf below supplies each
-        // line's sign.
-        var linesPrev = linesAll.Where(l => !curIds.Contains(l.Id)).ToList();
+        // Any line of a loaded sale not in the current window is a previous-window line; kindOf
+        // below supplies each line's sign.
+        var linesPrev = linesAll.Where(l => kindOf.ContainsKey(l.Id) && !curIds.Contains(l.Id)).ToList();
 
         var curRev = NetSold(sales.Select(s => (s.Kind, s.GrandTotal)));
         var prevRev = NetSold(prev.Select(s => (s.Kind, s.GrandTotal)));
