@@ -227,11 +227,11 @@ public sealed class ReportService
             .ToDictionaryAsync(p => p.Id, p => p.Name, ct);
         var ids = controlled.Keys.ToList();
 
-        // A sale is loaded if any of its lines is controlled, with no filter on status. Lines from
+        // A committed sale is loaded if any of its lines is controlled. Lines from
         // other products are dropped when the rows are built below.
         var sales = await _db.Sales.AsNoTracking()
             .Include(s => s.Lines)
-            .Where(s => s.OccurredAtUtc >= f && s.OccurredAtUtc < t && s.Lines.Any(l => ids.Contains(l.ProductId)))
+            .Where(s => s.OccurredAtUtc >= f && s.OccurredAtUtc < t && s.Status == SaleStatus.Committed && s.Lines.Any(l => ids.Contains(l.ProductId)))
             .OrderBy(s => s.OccurredAtUtc)
             .ToListAsync(ct);
 
