@@ -93,6 +93,8 @@ public sealed class UserService(IAppDbContext db, ICurrentContext ctx, IPassword
         // A user with neither credential would exist but be unable to sign in anywhere.
         if (string.IsNullOrEmpty(pin) && string.IsNullOrEmpty(password))
             throw new AppException("Give the user a password (back office) or a PIN (till), or both.");
+        if (!string.IsNullOrEmpty(password) && password.Length < 8)
+            throw new AppException("Password must be at least 8 characters.");
 
         var u = new AppUser
         {
