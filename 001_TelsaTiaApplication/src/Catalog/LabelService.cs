@@ -37,6 +37,9 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
     /// <remarks>The prefix of store-assigned labels.</remarks>
     public const string InternalPrefix = "CP";
 
+    /// <summary>Lets one AssignInternalAsync at a time read the highest code and add after it.</summary>
+    private static readonly SemaphoreSlim AssignGate = new(1, 1);
+
     /// <summary>The display labels (SKU · name) of these products.</summary>
     /// <param name="ids">The productIds of the lines. Only the first <see cref="MaxCopies"/> are
     /// read.</param>
@@ -351,37 +354,45 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
         {
             throw new AppException($"Do {MaxRows} products at a time at most.", 400);
         }
-        // The codes the store already assigned, so a new one continues the run.
-        await using var tx = await db.BeginTransactionAsync(ct);
-        // The products in the request that already have any barcode, store-assigned or not. These
-        // are skipped.
-        var have = (await db.ProductBarcodes.AsNoTracking()
-                .Where(b => productIds.Contains(b.ProductId)).Select(b => b.ProductId).ToListAsync(ct))
-            .ToHashSet();
-        var taken = await db.ProductBarcodes.AsNoTracking()
-            .Where(b => b.Code.StartsWith(InternalPrefix)).Select(b => b.Code).ToListAsync(ct);
-        // Example: taken codes CP00000041, CP00000007 and CPX parse to 41, 7 and 0, so next is 42
-        // and the first new code is CP00000042. With no CP codes, numbering starts at CP00000001.
-        // D8 pads to at least eight digits and grows past them.
-        long next = taken.Select(c => long.TryParse(c[InternalPrefix.Length..], out var n) ? n : 0L).DefaultIfEmpty(0L).Max() + 1;
-        // Unknown ids and style headers drop out here. Other kinds, services included, can still
-        // be given a code.
-        var ids = await db.Products.AsNoTracking()
-            .Where(p => productIds.Contains(p.Id) && !p.IsStyle)
-            .Select(p => p.Id).ToListAsync(ct);
-        int added = 0;
-        foreach (var id in ids.Where(i => !have.Contains(i)))
+        await AssignGate.WaitAsync(ct);
+        try
         {
-            db.ProductBarcodes.Add(new ProductBarcode
+            // The codes the store already assigned, so a new one continues the run.
+            await using var tx = await db.BeginTransactionAsync(ct);
+            // The products in the request that already have any barcode, store-assigned or not. These
+            // are skipped.
+            var have = (await db.ProductBarcodes.AsNoTracking()
+                    .Where(b => productIds.Contains(b.ProductId)).Select(b => b.ProductId).ToListAsync(ct))
+                .ToHashSet();
+            var taken = await db.ProductBarcodes.AsNoTracking()
+                .Where(b => b.Code.StartsWith(InternalPrefix)).Select(b => b.Code).ToListAsync(ct);
+            // Example: taken codes CP00000041, CP00000007 and CPX parse to 41, 7 and 0, so next is 42
+            // and the first new code is CP00000042. With no CP codes, numbering starts at CP00000001.
+            // D8 pads to at least eight digits and grows past them.
+            long next = taken.Select(c => long.TryParse(c[InternalPrefix.Length..], out var n) ? n : 0L).DefaultIfEmpty(0L).Max() + 1;
+            // Unknown ids and style headers drop out here. Other kinds, services included, can still
+            // be given a code.
+            var ids = await db.Products.AsNoTracking()
+                .Where(p => productIds.Contains(p.Id) && !p.IsStyle)
+                .Select(p => p.Id).ToListAsync(ct);
+            int added = 0;
+            foreach (var id in ids.Where(i => !have.Contains(i)))
             {
-                TenantId = ctx.TenantId, ProductId = id, Code = $"{InternalPrefix}{next++:D8}", PackQty = 1,
-            });
-            added++;
+                db.ProductBarcodes.Add(new ProductBarcode
+                {
+                    TenantId = ctx.TenantId, ProductId = id, Code = $"{InternalPrefix}{next++:D8}", PackQty = 1,
+                });
+                added++;
+            }
+            // All new codes are saved in one SaveChanges before the transaction commits.
+            await db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            return added;
         }
-        // All new codes are saved in one SaveChanges before the transaction commits.
-        await db.SaveChangesAsync(ct);
-        await tx.CommitAsync(ct);
-        return added;
+        finally
+        {
+            AssignGate.Release();
+        }
     }
 
     public static string ToCsv(IReadOnlyList<LabelRow> rows)
