@@ -150,6 +150,10 @@ public sealed class ProductAdminService
         // A variant cannot itself be a style — no grandchildren; one level under the parent.
         if (m.IsStyle && m.ParentProductId is not null)
             throw new AppException("A variant cannot itself be a style.");
+        // The parent must be an existing style that is not itself a variant.
+        if (m.ParentProductId is { } parentId
+            && !await db.Products.AnyAsync(x => x.Id == parentId && x.Id != m.Id && x.IsStyle && x.ParentProductId == null, ct))
+            throw new AppException("The parent must be an existing style product.");
 
         // Selling price is stored GROSS of tax (tax-inclusive) unless this
         // tenant has turned that off.
@@ -383,6 +387,10 @@ public sealed class ProductAdminService
     /// </summary>
     public async Task SetBranchPriceAsync(Guid productId, Guid branchId, decimal? price, CancellationToken ct = default)
     {
+        if (price < 0) throw new AppException("Price cannot be negative.");
+        var mrpCap = await db.Products.AsNoTracking().Where(x => x.Id == productId)
+                             .Select(x => x.Mrp).FirstOrDefaultAsync(ct);
+        if (mrpCap is > 0 && price > mrpCap) throw new AppException("Price cannot exceed MRP.");
         var bp = await db.BranchPrices.IgnoreQueryFilters()
                          .FirstOrDefaultAsync(x => x.TenantId == ctx.TenantId && x.ProductId == productId && x.BranchId == branchId, ct);
         if (price is null) { if (bp is not null) bp.IsDeleted = true; }
