@@ -139,7 +139,7 @@ public sealed class RecipeService
             Id = view.Id, ProductSku = view.ProductSku, Name = view.Name,
             Yield = view.Yield, Note = view.Note, IsActive = view.IsActive,
             Ingredients = string.Join("\n", view.Ingredients.Select(i =>
-                $"{i.Sku}, {i.Quantity:0.####}")),
+                i.Sku + ", " + i.Quantity.ToString("0.####", CultureInfo.InvariantCulture))),
         };
     }
 
