@@ -260,6 +260,8 @@ public sealed class VariantService(IAppDbContext db, ICurrentContext ctx, Licens
         if (string.IsNullOrWhiteSpace(size) && string.IsNullOrWhiteSpace(colour))
             throw new AppException("Pick a size, a colour, or both.", 400);
         var includeTax = (await tenantSettings.GetAsync(ct)).PricesIncludeTax;
+        if (hit.Any(k => k.Mrp is > 0 and var mrp && TaxBasis.ToShopBasis(price, k.TaxRate, basis, includeTax) > mrp))
+            throw new AppException("Selling price cannot exceed MRP.", 400);
         // Each child is converted with its own tax rate, and the returned count includes children
         // whose price was already equal.
         foreach (var k in hit) k.SellingPrice = TaxBasis.ToShopBasis(price, k.TaxRate, basis, includeTax);
