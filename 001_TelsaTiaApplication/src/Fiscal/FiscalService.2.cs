@@ -389,9 +389,10 @@ public sealed class FiscalService
         // Awaiting rows are settled first, and their acceptances are included in the returned
         // count.
         var sent = await ConfirmAsync(gw, ct);
-        // Up to 50 Pending rows whose next attempt is unset or due, oldest sale first.
+        // Up to 50 Pending rows, or Submitting rows whose claim has run out, whose next attempt is
+        // unset or due, oldest sale first.
         var batch = await cze.FiscalOutbox
-            .Where(f => f.Status == FiscalStatus.Pending
+            .Where(f => (f.Status == FiscalStatus.Pending || f.Status == FiscalStatus.Submitting)
                 && (f.NextAttemptUtc == null || f.NextAttemptUtc <= czg.UtcNow))
             .OrderBy(f => f.OccurredAtUtc).Take(50).ToListAsync(ct);
 
@@ -437,15 +438,19 @@ public sealed class FiscalService
             }
 
             // claim it so overlapping pollers (or a crashed prior run) don't double-submit
+            var reclaimed = row.Status == FiscalStatus.Submitting;
             row.Status = FiscalStatus.Submitting;
             // Status and attempt count are saved before the network call, so a second poller's
-            // Pending query no longer matches this row.
+            // query only matches this row again once its claim has run out.
             row.Attempts++;
+            row.NextAttemptUtc = czg.UtcNow + Backoff[Math.Min(row.Attempts - 1, Backoff.Length - 1)];
             await cze.SaveChangesAsync(ct);
 
             // Any exception during submit comes back as Uncertain, because the request may already
-            // have reached the authority.
-            var r = await SafeSubmitAsync(gw, row.InvoiceNo, body, ct);
+            // have reached the authority. An interrupted earlier claim is treated the same way.
+            var r = reclaimed
+                ? new GatewayResult(GatewayOutcome.Uncertain, "The earlier submission was interrupted.", null, null, null, null, false)
+                : await SafeSubmitAsync(gw, row.InvoiceNo, body, ct);
             // One token refresh and one retry. A failed refresh turns into a Transient result,
             // which is handled like any other failure below.
             if (r.Outcome == GatewayOutcome.Unauthorized)
@@ -480,6 +485,7 @@ public sealed class FiscalService
                         // accepted for processing only: poll once a minute until
                         // the tax authority lets us know what it actually did
                         row.Status = FiscalStatus.Awaiting;
+                        row.SentAtUtc = czg.UtcNow;
                         row.NextAttemptUtc = czg.UtcNow + TimeSpan.FromMinutes(1);
                     }
                     else
@@ -572,9 +578,9 @@ public sealed class FiscalService
                     ? await SafeCheckAsync(gw, row.ExternalId, ct)
                     : new GatewayResult(GatewayOutcome.Transient, "Sign-in to the tax authority failed.",
                         null, null, null, null, false);
-            // Age is counted from capture (CreatedAtUtc), not from submission, and drives both the
-            // poll interval and the 7-day cut-off.
-            var age = czg.UtcNow - row.CreatedAtUtc;
+            // Age is counted from submission (SentAtUtc), falling back to capture, and drives both
+            // the poll interval and the 7-day cut-off.
+            var age = czg.UtcNow - (row.SentAtUtc ?? row.CreatedAtUtc);
 
             switch (r.Outcome)
             {
@@ -595,8 +601,8 @@ public sealed class FiscalService
                     // Unlike DeliverAsync, an unanswered check neither counts toward the breaker
                     // nor adds an attempt.
                     row.LastError = Trim(r.Message);
-                    // Example: a row captured 30 minutes ago is asked again in 5 minutes, one
-                    // captured 3 hours ago in 30 minutes, and one captured 8 days ago is rejected.
+                    // Example: a row submitted 30 minutes ago is asked again in 5 minutes, one
+                    // submitted 3 hours ago in 30 minutes, and one submitted 8 days ago is rejected.
                     if (age > TimeSpan.FromDays(7))
                     {
                         row.Status = FiscalStatus.Rejected;
