@@ -135,8 +135,8 @@ public sealed class ImportService
         // a tax rate of 0.
         var defaultTax = taxes.FirstOrDefault(t => t.IsDefault);
         var barcodeRows = await _db.ProductBarcodes.AsNoTracking().ToListAsync(ct);
-        // Maps each barcode to the product that owns it, ignoring case. During a real import the
-        // map also grows with codes assigned by earlier rows.
+        // Maps each barcode to the product that owns it, ignoring case. During an import or a dry
+        // run the map also grows with codes assigned by earlier rows.
         var barcodeOwner = barcodeRows.GroupBy(b => b.Code, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First().ProductId, StringComparer.OrdinalIgnoreCase);
 
@@ -241,7 +241,13 @@ public sealed class ImportService
 
             // The dry run stops here, after every row check, and counts without creating or
             // changing any entity.
-            if (dryRun) { if (existing is null) inserted++; else updated++; continue; }
+            if (dryRun)
+            {
+                var dryOwner = existing?.Id ?? Guid.NewGuid();
+                foreach (var code in codes) barcodeOwner.TryAdd(code, dryOwner);
+                if (existing is null) inserted++; else updated++;
+                continue;
+            }
             // A new product is added to the context at once and filled in below; existing ones are
             // tracked because they were loaded without AsNoTracking.
             var entity = existing ?? _db.Products.Add(new Product
