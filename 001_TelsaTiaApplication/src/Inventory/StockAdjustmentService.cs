@@ -112,7 +112,7 @@ public sealed class StockAdjustmentService(
                         ProductId = product.Id,
                         BatchNo = batchNo,
                         ExpiryDate = l.ExpiryDate,
-                        CostPrice = l.UnitCost,
+                        CostPrice = l.UnitCost > 0 ? l.UnitCost : product.CostPrice,
                         Mrp = product.Mrp,
                     };
                     db.Batches.Add(batch);
