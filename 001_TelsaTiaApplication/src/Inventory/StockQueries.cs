@@ -69,6 +69,7 @@ public sealed class StockQueries
         var pageRows = await query
             .OrderBy(x => x.p.Name)
             .ThenBy(x => x.b.BatchId)
+            .ThenBy(x => x.p.Id)
             .Skip((page - 1) * pageSize)
             .Take(pageSize)
             .ToListAsync(ct);
