@@ -171,6 +171,7 @@ public sealed class StockTakeService
         var adjLines = new List<StockAdjustmentLineRequest>();
         decimal varianceValue = 0m;
         int varianceCount = 0;
+        var seenKeys = new HashSet<(Guid, Guid)>();
 
         foreach (StockTakeLineRequest l in req.Lines)
         {
@@ -193,7 +194,9 @@ public sealed class StockTakeService
             }
 
             // The balance the count will adjust — frozen onto the count line for the record.
-            decimal expected = balances.FirstOrDefault(b => b.ProductId == l.ProductId && b.BatchId == (l.BatchId ?? Guid.Empty))?.OnHand ?? 0m;
+            decimal expected = seenKeys.Add((l.ProductId, l.BatchId ?? Guid.Empty))
+                ? balances.FirstOrDefault(b => b.ProductId == l.ProductId && b.BatchId == (l.BatchId ?? Guid.Empty))?.OnHand ?? 0m
+                : 0m;
 
             // This uses the same cost rule as the sheet. A line without a batch looks up the
             // Guid.Empty balance above.
@@ -206,7 +209,7 @@ public sealed class StockTakeService
             decimal variance = Money.Round(l.CountedQty - expected);
 
             // Every line is recorded, including those with no difference. A product and batch sent
-            // twice produce two lines, each compared with the same expected balance.
+            // twice produce two lines; only the first is compared with the balance, later ones with 0.
             st.Lines.Add(new StockTakeLine
             {
                 StockTakeId = st.Id,
