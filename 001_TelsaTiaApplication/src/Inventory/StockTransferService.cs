@@ -185,7 +185,8 @@ public sealed class StockTransferService
                 // A line without a batch is looked up under Guid.Empty. A product or batch with no
                 // balance row counts as zero on hand, so any positive quantity fails.
                 decimal have = bal.GetValueOrDefault((l.ProductId, l.BatchId ?? Guid.Empty));
-                if (l.SentQuantity > have) throw new TelsaTia.Application.Abstractions.AppException($"{l.Description}: only {have:0.###} on hand at the sending branch.", 400);
+                decimal need = t.Lines.Where(o => o.ProductId == l.ProductId && o.BatchId == l.BatchId).Sum(o => o.SentQuantity);
+                if (need > have) throw new TelsaTia.Application.Abstractions.AppException($"{l.Description}: only {have:0.###} on hand at the sending branch.", 400);
             }
         }
         await using IAppTransaction tx = await cvc.BeginTransactionAsync(ct);
