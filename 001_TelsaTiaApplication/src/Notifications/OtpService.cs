@@ -62,6 +62,7 @@ public sealed class OtpService
             // Reuse the open code: resend resets the attempt counter but keeps one live code.
             latest.CodeHash = _hasher.Hash(code);
             latest.LastSentAtUtc = now;
+            latest.ExpiresAtUtc = now + Expiry;
             latest.Attempts = 0;
         }
         else
