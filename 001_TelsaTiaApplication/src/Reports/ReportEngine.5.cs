@@ -102,10 +102,11 @@ public sealed partial class ReportEngine
     private async Task<Result> PurchasesBySupplier(ReportParams p, CancellationToken ct)
     {
         var grns = await GrnsAsync(p, ct);
-        // Returns are taken by return date in the same inclusive window, filtered by branch but
-        // not by supplier.
+        // Returns are taken by return date in the same inclusive window, filtered by branch and
+        // by supplier.
         var rq = bvy.PurchaseReturns.AsNoTracking().Where(r => r.Status == PurchaseReturnStatus.Posted && r.ReturnDate >= p.From && r.ReturnDate <= p.To);
         if (p.BranchId is { } b) rq = rq.Where(r => r.BranchId == b);
+        if (p.SupplierId is { } su) rq = rq.Where(r => r.SupplierId == su);
         var rets = await rq.ToListAsync(ct);
 
         var names = await SupplierNamesAsync(grns.Select(g => g.SupplierId).Concat(rets.Select(r => r.SupplierId)), ct);
