@@ -146,9 +146,10 @@ public sealed class SalesSummaryService
         catch (DbUpdateException)
         {
             // Two tills built the same missing day at once — both inserted a row and the loser
-            // hit the unique index. They computed the same numbers, so the winner's are right;
-            // leave the tracker in a state the next query won't trip over.
+            // hit the unique index. Nothing in this range was saved, so leave the tracker in a
+            // state the next query won't trip over and let the caller see that the build failed.
             _db.ClearTracking();
+            throw;
         }
         // The count is the branch-days given a row; removed rows are not included.
         return touched.Count;
@@ -167,8 +168,9 @@ public sealed class SalesSummaryService
 
         var builtTo = await BuiltThroughAsync(ct);
         // Example: with the mark on the 10th and from on the 5th, building starts on the 11th. If
-        // the mark is absent or earlier than from, building starts at from.
-        var buildFrom = builtTo is { } t && t >= from ? t.AddDays(1) : from;
+        // the mark is absent, building starts at from; if it is earlier than from, building starts
+        // the day after the mark, so no day before from is passed over.
+        var buildFrom = builtTo is { } t ? t.AddDays(1) : from;
         // Capped at today so that future days are never built.
         var buildTo = to < today ? to : today;
         if (buildFrom <= buildTo)
@@ -185,8 +187,7 @@ public sealed class SalesSummaryService
             await BuildAsync(today, today, ct);
         }
 
-        // The read runs after any build, so it sees the saved rows. If the save failed, it sees
-        // the rows the other builder saved.
+        // The read runs after any build, so it sees the saved rows.
         var q = _db.SalesDailySummaries.AsNoTracking().Where(x => x.Day >= from && x.Day <= to);
         if (branchId is { } id) q = q.Where(x => x.BranchId == id);
         return await q.OrderBy(x => x.Day).ToListAsync(ct);
