@@ -144,16 +144,18 @@ public sealed class TillReportService(
                 kpis.Add(new ReportKpi("Tax", (bills.Sum(s => s.TaxTotal) - returns.Sum(s => s.TaxTotal)).ToString("N2")));
                 kpis.Add(new ReportKpi("Opening float", sh.OpeningFloat.ToString("N2")));
 
-                // Pickups, drops and expenses come from CashService for this shift. The figure is
-                // shown only when it is non-zero, but it always feeds the expected-cash sum below.
-                var movements = await cash.ShiftEffectAsync(sh.Id, ct);
-                if (movements != 0m)
-                    kpis.Add(new ReportKpi("Pickups / drops / expenses", movements.ToString("N2")));
-
                 // Blind close hides every cash-position figure. It applies only when the tenant
                 // has the feature and the user lacks the expected-cash permission.
                 var blind = tenant.Has(FeatureFlags.BlindClose)
                             && !await perms.HasAsync(Permission.ShiftViewExpectedCash, ct);
+
+                // Pickups, drops and expenses come from CashService for this shift. The figure is
+                // shown only when it is non-zero and blind close is off, but it always feeds the
+                // expected-cash sum below.
+                var movements = await cash.ShiftEffectAsync(sh.Id, ct);
+                if (!blind && movements != 0m)
+                    kpis.Add(new ReportKpi("Pickups / drops / expenses", movements.ToString("N2")));
+
                 if (!blind)
                 {
                     kpis.Add(new ReportKpi("Cash sales (net)", cashNet.ToString("N2")));
@@ -176,8 +178,10 @@ public sealed class TillReportService(
                     new ReportColumn("Net", ReportColumnKind.Money, true),
                 ];
                 // This is the same table as the payments report, but built from the shift's sales
-                // instead of today's.
-                rows = PaymentRows(sales);
+                // instead of today's, and without the cash row under blind close.
+                rows = PaymentRows(sales)
+                    .Where(r => !blind || (string)r[0] != ReportEngine.Label(PaymentMethod.Cash))
+                    .ToList();
                 break;
             }
             case "payments":
