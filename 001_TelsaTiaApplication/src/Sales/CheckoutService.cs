@@ -60,7 +60,7 @@ public sealed class CheckoutService(
                 // so the audit text is never empty.
                 var permName = PermissionCatalog.All.FirstOrDefault(x => x.Value == p)?.Name ?? p.ToString();
                 await audit.LogAsync("Sale.Override", "Sale", sale.Id,
-                    $"{manager.FullName} approved '{permName}' on sale {sale.DocumentNo} for cashier {ctx.UserName ?? "?"}.", ct);
+                    $"{manager.FullName} approved '{permName}' on sale {sale.Id} for cashier {ctx.UserName ?? "?"}.", ct);
                 return;
             }
         }
@@ -195,7 +195,7 @@ public sealed class CheckoutService(
             await CheckBelowCostAsync(sale, tenant, ct);
             // Runs after the lines are laid out, so lines split across batches are counted per
             // batch.
-            await CheckStockAsync(sale, tenant, products, branchId, ct);
+            if (req.Kind != SaleKind.Return) await CheckStockAsync(sale, tenant, products, branchId, ct);
         }
         // Also runs for returns, where only the excise loop acts, and that loop skips lines copied
         // from an invoice.
@@ -624,6 +624,7 @@ public sealed class CheckoutService(
             var left = orig.Quantity - returned.GetValueOrDefault(orig.Id);
             if (rl.Quantity > left)
                 throw new AppException($"{orig.Description}: only {left:0.###} left to return (sold {orig.Quantity:0.###}).");
+            returned[orig.Id] = returned.GetValueOrDefault(orig.Id) + rl.Quantity;
 
             // Same unit terms and same basis as the original line, so the net refunded is exact.
             var discount = Money.Round(orig.DiscountAmount * rl.Quantity / orig.Quantity);
