@@ -269,7 +269,7 @@ public sealed class LoyaltyService
     {
         await perms.RequireAsync(Permission.SettingsEdit, ct);
         if (earnEvery <= 0 || earnEvery > 1_000_000) throw new AppException("'Spend per point' must be more than zero.", 400);
-        if (pointValue <= 0 || pointValue > 1_000_000) throw new AppException("Point value must be more than zero.", 400);
+        if (Money.Round(pointValue) <= 0 || pointValue > 1_000_000) throw new AppException("Point value must be more than zero.", 400);
         if (minRedeem < 0 || minRedeem > 1_000_000) throw new AppException("Minimum points to spend: 0 or more.", 400);
         if (maxPercent < 1 || maxPercent > 100) throw new AppException("Most of a bill points may pay: between 1 and 100 percent.", 400);
         if (silverAt < 0 || goldAt < 0) throw new AppException("Tier thresholds cannot be negative.", 400);
