@@ -35,7 +35,7 @@ public sealed class SetupModel(AgentConfigStore store, CloudClient cloud,
         {
             // Surrounding whitespace and all trailing slashes are removed before the address is
             // used and stored.
-            var url = CloudUrl.Trim().TrimEnd('/');
+            var url = (CloudUrl ?? "").Trim().TrimEnd('/');
             var resp = await cloud.ActivateAsync(url, Code, ct);
 
             store.Update(c =>
