@@ -99,6 +99,7 @@ public sealed class TillMaintenanceWorker(IServiceProvider sp, AgentConfigStore 
                 log.LogInformation("Till database compacted.");
             }
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             // The report goes through a fresh scope rather than the run's scope, which the failure
