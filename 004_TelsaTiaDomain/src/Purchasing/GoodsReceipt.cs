@@ -94,12 +94,14 @@ public class GoodsReceipt : TenantEntity
 
         // Spread the header discount across lines in proportion to their value —
         // those then are bought at a genuinely lower unit cost — giving the LAST
-        // line the exact remainder, so the spread still sums to the header
+        // line with a value the exact remainder, so the spread still sums to the header
         // discount precisely; no drift, no separate allocator for the GRN.
         var header = bill;
-        // Ordering by LineNo decides which line takes the remainder, namely the highest LineNo.
+        // Ordering by LineNo decides which line takes the remainder, namely the highest LineNo
+        // whose value is above zero.
         // Lines with equal LineNo keep their list order, because OrderBy is a stable sort.
         var numbered = Lines.OrderBy(l => l.LineNo).ToList();
+        var last = numbered.FindLastIndex(l => Money.Round(l.Quantity * l.UnitCost) - l.DiscountAmount > 0);
         for (int i = 0; i < numbered.Count; i++)
         {
             var line = numbered[i];
@@ -108,7 +110,7 @@ public class GoodsReceipt : TenantEntity
             // 100 and 200. The first line gets round(30 × 100 / 300) = 10, and the last line gets
             // the 20 that remains. When afterLines is 0, every share is 0 and no division happens.
             var share = afterLines == 0 ? 0
-                : i == numbered.Count - 1 ? header
+                : i == last ? header
                 : Math.Min(header, Money.Round(bill * value / afterLines));
             // A line's share never exceeds its own net value after its line discount.
             share = Math.Min(share, value); // a line can't be discounted below zero
