@@ -32,5 +32,13 @@ public class SignInTests
         Assert.False(await otp.VerifyAsync("new@shop.test", code == "000000" ? "000001" : "000000"));
         Assert.True(await otp.VerifyAsync("new@shop.test", code));
         Assert.True(await otp.WasRecentlyVerifiedAsync("new@shop.test"));
+
+        // A code sent again nine minutes on lasts the ten minutes its email states from the resend.
+        Assert.True(await otp.RequestAsync("late@shop.test"));
+        cloud.Clock.UtcNow = cloud.Clock.UtcNow.AddMinutes(9);
+        Assert.True(await otp.RequestAsync("late@shop.test"));
+        cloud.Clock.UtcNow = cloud.Clock.UtcNow.AddMinutes(2);
+        var resent = await cloud.Get<AppDbContext>().EmailMessages.Where(m => m.ToAddress == "late@shop.test").OrderBy(m => m.CreatedAtUtc).LastAsync();
+        Assert.True(await otp.VerifyAsync("late@shop.test", System.Text.RegularExpressions.Regex.Match(resent.TextBody!, @"\d{6}").Value));
     }
 }

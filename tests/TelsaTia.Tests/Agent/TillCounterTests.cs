@@ -42,6 +42,11 @@ public class TillCounterTests
         var (returnable, _) = await shop.ApiAsync<ReturnableSaleDto>(HttpMethod.Get, "/api/pos/returns/" + sale!.DocumentNo);
         var line = Assert.Single(returnable!.Lines);
         Assert.Equal(2, line.ReturnableQty);
+        var again = new CheckoutLineRequest(shop.Tea, 2, line.UnitPrice, ReturnOfLineId: line.LineId);
+        var (_, overReturn) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout",
+            new CheckoutRequest(Guid.CreateVersion7(), SaleKind.Return, sale.SaleId, OrderType.Sale, null, null, null, null, null, null,
+                [again, again], [new CheckoutPaymentRequest(PaymentMethod.Cash, 14m, null)], ReturnReason: "spilt", OverridePin: "2222"));
+        Assert.Contains("left to return", overReturn);
         var (refund, message) = await shop.ApiAsync<CheckoutResult>(HttpMethod.Post, "/api/pos/checkout",
             new CheckoutRequest(Guid.CreateVersion7(), SaleKind.Return, sale.SaleId, OrderType.Sale, null, null, null, null, null, null,
                 [new CheckoutLineRequest(shop.Tea, 1, line.UnitPrice, ReturnOfLineId: line.LineId)], [new CheckoutPaymentRequest(PaymentMethod.Cash, 3.50m, null)],

@@ -18,6 +18,9 @@ public class ImportTests
         Assert.Equal((4, 0), (Assert.Single(bad.Errors).Line, bad.Created));
         Assert.Equal(1, await cloud.Get<AppDbContext>().Products.CountAsync());
 
+        // A dry run, like the import, refuses a new barcode given to two new products.
+        var clash = await Import().ImportProductsAsync(ImportService.ProductTemplate.Replace("220,,,", "220,,4791234567890,"), dryRun: true);
+        Assert.Equal(3, Assert.Single(clash.Errors).Line);
         Assert.Equal(2, (await Import().ImportProductsAsync(ImportService.ProductTemplate, dryRun: false)).Created);
         Assert.Equal(1, (await Import().ImportBarcodesAsync(ImportService.BarcodeTemplate, dryRun: false)).Created);
         var stock = await Import().ImportOpeningStockAsync(main, "sku_or_barcode,quantity,unit_cost\n4791234567906,48,95\n2001,12.5,180\n", dryRun: false);

@@ -44,6 +44,11 @@ public class StockTests
         Assert.Equal(-2, Assert.Single(take.Lines).Variance);
         Assert.Equal(5, await OnHandAsync(cloud, main, tea));
         Assert.Equal(5, await cloud.Get<AppDbContext>().StockMovements.Where(m => m.ProductId == tea).SumAsync(m => m.Quantity));
+
+        // Counted in two places: the two lines together match the five on hand, so nothing moves.
+        await cloud.Get<StockTakeService>().PostAsync(new StockTakeRequest(main, default, "two shelves",
+            [new StockTakeLineRequest(tea, null, 3), new StockTakeLineRequest(tea, null, 2)]));
+        Assert.Equal(5, await OnHandAsync(cloud, main, tea));
     }
 
     [Fact]
@@ -65,5 +70,11 @@ public class StockTests
         await transfers.ReceiveAsync(shortReceipt with { DiscrepancyNote = "one broken" });
         Assert.Equal(3, await OnHandAsync(cloud, two, tea));
         Assert.Equal(TransferStatus.Received, (await cloud.Get<AppDbContext>().StockTransfers.SingleAsync()).Status);
+
+        // Two lines of four, each within the six left at Main but eight together, are refused.
+        var twice = await transfers.SaveDraftAsync(new TransferRequest(null, main, two, cloud.Clock.Today, null,
+            [new TransferLineInput(tea, 4), new TransferLineInput(tea, 4)]));
+        await Assert.ThrowsAsync<AppException>(() => transfers.SendAsync(twice));
+        Assert.Equal(6, await OnHandAsync(cloud, main, tea));
     }
 }

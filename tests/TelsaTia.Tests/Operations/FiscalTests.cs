@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Application.Fiscal;
 using TelsaTia.Application.Fiscal.MyInvois;
@@ -56,5 +57,30 @@ public class FiscalTests
         Assert.Contains("Buyer TIN 'X-1' is not a valid TIN", bad.LastError);
         var dash = await h.RunAsync<FiscalService, FiscalDashboard>(f => f.DashboardAsync());
         Assert.Equal((1, 1), (dash.Sent, dash.NeedsAttention));
+
+        // A run that stopped while submitting INV-3 left it claimed; once the claim runs out the
+        // next runs ask after it and send it.
+        await h.RunAsync<IAppDbContext>(async db =>
+        {
+            var sale = new Sale { BranchId = h.Branch.Id, DocumentNo = "INV-3", TerminalId = Guid.NewGuid(), OccurredAtUtc = h.Clock.UtcNow };
+            sale.AddLine(Guid.NewGuid(), null, "Tea", 1, 5m, 0, 0, 1m);
+            sale.AddPayment(PaymentMethod.Cash, 5m);
+            sale.Complete(false);
+            db.Sales.Add(sale);
+            await db.SaveChangesAsync();
+        });
+        Assert.Equal(1, await h.RunAsync<FiscalService, int>(f => f.CaptureAsync()));
+        await h.RunAsync<IAppDbContext>(async db =>
+        {
+            var claimed = await db.FiscalOutbox.SingleAsync(f => f.InvoiceNo == "INV-3");
+            (claimed.Status, claimed.Attempts, claimed.NextAttemptUtc) = (FiscalStatus.Submitting, 1, h.Clock.UtcNow.AddSeconds(30));
+            await db.SaveChangesAsync();
+        });
+        for (var i = 0; i < 3; i++)
+        {
+            h.Clock.UtcNow = h.Clock.UtcNow.AddMinutes(15);
+            await h.RunAsync<FiscalService>(f => f.DeliverAsync());
+        }
+        Assert.Equal(FiscalStatus.Accepted, (await h.RunAsync<FiscalService, IReadOnlyList<FiscalRow>>(f => f.ListAsync(null))).Single(r => r.InvoiceNo == "INV-3").Status);
     }
 }

@@ -35,5 +35,12 @@ public class PurchasingTests
         await payables.PayAsync(new SupplierPaymentRequest(supplier, main, today, PaymentMethod.Cash, 16, null, null, null, true, null));
         Assert.Equal(0, await payables.BalanceAsync(supplier));
         Assert.Equal(0, await payables.GrnOutstandingAsync(supplier, grn.Id));
+
+        // A bill discount of 0.01 over three lines of 1.00 rounds to nothing per line; the last
+        // paid line takes it, not the free line after it, so the lines add up to the header.
+        var free = await cloud.Get<GoodsReceiptService>().CreateAsync(new GrnRequest(main, supplier, null, "LT-2", today, today, null,
+            null, 0.01m, 0, 0, PriceUpdateMode.KeepExisting, 2.99m, PaymentMethod.Cash, null,
+            [new GrnLineInput(tea, 1, 0, 1, 0), new GrnLineInput(tea, 1, 0, 1, 0), new GrnLineInput(tea, 1, 0, 1, 0), new GrnLineInput(tea, 0, 1, 1, 0)]));
+        Assert.Equal(0.01m, free.Lines.Sum(l => l.BillDiscount));
     }
 }

@@ -107,7 +107,7 @@ public sealed class ReportData : IAsyncLifetime
         s2.AddPayment(PaymentMethod.Card, 990);
         s2.Complete(false);
         // Day 2 at till A: R1 at 01:00 local, still day 1 in UTC (one cola of S1 back, cash) and S3
-        // (a cola sold below its list price and a phone, on account). V1 at till B was voided.
+        // (a cola sold below its list price and a phone, on account). V1 at till B, a whisky, was voided.
         var s3 = NewSale("S3", SaleKind.Sale, BranchA, TillA, Shift2, Ctx.UserId.Value, At(Day2, 9), Customer);
         var c3 = s3.AddLine(Cola, null, "Cola", 1, 100, 0, 10, 60);
         c3.ListPrice = 110; c3.PriceOverridden = true;
@@ -121,8 +121,8 @@ public sealed class ReportData : IAsyncLifetime
         r1.AddPayment(PaymentMethod.Cash, 110);
         r1.Complete(false);
         var v1 = NewSale("V1", SaleKind.Sale, BranchB, TillB, null, Cashier, At(Day2, 11), null);
-        v1.AddLine(Cola, null, "Cola", 1, 100, 0, 10, 60);
-        v1.AddPayment(PaymentMethod.Card, 110);
+        v1.AddLine(Whisky, null, "Whisky", 1, 1000, 0, 10, 700);
+        v1.AddPayment(PaymentMethod.Card, 1100);
         v1.Complete(false);
         v1.Status = SaleStatus.Voided;
         db.Sales.AddRange(s1, s2, s3, r1, v1);

@@ -146,6 +146,9 @@ public class ReportFiguresTests(ReportData data) : IClassFixture<ReportData>
         Assert.Equal(5, (await reports.SalesAsync(null, Day1, Day2, 1)).TotalCount);
         Assert.Equal(["S2 Whisky 1"], (await reports.ControlledRegisterAsync(Day1, Day2)).Select(r => $"{r.DocumentNo} {r.ProductName} {r.SignedQty:0}"));
 
+        // Reading day 2 after the built-through mark was left five days earlier builds day 1 too.
+        await sp.GetRequiredService<SalesSummaryService>().RangeAsync(Day1.AddDays(-5), Day1.AddDays(-5));
+        await sp.GetRequiredService<SalesSummaryService>().RangeAsync(Day2, Day2);
         var summaries = await sp.GetRequiredService<SalesSummaryService>().RangeAsync(Day1, Day2);
         Assert.Equal(["2026-03-09 Main 1 240 20 100 240 0", "2026-03-09 Harbour 1 990 90 200 0 0", "2026-03-10 Main 1 550 50 100 -110 660"],
             summaries.OrderBy(s => s.Day).ThenByDescending(s => s.BranchId == data.BranchA)
