@@ -31,19 +31,19 @@ public sealed class FiscalService
     /// These fields are set once in the constructor from the injected services, in the same order
     /// as the tuple there, and are never reassigned.
     /// </summary>
-    IAppDbContext cze;
-    ICurrentContext czf;
-    IClock czg;
-    PermissionService czh;
-    AuditLogService czi;
-    IFiscalGateway czj;
-    FiscalBreaker czk;
-    TenantSettingsProvider czl;
+    IAppDbContext _db;
+    ICurrentContext _ctx;
+    IClock _clock;
+    PermissionService _perms;
+    AuditLogService _audit;
+    IFiscalGateway _gateway;
+    FiscalBreaker _breaker;
+    TenantSettingsProvider _tenantSettings;
     /// <summary>
     /// Optional: when it is null, GatewayFor gets no secret and SaveSettingsAsync refuses to store
     /// a Client secret.
     /// </summary>
-    ISecretProtector? czm;
+    ISecretProtector? _secrets;
     /// <summary>
     /// When no providers are injected this is an empty set, so every provider feature check is
     /// false and only the injected gateway remains usable.
@@ -71,7 +71,7 @@ public sealed class FiscalService
     public FiscalService(IAppDbContext db, ICurrentContext ctx, IClock clock,
         PermissionService perms, AuditLogService audit, IFiscalGateway gateway, FiscalBreaker breaker, TenantSettingsProvider tenantSettings, FiscalProviders? providers = null, ISecretProtector? secrets = null)
     {
-        (cze, czf, czg, czh, czi, czj, czk, czl, czm) = (db, ctx, clock, perms, audit, gateway, breaker, tenantSettings, secrets);
+        (_db, _ctx, _clock, _perms, _audit, _gateway, _breaker, _tenantSettings, _secrets) = (db, ctx, clock, perms, audit, gateway, breaker, tenantSettings, secrets);
         // Falling back to an empty registry keeps the lookups below from handling a null registry.
         _providers = providers ?? new FiscalProviders(Array.Empty<IFiscalProvider>());
     }
@@ -81,7 +81,7 @@ public sealed class FiscalService
         // True as soon as any known provider has its feature flag on. Flags are checked one at a
         // time and the loop stops at the first hit.
         foreach (var p in _providers.Infos)
-            if (await czl.HasAsync(p.Flag, ct)) return true;
+            if (await _tenantSettings.HasAsync(p.Flag, ct)) return true;
         return false;
     }
 
@@ -89,7 +89,7 @@ public sealed class FiscalService
     {
         // A code with no registered info counts as off, whatever the flags say.
         var p = _providers.InfoFor(code);
-        return p is not null && await czl.HasAsync(p.Flag, ct);
+        return p is not null && await _tenantSettings.HasAsync(p.Flag, ct);
     }
 
     public async Task<IReadOnlyList<FiscalProviderInfo>> AvailableProvidersAsync(CancellationToken ct = default)
@@ -97,7 +97,7 @@ public sealed class FiscalService
         var list = new List<FiscalProviderInfo>();
         // Keeps the registry order, listing only providers whose feature flag is on.
         foreach (var p in _providers.Infos)
-            if (await czl.HasAsync(p.Flag, ct)) list.Add(p);
+            if (await _tenantSettings.HasAsync(p.Flag, ct)) list.Add(p);
         return list;
     }
 
@@ -106,12 +106,12 @@ public sealed class FiscalService
     {
         // With no provider, the injected gateway is returned untouched and the settings' secret
         // and config are not read.
-        if (prov is null) return czj; // legacy row with no provider: MRA
+        if (prov is null) return _gateway; // legacy row with no provider: MRA
         string? secret = null;
         // A secret that can no longer be unprotected leaves the gateway without one instead of
         // throwing, so DeliverAsync or the dashboard then sees whatever IsConfigured reports for
         // it.
-        try { secret = czm?.Unprotect(s.SecretProtected); } catch (System.Security.Cryptography.CryptographicException) { /* re-entered in settings */ }
+        try { secret = _secrets?.Unprotect(s.SecretProtected); } catch (System.Security.Cryptography.CryptographicException) { /* re-entered in settings */ }
         return prov.CreateGateway(new FiscalGatewayConfig(s.Environment, tin, s.ConfigJson, secret));
     }
 
@@ -131,13 +131,13 @@ public sealed class FiscalService
         // The query is skipped when no sale has a customer, and a customer id missing from the
         // table simply has no entry.
         var customers = custIds.Count == 0 ? new Dictionary<Guid, FiscalCustomer>()
-            : await cze.Customers.AsNoTracking().Where(c => custIds.Contains(c.Id))
+            : await _db.Customers.AsNoTracking().Where(c => custIds.Contains(c.Id))
                 .ToDictionaryAsync(c => c.Id, c => new FiscalCustomer(c.Name, c.TaxNo, c.Address, c.Email, c.Phone), ct);
 
         // Maps each original sale's id to its DocumentNo, which is the reference a return's credit
         // note carries.
         var originals = origIds.Count == 0 ? new Dictionary<Guid, string>()
-            : await cze.Sales.AsNoTracking().Where(x => origIds.Contains(x.Id))
+            : await _db.Sales.AsNoTracking().Where(x => origIds.Contains(x.Id))
                 .ToDictionaryAsync(x => x.Id, x => x.DocumentNo, ct);
 
         return (customers, originals);
@@ -164,13 +164,13 @@ public sealed class FiscalService
     /// TaxNo.
     /// </summary>
     async Task<string> TinAsync(FiscalSettings s, CancellationToken ct) =>
-        !string.IsNullOrWhiteSpace(s.Tin) ? s.Tin! : (await czl.GetAsync(ct)).TaxNo; // one tenant TIN, never per invoice
+        !string.IsNullOrWhiteSpace(s.Tin) ? s.Tin! : (await _tenantSettings.GetAsync(ct)).TaxNo; // one tenant TIN, never per invoice
 
     /// <summary>
     /// A tenant without a settings row gets a fresh default object, which is never saved from here.
     /// </summary>
     public async Task<FiscalSettings> GetSettingsAsync(CancellationToken ct = default) =>
-        await cze.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct) ?? new FiscalSettings();
+        await _db.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct) ?? new FiscalSettings();
 
     /// <summary>
     /// Checks are run in order, and all of them before the tracked settings row is loaded, so a
@@ -179,7 +179,7 @@ public sealed class FiscalService
     public async Task SaveSettingsAsync(FiscalSettingsEdit e, CancellationToken ct = default)
     {
         // Every settings change requires the BusinessManage permission before anything is read.
-        await czh.RequireAsync(Permission.BusinessManage, ct);
+        await _perms.RequireAsync(Permission.BusinessManage, ct);
         // The normalized code is what the rest of the method compares and stores. InfoFor failing
         // means the code is unknown to this registry, while Find returning null means no adapter,
         // which is the legacy path.
@@ -203,7 +203,7 @@ public sealed class FiscalService
         var cfgJson = Clean(e.ConfigJson);
         if (cfgJson is { Length: > 4000 }) throw new TelsaTia.Domain.Common.DomainException("The settings are too long.");
 
-        var existing = await cze.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct);
+        var existing = await _db.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct);
         // A disabled system is treated as Off for the Live checks below, whatever sales mode was
         // posted.
         var effectiveMode = e.Enabled ? e.SalesMode : FiscalMode.Off;
@@ -212,11 +212,11 @@ public sealed class FiscalService
             // Same rule as TinAsync but applied to the posted TIN, so the check runs against the
             // value about to be saved.
             var tin = !string.IsNullOrWhiteSpace(e.Tin) ? e.Tin!
-                : (await czl.GetAsync(ct)).TaxNo;
+                : (await _tenantSettings.GetAsync(ct)).TaxNo;
             if (prov is null)
             {
                 // legacy MRA path, unchanged
-                if (!czj.IsConfigured) throw new TelsaTia.Domain.Common.DomainException(
+                if (!_gateway.IsConfigured) throw new TelsaTia.Domain.Common.DomainException(
                     "Live needs the connection to the tax authority, which is not set up yet. Use Shadow to test.");
                 // This only fails when both the posted TIN and the tenant's TaxNo are blank.
                 if (string.IsNullOrWhiteSpace(e.Tin) && string.IsNullOrWhiteSpace(tin)) throw new TelsaTia.Domain.Common.DomainException("Enter the taxpayer TIN before going Live.");
@@ -237,9 +237,9 @@ public sealed class FiscalService
             }
         }
 
-        var s = await cze.FiscalSettings.FirstOrDefaultAsync(ct);
+        var s = await _db.FiscalSettings.FirstOrDefaultAsync(ct);
         var isNew = s is null;
-        s ??= new FiscalSettings { TenantId = czf.TenantId };
+        s ??= new FiscalSettings { TenantId = _ctx.TenantId };
         // before and wasEnabled feed the forward-capture mark below. Because that line uses ??=,
         // SinceUtc is only set when it is still null, for example on first turn-on or after a
         // system switch cleared it, so an existing mark is kept across later saves.
@@ -250,15 +250,15 @@ public sealed class FiscalService
         {
             // Any row ever captured in Live mode, whatever its current status, blocks a change of
             // system.
-            if (await cze.FiscalOutbox.AnyAsync(f => f.ModeAtCapture == FiscalMode.Live, ct))
+            if (await _db.FiscalOutbox.AnyAsync(f => f.ModeAtCapture == FiscalMode.Live, ct))
                 throw new DomainException("Invoices were already queued or sent to another tax system, so the country can't be changed.");
             // a shadow queue holds fabricated invoice numbers for the OTHER country's layout;
             // discarding it is the right call (no invoice ever left), and lets a country change
             // work even mid-shadow
-            var stale = await cze.FiscalOutbox.ToListAsync(ct);
+            var stale = await _db.FiscalOutbox.ToListAsync(ct);
             // Only Shadow-captured rows remain at this point, and all of them are removed in the
             // same save as the new settings.
-            cze.FiscalOutbox.RemoveRange(stale);
+            _db.FiscalOutbox.RemoveRange(stale);
             s.SinceUtc = null;        // the old queue is gone, so the forward-only mark starts over
             s.ConfigJson = null;      // per-system config carries no meaning for the other system
             s.SecretProtected = null; // and its secret must not be replayed at the new authority
@@ -281,20 +281,20 @@ public sealed class FiscalService
             s.ConfigJson = cfgJson;
             if (!string.IsNullOrWhiteSpace(e.ClientSecret))
             {
-                if (czm is null) throw new DomainException("This server cannot store secrets safely, so the Client secret cannot be saved.");
-                s.SecretProtected = czm.Protect(e.ClientSecret.Trim());
+                if (_secrets is null) throw new DomainException("This server cannot store secrets safely, so the Client secret cannot be saved.");
+                s.SecretProtected = _secrets.Protect(e.ClientSecret.Trim());
             }
         }
         // record when forward capture began; on the first turn-on this is today, so
         // earlier sales are never captured
         if (effectiveMode != FiscalMode.Off && (s.SinceUtc is null || !wasEnabled || before == FiscalMode.Off))
-            s.SinceUtc ??= czg.UtcNow;
+            s.SinceUtc ??= _clock.UtcNow;
         // The settings and any removed shadow rows are saved together, and the audit entry is
         // written only after that save succeeds.
-        s.UpdatedAtUtc = czg.UtcNow;
-        if (isNew) cze.FiscalSettings.Add(s);
-        await cze.SaveChangesAsync(ct);
-        await czi.LogAsync("Fiscal.Settings", "FiscalSettings", s.Id,
+        s.UpdatedAtUtc = _clock.UtcNow;
+        if (isNew) _db.FiscalSettings.Add(s);
+        await _db.SaveChangesAsync(ct);
+        await _audit.LogAsync("Fiscal.Settings", "FiscalSettings", s.Id,
             $"E-invoicing ({info.Name}) {(e.Enabled ? "on" : "off")}, mode {e.SalesMode}, environment {e.Environment}.", ct);
     }
 
@@ -312,7 +312,7 @@ public sealed class FiscalService
     {
         // Disabled settings, Off mode, no capture mark yet, or the provider's feature flag being
         // off each return 0 without touching sales.
-        var s = await cze.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct);
+        var s = await _db.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct);
         if (s is null || !s.Enabled || s.SalesMode == FiscalMode.Off || s.SinceUtc is null) return 0;
         if (!await ProviderFeatureOnAsync(s.Provider, ct)) return 0;
 
@@ -320,21 +320,21 @@ public sealed class FiscalService
         var tin = await TinAsync(s, ct);        // the entered TIN, else the tenant's
         // This stays an unexecuted query, so the not-yet-queued test is folded into the sales
         // query below and each sale can be queued at most once here.
-        var done = cze.FiscalOutbox.Select(f => f.SaleId);
+        var done = _db.FiscalOutbox.Select(f => f.SaleId);
         // Takes the oldest 200 completed sales at or after the capture mark. A backlog of 450
         // needs three calls: 200, 200 and 50.
-        var sales = await cze.Sales.Include(x => x.Lines).Include(x => x.Payments)
+        var sales = await _db.Sales.Include(x => x.Lines).Include(x => x.Payments)
             .Where(x => x.Status == SaleStatus.Completed && x.OccurredAtUtc >= s.SinceUtc && !done.Contains(x.Id))
             .OrderBy(x => x.OccurredAtUtc).Take(BatchSize).ToListAsync(ct);
         if (sales.Count == 0) return 0;
 
         var map = FiscalMapper.ParseTaxMap(s.TaxCodeMap);
         // A sale whose terminal is not in this map is built with a default (null) terminal code.
-        var codes = await cze.Terminals.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.Code, ct);
+        var codes = await _db.Terminals.AsNoTracking().ToDictionaryAsync(t => t.Id, t => t.Code, ct);
         var (customers, originals) = await BuyersAsync(sales, needed: prov is not null, ct); // MRA branch fetches and sends nothing
         // Tenant details are loaded only when a provider builds the payload. The MRA path passes
         // empty name and currency.
-        var tenant = prov is null ? null : await czl.GetAsync(ct); // the supplier details a provider needs
+        var tenant = prov is null ? null : await _tenantSettings.GetAsync(ct); // the supplier details a provider needs
         foreach (var sale in sales)
         {
             // The sale kind decides the row kind below: a return becomes a Credit and everything
@@ -346,9 +346,9 @@ public sealed class FiscalService
             var blocked = built.Problems.Count > 0;
             // ModeAtCapture records Live or not at capture time, which SaveSettingsAsync later
             // relies on to refuse a system change.
-            cze.FiscalOutbox.Add(new FiscalOutbox
+            _db.FiscalOutbox.Add(new FiscalOutbox
             {
-                TenantId = czf.TenantId,
+                TenantId = _ctx.TenantId,
                 Kind = sale.Kind == SaleKind.Return ? FiscalKind.Credit : FiscalKind.Fiscal,
                 SaleId = sale.Id, BranchId = sale.BranchId, TerminalId = sale.TerminalId,
                 InvoiceNo = sale.DocumentNo, PayloadJson = built.Json, PayloadHash = built.Hash,
@@ -357,13 +357,13 @@ public sealed class FiscalService
                 ModeAtCapture = s.SalesMode,
                 // unmapped taxes can't become a register number: park it for the trader instead
                 Status = blocked ? FiscalStatus.Rejected : (s.SalesMode == FiscalMode.Live ? FiscalStatus.Pending : FiscalStatus.Captured),
-                CreatedAtUtc = czg.UtcNow, OccurredAtUtc = sale.OccurredAtUtc,
-                NextAttemptUtc = s.SalesMode == FiscalMode.Live && !blocked ? czg.UtcNow : null,
+                CreatedAtUtc = _clock.UtcNow, OccurredAtUtc = sale.OccurredAtUtc,
+                NextAttemptUtc = s.SalesMode == FiscalMode.Live && !blocked ? _clock.UtcNow : null,
                 Warnings = blocked ? string.Join(" ", built.Problems) : null
             });
         }
         // One save covers the whole batch, so a failure here queues none of this batch's sales.
-        await cze.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return sales.Count;
     }
 
@@ -377,7 +377,7 @@ public sealed class FiscalService
     {
         // Only enabled Live settings, with the feature flag on and a configured gateway, lead to
         // any network call.
-        var s = await cze.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct);
+        var s = await _db.FiscalSettings.AsNoTracking().FirstOrDefaultAsync(ct);
         if (s is null || !s.Enabled || s.SalesMode != FiscalMode.Live) return 0;
         if (!await ProviderFeatureOnAsync(s.Provider, ct)) return 0;
         var prov = _providers.Find(s.Provider);
@@ -391,26 +391,26 @@ public sealed class FiscalService
         var sent = await ConfirmAsync(gw, ct);
         // Up to 50 Pending rows, or Submitting rows whose claim has run out, whose next attempt is
         // unset or due, oldest sale first.
-        var batch = await cze.FiscalOutbox
+        var batch = await _db.FiscalOutbox
             .Where(f => (f.Status == FiscalStatus.Pending || f.Status == FiscalStatus.Submitting)
-                && (f.NextAttemptUtc == null || f.NextAttemptUtc <= czg.UtcNow))
+                && (f.NextAttemptUtc == null || f.NextAttemptUtc <= _clock.UtcNow))
             .OrderBy(f => f.OccurredAtUtc).Take(50).ToListAsync(ct);
 
         foreach (var row in batch)
         {
             // The breaker is checked before each row, so once it opens the rest of the batch stays
             // untouched for a later call.
-            if (czk.IsOpen(czg.UtcNow)) break; // the breaker handles recovery; no storm
+            if (_breaker.IsOpen(_clock.UtcNow)) break; // the breaker handles recovery; no storm
             var body = row.PayloadJson;
             // a credit note must name the accepted invoice it corrects
             if (prov is { NeedsOriginalReference: true } && row.Kind == FiscalKind.Credit)
             {
                 // Looks up the sale this credit note's sale returns, then that sale's Fiscal queue
                 // row.
-                var saleOfRow = await cze.Sales.AsNoTracking().Where(x => x.Id == row.SaleId)
+                var saleOfRow = await _db.Sales.AsNoTracking().Where(x => x.Id == row.SaleId)
                     .Select(x => x.ReturnOfSaleId).FirstOrDefaultAsync(ct);
                 FiscalOutbox? original = saleOfRow is null ? null
-                    : await cze.FiscalOutbox.AsNoTracking().FirstOrDefaultAsync(f => f.SaleId == saleOfRow && f.Kind == FiscalKind.Fiscal, ct);
+                    : await _db.FiscalOutbox.AsNoTracking().FirstOrDefaultAsync(f => f.SaleId == saleOfRow && f.Kind == FiscalKind.Fiscal, ct);
                 // The original's ExternalId is attached only once that row is Accepted. A missing
                 // original rejects the credit note, and any other state defers it.
                 if (original?.Status == FiscalStatus.Accepted && !string.IsNullOrEmpty(original.ExternalId))
@@ -423,16 +423,16 @@ public sealed class FiscalService
                     // queue.
                     row.NextAttemptUtc = null;
                     row.LastError = "The invoice this credit note corrects was never sent to the tax authority, so there is nothing to refer to.";
-                    await cze.SaveChangesAsync(ct);
+                    await _db.SaveChangesAsync(ct);
                     continue;
                 }
                 else
                 {
                     // original not accepted yet: try again shortly rather than submit a reference that resolves to nothing
-                    row.NextAttemptUtc = czg.UtcNow + TimeSpan.FromMinutes(2);
+                    row.NextAttemptUtc = _clock.UtcNow + TimeSpan.FromMinutes(2);
                     // Deferred by 2 minutes without claiming it or counting an attempt, so waiting
                     // on the original never moves the row toward Blocked.
-                    await cze.SaveChangesAsync(ct);
+                    await _db.SaveChangesAsync(ct);
                     continue;
                 }
             }
@@ -443,8 +443,8 @@ public sealed class FiscalService
             // Status and attempt count are saved before the network call, so a second poller's
             // query only matches this row again once its claim has run out.
             row.Attempts++;
-            row.NextAttemptUtc = czg.UtcNow + Backoff[Math.Min(row.Attempts - 1, Backoff.Length - 1)];
-            await cze.SaveChangesAsync(ct);
+            row.NextAttemptUtc = _clock.UtcNow + Backoff[Math.Min(row.Attempts - 1, Backoff.Length - 1)];
+            await _db.SaveChangesAsync(ct);
 
             // Any exception during submit comes back as Uncertain, because the request may already
             // have reached the authority. An interrupted earlier claim is treated the same way.
@@ -485,17 +485,17 @@ public sealed class FiscalService
                         // accepted for processing only: poll once a minute until
                         // the tax authority lets us know what it actually did
                         row.Status = FiscalStatus.Awaiting;
-                        row.SentAtUtc = czg.UtcNow;
-                        row.NextAttemptUtc = czg.UtcNow + TimeSpan.FromMinutes(1);
+                        row.SentAtUtc = _clock.UtcNow;
+                        row.NextAttemptUtc = _clock.UtcNow + TimeSpan.FromMinutes(1);
                     }
                     else
                     {
-                        row.Status = FiscalStatus.Accepted; row.SentAtUtc = czg.UtcNow;
+                        row.Status = FiscalStatus.Accepted; row.SentAtUtc = _clock.UtcNow;
                         row.FiscalNumber = r.FiscalNumber; row.ValidationUrl = r.ValidationUrl;
                         sent++;
                     }
                     // Any acceptance resets the breaker.
-                    czk.Success();
+                    _breaker.Success();
                     break;
 
                 case GatewayOutcome.Rejected:
@@ -503,14 +503,14 @@ public sealed class FiscalService
                     row.Status = FiscalStatus.Rejected;
                     // The authority's message is kept, capped at 1900 characters by Trim.
                     row.NextAttemptUtc = null; row.LastError = Trim(r.Message);
-                    czk.Success(); // a clear answer means reachable
+                    _breaker.Success(); // a clear answer means reachable
                     break;
 
                 // Any other outcome, including a failed refresh or an unconfirmed lost answer,
                 // counts toward the breaker and the attempt limit.
                 default: // Transient / Invalid
                     row.LastError = Trim(r.Message);
-                    czk.Failure(czg.UtcNow);
+                    _breaker.Failure(_clock.UtcNow);
                     // The 60th failed attempt is not rescheduled and leaves the row Blocked for
                     // ResubmitAsync.
                     if (row.Attempts >= MaxAttempts)
@@ -524,14 +524,14 @@ public sealed class FiscalService
                         // Attempts was already incremented at claim time, so the first failure
                         // uses index 0 (30 seconds) and the seventh and later failures use index 5
                         // (24 hours).
-                        row.NextAttemptUtc = czg.UtcNow + Backoff[Math.Min(row.Attempts - 1, Backoff.Length - 1)];
+                        row.NextAttemptUtc = _clock.UtcNow + Backoff[Math.Min(row.Attempts - 1, Backoff.Length - 1)];
                     }
                     break;
             }
             // Each row is saved separately. The pass then stops after a row goes back to Pending
             // or becomes Blocked, while accepted, awaiting, rejected or deferred credit rows let
             // it go on.
-            await cze.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync(ct);
             // a failed submission ends this pass; the rest waits for the next tick
             if (row.Status is FiscalStatus.Pending or FiscalStatus.Blocked) break;
         }
@@ -548,15 +548,15 @@ public sealed class FiscalService
     {
         // Up to 30 Awaiting rows that are due, oldest sale first. Their NextAttemptUtc holds the
         // poll time set by DeliverAsync or by earlier checks.
-        var batch = await cze.FiscalOutbox
+        var batch = await _db.FiscalOutbox
             .Where(f => f.Status == FiscalStatus.Awaiting
-                && (f.NextAttemptUtc == null || f.NextAttemptUtc <= czg.UtcNow))
+                && (f.NextAttemptUtc == null || f.NextAttemptUtc <= _clock.UtcNow))
             .OrderBy(f => f.OccurredAtUtc).Take(30).ToListAsync(ct);
 
         var accepted = 0;
         foreach (var row in batch)
         {
-            if (czk.IsOpen(czg.UtcNow)) break; // the breaker handles recovery; no storm
+            if (_breaker.IsOpen(_clock.UtcNow)) break; // the breaker handles recovery; no storm
             // A row with no ExternalId cannot be checked, so it is rejected at once rather than
             // polled forever.
             if (string.IsNullOrEmpty(row.ExternalId))
@@ -566,7 +566,7 @@ public sealed class FiscalService
                 // Cleared so that neither this query nor DeliverAsync's picks the row up again.
                 row.NextAttemptUtc = null;
                 row.LastError = "The tax authority's id for this invoice was lost; check it in their portal, then resubmit.";
-                await cze.SaveChangesAsync(ct);
+                await _db.SaveChangesAsync(ct);
                 continue;
             }
 
@@ -580,22 +580,22 @@ public sealed class FiscalService
                         null, null, null, null, false);
             // Age is counted from submission (SentAtUtc), falling back to capture, and drives both
             // the poll interval and the 7-day cut-off.
-            var age = czg.UtcNow - (row.SentAtUtc ?? row.CreatedAtUtc);
+            var age = _clock.UtcNow - (row.SentAtUtc ?? row.CreatedAtUtc);
 
             switch (r.Outcome)
             {
                 case GatewayOutcome.Accepted:
-                    row.Status = FiscalStatus.Accepted; row.SentAtUtc = czg.UtcNow;
+                    row.Status = FiscalStatus.Accepted; row.SentAtUtc = _clock.UtcNow;
                     row.NextAttemptUtc = null; row.LastError = null;
                     // When the authority gives no fiscal number, its own id is stored in its
                     // place.
                     row.FiscalNumber = r.FiscalNumber ?? row.ExternalId; row.ValidationUrl = r.ValidationUrl;
-                    czk.Success();
+                    _breaker.Success();
                     accepted++;
                     break;
                 case GatewayOutcome.Rejected:
                     row.Status = FiscalStatus.Rejected; row.NextAttemptUtc = null; row.LastError = Trim(r.Message);
-                    czk.Success();
+                    _breaker.Success();
                     break;
                 default:
                     // Unlike DeliverAsync, an unanswered check neither counts toward the breaker
@@ -612,12 +612,12 @@ public sealed class FiscalService
                     else
                     {
                         // ask often at first, then less as the invoice ages
-                        row.NextAttemptUtc = czg.UtcNow + (age < TimeSpan.FromMinutes(10) ? TimeSpan.FromMinutes(1)
+                        row.NextAttemptUtc = _clock.UtcNow + (age < TimeSpan.FromMinutes(10) ? TimeSpan.FromMinutes(1)
                             : age < TimeSpan.FromHours(2) ? TimeSpan.FromMinutes(5) : TimeSpan.FromMinutes(30));
                     }
                     break;
             }
-            await cze.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync(ct);
         }
         return accepted;
     }
@@ -659,8 +659,8 @@ public sealed class FiscalService
     public async Task ResubmitAsync(Guid id, CancellationToken ct = default)
     {
         // Requires BusinessManage and accepts only rows in Rejected or Blocked.
-        await czh.RequireAsync(Permission.BusinessManage, ct);
-        var row = await cze.FiscalOutbox.FirstOrDefaultAsync(f => f.Id == id, ct)
+        await _perms.RequireAsync(Permission.BusinessManage, ct);
+        var row = await _db.FiscalOutbox.FirstOrDefaultAsync(f => f.Id == id, ct)
             ?? throw new NotFoundException("Fiscal record");
         if (row.Status is not (FiscalStatus.Rejected or FiscalStatus.Blocked))
             throw new TelsaTia.Domain.Common.DomainException("Only an invoice that needs attention can be resubmitted.");
@@ -668,15 +668,15 @@ public sealed class FiscalService
         // TIN applies to the rebuilt payload.
         var s = await GetSettingsAsync(ct);
         var prov = _providers.Find(s.Provider);
-        var sale = await cze.Sales.Include(x => x.Lines).Include(x => x.Payments).FirstOrDefaultAsync(x => x.Id == row.SaleId, ct)
+        var sale = await _db.Sales.Include(x => x.Lines).Include(x => x.Payments).FirstOrDefaultAsync(x => x.Id == row.SaleId, ct)
             ?? throw new NotFoundException("Sale");
         // A missing terminal gives a null code, just as at capture.
-        var code = await cze.Terminals.AsNoTracking().Where(t => t.Id == sale.TerminalId).Select(t => t.Code).FirstOrDefaultAsync(ct);
+        var code = await _db.Terminals.AsNoTracking().Where(t => t.Id == sale.TerminalId).Select(t => t.Code).FirstOrDefaultAsync(ct);
 
         // rebuilt the same way as at capture: unmapped taxes simply
         // end up rejected again, rather than needing a separate code path to test
         var (customers, originals) = await BuyersAsync(new[] { sale }, needed: prov is not null, ct); // MRA branch fetches and sends nothing
-        var tenant = prov is null ? null : await czl.GetAsync(ct);
+        var tenant = prov is null ? null : await _tenantSettings.GetAsync(ct);
         var built = BuildInvoice(sale, s, prov, await TinAsync(s, ct), code, FiscalMapper.ParseTaxMap(s.TaxCodeMap),
             customers, originals, tenant?.Name ?? "", tenant?.CurrencyCode ?? "");
         // Payload, hash, totals and schema are all replaced, so the row matches what will now be
@@ -701,27 +701,27 @@ public sealed class FiscalService
             // A clean rebuild starts again from zero attempts: Pending and due now in Live mode,
             // Captured otherwise.
             row.Status = s.SalesMode == FiscalMode.Live ? FiscalStatus.Pending : FiscalStatus.Captured;
-            row.NextAttemptUtc = s.SalesMode == FiscalMode.Live ? czg.UtcNow : null;
+            row.NextAttemptUtc = s.SalesMode == FiscalMode.Live ? _clock.UtcNow : null;
             row.LastError = null;
             row.Attempts = 0;
         }
-        await cze.SaveChangesAsync(ct);
-        await czi.LogAsync("Fiscal.Resubmit", "FiscalOutbox", row.Id, $"Resubmitted invoice {row.InvoiceNo}.", ct);
+        await _db.SaveChangesAsync(ct);
+        await _audit.LogAsync("Fiscal.Resubmit", "FiscalOutbox", row.Id, $"Resubmitted invoice {row.InvoiceNo}.", ct);
     }
 
     /// <summary>Everything the Fiscal page needs, in one call. Admin-only: totals and the queue are business-wide.</summary>
     public async Task<FiscalDashboard> DashboardAsync(CancellationToken ct = default)
     {
         // Requires BusinessManage. Shows the mode as Off whenever the system is disabled.
-        await czh.RequireAsync(Permission.BusinessManage, ct);
+        await _perms.RequireAsync(Permission.BusinessManage, ct);
         var s = await GetSettingsAsync(ct);
 
         // Count per status in the database: the page renders a handful of numbers, it does not need every row at once.
-        var counts = await cze.FiscalOutbox.AsNoTracking().GroupBy(f => f.Status)
+        var counts = await _db.FiscalOutbox.AsNoTracking().GroupBy(f => f.Status)
             .Select(g => new { Key = g.Key, N = g.Count() }).ToListAsync(ct);
         // Pending and Submitting rows are loaded in full to find the oldest sale and the total.
         // The Pending figure on the page includes rows being submitted.
-        var pending = await cze.FiscalOutbox.AsNoTracking()
+        var pending = await _db.FiscalOutbox.AsNoTracking()
             .Where(f => f.Status == FiscalStatus.Pending || f.Status == FiscalStatus.Submitting)
             .ToListAsync(ct);
         var oldest = pending.Count == 0 ? (DateTime?)null : pending.Min(f => f.OccurredAtUtc);
@@ -732,7 +732,7 @@ public sealed class FiscalService
         // Percent of the allowance used. With the oldest unsent sale 36 hours old and a 24-hour
         // allowance, this gives 150. An empty queue or a zero allowance gives 0.
         var hoursUsed = oldest is null || s.OfflineMaxHours <= 0 ? 0m
-            : Math.Round((decimal)(czg.UtcNow - oldest.Value).TotalHours * 100m / s.OfflineMaxHours, 0);
+            : Math.Round((decimal)(_clock.UtcNow - oldest.Value).TotalHours * 100m / s.OfflineMaxHours, 0);
         // Same for money: 2,500 pending against a 10,000 allowance gives 25.
         var amountUsed = s.OfflineMaxAmount <= 0 ? 0m
             : Math.Round(pendingTotal * 100m / s.OfflineMaxAmount, 0);
@@ -748,7 +748,7 @@ public sealed class FiscalService
 
         return new FiscalDashboard(
             FeatureOn: await FeatureOnAsync(ct), s.Enabled, s.Enabled ? s.SalesMode : FiscalMode.Off,
-            GatewayConfigured: configured, BreakerOpen: czk.IsOpen(czg.UtcNow),
+            GatewayConfigured: configured, BreakerOpen: _breaker.IsOpen(_clock.UtcNow),
             Shadow: Count(FiscalStatus.Captured), Pending: pending.Count,
             Sent: Count(FiscalStatus.Accepted), NeedsAttention: Count(FiscalStatus.Rejected),
             Dead: Count(FiscalStatus.Blocked), OldestPendingUtc: oldest,
@@ -762,8 +762,8 @@ public sealed class FiscalService
     {
         // The requested size is clamped to 1 through 500, so 0 becomes 1 and 1000 becomes 500,
         // with the newest sales first.
-        await czh.RequireAsync(Permission.BusinessManage, ct);
-        IQueryable<FiscalOutbox> q = cze.FiscalOutbox.AsNoTracking();
+        await _perms.RequireAsync(Permission.BusinessManage, ct);
+        IQueryable<FiscalOutbox> q = _db.FiscalOutbox.AsNoTracking();
         if (status is { } st) q = q.Where(f => f.Status == st);
         return await q.OrderByDescending(f => f.OccurredAtUtc).Take(Math.Clamp(take, 1, 500))
             .Select(f => new FiscalRow(f.Id, f.SaleId, f.Kind, f.InvoiceNo, f.Status, f.Total, f.Tax,
@@ -775,8 +775,8 @@ public sealed class FiscalService
     public async Task<string> PayloadAsync(Guid id, CancellationToken ct = default)
     {
         // A missing row, or one with no payload, throws NotFound instead of returning null.
-        await czh.RequireAsync(Permission.BusinessManage, ct);
-        return await cze.FiscalOutbox.AsNoTracking().Where(f => f.Id == id).Select(f => f.PayloadJson)
+        await _perms.RequireAsync(Permission.BusinessManage, ct);
+        return await _db.FiscalOutbox.AsNoTracking().Where(f => f.Id == id).Select(f => f.PayloadJson)
             .FirstOrDefaultAsync(ct) ?? throw new NotFoundException("Fiscal record");
     }
 }

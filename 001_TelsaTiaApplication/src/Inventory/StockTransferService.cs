@@ -34,13 +34,13 @@ public sealed class StockTransferService
     /// These seven fields hold the constructor arguments in parameter order, db through perms; the
     /// methods below refer to them by these names.
     /// </summary>
-    private readonly IAppDbContext cvc;
-    private readonly ICurrentContext cvd;
-    private readonly IClock cve;
-    private readonly DocumentNumberService cvf;
-    private readonly StockAdjustmentService cvg;
-    private readonly TenantSettingsProvider cvh;
-    private readonly PermissionService cvi;
+    private readonly IAppDbContext _db;
+    private readonly ICurrentContext _ctx;
+    private readonly IClock _clock;
+    private readonly DocumentNumberService _docs;
+    private readonly StockAdjustmentService _adjustments;
+    private readonly TenantSettingsProvider _settings;
+    private readonly PermissionService _perms;
     /// <summary>Creates the service.</summary>
     public StockTransferService(
         IAppDbContext db,
@@ -51,7 +51,7 @@ public sealed class StockTransferService
         TenantSettingsProvider settings,
         PermissionService perms)
     {
-        cvc = db; cvd = ctx; cve = clock; cvf = docs; cvg = adjustments; cvh = settings; cvi = perms;
+        _db = db; _ctx = ctx; _clock = clock; _docs = docs; _adjustments = adjustments; _settings = settings; _perms = perms;
     }
 
     /// <summary>Plain listing.</summary>
@@ -66,7 +66,7 @@ public sealed class StockTransferService
         page = Math.Max(1, page);
         // Lines are loaded with each transfer because the row totals below count and sum them in
         // memory.
-        IQueryable<StockTransfer> q = cvc.StockTransfers.AsNoTracking().Include(t => t.Lines);
+        IQueryable<StockTransfer> q = _db.StockTransfers.AsNoTracking().Include(t => t.Lines);
         if (status is { } s) q = q.Where(t => t.Status == s);
         // A branch filter matches a transfer on either side, so the list shows both outgoing and
         // incoming transfers for that branch.
@@ -77,7 +77,7 @@ public sealed class StockTransferService
         List<StockTransfer> rows = await q.OrderByDescending(t => t.CreatedAtUtc).Skip((page - 1) * pageSize).Take(pageSize).ToListAsync(ct);
         // Every branch name is loaded once for the lookup. A branch id with no match shows as "?"
         // instead of failing the row.
-        Dictionary<Guid, string> branches = await cvc.Branches.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name, ct);
+        Dictionary<Guid, string> branches = await _db.Branches.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name, ct);
         return new PagedResult<TransferRow>(rows.Select(t => new TransferRow(
             t.Id, t.DocumentNo, t.TransferDate,
             branches.GetValueOrDefault(t.FromBranchId, "?"), branches.GetValueOrDefault(t.ToBranchId, "?"),
@@ -88,32 +88,32 @@ public sealed class StockTransferService
 
     /// <summary>Detail.</summary>
     public Task<StockTransfer?> GetAsync(Guid id, CancellationToken ct = default)
-        => cvc.StockTransfers.AsNoTracking().Include(t => t.Lines.OrderBy(l => l.LineNo)).FirstOrDefaultAsync(t => t.Id == id, ct);
+        => _db.StockTransfers.AsNoTracking().Include(t => t.Lines.OrderBy(l => l.LineNo)).FirstOrDefaultAsync(t => t.Id == id, ct);
 
     /// <summary>Create or replace a draft.</summary>
     public async Task<Guid> SaveDraftAsync(TransferRequest r, CancellationToken ct = default)
     {
         // The draft checks run in this order, before any transaction opens: permission, feature
         // flag, at least one line, two different branches, then both branches must exist.
-        await cvi.RequireAsync(Permission.TransferStock, ct);
-        if (!await cvh.HasAsync(FeatureFlags.BranchTransfers, ct)) throw new TelsaTia.Application.Abstractions.AppException("Branch transfers are switched off for this business.", 400);
+        await _perms.RequireAsync(Permission.TransferStock, ct);
+        if (!await _settings.HasAsync(FeatureFlags.BranchTransfers, ct)) throw new TelsaTia.Application.Abstractions.AppException("Branch transfers are switched off for this business.", 400);
         if (r.Lines.Count == 0) throw new TelsaTia.Application.Abstractions.AppException("Add at least one item.", 400);
         if (r.FromBranchId == r.ToBranchId) throw new TelsaTia.Application.Abstractions.AppException("Choose two different branches.", 400);
-        Branch from = await cvc.Branches.AsNoTracking().FirstOrDefaultAsync(b => b.Id == r.FromBranchId, ct) ?? throw new NotFoundException("Branch");
-        if (!await cvc.Branches.AnyAsync(b => b.Id == r.ToBranchId, ct)) throw new NotFoundException("Branch");
+        Branch from = await _db.Branches.AsNoTracking().FirstOrDefaultAsync(b => b.Id == r.FromBranchId, ct) ?? throw new NotFoundException("Branch");
+        if (!await _db.Branches.AnyAsync(b => b.Id == r.ToBranchId, ct)) throw new NotFoundException("Branch");
         List<Guid> ids = r.Lines.Select(l => l.ProductId).Distinct().ToList();
         // Products are fetched once for the distinct ids. A repeated product on several lines is
         // still kept as separate lines below.
-        Dictionary<Guid, Product> products = await cvc.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
-        await using IAppTransaction tx = await cvc.BeginTransactionAsync(ct);
+        Dictionary<Guid, Product> products = await _db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        await using IAppTransaction tx = await _db.BeginTransactionAsync(ct);
         StockTransfer t;
         if (r.Id is { } id)
         {
             // Editing loads the tracked draft and deletes all its old lines. The request's lines
             // then rebuild the draft completely instead of being merged into it.
-            t = await cvc.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Transfer");
+            t = await _db.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Transfer");
             if (t.Status != TransferStatus.Draft) throw new TelsaTia.Application.Abstractions.AppException("Only a draft transfer can be edited.", 400);
-            cvc.StockTransferLines.RemoveRange(t.Lines);
+            _db.StockTransferLines.RemoveRange(t.Lines);
             t.Lines.Clear();
         }
         else
@@ -121,9 +121,9 @@ public sealed class StockTransferService
             // A new transfer takes its number from a sequence keyed on the sending branch id, with
             // the branch code in the prefix. The number is assigned only at creation, so later
             // edits keep it.
-            t = new StockTransfer { TenantId = cvd.TenantId, CreatedById = cvd.UserId, CreatedAtUtc = cve.UtcNow, Status = TransferStatus.Draft,
-                DocumentNo = await cvf.NextAsync($"{from.Id:N}:TRN", "TRN-" + from.Code, ct) };
-            cvc.StockTransfers.Add(t);
+            t = new StockTransfer { TenantId = _ctx.TenantId, CreatedById = _ctx.UserId, CreatedAtUtc = _clock.UtcNow, Status = TransferStatus.Draft,
+                DocumentNo = await _docs.NextAsync($"{from.Id:N}:TRN", "TRN-" + from.Code, ct) };
+            _db.StockTransfers.Add(t);
         }
         t.FromBranchId = r.FromBranchId;
         t.ToBranchId = r.ToBranchId;
@@ -148,9 +148,9 @@ public sealed class StockTransferService
             var add = new StockTransferLine { StockTransferId = t.Id, LineNo = ++line, ProductId = p.Id, BatchId = l.BatchId, Description = p.Name,
                 SentQuantity = l.Quantity, UnitCost = costs.GetValueOrDefault(l.ProductId, p.CostPrice) };
             t.Lines.Add(add);
-            cvc.StockTransferLines.Add(add);
+            _db.StockTransferLines.Add(add);
         }
-        await cvc.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return t.Id;
     }
@@ -161,7 +161,7 @@ public sealed class StockTransferService
     private async Task<Dictionary<Guid, decimal>> CostsAsync(List<Guid> productIds, Guid branchId, CancellationToken ct)
     {
         // Only the cost price is projected for the requested products.
-        var rows = await cvc.Products.AsNoTracking().Where(p => productIds.Contains(p.Id)).Select(p => new { p.Id, p.CostPrice }).ToListAsync(ct);
+        var rows = await _db.Products.AsNoTracking().Where(p => productIds.Contains(p.Id)).Select(p => new { p.Id, p.CostPrice }).ToListAsync(ct);
         return rows.ToDictionary(p => p.Id, p => p.CostPrice);
     }
 
@@ -170,14 +170,14 @@ public sealed class StockTransferService
     /// </summary>
     public async Task SendAsync(Guid id, CancellationToken ct = default)
     {
-        await cvi.RequireAsync(Permission.TransferStock, ct);
-        StockTransfer t = await cvc.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Transfer");
+        await _perms.RequireAsync(Permission.TransferStock, ct);
+        StockTransfer t = await _db.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Transfer");
         // Only a Draft can be sent, so a transfer cannot post its out-adjustment twice.
         if (t.Status != TransferStatus.Draft) throw new TelsaTia.Application.Abstractions.AppException($"This transfer is {t.Status}.", 400);
         if (t.Lines.Count == 0) throw new TelsaTia.Application.Abstractions.AppException("Add at least one item.", 400);
         // The on-hand check applies only when the InventoryControl feature is on. Otherwise stock
         // may go below zero at the sending branch.
-        if ((await cvh.GetAsync(ct)).Has(FeatureFlags.InventoryControl))
+        if ((await _settings.GetAsync(ct)).Has(FeatureFlags.InventoryControl))
         {
             Dictionary<(Guid, Guid), decimal> bal = await BalancesAsync(t.Lines.Select(l => l.ProductId).ToList(), t.FromBranchId, ct);
             foreach (StockTransferLine l in t.Lines)
@@ -189,17 +189,17 @@ public sealed class StockTransferService
                 if (need > have) throw new TelsaTia.Application.Abstractions.AppException($"{l.Description}: only {have:0.###} on hand at the sending branch.", 400);
             }
         }
-        await using IAppTransaction tx = await cvc.BeginTransactionAsync(ct);
+        await using IAppTransaction tx = await _db.BeginTransactionAsync(ct);
         // The out-adjustment uses the WriteOff reason and each line's frozen unit cost. It
         // references the transfer id and its document number, and is created inside this
         // transaction.
-        StockAdjustment a = await cvg.CreateAsync(new StockAdjustmentRequest(t.FromBranchId, AdjustmentReason.WriteOff, t.DocumentNo, $"Transfer {t.DocumentNo} sent",
+        StockAdjustment a = await _adjustments.CreateAsync(new StockAdjustmentRequest(t.FromBranchId, AdjustmentReason.WriteOff, t.DocumentNo, $"Transfer {t.DocumentNo} sent",
             t.Lines.Select(l => new StockAdjustmentLineRequest(l.ProductId, l.SentQuantity, l.UnitCost, null, null, l.BatchId)).ToList(), null, t.Id), ct);
         t.OutAdjustmentId = a.Id;
         t.Status = TransferStatus.InTransit;
-        t.SentById = cvd.UserId;
-        t.SentAtUtc = cve.UtcNow;
-        await cvc.SaveChangesAsync(ct);
+        t.SentById = _ctx.UserId;
+        t.SentAtUtc = _clock.UtcNow;
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
 
@@ -209,13 +209,13 @@ public sealed class StockTransferService
     /// </summary>
     public async Task ReceiveAsync(ReceiveTransferRequest r, CancellationToken ct = default)
     {
-        await cvi.RequireAsync(Permission.ReceiveTransfer, ct);
-        StockTransfer t = await cvc.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == r.TransferId, ct) ?? throw new NotFoundException("Transfer");
+        await _perms.RequireAsync(Permission.ReceiveTransfer, ct);
+        StockTransfer t = await _db.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == r.TransferId, ct) ?? throw new NotFoundException("Transfer");
         if (t.Status != TransferStatus.InTransit) throw new TelsaTia.Application.Abstractions.AppException($"This transfer is {t.Status}; only goods in transit can be received.", 400);
         // Global query filters are bypassed, but the tenant is still matched explicitly. If a
         // product cannot be found, its whole-unit check below is skipped.
-        Dictionary<Guid, Product> products = await cvc.Products.AsNoTracking().IgnoreQueryFilters()
-            .Where(p => p.TenantId == cvd.TenantId && t.Lines.Select(l => l.ProductId).Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        Dictionary<Guid, Product> products = await _db.Products.AsNoTracking().IgnoreQueryFilters()
+            .Where(p => p.TenantId == _ctx.TenantId && t.Lines.Select(l => l.ProductId).Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
         foreach (StockTransferLine line in t.Lines)
         {
             // A line missing from the request is received at its sent quantity.
@@ -232,7 +232,7 @@ public sealed class StockTransferService
             if (line.Discrepancy != 0 && string.IsNullOrWhiteSpace(line.DiscrepancyReason) && string.IsNullOrWhiteSpace(r.DiscrepancyNote))
                 throw new TelsaTia.Application.Abstractions.AppException($"{line.Description}: {Math.Abs(line.Discrepancy):0.###} {(line.Discrepancy < 0 ? "short" : "extra")} - give a reason.", 400);
         }
-        await using IAppTransaction tx = await cvc.BeginTransactionAsync(ct);
+        await using IAppTransaction tx = await _db.BeginTransactionAsync(ct);
         // Lines received at zero are left out. If every line is zero, no in-adjustment is created
         // and InAdjustmentId stays unset, but the transfer still becomes Received.
         List<StockAdjustmentLineRequest> inLines = t.Lines.Where(l => l.ReceivedQuantity > 0).Select(l => new StockAdjustmentLineRequest(l.ProductId, l.ReceivedQuantity, l.UnitCost, null, null, l.BatchId)).ToList();
@@ -240,47 +240,47 @@ public sealed class StockTransferService
         {
             // Stock is booked at the receiving branch with the Found reason. It uses each line's
             // received quantity and the cost frozen on the draft.
-            StockAdjustment v = await cvg.CreateAsync(new StockAdjustmentRequest(t.ToBranchId, AdjustmentReason.Found, t.DocumentNo, $"Transfer {t.DocumentNo} received", inLines, null, t.Id), ct);
+            StockAdjustment v = await _adjustments.CreateAsync(new StockAdjustmentRequest(t.ToBranchId, AdjustmentReason.Found, t.DocumentNo, $"Transfer {t.DocumentNo} received", inLines, null, t.Id), ct);
             t.InAdjustmentId = v.Id;
         }
         t.Status = TransferStatus.Received;
         t.ReceivedDate = r.ReceivedDate;
-        t.ReceivedById = cvd.UserId;
-        t.ReceivedAtUtc = cve.UtcNow;
+        t.ReceivedById = _ctx.UserId;
+        t.ReceivedAtUtc = _clock.UtcNow;
         // The transfer-wide note is saved even when no line differs from what was sent.
         t.DiscrepancyNote = r.DiscrepancyNote?.Trim();
-        await cvc.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
 
     /// <summary>Cancel an unsent transfer, or a sent one whose goods are lost - the out is reversed.</summary>
     public async Task CancelAsync(Guid id, string reason, CancellationToken ct = default)
     {
-        await cvi.RequireAsync(Permission.TransferStock, ct);
+        await _perms.RequireAsync(Permission.TransferStock, ct);
         // The reason is checked before the transfer is loaded, so a blank reason fails even for an
         // unknown id.
         if (string.IsNullOrWhiteSpace(reason)) throw new TelsaTia.Application.Abstractions.AppException("Give a reason.", 400);
-        StockTransfer t = await cvc.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Transfer");
+        StockTransfer t = await _db.StockTransfers.Include(x => x.Lines).FirstOrDefaultAsync(x => x.Id == id, ct) ?? throw new NotFoundException("Transfer");
         if (t.Status == TransferStatus.Received) throw new TelsaTia.Application.Abstractions.AppException("A received transfer cannot be cancelled; send it back as a new transfer.", 400);
         // Cancelling a transfer that is already cancelled does nothing, so repeated calls post no
         // further adjustments.
         if (t.Status == TransferStatus.Cancelled) return;
-        await using IAppTransaction tx = await cvc.BeginTransactionAsync(ct);
+        await using IAppTransaction tx = await _db.BeginTransactionAsync(ct);
         // Only an InTransit transfer has stock out of the sending branch. A Found adjustment there
         // returns the full sent quantities. A Draft is cancelled without any stock movement.
         if (t.Status == TransferStatus.InTransit)
-            await cvg.CreateAsync(new StockAdjustmentRequest(t.FromBranchId, AdjustmentReason.Found, t.DocumentNo, $"Transfer {t.DocumentNo} cancelled: {reason.Trim()}",
+            await _adjustments.CreateAsync(new StockAdjustmentRequest(t.FromBranchId, AdjustmentReason.Found, t.DocumentNo, $"Transfer {t.DocumentNo} cancelled: {reason.Trim()}",
                 t.Lines.Select(l => new StockAdjustmentLineRequest(l.ProductId, l.SentQuantity, l.UnitCost, null, null, l.BatchId)).ToList(), null, t.Id), ct);
         t.Status = TransferStatus.Cancelled;
         // The cancel reason is appended to any existing note. With no earlier note, the text " |
         // Cancelled: damaged" is trimmed to "Cancelled: damaged".
         t.DiscrepancyNote = $"{t.DiscrepancyNote} | Cancelled: {reason.Trim()}".Trim('|', ' ');
-        await cvc.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
 
     /// <summary>On hand per (product, batch) at a branch.</summary>
     private async Task<Dictionary<(Guid, Guid), decimal>> BalancesAsync(List<Guid> productIds, Guid branchId, CancellationToken ct)
-        => (await cvc.StockBalances.AsNoTracking().Where(b => b.BranchId == branchId && productIds.Contains(b.ProductId)).ToListAsync(ct))
+        => (await _db.StockBalances.AsNoTracking().Where(b => b.BranchId == branchId && productIds.Contains(b.ProductId)).ToListAsync(ct))
             .GroupBy(b => (b.ProductId, b.BatchId)).ToDictionary(g => g.Key, g => g.Sum(x => x.OnHand));
 }

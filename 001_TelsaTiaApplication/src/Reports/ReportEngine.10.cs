@@ -18,7 +18,6 @@ public sealed partial class ReportEngine
     private ICurrentContext _ctx => ctx;
     private IClock _clock => clock;
     private TenantSettingsProvider _tenants => settings;
-    private IAppDbContext bvy => db;
 
     /// <summary>Loads completed sales in [p.From,p.To) for this tenant/branch.</summary>
     private async Task<SaleData> LoadSalesAsync(ReportParams p, CancellationToken ct, bool withPayments = true)

@@ -73,7 +73,7 @@ public sealed partial class ReportEngine
         // The query is not limited to the report period, so a return can show an invoice from an
         // earlier period; an original id with no match gives a null cell rather than "(no
         // receipt)".
-        var originals = await bvy.Sales.AsNoTracking()
+        var originals = await _db.Sales.AsNoTracking()
             .Where(s => origIds.Contains(s.Id))
             .ToDictionaryAsync(s => s.Id, s => s.DocumentNo, ct);
 

@@ -1,7 +1,7 @@
 /*
  * Builds back-office report results for VAT per rate, till cash-up per shift, customer and
  * supplier aging, and excise duty on alcohol. Each report loads its data from LoadSalesAsync, the
- * shift and terminal sets on bvy, or the AgingAsync calls on receivables and payables. It shapes that data into
+ * shift and terminal sets on _db, or the AgingAsync calls on receivables and payables. It shapes that data into
  * object-array rows whose order matches its column list from C. It then returns a Result holding
  * those columns, the rows, summary label/value pairs and, for some reports, a footnote.
  */
@@ -89,7 +89,7 @@ public sealed partial class ReportEngine
 
         // Shifts are picked by their opening time only. A shift opened inside the range counts
         // even if it closed after the range ended, and one opened before the start does not count.
-        IQueryable<Shift> shifts = bvy.Shifts.AsNoTracking()
+        IQueryable<Shift> shifts = _db.Shifts.AsNoTracking()
             .Where(s => s.OpenedAtUtc >= from && s.OpenedAtUtc < to);
         // The branch filter applies only when a BranchId is given; otherwise shifts from every
         // branch are included.
@@ -101,7 +101,7 @@ public sealed partial class ReportEngine
         var names = await UserNamesAsync(list.Select(s => s.CashierId), ct);
         // Every terminal is loaded, not just the ones these shifts used, and each Id maps to its
         // Code.
-        var tills = await bvy.Terminals.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Code, ct);
+        var tills = await _db.Terminals.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Code, ct);
         // A shift with no close time shows "open", and its cash figures are passed through as they
         // stand, nulls included.
         var rows = list.Select(s => (object?[])

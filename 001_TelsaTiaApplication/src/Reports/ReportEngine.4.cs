@@ -74,7 +74,7 @@ public sealed partial class ReportEngine
         var sids = products.Where(x => x.DefaultSupplierId is not null).Select(x => x.DefaultSupplierId!.Value).Distinct().ToList();
         // A product with no default supplier, or whose supplier id is not found, gets a null
         // Supplier cell. Rows are later sorted by supplier name and then by product name.
-        var suppliers = await bvy.Suppliers.AsNoTracking().Where(s => sids.Contains(s.Id))
+        var suppliers = await _db.Suppliers.AsNoTracking().Where(s => sids.Contains(s.Id))
             .ToDictionaryAsync(s => s.Id, s => s.Name, ct);
 
         // What to order: enough to get back to twice the reorder level, never below zero,
@@ -123,7 +123,7 @@ public sealed partial class ReportEngine
     {
         // Both ends of the period are inclusive. Lines are loaded eagerly because both transfer
         // reports sum or list them.
-        var q = bvy.StockTransfers.AsNoTracking().Include(t => t.Lines)
+        var q = _db.StockTransfers.AsNoTracking().Include(t => t.Lines)
             .Where(t => t.TransferDate >= p.From && t.TransferDate <= p.To);
         // A transfer is included if the chosen branch is either its sender or its receiver.
         if (p.BranchId is { } b) q = q.Where(t => t.FromBranchId == b || t.ToBranchId == b);
@@ -137,7 +137,7 @@ public sealed partial class ReportEngine
         var list = await TransfersAsync(p, ct);
         // Every branch is loaded so that either end of a transfer can be named. An id that is not
         // found is shown as "?".
-        var branches = await bvy.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
+        var branches = await _db.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
 
         // Gives one row per transfer. Quantities and differences are summed across its lines, and
         // "Received on" stays null while the transfer has no received date.
@@ -169,7 +169,7 @@ public sealed partial class ReportEngine
     private async Task<Result> TransferDiscrepancies(ReportParams p, CancellationToken ct)
     {
         var list = await TransfersAsync(p, ct);
-        var branches = await bvy.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
+        var branches = await _db.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
 
         // Takes only transfers with status Received, and within them only lines whose discrepancy
         // is not zero, giving one row per line. The date falls back to the transfer date, and the

@@ -31,14 +31,14 @@ public sealed partial class ReportEngine
         // The range is half-open: a movement exactly at t is left for the next period.
         var (f, t) = ReportKit.Utc(p.From, p.To);
         // Voided movements are dropped here, so they appear in neither the rows nor any KPI.
-        var q = bvy.CashMovements.AsNoTracking().Where(m => m.OccurredAtUtc >= f && m.OccurredAtUtc < t && !m.IsVoided);
+        var q = _db.CashMovements.AsNoTracking().Where(m => m.OccurredAtUtc >= f && m.OccurredAtUtc < t && !m.IsVoided);
         // A null BranchId means all branches.
         if (p.BranchId is { } br) q = q.Where(m => m.BranchId == br);
         var rows = await q.OrderBy(m => m.OccurredAtUtc).ToListAsync(ct);
 
         // Every branch and terminal is loaded, not just the ones the rows reference.
-        var branches = await bvy.Branches.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name, ct);
-        var tills = await bvy.Terminals.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Code, ct);
+        var branches = await _db.Branches.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name, ct);
+        var tills = await _db.Terminals.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Code, ct);
         // Only creators of the selected rows are looked up; rows with no creator show null under
         // By.
         var users = await UserNamesAsync(rows.Where(m => m.CreatedById.HasValue).Select(m => m.CreatedById!.Value), ct);
@@ -82,7 +82,7 @@ public sealed partial class ReportEngine
     private async Task<List<GoodsReceipt>> GrnsAsync(ReportParams p, CancellationToken ct, bool lines = false)
     {
         // Both ends of the date window are inclusive here, unlike the cash report.
-        var q = bvy.GoodsReceipts.AsNoTracking().Where(g => g.Status == GrnStatus.Received
+        var q = _db.GoodsReceipts.AsNoTracking().Where(g => g.Status == GrnStatus.Received
             && g.ReceivedDate >= p.From && g.ReceivedDate <= p.To);
         // Lines are loaded only on request; neither report in this class asks for them.
         if (lines) q = q.Include(g => g.Lines);
@@ -96,7 +96,7 @@ public sealed partial class ReportEngine
         // Duplicate ids are sent once. A supplier not found is absent from the result, and callers
         // fall back to "?".
         var set = ids.Distinct().ToArray();
-        return await bvy.Suppliers.AsNoTracking().Where(s => set.Contains(s.Id)).ToDictionaryAsync(s => s.Id, s => s.Name, ct);
+        return await _db.Suppliers.AsNoTracking().Where(s => set.Contains(s.Id)).ToDictionaryAsync(s => s.Id, s => s.Name, ct);
     }
 
     private async Task<Result> PurchasesBySupplier(ReportParams p, CancellationToken ct)
@@ -104,7 +104,7 @@ public sealed partial class ReportEngine
         var grns = await GrnsAsync(p, ct);
         // Returns are taken by return date in the same inclusive window, filtered by branch and
         // by supplier.
-        var rq = bvy.PurchaseReturns.AsNoTracking().Where(r => r.Status == PurchaseReturnStatus.Posted && r.ReturnDate >= p.From && r.ReturnDate <= p.To);
+        var rq = _db.PurchaseReturns.AsNoTracking().Where(r => r.Status == PurchaseReturnStatus.Posted && r.ReturnDate >= p.From && r.ReturnDate <= p.To);
         if (p.BranchId is { } b) rq = rq.Where(r => r.BranchId == b);
         if (p.SupplierId is { } su) rq = rq.Where(r => r.SupplierId == su);
         var rets = await rq.ToListAsync(ct);
@@ -142,7 +142,7 @@ public sealed partial class ReportEngine
         // Settlement is ALLOCATION-BASED (SupplierAllocation): what has been paid or set off against the
         // GRN. A reversed allocation settles nothing, so it is excluded.
         var ids = grns.Select(g => g.Id).ToList();
-        var allocations = await bvy.SupplierAllocations.AsNoTracking()
+        var allocations = await _db.SupplierAllocations.AsNoTracking()
             .Where(a => !a.IsReversed && ids.Contains(a.GoodsReceiptId)).ToListAsync(ct);
         // GRNs with no live allocation are missing from this dictionary, and GetValueOrDefault
         // reads them as 0.

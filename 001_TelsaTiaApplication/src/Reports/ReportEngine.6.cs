@@ -36,7 +36,7 @@ public sealed partial class ReportEngine
         // Lines are included because the received share and the outstanding quantity are summed
         // from them in memory below. Both ends of the date range are inclusive, and the orders are
         // only read, so no tracking is needed.
-        IQueryable<PurchaseOrder> q = bvy.PurchaseOrders.AsNoTracking()
+        IQueryable<PurchaseOrder> q = _db.PurchaseOrders.AsNoTracking()
             .Include(x => x.Lines)
             .Where(x => x.OrderDate >= p.From && x.OrderDate <= p.To);
         // The supplier filter applies only when SupplierId has a value; otherwise orders from

@@ -48,8 +48,8 @@ public sealed partial class ReportEngine
         var d = await LoadSalesAsync(u, ct, false);
         // The full branch and terminal tables are loaded as id lookups, and any id not found shows
         // as "?".
-        var branches = await bvy.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
-        var tills = await bvy.Terminals.AsNoTracking().ToDictionaryAsync(t => t.Id, t => $"{t.Code} · {t.Name}", ct);
+        var branches = await _db.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
+        var tills = await _db.Terminals.AsNoTracking().ToDictionaryAsync(t => t.Id, t => $"{t.Code} · {t.Name}", ct);
         var rows = d.Sales.GroupBy(s => new { s.BranchId, s.TerminalId })
             .Select(g => new object[] { branches.GetValueOrDefault(g.Key.BranchId, "?"), tills.GetValueOrDefault(g.Key.TerminalId, "?"),
                 g.Count(s => s.Kind == SaleKind.Sale), g.Count(s => s.Kind == SaleKind.Return),
