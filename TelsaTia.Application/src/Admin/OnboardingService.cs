@@ -16,14 +16,14 @@ using static TelsaTia.Domain.Tenancy.TerminalKind;
 namespace TelsaTia.Application.Admin;
 
 /// <summary>
-/// JTBD-002: the "do these five things and you are live" checklist the back office shows straight after setup. The checklist turns
+/// The "do these five things and you are live" checklist the back office shows straight after setup. The checklist turns
 /// "empty app + sentence" into "five things, do them in order".
 ///
 /// DERIVED, never stored: every step is read off real data (do you have a product? stock on hand? a PIN on any account? a desktop
 /// terminal? a sale?) rather than a flag someone has to set - "I clicked the tick" and "I did the thing" are not the same thing, and
 /// only the second one helps the next person.
 ///
-/// Permission-scoped to BackOffice.Login (owner/manager only): it is the same page that holds the database-restore button (JTBD-001 S2),
+/// Permission-scoped to BackOffice.Login (owner/manager only): it is the same page that holds the database-restore button,
 /// because a plain cashier has nothing to do on it.
 /// </summary>
 public sealed record OnboardingStep(string Key, string Title, string Hint, bool Done);

@@ -18,9 +18,9 @@ using TelsaTia.Domain.Sales;
 namespace TelsaTia.Application.Fiscal;
 
 /// <summary>
-/// PA-17 — electronic fiscalisation, wired on PH-09's seam.
+/// Electronic fiscalisation.
 ///
-/// A provider (Panama's DGI factura electrónica, PA-08, is the draft
+/// A provider (Panama's DGI factura electrónica is the draft
 /// implementation) only builds a payload and reports back; THIS maps a bill onto
 /// it, and that mapping is the load-bearing part:
 ///
@@ -61,7 +61,7 @@ public sealed record GatewayResult(
 
 /// <summary>
 /// The stand-in until a site holds real credentials. Nothing country-specific
-/// lives here — a jurisdiction's provider does the asking (PA-08 DGI), and its
+/// lives here — a jurisdiction's provider does the asking (DGI), and its
 /// token never leaves the server. Every question it is asked comes back as a
 /// transient answer, so a sale is left pending rather than recorded failed.
 /// </summary>
