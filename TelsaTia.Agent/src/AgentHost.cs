@@ -68,7 +68,7 @@ public static class AgentHost
                 Role = HostRole.Agent,
                 AppVersion = typeof(AgentHost).Assembly.GetName().Version?.ToString() ?? "1.0.1"
             },
-            (EmailOptions?)null);
+            null);
         // ErrorReporter needs CriticalAlertService, which needs these; with no owner address the till sends nothing.
         builder.Services.AddSingleton(new EmailOptions());
         builder.Services.AddScoped<EmailQueue>();

@@ -166,8 +166,8 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         var topProducts = linesByProduct
             .Select(g => new NamedAmount(
                 prodInfo.TryGetValue(g.Key, out var p) ? p.Name : g.First().Description,
-                g.Sum(l => (decimal)Sign(kindOf[l.Id]) * (l.LineTotal - l.TaxAmount)),
-                g.Sum(l => (decimal)Sign(kindOf[l.Id]) * l.Quantity)))
+                g.Sum(l => Sign(kindOf[l.Id]) * (l.LineTotal - l.TaxAmount)),
+                g.Sum(l => Sign(kindOf[l.Id]) * l.Quantity)))
             .OrderByDescending(x => x.Amount).Take(10).ToList();
 
         // A line goes under "Uncategorised" when its product is unknown, has no category, or
@@ -176,8 +176,8 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         var categories = linesCur.GroupBy(l =>
                 prodInfo.TryGetValue(l.ProductId, out var p) && p.CategoryId is { } cid && catNames.ContainsKey(cid)
                     ? catNames[cid] : "Uncategorised")
-            .Select(g => new NamedAmount(g.Key, g.Sum(l => (decimal)Sign(kindOf[l.Id]) * (l.LineTotal - l.TaxAmount)),
-                g.Sum(l => (decimal)Sign(kindOf[l.Id]) * l.Quantity)))
+            .Select(g => new NamedAmount(g.Key, g.Sum(l => Sign(kindOf[l.Id]) * (l.LineTotal - l.TaxAmount)),
+                g.Sum(l => Sign(kindOf[l.Id]) * l.Quantity)))
             .OrderByDescending(x => x.Amount).Take(8).ToList();
 
         // the tender mix nets returns too: each payment row counts under its sale's sign,
@@ -193,7 +193,7 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         // quantity slot is unused and set to 0.
         var payments = tender
             .GroupBy(p => p.Method.ToString())
-            .Select(g => new NamedAmount(g.Key, g.Sum(p => (decimal)Sign(p.Kind) * p.Amount)
+            .Select(g => new NamedAmount(g.Key, g.Sum(p => Sign(p.Kind) * p.Amount)
                 - (g.Key == nameof(PaymentMethod.Cash) ? sales.Sum(s => s.ChangeDue) : 0), 0))
             .Where(x => x.Amount != 0)
             .OrderByDescending(x => x.Amount).ToList();
@@ -225,7 +225,7 @@ public sealed class DashboardService(IAppDbContext db, ICurrentContext ctx, IClo
         // without ViewCost.
         return new DashAnalytics(from, to, days, canMargin,
             new Kpi(curRev, prevRev), new Kpi(curTx, prevTx), new Kpi(AvgBasket(curRev, curTx), AvgBasket(prevRev, prevTx)),
-            new Kpi(linesCur.Sum(l => (decimal)Sign(kindOf[l.Id]) * l.Quantity), linesPrev.Sum(l => (decimal)Sign(kindOf[l.Id]) * l.Quantity)),
+            new Kpi(linesCur.Sum(l => Sign(kindOf[l.Id]) * l.Quantity), linesPrev.Sum(l => Sign(kindOf[l.Id]) * l.Quantity)),
             new Kpi(curLoss, prevLoss), canMargin
                 ? new Kpi(NetSold(linesCur.Select(r => (kindOf[r.Id], r.LineTotal - r.TaxAmount - r.Quantity * r.UnitCost))),
                           NetSold(linesPrev.Select(r => (kindOf[r.Id], r.LineTotal - r.TaxAmount - r.Quantity * r.UnitCost))))

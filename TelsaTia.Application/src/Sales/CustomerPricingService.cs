@@ -41,7 +41,7 @@ public sealed class CustomerPricingService
 
         // An active group always returns from inside this block, so its members never reach trade
         // pricing; a missing or inactive group falls through to the trade check.
-        if ((Guid?)customer.GroupId is { } gid)
+        if (customer.GroupId is { } gid)
         {
             var grp = await _db.CustomerGroups.AsNoTracking()
                 .FirstOrDefaultAsync(g => g.Id == gid && g.IsActive, ct);

@@ -139,8 +139,8 @@ public sealed class ShiftService
         }
 
         // Read from the shift, where Close stored them.
-        var expected = showExpected ? s.ExpectedCash : (decimal?)null;
-        var variance = showExpected ? s.Variance : (decimal?)null;
+        var expected = showExpected ? s.ExpectedCash : null;
+        var variance = showExpected ? s.Variance : null;
         return new ShiftDto(s.Id, s.OpenedAtUtc, s.OpeningFloat, s.Status, expected, s.DeclaredCash, variance,
             bills, gross, discounts, retCount, retAmt, net, tax, cashPays, cashSale, pays);
     }

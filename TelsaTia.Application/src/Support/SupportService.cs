@@ -108,7 +108,7 @@ public sealed class SupportService
         var pushes = await _db.Terminals.AsNoTracking()
             .Where(t => t.IsActive && t.ActivatedAtUtc != null).Select(t => t.LastSeenAtUtc).ToListAsync(ct);
         var pending = await _db.OutboxMessages.CountAsync(m => m.Status == OutboxStatus.Pending, ct);
-        var lastSync = await _db.Terminals.AsNoTracking().MaxAsync(t => (DateTime?)t.LastPushAtUtc, ct);
+        var lastSync = await _db.Terminals.AsNoTracking().MaxAsync(t => t.LastPushAtUtc, ct);
 
         string? licence = null;
         try

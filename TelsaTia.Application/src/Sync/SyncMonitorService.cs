@@ -42,7 +42,7 @@ public sealed class SyncMonitorService(IAppDbContext db, ICurrentContext ctx, IC
         var tills = terminals
             .Select(t => new TillSyncRow(t.Id, t.Code, t.Name,
                 branches.GetValueOrDefault(t.BranchId, "?"), t.Kind, t.ActivatedAtUtc is not null,
-                t.LastSeenAtUtc >= online, t.LastSeenAtUtc, t.LastPushAtUtc, (DateTime?)null,
+                t.LastSeenAtUtc >= online, t.LastSeenAtUtc, t.LastPushAtUtc, null,
                 t.PendingMessages, t.RejectedMessages, t.SyncCursor, version, t.AppVersion, t.MachineName,
                 t.LastSyncError, t.LastSyncErrorAtUtc, t.IsActive))
             .ToList();

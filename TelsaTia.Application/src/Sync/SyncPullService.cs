@@ -67,7 +67,7 @@ namespace TelsaTia.Application.Sync
                         r.Id,
                         r.Version,
                         r.IsDeleted,
-                        JsonSerializer.SerializeToElement(project?.Invoke(r) ?? (object)r, JsonDefaults.Options)));
+                        JsonSerializer.SerializeToElement(project?.Invoke(r) ?? r, JsonDefaults.Options)));
                 }
             }
 

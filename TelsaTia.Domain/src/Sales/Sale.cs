@@ -206,7 +206,7 @@ public class Sale : TenantEntity
         if (percent is null && amount is null) return;
 
         // The bill net: each line's value after its own line discount (matches the lines' net-of-discount).
-        var net = Lines.Sum(l => (decimal)Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount);
+        var net = Lines.Sum(l => Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount);
 
         decimal total;
         // When both arguments are given, the percent branch runs and the amount is ignored. A
@@ -239,7 +239,7 @@ public class Sale : TenantEntity
         for (var i = 0; i < ordered.Count; i++)
         {
             var l = ordered[i];
-            var lineNet = (decimal)Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount;
+            var lineNet = Money.Round(l.Quantity * l.UnitPrice) - l.DiscountAmount;
             // Each line before the last gets total × lineNet / net, rounded and limited to what
             // remains, and the last line gets the remainder. Nets of 60.00 and 40.00 with a total
             // of 10.00 give shares of 6.00 and 4.00.
