@@ -1,4 +1,4 @@
 using System;
 namespace TelsaTia.Contracts;
-/// <summary>A paid-out / taken-in expense category (§41).</summary>
+/// <summary>A paid-out / taken-in expense category.</summary>
 public sealed record CashCategoryDto(Guid Id, string Name);

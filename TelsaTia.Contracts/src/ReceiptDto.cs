@@ -14,7 +14,7 @@ public sealed record ReceiptDto(
     string? CashierName, string? CustomerName, IReadOnlyList<ReceiptLineDto> Lines,
     decimal SubTotal, decimal DiscountTotal, decimal TaxTotal, decimal GrandTotal,
     IReadOnlyList<ReceiptPaymentDto> Payments, decimal ChangeDue, string? Footer, string CurrencyCode, bool IsReturn, bool OpenDrawer,
-    decimal BillDiscount = 0m, // §20: the cart-level (bill) discount component
-    decimal? BillDiscountPercent = null, // §30: the % chip applied to reach BillDiscount (null for a flat ₹ discount or none)
+    decimal BillDiscount = 0m, // the cart-level (bill) discount component
+    decimal? BillDiscountPercent = null, // the % chip applied to reach BillDiscount (null for a flat ₹ discount or none)
     bool IsReprint = false,
     string? AuthorizedByName = null);

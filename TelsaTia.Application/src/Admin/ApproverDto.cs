@@ -7,5 +7,5 @@ using static TelsaTia.Domain.Tenancy.Permission;
 
 namespace TelsaTia.Application.Admin;
 
-/// <summary>Someone who can grant an exception - shown on the desk that needed one (DESK-B).</summary>
+/// <summary>Someone who can grant an exception - shown on the desk that needed one.</summary>
 public sealed record ApproverDto(Guid UserId, string Name, string Role);

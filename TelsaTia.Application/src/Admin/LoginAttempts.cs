@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace TelsaTia.Application.Admin;
 
 /// <summary>
-/// In-memory backstop for the AT18 wrong-PIN / wrong-password lockout: this is a small self-hosted deployment, so one API instance,
+/// In-memory backstop for the wrong-PIN / wrong-password lockout: this is a small self-hosted deployment, so one API instance,
 /// so a dictionary of windowed failure counts is enough - it is belt-and-braces on top of the database lockout (what stops someone
 /// working through a restart), and it keeps working if that pass is not wired.
 /// </summary>
@@ -26,7 +26,7 @@ public sealed class LoginAttempts
     public static readonly TimeSpan LockFor = TimeSpan.FromMinutes(10);
     private static DateTime _lastCleanup = DateTime.MinValue;
 
-    // JWT2-B: a scope factory so the lockout record survives a restart (a process restart used to reset every counter to zero - and
+    // A scope factory so the lockout record survives a restart (a process restart used to reset every counter to zero - and
     // PIN lockout is per user, a 4-digit PIN giving free retries is brute-forcible). Null only in unit tests that new this up
     // directly; the ASP.NET container always supplies it.
     private readonly IServiceScopeFactory? scopes;
@@ -176,7 +176,7 @@ public sealed class LoginAttempts
             row.LastFailureUtc = nowUtc;
             _ = await db.SaveChangesAsync(ct);
 
-            // D2: prune stale rows with a DB delete, at most once every 10 minutes, rather than
+            // Prune stale rows with a DB delete, at most once every 10 minutes, rather than
             // enumerating them into an in-memory list.
             if (nowUtc - _lastCleanup > TimeSpan.FromMinutes(10))
             {

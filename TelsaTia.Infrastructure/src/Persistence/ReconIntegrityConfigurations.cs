@@ -14,7 +14,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace TelsaTia.Infrastructure.Persistence;
 
-/// <summary>فشل الترحيل — يسجّل ما فشل تلقائيًا لكي يُعاد لاحقًا (طلب 5).</summary>
+/// <summary>فشل الترحيل — يسجّل ما فشل تلقائيًا لكي يُعاد لاحقًا.</summary>
 internal sealed class SyncFailureConfig : IEntityTypeConfiguration<SyncFailure>
 {
     public void Configure(EntityTypeBuilder<SyncFailure> b)
@@ -33,7 +33,7 @@ internal sealed class SyncFailureConfig : IEntityTypeConfiguration<SyncFailure>
 }
 
 // ===========================================================================
-//  الإصلاح / طلبات الخدمة (RepairJob) — طلب 22
+//  الإصلاح / طلبات الخدمة (RepairJob)
 // ===========================================================================
 
 internal sealed class RepairJobConfig : IEntityTypeConfiguration<RepairJob>

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace TelsaTia.Infrastructure.Persistence;
 
-/// <summary>مجموعة عملاء — مستوى خصم على مجموعة بدلًا من عميل واحد (04 §3.4).</summary>
+/// <summary>مجموعة عملاء — مستوى خصم على مجموعة بدلًا من عميل واحد.</summary>
 internal sealed class CustomerGroupConfig : IEntityTypeConfiguration<CustomerGroup>
 {
     public void Configure(EntityTypeBuilder<CustomerGroup> b)
@@ -21,7 +21,7 @@ internal sealed class CustomerGroupConfig : IEntityTypeConfiguration<CustomerGro
     }
 }
 
-/// <summary>سعر خاص لصنف داخل مجموعة — يُحلّ قبل الخصم العام (04 §3.4).</summary>
+/// <summary>سعر خاص لصنف داخل مجموعة — يُحلّ قبل الخصم العام.</summary>
 internal sealed class GroupPriceConfig : IEntityTypeConfiguration<GroupPrice>
 {
     public void Configure(EntityTypeBuilder<GroupPrice> b)
