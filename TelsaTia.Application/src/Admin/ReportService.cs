@@ -151,7 +151,7 @@ public sealed class ReportService
         var soonDays = await _db.Tenants.AsNoTracking()
             .Where(t => t.Id == _ctx.TenantId)
             .Select(t => t.ExpiryAlertDays)
-            .FirstOrDefaultAsync(ct) ?? 30;
+            .FirstOrDefaultAsync(ct) ?? Inventory.ExpiryAlertRules.DefaultDays;
         var soon = _clock.Today.AddDays(soonDays);
         // The test has no lower bound, so batches that have already expired are counted along with
         // those expiring within the window.

@@ -281,15 +281,15 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
         // Deferred: the rows are built only when the list is materialised at the return.
         IEnumerable<LabelRow> rows = products2.Select(p =>
         {
-            List<string> on = codes.TryGetValue(p.Id, out var cs) ? [.. cs.Select(c => c.Code)] : [];
+            List<string> productCodes = codes.TryGetValue(p.Id, out var cs) ? [.. cs.Select(c => c.Code)] : [];
             // Example of the price: a selling price of 100 at an 18% tax rate, with prices entered
             // without tax, gives 100 × 1.18 = 118 after Money.Round. With prices entered with tax,
             // the shelf price stays 100.
             return new LabelRow(p.Id, p.Sku, p.Name,
                 p.CategoryId is { } c && cats.TryGetValue(c, out var catName) ? catName : null,
                 p.Unit,
-                on.FirstOrDefault(),
-                on,
+                productCodes.FirstOrDefault(),
+                productCodes,
                 ShelfPriceOf(p.SellingPrice, p.TaxRate, tenant.PricesIncludeTax),
                 p.Mrp,
                 onHand.GetValueOrDefault(p.Id),
@@ -403,9 +403,9 @@ public sealed class LabelService(IAppDbContext db, ICurrentContext ctx, TenantSe
         {
             // One line per barcode, so a label printer's data source carries them all; a product
             // without one still gets its row, with the cell empty.
-            IReadOnlyList<string> one = r.Barcodes.Count > 0 ? r.Barcodes : [""];
+            IReadOnlyList<string> barcodes = r.Barcodes.Count > 0 ? r.Barcodes : [""];
             // Each barcode yields its own line, repeating the product's other cells.
-            foreach (var barcode in one)
+            foreach (var barcode in barcodes)
             {
                 // Text cells go through Csv and are quoted. Number and date cells are written
                 // unquoted in invariant culture: a price of 118 becomes "118.00", an on-hand of

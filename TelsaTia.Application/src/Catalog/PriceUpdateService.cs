@@ -313,10 +313,10 @@ public sealed class PriceUpdateService(
 
         // The reported change is the mean of each line's PercentChange, rounded to 2 places. A
         // blocked line whose price did not move is counted both as unchanged and as blocked.
-        var changed = rows.Count == 0 ? 0m
+        var averageChangePercent = rows.Count == 0 ? 0m
             : Math.Round(rows.Average(x => x.PercentChange), 2);
         return new PriceRunResult(runId, label, rows.Count,
-            preview.Count(x => x.NewPrice == x.OldPrice), preview.Count(x => x.Blocked), changed);
+            preview.Count(x => x.NewPrice == x.OldPrice), preview.Count(x => x.Blocked), averageChangePercent);
     }
 
     // ---------------------------------------------------------------------- labels
@@ -425,7 +425,7 @@ public sealed class PriceUpdateService(
             .ToDictionary(g => g.Key, g => g.First().ProductId, StringComparer.OrdinalIgnoreCase);
         var productsById = products.ToDictionary(p => p.Id);
         var branches = await db.Branches.AsNoTracking().ToListAsync(ct);
-        var byCode2 = branches.ToDictionary(b => b.Code, StringComparer.OrdinalIgnoreCase);
+        var branchByCode = branches.ToDictionary(b => b.Code, StringComparer.OrdinalIgnoreCase);
         var current = await db.BranchPrices.AsNoTracking().ToListAsync(ct);
         var existing = current.GroupBy(b => (b.BranchId, b.ProductId)).ToDictionary(g => g.Key, g => g.First().Price);
 
@@ -462,7 +462,7 @@ public sealed class PriceUpdateService(
             // error for that row only.
             if (bc.Length > 0)
             {
-                if (!byCode2.TryGetValue(bc, out var b))
+                if (!branchByCode.TryGetValue(bc, out var b))
                 { errors.Add(new(n, $"{product.Sku}: no branch with code '{bc}'.")); continue; }
                 branchId = b.Id;
                 branchName = b.Name;

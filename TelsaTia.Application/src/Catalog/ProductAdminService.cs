@@ -157,8 +157,7 @@ public sealed class ProductAdminService
 
         // Selling price is stored GROSS of tax (tax-inclusive) unless this
         // tenant has turned that off.
-        var tenant = await tenantSettings.GetAsync(ct);
-        bool pricesIncludeTax = tenant.PricesIncludeTax;
+        bool pricesIncludeTax = (await tenantSettings.GetAsync(ct)).PricesIncludeTax;
 
         // The tax % behind the conversion is the one selected in the Tax dropdown;
         // with no tax selected it is the TaxRate entered on the form.

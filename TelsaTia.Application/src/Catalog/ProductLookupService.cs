@@ -177,11 +177,10 @@ public sealed class ProductLookupService
     {
         // Inactive categories are excluded whatever their parent, and equal SortOrder values fall
         // back to name order.
-        var rows = await _db.Categories.AsNoTracking()
+        return await _db.Categories.AsNoTracking()
             .Where(c => c.IsActive).OrderBy(c => c.SortOrder).ThenBy(c => c.Name)
             .Select(c => new CategoryDto(c.Id, c.Name, c.ParentId, c.SortOrder))
             .ToListAsync(ct);
-        return rows;
     }
 
     /// <param name="withDeposits">Expand deposit links to the referenced item (one level).</param>
@@ -215,7 +214,7 @@ public sealed class ProductLookupService
         if (branchId is { } b) { prices = prices.Where(bp => bp.BranchId == b); balancesQ = balancesQ.Where(x => x.BranchId == b); }
         // Without a branch no override is loaded, so every product shows its catalog SellingPrice,
         // while on-hand sums balances from all branches.
-        var price = branchId is null ? new List<BranchPrice>() : await prices.ToListAsync(ct);
+        var branchPrices = branchId is null ? new List<BranchPrice>() : await prices.ToListAsync(ct);
         var balances = await balancesQ.ToListAsync(ct);
 
         // Batches of the products that track them; empty when none do.
@@ -238,7 +237,7 @@ public sealed class ProductLookupService
         {
             // If several override rows exist for the product in this branch, the first one in the
             // loaded list wins.
-            var bp = price.FirstOrDefault(x => x.ProductId == p.Id)?.Price ?? p.SellingPrice;
+            var shelfPrice = branchPrices.FirstOrDefault(x => x.ProductId == p.Id)?.Price ?? p.SellingPrice;
             var onHand = balances.Where(b => b.ProductId == p.Id).Sum(b => b.OnHand);
             // A batch's on-hand comes from balance rows whose BatchId matches, taken from balances
             // already limited to these products and the branch.
@@ -256,7 +255,7 @@ public sealed class ProductLookupService
             // priced in-stock batches; offered only when the prices differ.
             var options = new List<PriceOptionDto>
             {
-                new("Standard", bp, p.Mrp),
+                new("Standard", shelfPrice, p.Mrp),
             };
             // ToLookup yields an empty sequence for a product with no alternates, so no key check
             // is needed. When branchId is null, only price rows with no branch match.
@@ -270,7 +269,7 @@ public sealed class ProductLookupService
 
             // Arguments are positional and must follow the DTO constructor's order; the deposit is
             // null when the product has none or its deposit item was not loaded.
-            return new ProductLookupDto(p.Id, p.Sku, p.Name, p.Unit, bp, p.Mrp, p.TaxRate, onHand,
+            return new ProductLookupDto(p.Id, p.Sku, p.Name, p.Unit, shelfPrice, p.Mrp, p.TaxRate, onHand,
                 p.TrackBatches, p.RequiresPrescription, p.IsControlled, p.AgeRestricted, p.IsWeighed,
                 p.KitchenStation, scannedQty, batchDtos, p.AllowDecimalQty, p.CostPrice, p.CategoryId,
                 p.SubCategoryId, p.ReorderLevel, multi ? options : null,

@@ -139,8 +139,7 @@ public sealed class VariantService(IAppDbContext db, ICurrentContext ctx, Licens
         if (colors.Count == 0) colors.Add(("", 0));
         if (sizes.Count * colors.Count > MaxPerGeneration)
             throw new AppException($"That makes {sizes.Count * colors.Count} variants; add at most {MaxPerGeneration} at a time.", 400);
-        var tenant = await tenantSettings.GetAsync(ct);
-        var pricesIncludeTax = tenant.PricesIncludeTax;
+        var pricesIncludeTax = (await tenantSettings.GetAsync(ct)).PricesIncludeTax;
 
         // Reads with query filters off and an explicit tenant match, so soft-deleted children load
         // too, but the duplicate test below ignores them and their combination is created again.

@@ -407,10 +407,10 @@ public sealed class FiscalService
             {
                 // Looks up the sale this credit note's sale returns, then that sale's Fiscal queue
                 // row.
-                var saleOfRow = await _db.Sales.AsNoTracking().Where(x => x.Id == row.SaleId)
+                var originalSaleId = await _db.Sales.AsNoTracking().Where(x => x.Id == row.SaleId)
                     .Select(x => x.ReturnOfSaleId).FirstOrDefaultAsync(ct);
-                FiscalOutbox? original = saleOfRow is null ? null
-                    : await _db.FiscalOutbox.AsNoTracking().FirstOrDefaultAsync(f => f.SaleId == saleOfRow && f.Kind == FiscalKind.Fiscal, ct);
+                FiscalOutbox? original = originalSaleId is null ? null
+                    : await _db.FiscalOutbox.AsNoTracking().FirstOrDefaultAsync(f => f.SaleId == originalSaleId && f.Kind == FiscalKind.Fiscal, ct);
                 // The original's ExternalId is attached only once that row is Accepted. A missing
                 // original rejects the credit note, and any other state defers it.
                 if (original?.Status == FiscalStatus.Accepted && !string.IsNullOrEmpty(original.ExternalId))
@@ -731,10 +731,10 @@ public sealed class FiscalService
         var pendingTotal = pending.Sum(f => f.Total);
         // Percent of the allowance used. With the oldest unsent sale 36 hours old and a 24-hour
         // allowance, this gives 150. An empty queue or a zero allowance gives 0.
-        var hoursUsed = oldest is null || s.OfflineMaxHours <= 0 ? 0m
+        var ageUsedPercent = oldest is null || s.OfflineMaxHours <= 0 ? 0m
             : Math.Round((decimal)(_clock.UtcNow - oldest.Value).TotalHours * 100m / s.OfflineMaxHours, 0);
         // Same for money: 2,500 pending against a 10,000 allowance gives 25.
-        var amountUsed = s.OfflineMaxAmount <= 0 ? 0m
+        var amountUsedPercent = s.OfflineMaxAmount <= 0 ? 0m
             : Math.Round(pendingTotal * 100m / s.OfflineMaxAmount, 0);
 
         var prov = _providers.Find(s.Provider);
@@ -753,7 +753,7 @@ public sealed class FiscalService
             Sent: Count(FiscalStatus.Accepted), NeedsAttention: Count(FiscalStatus.Rejected),
             Dead: Count(FiscalStatus.Blocked), OldestPendingUtc: oldest,
             PendingAmount: pendingTotal, OfflineMaxHours: s.OfflineMaxHours, OfflineMaxAmount: s.OfflineMaxAmount,
-            AgeUsedPercent: hoursUsed, AmountUsedPercent: amountUsed,
+            AgeUsedPercent: ageUsedPercent, AmountUsedPercent: amountUsedPercent,
             Provider: FiscalProviders.Normalize(s.Provider), ProviderName: providerInfo.Name, Submitted: Count(FiscalStatus.Awaiting));
     }
 

@@ -124,10 +124,10 @@ public static class DiscountEngine
         if (r.ValidTo is { } t && today > t) return false;
 
         // day-of-week in the branch's local clock (Mon=0 .. Sun=6)
-        var dow = (DayOfWeek)(((int)ctx.LocalNow.DayOfWeek + 6) % 7);
+        var dayIndex = ((int)ctx.LocalNow.DayOfWeek + 6) % 7;
         // DayOfWeek counts Sunday as 0. Adding 6 mod 7 makes Monday 0 and Sunday (0+6)%7 = 6, and
         // that number picks the mask bit.
-        if ((r.Days & (DayMask)(1 << (int)dow)) == 0) return false;
+        if ((r.Days & (DayMask)(1 << dayIndex)) == 0) return false;
 
         // Minutes since local midnight, e.g. 14:30 gives 870.
         var minute = ctx.LocalNow.Hour * 60 + ctx.LocalNow.Minute;

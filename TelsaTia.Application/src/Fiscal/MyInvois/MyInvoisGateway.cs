@@ -254,8 +254,8 @@ public sealed class MyInvoisGateway : IFiscalGateway
             var root = doc.RootElement;
             // Status names are compared case-sensitively. A missing or unknown status falls to the
             // default branch and counts as still being checked.
-            var status2 = root.TryGetProperty("status", out var st) ? st.GetString() : null;
-            switch (status2)
+            var docStatus = root.TryGetProperty("status", out var st) ? st.GetString() : null;
+            switch (docStatus)
             {
                 case "Valid":
                     // Without a longId the result is still Accepted, but with no validation link.

@@ -232,8 +232,8 @@ public static class MyInvoisMapper
             // SortedDictionary orders its keys by type string and then by rate, so the tax
             // subtotals come out in a fixed order.
             var key = (taxType, l.TaxRate);
-            var cur2 = byTax.TryGetValue(key, out var prev) ? prev : (0m, 0m);
-            byTax[key] = (cur2.Item1 + net, cur2.Item2 + tax);
+            var totals = byTax.TryGetValue(key, out var prev) ? prev : (0m, 0m);
+            byTax[key] = (totals.Item1 + net, totals.Item2 + tax);
 
             taxableSum += net; taxSum += tax; allowanceSum += allowanceV; lineSum += gross;
 
@@ -414,7 +414,6 @@ public static class MyInvoisMapper
         return address
             .Split(['\n', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Take(3)
-            .Cast<string>()
             .ToArray();
     }
 

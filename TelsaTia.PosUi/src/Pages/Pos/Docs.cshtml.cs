@@ -122,7 +122,7 @@ public sealed class DocsModel : PageModel
     /// Turns null or whitespace into an empty string and trims anything else, so "  INV-9 " becomes
     /// "INV-9".
     /// </summary>
-    static string F(string? s) => string.IsNullOrWhiteSpace(s) ? "" : s.Trim();
+    static string TrimOrEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? "" : s.Trim();
 
     public async Task OnGetAsync(CancellationToken ct) => await LoadAsync(ct);
 
@@ -209,7 +209,7 @@ public sealed class DocsModel : PageModel
         var lines = await ParseAsync(ct);
         // Any PaidNow amount is recorded as cash. A line without a cost is sent with 0, and prices
         // are set to update manually only.
-        var no = await docs.ReceiveGoodsAsync(new(ctx.BranchId!.Value, SupplierId, null, F(SupplierInvoiceNo),
+        var no = await docs.ReceiveGoodsAsync(new(ctx.BranchId!.Value, SupplierId, null, TrimOrEmpty(SupplierInvoiceNo),
             null, Today, Note, null, null, 0, 0, PriceUpdateMode.ManualOnly, PaidNow, PaymentMethod.Cash, null,
             lines.Select(l => new GrnLineInput(l.ProductId, l.Qty, 0, l.Cost ?? 0, 0)).ToList()), ct);
         // Off the cloud, the message says the change is local until the till is online.
@@ -266,16 +266,16 @@ public sealed class DocsModel : PageModel
         // ignored.
         if (PayMethod == PaymentMethod.Credit && AdvancePaid > 0)
             payments.Add(new(AdvanceMethod, AdvancePaid,
-                string.IsNullOrWhiteSpace(Reference ?? "") ? null : F(Reference ?? "")));
+                string.IsNullOrWhiteSpace(Reference ?? "") ? null : TrimOrEmpty(Reference ?? "")));
         // The form token is also passed to checkout. A BillPct of zero, a negative value or no
         // value is sent as null.
         var req = new CheckoutRequest(FormToken, SaleKind.Invoice, null, OrderType.DineIn, null,
-            CustomerId, null, null, null, string.IsNullOrWhiteSpace(Note ?? "") ? null : F(Note ?? ""),
+            CustomerId, null, null, null, string.IsNullOrWhiteSpace(Note ?? "") ? null : TrimOrEmpty(Note ?? ""),
             lines.Select(l => new CheckoutLineRequest(l.ProductId, l.Qty, l.Cost, 0)).ToList(), payments,
             null, null, null, BillPct is > 0 ? BillPct : null, null, null);
         var r = await checkout.CheckoutAsync(req, new(ctx.BranchId, ctx.TerminalId,
             SettleRemainderAs: PayMethod,
-            RemainderReference: string.IsNullOrWhiteSpace(Reference ?? "") ? null : F(Reference ?? "")), ct);
+            RemainderReference: string.IsNullOrWhiteSpace(Reference ?? "") ? null : TrimOrEmpty(Reference ?? "")), ct);
         return $"Invoice {r.DocumentNo} created, total {r.GrandTotal:N2}.";
     }, ct);
 }
