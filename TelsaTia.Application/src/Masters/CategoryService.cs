@@ -38,7 +38,7 @@ public sealed class CategoryService
 
         // A product counts toward both of its ids: one with CategoryId A and SubCategoryId B adds
         // 1 to A's row and 1 to B's.
-        var counts = await _db.Products.AsNoTracking()
+        var productCategories = await _db.Products.AsNoTracking()
             .Select(p => new { p.CategoryId, p.SubCategoryId })
             .ToListAsync(ct);
 
@@ -47,7 +47,7 @@ public sealed class CategoryService
             .Select(c => new CategoryRow(c.Id, c.Code, c.Name, c.ParentId,
                 c.ParentId == null ? null : names.GetValueOrDefault(c.ParentId.Value),
                 c.SortOrder, c.IsActive, c.IsDeleted,
-                counts.Count(p => p.CategoryId == c.Id || p.SubCategoryId == c.Id)))
+                productCategories.Count(p => p.CategoryId == c.Id || p.SubCategoryId == c.Id)))
             .OrderBy(c => c.ParentName ?? c.Name).ThenBy(c => c.ParentId.HasValue ? 1 : 0)
             .ThenBy(c => c.SortOrder).ThenBy(c => c.Name)
             .ToList();

@@ -146,10 +146,9 @@ public sealed class RepairService
         // customer id stops intake.
         if (m.CustomerId is { } cid)
         {
-            var name = await _db.Customers.AsNoTracking().Where(c => c.Id == cid).Select(c => c.Name)
-                           .FirstOrDefaultAsync(ct)
-                       ?? throw new NotFoundException("Customer");
-            customerName = name;
+            customerName = await _db.Customers.AsNoTracking().Where(c => c.Id == cid).Select(c => c.Name)
+                               .FirstOrDefaultAsync(ct)
+                           ?? throw new NotFoundException("Customer");
         }
         if (customerName.Length == 0) throw new AppException("Customer name is required.");
 
@@ -556,12 +555,12 @@ public sealed class RepairService
             $"Repair {job.JobNo}: {job.DeviceBrand} {job.DeviceModel}", lines, payments);
         // An advance larger than the bill is refunded in cash before checkout, and AdvanceRefunded
         // grows by the excess, e.g. the 30 from a 150 advance on a 120 bill.
-        var balance = job.AdvanceHeld - applied;
-        if (balance > 0)
+        var excessAdvance = job.AdvanceHeld - applied;
+        if (excessAdvance > 0)
         {
-            job.AdvanceRefunded += balance;
-            Log(job, $"Advance above the bill refunded: {balance:N2}");
-            await _cash.PostRepairCashAsync(job.JobNo, balance, refund: true, job.BranchId, ct);
+            job.AdvanceRefunded += excessAdvance;
+            Log(job, $"Advance above the bill refunded: {excessAdvance:N2}");
+            await _cash.PostRepairCashAsync(job.JobNo, excessAdvance, refund: true, job.BranchId, ct);
         }
         // Stamp the bill pointer first and let CheckoutService's own SaveChanges write it
         // with the sale.
@@ -621,11 +620,11 @@ public sealed class RepairService
         // A new labour product uses the tenant's active default tax, or no tax and rate 0 when
         // there is none. Its price and cost are zero because each invoice line passes the job's
         // labour charge as the price. It is saved at once so its id exists for the checkout line.
-        var seed = await _db.Taxes.AsNoTracking().Where(t => t.IsDefault && t.IsActive).FirstOrDefaultAsync(ct);
+        var defaultTax = await _db.Taxes.AsNoTracking().Where(t => t.IsDefault && t.IsActive).FirstOrDefaultAsync(ct);
         var p = new Product
         {
             TenantId = _ctx.TenantId, Sku = LabourSku, Name = "Repair labour", Kind = ProductKind.Service,
-            TrackStock = false, Unit = "pcs", TaxId = seed?.Id, TaxRate = seed?.Rate ?? 0,
+            TrackStock = false, Unit = "pcs", TaxId = defaultTax?.Id, TaxRate = defaultTax?.Rate ?? 0,
             SellingPrice = 0, CostPrice = 0,
         };
         _db.Products.Add(p);

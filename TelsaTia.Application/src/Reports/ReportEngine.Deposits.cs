@@ -53,18 +53,18 @@ public sealed partial class ReportEngine
         decimal totalOwed = 0;
         foreach (TelsaTia.Domain.Catalog.Product dep in deps)
         {
-            var v = lines.Where(x => x.ProductId == dep.Id).ToList();
+            var allTime = lines.Where(x => x.ProductId == dep.Id).ToList();
             // The period is half-open: lines at exactly t1 fall outside it.
-            var all = v.Where(x => x.OccurredAtUtc >= f1 && x.OccurredAtUtc < t1).ToList();
-            decimal charged = all.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.Quantity);
-            decimal refunded = all.Where(x => x.Kind == SaleKind.Refund).Sum(x => x.Quantity);
+            var inPeriod = allTime.Where(x => x.OccurredAtUtc >= f1 && x.OccurredAtUtc < t1).ToList();
+            decimal charged = inPeriod.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.Quantity);
+            decimal refunded = inPeriod.Where(x => x.Kind == SaleKind.Refund).Sum(x => x.Quantity);
             // For example, 10 ever charged and 3 ever refunded gives 7 still out.
-            decimal stillOut = v.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.Quantity)
-                             - v.Where(x => x.Kind == SaleKind.Refund).Sum(x => x.Quantity);
+            decimal stillOut = allTime.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.Quantity)
+                             - allTime.Where(x => x.Kind == SaleKind.Refund).Sum(x => x.Quantity);
             // Money held comes from recorded line totals, not from the current SellingPrice times
             // stillOut, so past price changes are kept.
-            decimal owed = v.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.LineTotal)
-                         - v.Where(x => x.Kind == SaleKind.Refund).Sum(x => x.LineTotal);
+            decimal owed = allTime.Where(x => x.Kind == SaleKind.Sale).Sum(x => x.LineTotal)
+                         - allTime.Where(x => x.Kind == SaleKind.Refund).Sum(x => x.LineTotal);
             totalOwed += owed;
             data.Add([dep.Sku, dep.Name, dep.SellingPrice, charged, refunded, stillOut, owed,
                       empties.GetValueOrDefault(dep.Id)]);

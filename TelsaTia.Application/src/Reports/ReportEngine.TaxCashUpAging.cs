@@ -201,9 +201,9 @@ public sealed partial class ReportEngine
             // returned, is dropped. Its litres and sales are then also left out of the totals.
             if (q == 0 && duty_ == 0) continue;
 
-            // This value is in millilitres despite the name and is divided by 1000 below: 3 units
+            // This value is in millilitres and is divided by 1000 below: 3 units
             // of 700 ml give 2.1 litres.
-            var litresPerUnit = product?.VolumeMl ?? 0m;
+            var mlPerUnit = product?.VolumeMl ?? 0m;
             rows.Add(
             [
                 product?.Sku ?? "?",
@@ -211,7 +211,7 @@ public sealed partial class ReportEngine
                 product?.AlcoholPercent ?? 0m,
                 product?.VolumeMl ?? 0m,
                 q,
-                Math.Round(q * litresPerUnit / 1000m, 3),
+                Math.Round(q * mlPerUnit / 1000m, 3),
                 Math.Round(lit, 3),
                 duty_,
                 net,

@@ -227,14 +227,14 @@ public sealed class CheckoutService(
             if (rest > 0) sale.AddPayment(settle, rest, opt.RemainderReference);
         }
 
-        Customer? credit = null;
+        Customer? customer = null;
         if (sale.CustomerId is { } customerId)
         {
             // The customer is needed for the name on the receipt, payment terms and credit limit;
             // an unknown id stops the checkout.
-            credit = await db.Customers.AsNoTracking().FirstOrDefaultAsync(c => c.Id == customerId, ct)
+            customer = await db.Customers.AsNoTracking().FirstOrDefaultAsync(c => c.Id == customerId, ct)
                      ?? throw new NotFoundException("Customer");
-            sale.CustomerName = credit.Name;
+            sale.CustomerName = customer.Name;
         }
         // Checked after every payment, including the remainder, has been added.
         if (sale.OnAccountAmount > 0 && sale.Kind == SaleKind.Sale && !tenant.Has(FeatureFlags.AccountsReceivable))
@@ -253,11 +253,10 @@ public sealed class CheckoutService(
         {
             if (sale.Kind != SaleKind.Sale)
                 throw new AppException("Points can only pay for a sale, not a refund.");
-            // credit here is the customer record loaded above, not a credit balance.
-            if (credit is null)
+            if (customer is null)
                 throw new AppException("Pick the customer before paying with points.");
             sale.Recalculate(tenant.PricesIncludeTax);
-            await loyalty.ValidateRedeemAsync(credit.Id, pointsUsed, sale.GrandTotal, tenant, ct);
+            await loyalty.ValidateRedeemAsync(customer.Id, pointsUsed, sale.GrandTotal, tenant, ct);
         }
 
         // Completes the sale after every payment is on it; numbering and posting happen only
@@ -268,17 +267,17 @@ public sealed class CheckoutService(
         // (0 = due on issue, same day; 30 = monthly invoice), and — at head office,
         // where the ledger is — the customer's limit, checked against what is still
         // unpaid on their invoices.
-        if (credit is not null && sale.Kind == SaleKind.Sale && sale.OnAccountAmount > 0)
+        if (customer is not null && sale.Kind == SaleKind.Sale && sale.OnAccountAmount > 0)
         {
             // Due date is today plus the terms: 0 days gives today, 30 gives thirty days on.
-            sale.DueDate = clock.Today.AddDays(credit.PaymentTermsDays);
+            sale.DueDate = clock.Today.AddDays(customer.PaymentTermsDays);
             // A limit of zero or less means no limit is checked. Limit 1000, balance 800: an
             // invoice of 250 (1050) is refused, one of 200 (exactly 1000) passes.
-            if (host.IsCloud && credit.CreditLimit > 0)
+            if (host.IsCloud && customer.CreditLimit > 0)
             {
-                var outstanding = await receivables.BalanceAsync(credit.Id, ct);
-                if (outstanding + sale.OnAccountAmount > credit.CreditLimit)
-                    throw new AppException($"Credit limit {credit.CreditLimit:N2} exceeded: balance {outstanding:N2} + this invoice {sale.OnAccountAmount:N2}.");
+                var outstanding = await receivables.BalanceAsync(customer.Id, ct);
+                if (outstanding + sale.OnAccountAmount > customer.CreditLimit)
+                    throw new AppException($"Credit limit {customer.CreditLimit:N2} exceeded: balance {outstanding:N2} + this invoice {sale.OnAccountAmount:N2}.");
             }
         }
 
@@ -432,9 +431,9 @@ public sealed class CheckoutService(
         // sequence for a missing product, so the unions below need no guard.
         var tierMap = tiers.ToLookup(x => x.ProductId, x => Money.Round(x.Price));
         // Every batch with a selling price counts, whatever its branch or expiry.
-        var firstSelling = await db.Batches.AsNoTracking().Where(b => productIds.Contains(b.ProductId) && b.SellingPrice != null)
+        var pricedBatches = await db.Batches.AsNoTracking().Where(b => productIds.Contains(b.ProductId) && b.SellingPrice != null)
             .ToListAsync(ct);
-        var batchMap = firstSelling.ToLookup(b => b.ProductId, b => Money.Round(b.SellingPrice!.Value));
+        var batchMap = pricedBatches.ToLookup(b => b.ProductId, b => Money.Round(b.SellingPrice!.Value));
         var custPrices = await pricing.ResolveAsync(sale.CustomerId, productIds, branchId, tenant, ct);
         var anyOverride = false; bool anyDiscount = false; bool anyRenamed = false;
         foreach (var rl in req.Lines)
@@ -458,8 +457,8 @@ public sealed class CheckoutService(
                 : rl.UnitPrice ?? list;
             // A typed price that matches any legitimate price (rounded) is not an override.
             // A deliberately different typed price still is one, and is flagged for management.
-            var adj = rl.UnitPrice is { } rawPrice && !valid.Contains(Money.Round(rawPrice));
-            if (adj) anyOverride = true;
+            var overridden = rl.UnitPrice is { } rawPrice && !valid.Contains(Money.Round(rawPrice));
+            if (overridden) anyOverride = true;
             if (rl.Discount > 0) anyDiscount = true;
             // A line renamed or described on the spot, so the cashier need not invent a
             // product card (and SKU) for a one-off.  Flagged like an override so management
@@ -494,11 +493,11 @@ public sealed class CheckoutService(
                 if (req.Kind == SaleKind.Sale && needsExpiryBlock && b.IsExpired(clock.Today))
                     throw new AppException($"Batch {b.BatchNo} of {p.Name} has expired.");
                 // The typed price first, then the batch's own selling price, then the list.
-                var bp2 = rl.UnitPrice ?? b.SellingPrice ?? list;
-                if (tenant.Has(FeatureFlags.MrpControl) && b.Mrp is > 0 && bp2 > b.Mrp!.Value)
+                var batchPrice = rl.UnitPrice ?? b.SellingPrice ?? list;
+                if (tenant.Has(FeatureFlags.MrpControl) && b.Mrp is > 0 && batchPrice > b.Mrp!.Value)
                     throw new AppException($"{p.Name}: price is above batch MRP {b.Mrp:0.00}.");
                 // A batch cost of zero or less falls back to the product's cost.
-                sale.AddLine(p.Id, b.Id, lineName, rl.Quantity, bp2, rl.Discount, p.TaxRate, b.CostPrice > 0 ? b.CostPrice : p.CostPrice);
+                sale.AddLine(p.Id, b.Id, lineName, rl.Quantity, batchPrice, rl.Discount, p.TaxRate, b.CostPrice > 0 ? b.CostPrice : p.CostPrice);
             }
             else if (needsBatch && p.TrackBatches && req.Kind == SaleKind.Sale)
             {
@@ -527,7 +526,7 @@ public sealed class CheckoutService(
                 // Every line made from this request line records the same list price and flags,
                 // including each batch part.
                 batchLine.ListPrice = list;
-                batchLine.PriceOverridden = adj;
+                batchLine.PriceOverridden = overridden;
                 batchLine.NameEdited = edited;
             }
         }
@@ -583,10 +582,10 @@ public sealed class CheckoutService(
             var net = l.NetAmount;
             // Tax is taken out of tax-inclusive prices: net 118 at 18 % gives 100; over 2 units
             // that is 50 a unit, below a cost of 55, so it is blocked.
-            var belongs = tenant.PricesIncludeTax ? net * 100m / (100m + l.TaxRate) : net;
+            var netExTax = tenant.PricesIncludeTax ? net * 100m / (100m + l.TaxRate) : net;
             // Unlike RequireOrOverrideAsync, there is no manager-PIN path here; the signed-in user
             // must hold SellBelowCost.
-            if (belongs / l.Quantity < l.UnitCost
+            if (netExTax / l.Quantity < l.UnitCost
                 && !await perms.HasAsync(Permission.SellBelowCost, ct))
                 throw new AppException($"{l.Description} would sell below cost. A manager with 'Sell below cost' must approve.", 403);
         }

@@ -56,7 +56,7 @@ public sealed class DayCloseService(IAppDbContext db, ICurrentContext ctx, ICloc
             .ToListAsync(ct);
         var shiftIds = shifts.Select(s => s.Id).ToList();
 
-        var days = await db.Sales.AsNoTracking().Include(s => s.Payments)
+        var sales = await db.Sales.AsNoTracking().Include(s => s.Payments)
             .Where(s => s.BranchId == branchId && s.Status == SaleStatus.Posted
                      && s.OccurredAtUtc >= from && s.OccurredAtUtc < to)
             .ToListAsync(ct);
@@ -71,13 +71,13 @@ public sealed class DayCloseService(IAppDbContext db, ICurrentContext ctx, ICloc
 
         // --- Money taken, by how it was tendered (sales + settlements) ------------------
         var taken = new Dictionary<PaymentMethod, (decimal amount, int count)>();
-        foreach (var sale in days)
+        foreach (var sale in sales)
             foreach (var p in sale.Payments.Where(x => x.Method != PaymentMethod.Cash))
             {
                 var cur = taken.GetValueOrDefault(p.Method);
                 taken[p.Method] = (cur.amount + sale.Sign * p.Amount, cur.count + 1);
             }
-        var sold = days.Where(x => x.Payments.Any(p => p.Method == PaymentMethod.Cash)).ToList();
+        var sold = sales.Where(x => x.Payments.Any(p => p.Method == PaymentMethod.Cash)).ToList();
         if (sold.Count > 0)
             taken[PaymentMethod.Cash] = (sold.Sum(x => x.NetCash), sold.Count);
 
@@ -101,42 +101,42 @@ public sealed class DayCloseService(IAppDbContext db, ICurrentContext ctx, ICloc
             .OrderBy(d => d.CreatedAtUtc).ToListAsync(ct);
         var deposited = deposits.Where(d => !d.IsVoided).ToList();
 
-        decimal shortfall = 0m;
+        decimal pickupsDeposited = 0m;
 
         var shiftRows = new List<DayShiftRow>();
         foreach (var s in shifts)
         {
             var m = moves.Where(x => x.ShiftId == s.Id).ToList();
-            var cashSales = days.Where(x => x.ShiftId == s.Id).Sum(x => x.NetCash);
+            var cashSales = sales.Where(x => x.ShiftId == s.Id).Sum(x => x.NetCash);
             var pickups = m.Where(x => x.Type == CashMovementType.PickUp).Sum(x => x.Amount);
             var floatMoved = m.Where(x => x.Type == CashMovementType.Adjust).Sum(x => x.Amount);
-            var taskings = m.Where(x => x.Type is CashMovementType.Task or CashMovementType.Sweep)
+            var otherCashNet = m.Where(x => x.Type is CashMovementType.Task or CashMovementType.Sweep)
                             .Sum(x => x.DrawerEffect);
 
             var expected = Money.Round(s.OpeningFloat + cashSales + m.Sum(x => x.DrawerEffect));
             var counted = s.DeclaredCash ?? expected;
-            var charged = Money.Round(counted - s.OpeningFloat + pickups - floatMoved);
+            var shiftCashToBank = Money.Round(counted - s.OpeningFloat + pickups - floatMoved);
 
-            var cashIn = m.Where(x => x.Type == CashMovementType.PickUp && x.BankAccountId is not null)
+            var pickupsBanked = m.Where(x => x.Type == CashMovementType.PickUp && x.BankAccountId is not null)
                           .Sum(x => x.Amount);
-            shortfall += cashIn;
+            pickupsDeposited += pickupsBanked;
 
-            var picked = deposited.Where(d => d.ShiftId == s.Id).Sum(d => d.Amount) + cashIn;
+            var shiftDeposited = deposited.Where(d => d.ShiftId == s.Id).Sum(d => d.Amount) + pickupsBanked;
 
             shiftRows.Add(new DayShiftRow(s.Id,
                 tills.GetValueOrDefault(s.TerminalId, "?"), users.GetValueOrDefault(s.CashierId, "?"),
                 s.OpenedAtUtc, s.ClosedAtUtc, s.Status == ShiftStatus.Closed,
-                s.OpeningFloat, Money.Round(cashSales), pickups, floatMoved, taskings,
-                expected, s.DeclaredCash, s.Variance, charged, picked));
+                s.OpeningFloat, Money.Round(cashSales), pickups, floatMoved, otherCashNet,
+                expected, s.DeclaredCash, s.Variance, shiftCashToBank, shiftDeposited));
         }
 
         var cashTaken = shiftRows.Sum(r => r.CashToBank);
-        var heldBack = deposited.Sum(d => d.Amount);
-        var stillToBank = Money.Round(cashTaken - shortfall - heldBack);
+        var depositedByDay = deposited.Sum(d => d.Amount);
+        var stillToBank = Money.Round(cashTaken - pickupsDeposited - depositedByDay);
 
         // --- Sales net of returns ---------------------------------------------------------
-        var invoices = days.Where(x => x.Kind is SaleKind.Sale or SaleKind.Invoice).ToList();
-        var returns = days.Where(x => x.Kind == SaleKind.Return).ToList();
+        var invoices = sales.Where(x => x.Kind is SaleKind.Sale or SaleKind.Invoice).ToList();
+        var returns = sales.Where(x => x.Kind == SaleKind.Return).ToList();
         var soldTotal = invoices.Sum(x => x.GrandTotal);
         var returnedTotal = returns.Sum(x => x.GrandTotal);
         var netSales = soldTotal - returnedTotal;
@@ -154,7 +154,7 @@ public sealed class DayCloseService(IAppDbContext db, ICurrentContext ctx, ICloc
         if (existing?.IsClosed == true) block = "This day is already closed.";
         else if (open > 0) block = $"{open} shift{(open == 1 ? " is" : "s are")} still open. " +
                                    $"Close {(open == 1 ? "it" : "them")} at the till first.";
-        else if (shiftRows.Count == 0 && days.Count == 0) block = "Nothing happened on this day.";
+        else if (shiftRows.Count == 0 && sales.Count == 0) block = "Nothing happened on this day.";
 
         return new DayCloseView(
             branchId, branch.Name, date, depositsOn,
@@ -165,7 +165,7 @@ public sealed class DayCloseService(IAppDbContext db, ICurrentContext ctx, ICloc
             returnedTotal,
             invoices.Sum(x => x.DiscountTotal),
             invoices.Count,
-            Money.Round(cashTaken), shortfall, heldBack, stillToBank,
+            Money.Round(cashTaken), pickupsDeposited, depositedByDay, stillToBank,
             deposits.Select(d => new DepositRow(d.Id, d.ShiftId,
                 tills.GetValueOrDefault(shifts.FirstOrDefault(s => s.Id == d.ShiftId)?.TerminalId ?? Guid.Empty),
                 d.BankAccountId, d.BankAccountName, d.Amount, d.Reference, d.Note,

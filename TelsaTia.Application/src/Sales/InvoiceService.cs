@@ -149,12 +149,12 @@ public sealed class InvoiceService(
             .Where(b => batchIds.Contains(b.Id))
             .ToDictionaryAsync(b => b.Id, b => b.BatchNo, ct);
 
-        // The advance stays null unless the host is cloud, the sale has a customer and part of it
+        // The outstanding amount stays null unless the host is cloud, the sale has a customer and part of it
         // went on account. In that case it holds the receivables figure still outstanding for this
         // invoice.
-        decimal? advance = null;
+        decimal? outstanding = null;
         if (host.IsCloud && sale.CustomerId is { } customerId && sale.OnAccountAmount > 0m)
-            advance = await receivables.InvoiceOutstandingAsync(customerId, sale.Id, ct);
+            outstanding = await receivables.InvoiceOutstandingAsync(customerId, sale.Id, ct);
 
         var lines = sale.Lines.OrderBy(l => l.LineNo).Select(l =>
         {
@@ -177,7 +177,7 @@ public sealed class InvoiceService(
 
         return new ReturnableSaleDto(
             sale.Id, sale.DocumentNo, sale.OccurredAtUtc, sale.CustomerId, sale.CustomerName, sale.GrandTotal,
-            sale.OnAccountAmount, advance, lines);
+            sale.OnAccountAmount, outstanding, lines);
     }
 
     /// <summary>

@@ -141,7 +141,7 @@ public sealed class LoyaltyService
 
         var tenant = await settings.GetAsync(ct);
         if (!await IsOnAsync(ct)) return;
-        var multipliers = LoyaltyRules.From(tenant);
+        var rules = LoyaltyRules.From(tenant);
 
         // Already booked (e.g. an ack was replayed): nothing to add.
         if (await db.LoyaltyEntries.AnyAsync(e => e.SaleId == sale.Id
@@ -154,7 +154,7 @@ public sealed class LoyaltyService
             var paid = sale.Payments.Where(p => p.Method == PaymentMethod.LoyaltyPoints).Sum(p => p.Amount);
             if (paid > 0)
             {
-                var r = (int)Math.Round(paid / multipliers.PointValue, MidpointRounding.AwayFromZero);
+                var r = (int)Math.Round(paid / rules.PointValue, MidpointRounding.AwayFromZero);
                 Add(cid, sale, LoyaltyKind.Redeem, -r, "Paid part of the bill with points");
             }
             // Example: GrandTotal 250 with 20 paid in points leaves a base of 230. With EarnEvery
@@ -163,8 +163,8 @@ public sealed class LoyaltyService
             var base_ = sale.GrandTotal - paid; // the earn rate is per money actually paid (at the tier at the time)
             if (base_ <= 0) return;
             var (_, earned) = await TotalsAsync(cid, ct);
-            var mult = LoyaltyRules.MultiplierFor(multipliers.TierFor(earned));
-            var earn = (int)Math.Floor(Math.Floor(base_ / multipliers.EarnEvery) * mult);
+            var mult = LoyaltyRules.MultiplierFor(rules.TierFor(earned));
+            var earn = (int)Math.Floor(Math.Floor(base_ / rules.EarnEvery) * mult);
             if (earn > 0) Add(cid, sale, LoyaltyKind.Earn, earn, null);
         }
         else if (sale.ReturnOfSaleId is { } originalId)
@@ -173,12 +173,11 @@ public sealed class LoyaltyService
             // proportion to the returned value, less what earlier returns took back.
             var original = await db.Sales.AsNoTracking().Where(s => s.Id == originalId)
                 .Select(s => new { s.GrandTotal }).FirstOrDefaultAsync(ct);
-            // This is the total of Earn points booked against the original sale, despite the
-            // variable's name.
-            var paid = await db.LoyaltyEntries.AsNoTracking()
+            // The total of Earn points booked against the original sale.
+            var earnedOnOriginal = await db.LoyaltyEntries.AsNoTracking()
                 .Where(e => e.SaleId == originalId && e.Kind == LoyaltyKind.Earn)
                 .SumAsync(e => (int?)e.Points, ct) ?? 0;
-            if (original is null || original.GrandTotal <= 0 || paid <= 0) return;
+            if (original is null || original.GrandTotal <= 0 || earnedOnOriginal <= 0) return;
 
             // Earlier returns are found through Return entries whose sale is a return of the same
             // original. Their points are stored negative, so negating the sum gives a positive
@@ -192,7 +191,7 @@ public sealed class LoyaltyService
             // 50 gives 0.25 × 20 = 5. If 18 were already taken back, the limit is 20 − 18 = 2, so
             // 2 points are taken.
             var returned = Math.Min(1m, sale.GrandTotal / original.GrandTotal);
-            var give = Math.Min((int)Math.Round(paid * returned, MidpointRounding.AwayFromZero), paid - alreadyBack);
+            var give = Math.Min((int)Math.Round(earnedOnOriginal * returned, MidpointRounding.AwayFromZero), earnedOnOriginal - alreadyBack);
             if (give > 0) Add(cid, sale, LoyaltyKind.Return, -give, "Goods returned");
         }
     }

@@ -105,7 +105,7 @@ public sealed class SupportService
         try { _ = await _db.Tenants.AsNoTracking().Select(t => t.Id).FirstOrDefaultAsync(ct); }
         catch (Exception ex) { dbOk = false; dbError = ex.Message; }
 
-        var pushes = await _db.Terminals.AsNoTracking()
+        var tillsLastSeen = await _db.Terminals.AsNoTracking()
             .Where(t => t.IsActive && t.ActivatedAtUtc != null).Select(t => t.LastSeenAtUtc).ToListAsync(ct);
         var pending = await _db.OutboxMessages.CountAsync(m => m.Status == OutboxStatus.Pending, ct);
         var lastSync = await _db.Terminals.AsNoTracking().MaxAsync(t => t.LastPushAtUtc, ct);
@@ -130,8 +130,8 @@ public sealed class SupportService
             DatabaseProvider: DbProviderName(),
             DatabaseOk: dbOk,
             DatabaseError: dbError,
-            TillsTotal: pushes.Count,
-            TillsOnline: pushes.Count(s => s is { } seen && (now - seen).TotalMinutes <= 15),
+            TillsTotal: tillsLastSeen.Count,
+            TillsOnline: tillsLastSeen.Count(s => s is { } seen && (now - seen).TotalMinutes <= 15),
             PendingOutbox: pending,
             LastSyncAtUtc: lastSync,
             OpenErrors24h: errors24,

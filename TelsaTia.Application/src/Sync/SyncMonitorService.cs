@@ -37,12 +37,12 @@ public sealed class SyncMonitorService(IAppDbContext db, ICurrentContext ctx, IC
             .Select(c => c.Value)
             .FirstOrDefaultAsync(ct);
         var branches = await db.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);
-        var online = clock.UtcNow.AddMinutes(-5);
+        var onlineSince = clock.UtcNow.AddMinutes(-5);
         var terminals = await db.Terminals.AsNoTracking().OrderBy(t => t.Code).ToListAsync(ct);
         var tills = terminals
             .Select(t => new TillSyncRow(t.Id, t.Code, t.Name,
                 branches.GetValueOrDefault(t.BranchId, "?"), t.Kind, t.ActivatedAtUtc is not null,
-                t.LastSeenAtUtc >= online, t.LastSeenAtUtc, t.LastPushAtUtc, null,
+                t.LastSeenAtUtc >= onlineSince, t.LastSeenAtUtc, t.LastPushAtUtc, null,
                 t.PendingMessages, t.RejectedMessages, t.SyncCursor, version, t.AppVersion, t.MachineName,
                 t.LastSyncError, t.LastSyncErrorAtUtc, t.IsActive))
             .ToList();
