@@ -62,7 +62,7 @@ public sealed class WarrantyService(IAppDbContext db, IClock clock, PermissionSe
 
         // The local day is UTC now shifted by the report offset.
         var today = DateOnly.FromDateTime(clock.UtcNow + ReportService.LocalOffset);
-        var rows = lines.Select(r =>
+        return lines.Select(r =>
         {
             // A refund takes precedence over any dates, and a warranty ending today still counts
             // as Active.
@@ -76,6 +76,5 @@ public sealed class WarrantyService(IAppDbContext db, IClock clock, PermissionSe
             return new WarrantyRow(r.SaleId, r.DocumentNo, r.OccurredAtUtc, r.CustomerName, r.Phone,
                 r.Description, r.SerialNo, r.WarrantyUntil, state, days);
         }).ToList();
-        return rows;
     }
 }

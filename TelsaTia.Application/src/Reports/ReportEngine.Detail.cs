@@ -44,8 +44,7 @@ public sealed partial class ReportEngine
     {
         // Clears the branch filter so tills from every branch are included, because this report
         // groups by branch itself. All other filters stay as passed.
-        var u = p with { BranchId = null };
-        var d = await LoadSalesAsync(u, ct, false);
+        var d = await LoadSalesAsync(p with { BranchId = null }, ct, false);
         // The full branch and terminal tables are loaded as id lookups, and any id not found shows
         // as "?".
         var branches = await _db.Branches.AsNoTracking().ToDictionaryAsync(b => b.Id, b => b.Name, ct);

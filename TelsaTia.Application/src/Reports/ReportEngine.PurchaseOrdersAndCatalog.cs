@@ -66,7 +66,7 @@ public sealed partial class ReportEngine
             return new object[]
             {
                 D(x.OrderDate), x.DocumentNo, names.GetValueOrDefault(x.SupplierId, "?"),
-                x.ExpectedDate is { } e ? D(e) : (object)null! ,
+                x.ExpectedDate is { } e ? D(e) : null! ,
                 x.Status.ToString(), x.GrandTotal, Pct(rec, ordered),
                 x.Status is PurchaseOrderStatus.Cancelled or PurchaseOrderStatus.Closed
                     ? 0m : x.Lines.Sum(l => l.Outstanding),

@@ -84,12 +84,11 @@ public sealed class TillReportService(
                     ?? throw new AppException(key == "x-report"
                         ? "There is no open shift on this till."
                         : "No shift has been closed on this till yet.", 400);
-            var tid = shift.Id;
 
             // Shift sales are selected by shift id, not by date, so a shift that runs past
             // midnight reports both days in full.
             sales = await db.Sales.AsNoTracking().Include(s => s.Lines).Include(s => s.Payments)
-                .Where(s => s.ShiftId == tid && s.Status == SaleStatus.Completed).ToListAsync(ct);
+                .Where(s => s.ShiftId == shift.Id && s.Status == SaleStatus.Completed).ToListAsync(ct);
             // The close time appears only when the shift has one, which is the case for the Z
             // report.
             h.Add($"Shift opened {ReportKit.Dt(shift.OpenedAtUtc)}" +

@@ -236,7 +236,7 @@ public sealed class QuotationService
 
         // Lines are sent in their quoted order and carry their stored prices and discounts, so
         // current catalog prices are not used.
-        var result = await _invoices.CreateAsync(new InvoiceRequest(
+        return await _invoices.CreateAsync(new InvoiceRequest(
             q.BranchId, q.CustomerId,
             q.Lines.OrderBy(l => l.LineNo)
                 .Select(l => new InvoiceLineInput(l.ProductId, l.Quantity, l.UnitPrice, l.DiscountAmount))
@@ -244,8 +244,5 @@ public sealed class QuotationService
             r.Method, r.AdvancePaid, r.AdvanceMethod, r.UseCustomerCredit, r.Reference,
             Note: "From quotation " + q.DocumentNo,
             QuotationId: q.Id, ClientId: idempotencyKey), ct);
-
-        // The invoice service's checkout result is returned to the caller unchanged.
-        return result;
     }
 }

@@ -122,8 +122,7 @@ public sealed class ShiftService
             net = sl.Sum(x => x.GrandTotal) - rt.Sum(x => x.GrandTotal);
             tax = sl.Sum(x => x.TaxTotal) - rt.Sum(x => x.TaxTotal);
             // Queries the cash effect again here and reports it as the cash payments figure.
-            var so = await _cash.ShiftEffectAsync(s.Id, ct);
-            cashPays = so;
+            cashPays = await _cash.ShiftEffectAsync(s.Id, ct);
             cashSale = sales.Sum(x => x.NetCash);
             // Totals each payment method as sale payments minus return payments. For cash, each
             // sale's change due is subtracted once via Distinct: a sale paid with cash 50 and cash

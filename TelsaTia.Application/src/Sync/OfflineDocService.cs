@@ -203,11 +203,10 @@ public sealed class OfflineDocService(IAppDbContext db, ICurrentContext ctx, ICl
     {
         // Lines are loaded in line-number order for display; only in-transit transfers addressed
         // to the current branch are returned.
-        var rows = await db.StockTransfers.AsNoTracking()
+        return await db.StockTransfers.AsNoTracking()
             .Include(t => t.Lines.OrderBy(l => l.LineNo))
             .Where(t => t.ToBranchId == ctx.BranchId && t.Status == TransferStatus.InTransit)
             .OrderBy(t => t.CreatedAtUtc).ToListAsync(ct);
-        return rows;
     }
 
     /// <summary>
