@@ -21,7 +21,7 @@ namespace TelsaTia.Application.Reports;
 public sealed partial class ReportEngine
 {
     // ----------------------------------------------------------------------
-    // At-risk stock (starting set: Stock sufficiency). A trading-business help:
+    // At-risk stock. A trading-business help:
     // from units sold in a window, how long does the current stock last, and
     // what reorder would cover a fortnight. Read-only; touches no ledger.
     // ----------------------------------------------------------------------
@@ -67,10 +67,10 @@ public sealed partial class ReportEngine
             // With 20 on hand and 60 sold over 30 days, perDay is 2 and cover is 10, which counts
             // as at risk.
             var cover = onHandQty <= 0 ? 0m : onHandQty * period / soldQty;
-            if (cover > 14m) continue;              // comfortable: not at risk
+            if (cover > ForecastTargetDays) continue;              // comfortable: not at risk
             // Negative stock counts as zero. In the example above, 2 × 14 − 20 gives a suggested
             // order of 8.
-            var target = Math.Max(0m, soldQty * 14m / period - Math.Max(onHandQty, 0m));
+            var target = Math.Max(0m, soldQty * ForecastTargetDays / period - Math.Max(onHandQty, 0m));
             // Products sold in whole units round up, so 7.2 becomes 8.
             target = v.AllowDecimalQty ? Math.Round(target, 2) : Math.Ceiling(target);
             var status = onHandQty <= 0 ? "Out of stock"
@@ -108,6 +108,6 @@ public sealed partial class ReportEngine
             new("Run out within a week", rows.Count(r => Equals(r[statusIndex], "Critical")).ToString()),
         ];
         return new Result(cols, rows, kpis,
-            $"Based on the last {period} days of sales. Suggested order = enough to cover the next {14m:0} days at that rate. Products with no sales in the window are in Slow-moving stock instead.");
+            $"Based on the last {period} days of sales. Suggested order = enough to cover the next {ForecastTargetDays:0} days at that rate. Products with no sales in the window are in Slow-moving stock instead.");
     }
 }

@@ -200,7 +200,7 @@ public sealed partial class ReportEngine(IAppDbContext db, ICurrentContext ctx, 
     {
         // The inclusive day count is the DayNumber difference plus one. A range of 31 days is
         // built from live sales, and 32 days or more switches to the per-day summaries.
-        if (p.To.DayNumber - p.From.DayNumber + 1 > 31) return await DailySalesFromSummary(p, ct);
+        if (p.To.DayNumber - p.From.DayNumber + 1 > SalesSummaryService.PreferSummaryOverDays) return await DailySalesFromSummary(p, ct);
         var data = await LoadSaleLinesAsync(p, ct);
         // Days are grouped by ReportKit.LocalDay and sorted ascending. Each row's values appear in
         // the order of DailySalesColumns, which the summary version shares.
