@@ -15,7 +15,7 @@ namespace TelsaTia.Application.Inventory;
 public sealed record BatchPick(Batch Batch, decimal Quantity);
 
 /// <summary>
-/// FEFO: First-Expiring-First-Out (detailed design, section 10.2).
+/// FEFO: First-Expiring-First-Out.
 ///
 /// Called inside the POS transaction because three things must be atomic together:
 /// pick the batch → write the sale line (with batch_id) → deduct non-negative stock.

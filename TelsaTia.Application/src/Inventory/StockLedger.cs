@@ -14,7 +14,7 @@ namespace TelsaTia.Application.Inventory;
 
 /// <summary>
 /// Posts stock ledger rows. Each row is an immutable fact; the indexed
-/// StockBalance table is the O(1) on-hand view (see the detailed design, section 10.1).
+/// StockBalance table is the O(1) on-hand view.
 ///
 /// A movement may have batch_id = Guid.Empty. There is a unique index on
 /// (branch_id, product_id, batch_id), and Postgres unique indexes allow multiple

@@ -15,7 +15,7 @@ using Microsoft.EntityFrameworkCore;
 namespace TelsaTia.Application.Sales;
 
 /// <summary>
-/// The web POS's first call (Decision 0.2): everything the screen needs to configure itself —
+/// The web POS's first call: everything the screen needs to configure itself —
 /// the branch's terminal, its industry pack + active feature flags, the signed-in user, the open shift,
 /// and whether to prefer the local hardware bridge over the browser.
 /// </summary>
