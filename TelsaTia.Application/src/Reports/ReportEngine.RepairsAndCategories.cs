@@ -43,14 +43,13 @@ public sealed partial class ReportEngine
             // A job with no close time is aged to now. For example, one received 36 hours ago and
             // still open shows 1.5.
             var days = Math.Round(((job.ClosedAtUtc ?? now) - job.ReceivedAtUtc).TotalDays, 1);
-            // The Customer cell uses a pattern that always matches. It only declares device, which
-            // fills the next cell. The last cell shows Warranty first, then the invoice number,
-            // then an empty string.
+            var device = $"{job.DeviceBrand} {job.DeviceModel}".Trim();
+            // The last cell shows Warranty first, then the invoice number, then an empty string.
             rows.Add(new object[]
             {
                 job.JobNo,
                 ReportKit.Dt(job.ReceivedAtUtc),
-                $"{job.DeviceBrand} {job.DeviceModel}".Trim() is var device ? job.CustomerName : job.CustomerName,
+                job.CustomerName,
                 device,
                 job.Imei,
                 job.Status.ToString(),
