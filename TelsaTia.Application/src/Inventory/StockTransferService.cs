@@ -180,13 +180,14 @@ public sealed class StockTransferService
         if ((await _settings.GetAsync(ct)).Has(FeatureFlags.InventoryControl))
         {
             Dictionary<(Guid, Guid), decimal> bal = await BalancesAsync(t.Lines.Select(l => l.ProductId).ToList(), t.FromBranchId, ct);
-            foreach (StockTransferLine l in t.Lines)
+            // Lines of the same product and batch are checked together, as the checkout does.
+            foreach (var group in t.Lines.GroupBy(l => (l.ProductId, l.BatchId ?? Guid.Empty)))
             {
                 // A line without a batch is looked up under Guid.Empty. A product or batch with no
                 // balance row counts as zero on hand, so any positive quantity fails.
-                decimal have = bal.GetValueOrDefault((l.ProductId, l.BatchId ?? Guid.Empty));
-                decimal need = t.Lines.Where(o => o.ProductId == l.ProductId && o.BatchId == l.BatchId).Sum(o => o.SentQuantity);
-                if (need > have) throw new TelsaTia.Application.Abstractions.AppException($"{l.Description}: only {have:0.###} on hand at the sending branch.", 400);
+                decimal have = bal.GetValueOrDefault(group.Key);
+                decimal need = group.Sum(l => l.SentQuantity);
+                if (need > have) throw new TelsaTia.Application.Abstractions.AppException($"{group.First().Description}: only {have:0.###} on hand at the sending branch.", 400);
             }
         }
         await using IAppTransaction tx = await _db.BeginTransactionAsync(ct);
