@@ -23,7 +23,7 @@ public sealed class WarrantyService(IAppDbContext db, IClock clock, PermissionSe
 {
     public async Task<IReadOnlyList<WarrantyRow>> LookupAsync(string query, CancellationToken ct = default)
     {
-        await perms.RequireAsync(Permission.DevSettings, ct);
+        await perms.RequireAsync(Permission.ManageRepairs, ct);
         var q = Guard.Required(query, "IMEI, invoice number or phone");
         // The same input is compared three ways: normalised for serials, upper-cased for document
         // numbers and unchanged for phones.

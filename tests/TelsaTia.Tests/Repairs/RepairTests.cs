@@ -10,6 +10,7 @@ using TelsaTia.Domain.Features;
 using TelsaTia.Domain.Inventory;
 using TelsaTia.Domain.Repairs;
 using TelsaTia.Domain.Sales;
+using TelsaTia.Domain.Tenancy;
 using TelsaTia.Infrastructure.Persistence;
 using TelsaTia.Tests.Accounts;
 using TelsaTia.Tests.Inventory;
@@ -52,7 +53,7 @@ public class RepairTests
     }
 
     [Fact]
-    public async Task A_phone_sold_with_its_IMEI_is_found_under_warranty_by_the_owner()
+    public async Task A_phone_sold_with_its_IMEI_is_found_under_warranty_by_the_owner_and_a_manager()
     {
         await using var cloud = await Cloud.StartAsync();
         await cloud.RegisterAsync(package: "PRO", company: "Corner Phones");
@@ -69,5 +70,10 @@ public class RepairTests
         var row = Assert.Single(await warranty.LookupAsync("3511112222"));
         Assert.Equal(("Phone X1", WarrantyState.Active), (row.Item, row.State));
         Assert.InRange(row.DaysLeft!.Value, 360, 370);
+
+        var users = cloud.Get<UserService>();
+        await users.CreateAsync("Mia", "mia@corner.test", UserRole.Manager, null, null, "2468");
+        cloud.Context.UserId = (await users.ListAsync()).Single(u => u.FullName == "Mia").Id;
+        Assert.Single(await cloud.Get<WarrantyService>().LookupAsync("3511112222"));
     }
 }
