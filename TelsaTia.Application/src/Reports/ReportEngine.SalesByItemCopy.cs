@@ -48,7 +48,7 @@ public sealed partial class ReportEngine
                 var row = new List<object?>
                 {
                     l[0].Sku, l[0].Name,
-                    cats.TryGetValue(g.Key, out var cn) ? cn : "Uncategorized",
+                    d.Products.GetValueOrDefault(g.Key)?.CategoryId is { } cid && cats.TryGetValue(cid, out var cn) ? cn : "Uncategorized",
                     M(sold), M(returned), M(net), Money(sales)
                 };
                 if (profitOnly || showCost)
