@@ -53,9 +53,23 @@ public partial class MainWindow
         // a loose browser window.
         Browser.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
         Browser.CoreWebView2.NavigationCompleted += OnNavigationCompleted;
-        // If the browser process fails, reload in place.
-        Browser.CoreWebView2.ProcessFailed +=
-            (_, _) => Dispatcher.Invoke(() => Browser.Reload());
+        // If a page process fails, reload in place. An exited browser process closes the control
+        // for good, so a new control takes its place and is set up again.
+        Browser.CoreWebView2.ProcessFailed += async (_, e) =>
+        {
+            if (e.ProcessFailedKind != CoreWebView2ProcessFailedKind.BrowserProcessExited)
+            {
+                Dispatcher.Invoke(() => Browser.Reload());
+                return;
+            }
+            var grid = (System.Windows.Controls.Grid)Browser.Parent;
+            var index = grid.Children.IndexOf(Browser);
+            grid.Children.Remove(Browser);
+            Browser.Dispose();
+            Browser = new Microsoft.Web.WebView2.Wpf.WebView2();
+            grid.Children.Insert(index, Browser);
+            await InitBrowserAsync();
+        };
 
         Browser.Source = _home;
     }
