@@ -14,7 +14,7 @@ namespace TelsaTia.Tests.Accounts;
 /// <summary>The cloud's services as its host builds them, on a fresh PostgreSQL database that is dropped at the end.</summary>
 public sealed class Cloud : IAsyncDisposable
 {
-    static readonly string Server = Environment.GetEnvironmentVariable("TELSATIA_TEST_PG")
+    internal static readonly string Server = Environment.GetEnvironmentVariable("TELSATIA_TEST_PG")
         ?? "Host=127.0.0.1;Username=postgres;Password=postgres";
     readonly string name = "telsatia_" + Guid.NewGuid().ToString("N");
     public CloudContext Context { get; } = new();

@@ -2,6 +2,7 @@ using TelsaTia.Application;
 using TelsaTia.Application.Abstractions;
 using TelsaTia.Infrastructure;
 using TelsaTia.Infrastructure.Persistence.Schema;
+using TelsaTia.Tests.Accounts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -29,8 +30,7 @@ public class DatabaseInitialiseTests
     [Fact]
     public async Task A_table_added_to_an_older_cloud_database_numbers_rows_by_its_generated_key()
     {
-        var cs = (Environment.GetEnvironmentVariable("TELSATIA_TEST_PG") ?? "Host=127.0.0.1;Username=postgres;Password=postgres")
-            + $";Database=telsatia_{Guid.NewGuid():N}";
+        var cs = $"{Cloud.Server};Database=telsatia_{Guid.NewGuid():N}";
         await using (var older = new Older(cs)) Assert.True((await new SchemaMigrator(older, []).UpgradeAsync()).Ok);
         await using var newer = new Newer(cs);
         var report = await new SchemaMigrator(newer, []).UpgradeAsync();
